@@ -1,0 +1,36 @@
+/*
+ * Names why exchanging a sign-in for an activation was refused. It also records what started the
+ * attempt: a fresh sign-in, a manual retry or silent background renewal.
+ */
+namespace LorvoLix.Core.Cloud;
+
+/// <summary>
+/// The reason a token exchange was refused.
+/// <para/>
+/// <see cref="NotSubscribed"/> is a sentence about money, so it carries its own wording rather than
+/// turning into a generic "sign-in failed.".
+/// </summary>
+public enum ActivationFailure
+{
+    NotSubscribed,
+    UnknownTier,
+    Unauthorized,
+    Network,
+    Server,
+    Decoding,
+}
+
+/// <summary>
+/// What started an activation.
+/// </summary>
+public enum ActivationTrigger
+{
+    /// <summary>Straight after a successful sign-in or sign-up.</summary>
+    SignIn,
+
+    /// <summary>Pressing retry after a failed activation.</summary>
+    Manual,
+
+    /// <summary>The silent renewal of a credential that no longer verifies.</summary>
+    Background,
+}

@@ -1,0 +1,31 @@
+/*
+ * Names why a request through the proxy gave no answer. It also names which warning to raise about
+ * the account's credit, from too little for this read to signing in again.
+ */
+namespace LorvoLix.Core.Cloud;
+
+// Why a request through Quavolio's proxy produced no answer.
+public enum ProxyFailure
+{
+    NotSignedIn,
+    InsufficientCredits,
+    // The session no longer verifies.
+    Unauthorized,
+    // The text is longer than the service takes.
+    BadRequest,
+    // The provider failed, or stopped short of its answer.
+    ProviderError,
+    Network,
+    Server,
+}
+
+/// <summary>
+/// A warning about the account's credit.
+/// </summary>
+public enum CreditWarning
+{
+    None,
+    NotEnoughForThisRead,
+    RunningLow,
+    SignInAgain,
+}

@@ -1,0 +1,36 @@
+/*
+ * Fixes the audio format dictation takes and declares an engine that is fed in chunks and finished
+ * once for its text. The tier picks a model size or the cloud.
+ */
+namespace LorvoLix.Core.Dictation;
+
+/// <summary>The audio format dictation is fed in.</summary>
+public static class DictationAudio
+{
+    /// <summary>
+    /// Input at another rate must be resampled first; for example, a 48000 Hz microphone is reduced
+    /// by a factor of 3 to reach 16000.
+    /// </summary>
+    public const int SampleRate = 16000;
+}
+
+/// <summary>The dictation model sizes, and the cloud.</summary>
+public enum DictationTier
+{
+    Light,
+    Middle,
+    Large,
+    Cloud,
+}
+
+/// <summary>
+/// Turns fed audio into text.
+/// </summary>
+public interface IDictationEngine : IDisposable
+{
+    /// <summary>Feeds mono samples at <see cref="DictationAudio.SampleRate"/>.</summary>
+    void Feed(ReadOnlySpan<float> samples);
+
+    /// <summary>Ends the dictation and returns its text.</summary>
+    string Finish();
+}

@@ -1,0 +1,14 @@
+/*
+ * Classifies each edit a proofread proposes, where Flagged marks a span instead of changing it.
+ */
+namespace LorvoLix.Core.Proofread;
+
+/// <summary>The kind of edit a proofread proposes.</summary>
+public enum ProofreadChangeKind
+{
+    Punctuation,
+    Spelling,
+    JoinOrSplit,
+    Grammar,
+    Flagged,
+}

@@ -1,0 +1,76 @@
+/*
+ * Holds the settings vocabulary. It covers where OCR runs, what a hotkey triggers and with which
+ * modifiers, when playback controls show, the sections of the settings window, and the speech
+ * engine a read uses.
+ */
+namespace LorvoLix.Core.Settings;
+
+/// <summary>
+/// Where text recognition is done.
+/// </summary>
+public enum OcrEngineKind
+{
+    OnDevice,
+    CloudPremium,
+}
+
+/// <summary>An action a global hotkey can trigger.</summary>
+public enum HotkeyAction
+{
+    FullScreen,
+    Region,
+    Translate,
+    ReadText,
+    Pause,
+    Summarize,
+    Proofread,
+    Dictate,
+}
+
+/// <summary>The modifier keys of a hotkey.</summary>
+[Flags]
+public enum HotkeyModifiers
+{
+    /// <summary>
+    /// These are bit flags, so modifiers combine: Control | Shift is 6, Control | Alt | Win is 11,
+    /// and None = 0 is a hotkey with no modifier.
+    /// </summary>
+    None = 0,
+    Alt = 1,
+    Control = 2,
+    Shift = 4,
+    Win = 8,
+}
+
+/// <summary>When the playback controls are shown.</summary>
+public enum PlaybackControlsMode
+{
+    WhileReading,
+    Always,
+    Off,
+    AlwaysUntilClosed,
+}
+
+/// <summary>A section of the settings window.</summary>
+public enum SettingsSection
+{
+    General,
+    Voices,
+    Reading,
+    Dyslexia,
+    Highlight,
+    TextRecognition,
+    Shortcuts,
+    Account,
+    Feedback,
+    About,
+}
+
+/// <summary>The speech engine a read uses.</summary>
+public enum TtsEngineKind
+{
+    OnDevice,
+    Edge,
+    CloudMedium,
+    CloudBest,
+}

@@ -1,0 +1,15 @@
+/*
+ * Names the four chapters of the guided tour.
+ */
+namespace LorvoLix.Core.Tour;
+
+/// <summary>
+/// One of the four parts of the guided tour.
+/// </summary>
+public enum TourChapter
+{
+    Listen,
+    Screen,
+    Write,
+    Documents,
+}

@@ -1,0 +1,40 @@
+/*
+ * Names the outcome of an update check and the reason a manifest was refused.
+ */
+namespace LorvoLix.Core.Updates;
+
+/// <summary>
+/// The outcome of an update check.
+/// </summary>
+public enum UpdateCheckOutcome
+{
+    UpToDate,
+    UpdateAvailable,
+    /// <summary>Skipped because of a recent check.</summary>
+    Throttled,
+    /// <summary>A network failure, so nothing to apply.</summary>
+    Unavailable,
+    /// <summary>Reachable and parseable, but what it says is unusable, so not claiming <see cref="UpToDate"/>.</summary>
+    Failed,
+}
+
+/// <summary>Why a manifest was refused. Carried so a diagnostic can say "signature
+/// mismatch" instead of "update didn't install": those point at different fixes.</summary>
+public enum UpdateManifestRejection
+{
+    /// <summary>
+    /// None is the zero value, so a rejection left unset reads as none. The other members separate
+    /// signing, parsing, version, URL and host, integrity, and operating-system refusals.
+    /// </summary>
+    None,
+    NoSigningKey,
+    BadSignature,
+    MalformedJson,
+    BadVersion,
+    InsecureUrl,
+    UnexpectedHost,
+    BadChecksum,
+    BadSize,
+    BadMinimumOs,
+    OsTooOld,
+}
