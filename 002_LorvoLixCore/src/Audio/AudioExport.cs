@@ -2,10 +2,17 @@
  * Prices an audio export before it renders and checks that price against the user's credit
  * balance; it also records the outcome of a finished export. For estimates credits from the text
  * and tier, then formats the cost and the balance with the same tier and monthly allotment.
+ * Declares the pieces a save-to-audio export is built from. Cloud voices go through
+ * IExportSpeechClient one chunk at a time, and an IOfflineAudioRenderer renders runs to encoded
+ * segments. IHeardAudioPlatform renders the device voice as PCM, encodes a WAV file to MP3 and
+ * decodes MP3 back into an IPcmReader for playback. An IPcmReader is pulled until Read returns
+ * zero and, being IDisposable, is disposed by whoever opened it. AudioExportFailure tells a
+ * missing encoder, an unwritable destination, an incomplete export and silent output apart.
  */
 namespace LorvoLix.Core.Audio;
 
 using LorvoLix.Core.Cloud;
+using LorvoLix.Core.Models;
 using LorvoLix.Core.Tts.Cloud;
 
 /// <summary>
@@ -38,4 +45,114 @@ public sealed record AudioExportCost(
             balance is { } b ? CreditDisplay.Summary(b, tier, monthlyAllotment) : null,
             balance is not { } bb || bb >= credits);
     }
+}
+
+/// <summary>
+/// The failure kinds behind a save-to-audio operation.
+/// </summary>
+public enum AudioExportFailure
+{
+    /// <summary>There was nothing worth turning into audio.</summary>
+    NoSpeakableText,
+
+    /// <summary>Rendering finished but produced no audible output at all.</summary>
+    ProducedNoAudio,
+
+    /// <summary>Part of an export could not be produced, so no file was written.</summary>
+    IncompleteExport,
+
+    /// <summary>The chosen path cannot be written to (read-only
+    /// directory, missing path).</summary>
+    DestinationNotWritable,
+
+    /// <summary>The speed change left nothing audible even though rendering
+    /// produced audio.</summary>
+    NothingHeard,
+
+    /// <summary>No tool that can encode the chosen format is available on this computer.</summary>
+    NoEncoder,
+}
+
+/// <summary>The file format an export produces.</summary>
+public enum AudioExportFormat
+{
+    /// <summary>
+    /// With one member, a renderer's Format can only be Mp3, so adding a format means adding a
+    /// member here.
+    /// </summary>
+    Mp3,
+}
+
+/// <summary>The unit an export renders its runs in.</summary>
+public enum ExportRunGranularity
+{
+    Document,
+    Sentence,
+}
+
+/// <summary>
+/// Synthesizes one piece of an export through a cloud voice tier.
+/// </summary>
+public interface IExportSpeechClient
+{
+    /// <summary>
+    /// Called for each piece of an export. The tier picks the cloud voice class, voice names the
+    /// voice within it, and the token lets the call be cancelled.
+    /// </summary>
+    Task<ExportAudioChunk> SynthesizeAsync(string text, ProxyTtsTier tier, string voice, CancellationToken ct);
+}
+
+/// <summary>
+/// Where exported audio is rendered offline. The abstraction itself stays
+/// platform-free.
+/// </summary>
+public interface IOfflineAudioRenderer
+{
+    /// <summary>
+    /// Renders the runs to one encoded segment each, in run order, at the given rate.
+    /// </summary>
+    Task<IReadOnlyList<byte[]>> RenderSegmentsAsync(
+        IReadOnlyList<SpeechRun> runs, float rate,
+        IProgress<double>? progress = null, CancellationToken ct = default);
+
+    /// <summary>
+    /// The file format this renderer produces, and the granularity it produces in.
+    /// </summary>
+    AudioExportFormat Format { get; }
+    /// <summary>
+    /// Tells the caller how large each run handed to RenderSegmentsAsync is: the whole document or
+    /// one sentence. Because one segment comes back per run, it also tells the caller how many
+    /// segments to expect.
+    /// </summary>
+    ExportRunGranularity Granularity { get; }
+}
+
+/// <summary>
+/// Renders the on-device voice, encodes to MP3 and opens an MP3 for playback, on the
+/// platform that provides them.
+/// </summary>
+public interface IHeardAudioPlatform
+{
+    /// <summary>
+    /// Renders the runs on the device's own voice as a PCM stream at the given sample rate.
+    /// </summary>
+    IPcmReader RenderOnDevice(IReadOnlyList<SpeechRun> runs, float rate, int sampleRate, CancellationToken ct);
+
+    /// <summary>
+    /// Encodes a PCM WAV file to an MP3 file at the given bitrate.
+    /// </summary>
+    void EncodeMp3(string wavPath, string mp3Path, int bitrate, IProgress<double>? progress, CancellationToken ct);
+
+    /// <summary>
+    /// Decodes an MP3 into a readable PCM stream at the given sample rate,
+    /// so the item can be played back inside the reader.
+    /// </summary>
+    IPcmReader OpenMp3(byte[] mp3, int sampleRate);
+}
+
+/// <summary>A pull source of mono PCM frames.</summary>
+public interface IPcmReader : IDisposable
+{
+    /// <summary>Fills the buffer with the next frames and returns how many it wrote; zero is the end.</summary>
+    int Read(Span<float> buffer);
 }

@@ -226,5 +226,3 @@ public static class AudioExporter
     }
 }
 
-/// <summary>The audio formats a reading can be saved in.</summary>
-public enum AudioExportFormat { Mp3 }

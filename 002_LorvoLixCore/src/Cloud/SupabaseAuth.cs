@@ -479,6 +479,7 @@ public enum AuthFailure
     EmailInUse,
     WeakPassword,
     EmailNotConfirmed,
+    NotSignedIn,
     /// <summary>
     /// Produced only by MapRefreshError, after IsRevokedRefresh has confirmed an explicit refusal.
     /// </summary>

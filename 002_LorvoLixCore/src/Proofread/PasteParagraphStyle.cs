@@ -18,4 +18,5 @@ public enum PasteAlignment
     Left,
     Right,
     Center,
+    Justify,
 }

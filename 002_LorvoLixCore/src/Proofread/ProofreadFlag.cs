@@ -13,5 +13,3 @@ public enum ProofreadFlagReason
     UnknownWord,
 }
 
-/// <summary>How a paste's text aligns within it: left, right, centered, or justified.</summary>
-public enum PasteAlignment { Left, Right, Center, Justify }

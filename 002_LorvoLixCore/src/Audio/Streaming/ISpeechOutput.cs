@@ -25,21 +25,6 @@ public enum PlayerSignal
 public delegate void SpeechRenderCallback(Span<float> buffer);
 
 /// <summary>
-/// An interruption of the output from outside the player.
-/// </summary>
-public enum OutputInterruption
-{
-    // The interruption began; the output may restart when it ends.
-    Began,
-
-    // The interruption ended without being told to resume.
-    EndedWithoutResuming,
-
-    // The output was stopped without any interruption end.
-    ForciblyStopped,
-}
-
-/// <summary>
 /// Push-based audio output: the reader renders ahead of the speaker and the device pulls.
 /// <para/>
 /// Callbacks arrive on an output thread: they must touch only thread-safe state and must not allocate.

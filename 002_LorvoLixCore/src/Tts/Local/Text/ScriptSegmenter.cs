@@ -9,8 +9,6 @@ using System.Text.RegularExpressions;
 
 namespace LorvoLix.Core.Tts.Local.Text;
 
-public enum SegmentLanguage { Hebrew, English }
-
 /// <summary>A maximal run of one script, in document order.</summary>
 public readonly record struct ScriptSegment(SegmentLanguage Language, string Text)
 {
