@@ -412,7 +412,7 @@ public sealed partial class AppCoordinator
 
         // Dyslexia options apply only with the entitlement; otherwise null is passed so the pane
         // shows none.
-        var dyslexia = _license.IsEntitled(PremiumFeature.DyslexiaMode);
+        var dyslexia = _license.IsEntitled(PremiumFeature.DyslexiaPane);
         _readingPane.Dyslexia = dyslexia ? settings.DyslexiaOptions : null;
         _readingPane.Paper = settings.ReadingPanePaper;
         _readingPane.HighlightHex = settings.HighlightColorHex;
@@ -712,7 +712,7 @@ public sealed partial class AppCoordinator
     {
         if (!RequireSubscription(force: true)) return;
         // A null pass means the feature gate refused, so no dialog opens.
-        var pass = await FeatureGates.WithFeatureAsync(PremiumFeature.OpenDocument).ConfigureAwait(true);
+        var pass = await FeatureGates.WithFeatureAsync(PremiumFeature.DocumentImport).ConfigureAwait(true);
         if (pass is null) return;
         var dialog = new Microsoft.Win32.OpenFileDialog
         {

@@ -342,7 +342,7 @@ namespace LorvoLix.App
             if (!RequireSubscription(intendsToRead: true)) { return; }
             // ConfigureAwait(true) resumes on the UI thread, which the later window and field
             // access needs.
-            FeatureGatekeeper.Pass? pass = await FeatureGates.WithFeatureAsync(PremiumFeature.SaveAudio).ConfigureAwait(true);
+            FeatureGatekeeper.Pass? pass = await FeatureGates.WithFeatureAsync(PremiumFeature.SaveToAudio).ConfigureAwait(true);
             if (pass is null) { return; }
             // This guard is shared with audiobook conversion, so only one export of either kind
             // runs at a time.

@@ -413,11 +413,11 @@ public sealed partial class AppCoordinator
     }
 
     /// <summary>
-    /// The toolbar state also carries whether TranslationCard is entitled.
+    /// The toolbar state also carries whether the dyslexia reading (DyslexiaPane) is entitled.
     /// </summary>
     private ReadingPaneToolbarState CardToolbarState() => ReadingPaneToolbarState.From(
         _settingsStore.Settings,
-        _license.IsEntitled(PremiumFeature.TranslationCard));
+        _license.IsEntitled(PremiumFeature.DyslexiaPane));
 
     private void ApplyCardToolbarAction(ReadingPaneAction action, string font)
         => _settingsStore.Mutate(s => ReadingPage.Apply(s, action, font));

@@ -177,7 +177,7 @@ public static class AiConsentDialog
 
         var surface = KrFloatingSurface.Surface(
             column,
-            cornerRadius: 18,
+            radius: 18,
             padding: KrLayout.Edges(24, 24, 24, 16));
 
         var dialog = new Window

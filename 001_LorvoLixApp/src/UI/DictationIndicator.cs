@@ -102,7 +102,7 @@ namespace LorvoLix.App.UI
             }
 
             // The host is created once and kept, so later phases only swap its content.
-            var host = _host ??= new ToastWindowHost(Loc.L("Dictation"), essential: true,
+            var host = _host ??= new ToastWindowHost(Loc.L("Dictation"), topmost: true,
                                                      margin: 48, area: _workArea);
             var content = Build(phase);
             host.Present(KrFloatingSurface.Wrap(content, corner: 18, padding: KrLayout.All(24)));

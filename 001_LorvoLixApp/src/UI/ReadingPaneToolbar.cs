@@ -196,7 +196,7 @@ public sealed class ReadingPaneToolbar : Border
             _dyslexia.IsEnabled = state.DyslexiaEntitled;
             // Forced off when the user is not entitled, even if the setting is on.
             _dyslexia.IsOn = state.DyslexiaOn && state.DyslexiaEntitled;
-            Explain(_dyslexia, state.DyslexiaEntitled ? null : PremiumFeatureCopy.LockedMessage(PremiumFeature.DyslexiaMode));
+            Explain(_dyslexia, state.DyslexiaEntitled ? null : PremiumFeatureCopy.LockedMessage(PremiumFeature.DyslexiaPane));
 
             // Enabled only when dyslexia mode is on and entitled, and its tooltip then tells the
             // user why it is locked.

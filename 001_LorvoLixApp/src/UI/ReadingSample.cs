@@ -149,7 +149,7 @@ public sealed class ReadingSample : Border
         var family = ReadingTextStyle.FamilyFor(settings.ReadingPaneFontName);
         // Dyslexia options apply only under a license entitled to the reading toolkit; without one
         // the sample is drawn plain, as if the options were off.
-        var dyslexia = license != null && license.IsEntitled(PremiumFeature.ReadingToolkit)
+        var dyslexia = license != null && license.IsEntitled(PremiumFeature.DyslexiaPane)
             ? settings.DyslexiaOptions
             : null;
         _look = ReadingPageLook.Current(settings.ReadingPanePaper, settings.HighlightColorHex);

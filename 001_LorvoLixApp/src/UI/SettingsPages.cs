@@ -537,7 +537,7 @@ namespace LorvoLix.App.UI
             // by their localized label.
             var fonts =
                 from font in AppSettings.ReadingPaneFonts
-                where font.Key != "dyslexic" || _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaReading)
+                where font.Key != "dyslexic" || _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaPane)
                 select (Loc.L(font.Label), (object)font.Key);
             // The starting dim state comes from paneOn, the state when the page was built. Later
             // toggles update it through the handler above.
@@ -570,9 +570,9 @@ namespace LorvoLix.App.UI
 
             // Read once here. Without the entitlement, the locked message becomes the group's
             // footer, and continuous reading in the same group stays usable.
-            var entitled = _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.AutomaticNikud);
+            var entitled = _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.Nikud);
             var documents = Group(page, Loc.L("Documents and Hebrew"),
-                entitled ? null : LorvoLix.Core.Licensing.PremiumFeatureCopy.LockedMessage(LorvoLix.Core.Licensing.PremiumFeature.AutomaticNikud));
+                entitled ? null : LorvoLix.Core.Licensing.PremiumFeatureCopy.LockedMessage(LorvoLix.Core.Licensing.PremiumFeature.Nikud));
             documents.Add(Toggle(Loc.L("Read documents continuously"),
                 settings.ContinuousReadingEnabled,
                 Loc.L("Go on to the next section by itself."),
@@ -590,10 +590,10 @@ namespace LorvoLix.App.UI
         {
             // Without the entitlement the page holds only a card with the locked message and a
             // feature description. No settings rows are built.
-            if (!_license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaReading))
+            if (!_license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaPane))
             {
                 var locked = new StackPanel();
-                locked.Children.Add(KrType.Text(LorvoLix.Core.Licensing.PremiumFeatureCopy.LockedMessage(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaReading), KrTextStyle.Body, KrColor.TextPrimary, true));
+                locked.Children.Add(KrType.Text(LorvoLix.Core.Licensing.PremiumFeatureCopy.LockedMessage(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaPane), KrTextStyle.Body, KrColor.TextPrimary, true));
                 var detail = KrType.Text(Loc.L("Dyslexia fonts for Hebrew and Latin, adjustable spacing, bionic reading and a line-focus ruler."), KrTextStyle.CaptionText, KrColor.TextSecondary, true);
                 detail.Margin = KrLayout.Above(8);
                 locked.Children.Add(detail);

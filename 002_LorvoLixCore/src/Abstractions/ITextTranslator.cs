@@ -10,6 +10,9 @@ public enum TranslateFailure
 
     // The service answered with an error, or rejected the request.
     Service,
+
+    // No translation came back because the service could not be reached: Network by its other name.
+    NoTranslation = Network,
 }
 
 /// <summary>

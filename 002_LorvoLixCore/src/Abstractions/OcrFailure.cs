@@ -18,4 +18,12 @@ public enum OcrFailure
 
     // The recognizer ran, but has no trained-data file for Hebrew.
     HebrewUnavailable,
+
+    // The names the telemetry and the reader's messages use for the same kinds: a bundle whose
+    // Hebrew data is missing, or a reading that cannot be had, is HebrewUnavailable; a
+    // recognizer that could not start is EngineUnavailable.
+    BundleMissing = HebrewUnavailable,
+    Unavailable = HebrewUnavailable,
+    RecognizerUnavailable = EngineUnavailable,
+    RecognitionFailed = EngineUnavailable,
 }

@@ -38,4 +38,13 @@ public enum AiFailure
 
     /// <summary>The request is sound but the account has no plan that covers it.</summary>
     PlanRequired,
+
+    /// <summary>The answer broke off without the service saying why; worth asking again.</summary>
+    TryAgain,
+
+    /// <summary>No answer came back and no failure was recorded for it.</summary>
+    Rejected,
+
+    /// <summary>A failure the client did not expect, told as the service's.</summary>
+    ServerError = Server,
 }

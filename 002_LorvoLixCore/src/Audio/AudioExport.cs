@@ -125,6 +125,13 @@ public interface IOfflineAudioRenderer
     /// segments to expect.
     /// </summary>
     ExportRunGranularity Granularity { get; }
+
+    /// <summary>
+    /// Sets the voice, model and bitrate an audiobook is made with, or clears them when given
+    /// nulls, and returns the rate to render it at. A renderer with no such choices keeps its own
+    /// and renders at normal pace, since an audiobook's speed is set where it is played.
+    /// </summary>
+    float SetExportProfile(string? voice, string? model, int? bitrate = null) => Tts.ReadingSpeed.Normal;
 }
 
 /// <summary>

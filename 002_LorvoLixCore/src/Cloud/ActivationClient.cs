@@ -18,6 +18,13 @@ public enum ActivationFailure
     Network,
     Server,
     Decoding,
+
+    // The same refusals under the names other callers use for them.
+    Rejected = NotSubscribed,
+    NotEntitled = NotSubscribed,
+    KeyNotFound = NotSubscribed,
+    Transport = Network,
+    Unreachable = Network,
 }
 
 /// <summary>
@@ -33,4 +40,14 @@ public enum ActivationTrigger
 
     /// <summary>The silent renewal of a credential that no longer verifies.</summary>
     Background,
+
+    /// <summary>The Activate button in the account settings.</summary>
+    UserRequest = Manual,
+
+    /// <summary>"I've subscribed, check again", from setup or the subscription wall.</summary>
+    Subscribed = Manual,
+    LaunchFollowUp = Manual,
+
+    /// <summary>The scheduled recheck of a paid subscription.</summary>
+    EntitlementRefresh = Background,
 }

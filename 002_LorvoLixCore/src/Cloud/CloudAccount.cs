@@ -55,7 +55,7 @@ public sealed class CloudAccount
         // InstallIdentity is assigned first and read through a lambda, so the default client gets
         // the id at call time, not at construction.
         _activation = activation
-            ?? new CloudActivationClient(installIdFunc: () => InstallIdentity.Id);
+            ?? new CloudActivationClient(installId: () => InstallIdentity.Id);
         _balanceClient = balanceClient ?? new CloudBalanceClient();
         _subscriptionClient = subscriptionClient ?? new SubscriptionClient();
         _onEntitlementChanged = onEntitlementChanged ?? (() => { });

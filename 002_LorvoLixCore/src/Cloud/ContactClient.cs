@@ -22,6 +22,10 @@ public enum SubscriptionWallKind
     TrialOffer,
     /// <summary>The wall shown once the trial has ended.</summary>
     TrialEnded,
+
+    // The same walls under the names the app gives them.
+    TridentSubscriptionRequired = Standard,
+    TridentSubscriptionRequiredTrialAvailable = TrialOffer,
 }
 
 /// <summary>
@@ -32,4 +36,6 @@ public enum SubscriptionWallFace
     SignIn,
     Subscribe,
     TrialEnded,
+
+    SubscriptionRequired = Subscribe,
 }

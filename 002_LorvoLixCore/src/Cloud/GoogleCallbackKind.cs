@@ -1,3 +1,7 @@
+/*
+ * Names what a Google sign-in callback turned out to be. The kinds from Code up to AlreadySignedIn
+ * answer an attempt this install started; the later ones are refused.
+ */
 namespace LorvoLix.Core.Cloud;
 
 /// <summary>
@@ -17,4 +21,11 @@ public enum GoogleCallbackKind
     Unsolicited,
     /// <summary>The callback carried an implicit-flow answer, which is refused.</summary>
     ImplicitRefused,
+
+    // The same kinds under the names the app's report gives them.
+    Success = Code,
+    Error = ProviderError,
+    InvalidState = Unsolicited,
+    Rejected = Unsolicited,
+    ImplicitTokens = ImplicitRefused,
 }

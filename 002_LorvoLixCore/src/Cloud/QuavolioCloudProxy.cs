@@ -8,6 +8,10 @@ namespace LorvoLix.Core.Cloud;
 public enum ProxyFailure
 {
     NotSignedIn,
+    // No token could be had for the request: the same as not being signed in, with the reason as
+    // the inner exception.
+    AuthUnavailable = NotSignedIn,
+    Engine = NotSignedIn,
     InsufficientCredits,
     // The session no longer verifies.
     Unauthorized,
@@ -28,4 +32,8 @@ public enum CreditWarning
     NotEnoughForThisRead,
     RunningLow,
     SignInAgain,
+
+    // The same warnings under the names the app's messages give them.
+    LowCredit = NotEnoughForThisRead,
+    SessionExpired = SignInAgain,
 }

@@ -16,6 +16,9 @@ public enum TrialRefusal
     DailyCap,
     Unconfirmed,
     DisposableEmail,
+
+    // The trial was already taken on this machine, whichever account took it.
+    BuildUsed = DeviceUsed,
 }
 
 /// <summary>

@@ -497,6 +497,17 @@ public enum AuthFailure
     Decoding,
     /// <summary>The OAuth round trip was abandoned (window closed, loopback timed out).</summary>
     Cancelled,
+
+    // The same failures under the names other callers give them. Unauthorized is the auth
+    // server's 400/401 refusal, which on a refresh means the saved sign-in no longer renews.
+    Unauthorized = InvalidCredentials,
+    NeedsConfirmation = EmailNotConfirmed,
+    Conflict = EmailInUse,
+    EmailTaken = EmailInUse,
+    Transport = Network,
+    Unreachable = Network,
+    SessionInvalid = SessionRevoked,
+    SessionExpired = SessionRevoked,
 }
 
 /// <summary>A failure with a stable <see cref="Kind"/> plus a raw <see cref="Message"/> for diagnostics.</summary>

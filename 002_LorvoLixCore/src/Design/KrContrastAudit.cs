@@ -42,7 +42,7 @@ public static class KrContrastAudit
         new(KrColor.Accent, KrColor.Canvas, 3.0, "switch, focus ring"),
         new(KrColor.Accent, KrColor.Surface, 3.0, "switch in a group, selected speed chip, slider thumb"),
         new(KrColor.Accent, KrColor.SurfaceSunk, 3.0, "selected speed chip among filled chips",
-            only: [KrAppearance.Light, KrAppearance.LightIncreasedContrast]),
+            Only: [KrAppearance.Light, KrAppearance.LightIncreasedContrast]),
 
         // ---- Text-grade accent and the statuses.
         new(KrColor.Link, KrColor.Canvas, 4.5, "links"),

@@ -68,6 +68,7 @@ public static class KrPalette
             KrRgba.Hex(0x27408F, 0.18), KrRgba.Hex(0x4D66D4, 0.40)),
         KrColor.Link => Values.Hex(0x3550B5, 0x869BF0, 0x27408F, 0xA3B3F6),
         KrColor.Paper => Values.Hex(0xFBF6EA, 0x14110B, 0xFFFCF4, 0x000000),
+        KrColor.PaperDark => Values.Hex(0xF3E8CF, 0x1E1910, 0xF7EED9, 0x0D0B07),
         KrColor.Mark => Values.Hex(0xF8C63C, 0xE3B23C, 0xF8C63C, 0xF2C24A),
         KrColor.MarkSoft => Values.Hex(0xFBE7C6, 0x3A2E14, 0xF7DDAE, 0x4A3A18),
         KrColor.MarkInk => Values.Hex(0x3E2C08, 0x2A1B02, 0x2A1B02, 0x1A1000),

@@ -20,6 +20,9 @@ public static class KrRadius
     /// <summary>Top-level panels.</summary>
     public const double Panel = 18;
 
+    /// <summary>The large radius, the same as <see cref="Panel"/>: floating panels.</summary>
+    public const double Lg = Panel;
+
     /// <summary>Full caps: half the height, clamped at zero for negative heights.</summary>
     public static double Pill(double height) => Math.Max(0, height) / 2;
 }

@@ -15,7 +15,7 @@ public readonly record struct KrRgba(byte R, byte G, byte B, double A = 1.0)
 
     public static KrRgba Black(double alpha) => new(0, 0, 0, Clamp(alpha));
 
-    public static KrRgba White(double alpha) => new(255, 255, 255, Clamp(alpha));
+    public static KrRgba White(double alpha = 1.0) => new(255, 255, 255, Clamp(alpha));
 
     /// True when nothing is composited.
     public bool IsOpaque => A >= 1.0;

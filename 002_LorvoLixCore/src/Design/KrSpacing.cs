@@ -29,6 +29,9 @@ public static class KrSpacing
     /// <summary>The largest step.</summary>
     public const double Xxxl = 48;
 
+    /// <summary>The same steps by their size in points, as the toasts name them.</summary>
+    public const double X4 = Xs, X8 = S, X12 = M, X16 = L, X24 = Xl;
+
     /// <summary>Every step of the scale, smallest first.</summary>
     public static readonly double[] All = [Xxs, Xs, S, M, L, Xl, Xxl, Xxxl];
 }

@@ -21,6 +21,16 @@ public enum DictationTier
     Middle,
     Large,
     Cloud,
+    /// <summary>The middle model on the graphics card.</summary>
+    WhisperCuda,
+
+    // The same tiers under the names of the engines that run them.
+    /// <summary>The light streaming model, shipped with the app.</summary>
+    Zipformer = Light,
+    /// <summary>The middle model on the processor.</summary>
+    WhisperCpu = Middle,
+    /// <summary>The large model on the processor.</summary>
+    WhisperLarge = Large,
 }
 
 /// <summary>

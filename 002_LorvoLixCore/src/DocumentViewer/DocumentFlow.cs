@@ -51,5 +51,7 @@ public delegate Task<PageImage> PageImageSource(int page, int pixelWidth);
 public enum ResumeChoice
 {
     ContinueReading,
+    /// <summary>The same choice as ContinueReading: open where the reader left off.</summary>
+    Resume = ContinueReading,
     FromBeginning,
 }

@@ -155,12 +155,12 @@ public static class OdtFlowReader
                                     // Paragraphs in a list but inside a table cell fall through to
                                     // TableCell instead. Nesting sets the indent: a top-level list
                                     // gives 0 and a list inside it gives 1.
-                                    builder.SetBlock(FlowBlockKind.ListItem, level: 0, style.Alignment.GetValueOrDefault(), indent: listDepth - 1);
+                                    builder.SetBlock(FlowBlockKind.ListItem, headingLevel: 0, style.Alignment.GetValueOrDefault(), indent: listDepth - 1);
                                     builder.Append("• ");
                                 }
                                 else
                                 {
-                                    builder.SetBlock(cell is null ? FlowBlockKind.Paragraph : FlowBlockKind.TableCell, level: 0, style.Alignment.GetValueOrDefault(), cell);
+                                    builder.SetBlock(cell is null ? FlowBlockKind.Paragraph : FlowBlockKind.TableCell, headingLevel: 0, style.Alignment.GetValueOrDefault(), cell);
                                 }
 
                                 // An empty <p/> or <h/> has no end tag, so its block is closed at

@@ -4,7 +4,7 @@
  */
 namespace LorvoLix.Core.DocumentViewer;
 
-public sealed record PdfGlyphPages(string Title, IReadOnlyList<(double Width, double Height, IReadOnlyList<PdfGlyph> Glyphs)> Pages, IReadOnlyList<(string Title, int Page, int Index)> Bookmarks);
+public sealed record PdfGlyphPages(string Title, IReadOnlyList<(double Width, double Height, IReadOnlyList<PdfGlyph> Glyphs)> Pages, IReadOnlyList<(string Title, int Level, int Page)> Bookmarks);
 
 /// <summary>
 /// Source of a PDF's glyphs, page by page, together with its title and bookmarks.
@@ -17,7 +17,7 @@ public interface IPdfGlyphSource
     /// Streams pages one at a time, calling <paramref name="page"/> for each in order,
     /// and returns the title and bookmarks.
     /// </summary>
-    (string Title, IReadOnlyList<(string Title, int Page, int Index)> Bookmarks) ReadPages(string path, Action<int, int, (double Width, double Height, IReadOnlyList<PdfGlyph> Glyphs)> page, CancellationToken ct)
+    (string Title, IReadOnlyList<(string Title, int Level, int Page)> Bookmarks) ReadPages(string path, Action<int, int, (double Width, double Height, IReadOnlyList<PdfGlyph> Glyphs)> page, CancellationToken ct)
     {
         // The default implementation reads the whole document before the first callback, so
         // cancellation is checked only between pages, not during Read.

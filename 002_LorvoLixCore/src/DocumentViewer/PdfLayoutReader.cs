@@ -195,11 +195,14 @@ public sealed partial class PdfLayoutReader : IPdfGlyphSource {
             // Reflection is needed because the method returns its result through an out parameter.
             // If PdfPig's bookmark type is not found, MakeByRefType throws NullReferenceException,
             // which is caught below.
-            MethodInfo? method = document.GetType().GetMethod("TryGetBookmarks",
-                new Type[] { document.GetType().Assembly.GetType("UglyToad.PdfPig.Outline.Bookmarks")!.MakeByRefType() });
+            // PdfPig 0.1.16 adds an optional allowContainerNode after the out parameter, so the
+            // overload is matched by its first parameter and the rest take their defaults.
+            Type byRef = document.GetType().Assembly.GetType("UglyToad.PdfPig.Outline.Bookmarks")!.MakeByRefType();
+            MethodInfo? method = document.GetType().GetMethods().FirstOrDefault(m => m.Name == "TryGetBookmarks"
+                && m.GetParameters() is [{ } first, .. { } rest] && first.ParameterType == byRef && rest.All(p => p.IsOptional));
             if (method == null) return result;
             // Invoke writes the out value back into this array.
-            object?[] arguments = new object?[] { null };
+            object?[] arguments = method.GetParameters().Select(p => p.IsOptional ? p.DefaultValue : null).ToArray();
             if (method.Invoke(document, arguments) is not bool found || !found || arguments[0] == null)
                 return result;
             dynamic bookmarks = arguments[0]!;

@@ -62,7 +62,7 @@ public static class PdfReadableLoader
             new PdfLayout(path, pages), null);
         // Entries pointing past the loaded pages are dropped before their sections are looked up.
         var outline = rawOutline.Where(b => b.Page < pages.Count)
-            .Select(b => new OutlineItem(b.Text, b.Line, draft.SectionForPage(b.Page))).ToList();
+            .Select(b => new OutlineItem(b.Title, b.Level, draft.SectionForPage(b.Page), 0)).ToList();
         return new ReadableDocument(path, name, ReadableKind.Pdf, draft.Sections, null, draft.Pdf, outline);
     }
 

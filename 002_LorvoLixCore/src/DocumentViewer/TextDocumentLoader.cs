@@ -76,7 +76,7 @@ public static class TextDocumentLoader
         }
         // InParts keeps the section count and order, so the outline's section indices stay valid.
         var (parts, spread) = InParts(flow, sections, ranges, partChars);
-        return new(path, title, ReadableKind.Text, spread, parts, Outline: outline);
+        return new(path, title, ReadableKind.Text, spread, parts, outline: outline);
     }
 
     /// <summary>

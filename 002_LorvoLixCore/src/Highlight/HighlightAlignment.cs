@@ -34,7 +34,7 @@ public static class ReadingPage
         var paper_color = KrPalette.Value(paper ? KrColor.PaperDark : KrColor.Paper, appearance);
         // Forces the page fully opaque before it becomes the backdrop that the ink and the
         // highlight palette are computed against.
-        paper_color.A = 1;
+        paper_color = paper_color with { A = 1 };
         var ink = KrContrast.Flattened(KrPalette.Value(KrColor.Ink, appearance), paper_color);
         return (paper_color, ink);
     }

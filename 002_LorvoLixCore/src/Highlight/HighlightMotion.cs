@@ -216,7 +216,7 @@ public static class HighlightPolicy
         if (!IsBrandDefault(hex) && TryParseHex(hex, out var color))
             return color;
         var library = KrPalette.Value(KrColor.Mark, appearance);
-        library.A = 1;
+        library = library with { A = 1 };
         return library;
     }
 
@@ -260,7 +260,7 @@ public static class HighlightPolicy
     public static HighlightPalette Palette(KrRgba baseColor, HighlightBackdrop backdrop)
     {
         // The base colour is made opaque, and each layer then sets its own alpha.
-        var color = baseColor; color.A = 1;
+        var color = baseColor with { A = 1 };
         if (backdrop.IsScreen)
         {
             // The sentence tint must keep 4.5:1 on every backdrop pair, and the word is then

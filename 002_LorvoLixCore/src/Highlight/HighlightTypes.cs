@@ -11,6 +11,10 @@ public enum HighlightMove
     Place,
     Glide,
     CrossFade,
+    /// <summary>The highlight surface's name for <see cref="Place"/>: drawn at once, no animation.</summary>
+    Snap = Place,
+    /// <summary>The highlight surface's spelling of <see cref="CrossFade"/>.</summary>
+    Crossfade = CrossFade,
 }
 
 /// <summary>A control on the reading pane.</summary>
@@ -21,6 +25,12 @@ public enum ReadingPaneAction
     Font,
     Dyslexia,
     LineFocus,
+    /// <summary>The toolbar's names for the same controls.</summary>
+    ShrinkText = Smaller,
+    GrowText = Larger,
+    ChooseFont = Font,
+    ToggleDyslexia = Dyslexia,
+    ToggleLineFocus = LineFocus,
 }
 
 /// <summary>Where a selection read is highlighted.</summary>
@@ -28,6 +38,8 @@ public enum SelectionHighlightRoute
 {
     OnScreen,
     ReadingPane,
+    /// <summary>The coordinator's name for <see cref="OnScreen"/>: the boxes are painted over the selection.</summary>
+    Painted = OnScreen,
 }
 
 /// <summary>How a walk over the selected text ended.</summary>
@@ -40,4 +52,12 @@ public enum SelectionWalkOutcome
     Stalled,
     Unsupported,
     Failed,
+    /// <summary>The holder reported no line at all: nothing to walk under the cursor.</summary>
+    NoTextAtCursor,
+    /// <summary>The walk reached the bottom of the holder's frame before the text was covered.</summary>
+    FrameReached,
+    /// <summary>The holder ran out of lines before the text was covered.</summary>
+    WalkEnded,
+    /// <summary>A walk widened past the first holder reached its end before the text was covered.</summary>
+    WidenedReached,
 }

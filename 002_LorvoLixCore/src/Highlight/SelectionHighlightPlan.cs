@@ -49,7 +49,7 @@ public static class SelectionHighlightPlan
 
     /// <summary>The number of words with letters in the reading text.</summary>
     public static int WordCount(string text) =>
-        CloudHighlightEstimate.WordRanges(text, frame: 0)
+        CloudHighlightEstimate.WordRanges(text, 0)
             .Count(r => WordBoxAligner.LetterCount(text.Substring(r.Location, r.Length)) > 0);
 
     /// <summary>Whether a reading text of this length is walked at all.</summary>
@@ -199,7 +199,7 @@ public static class SelectionHighlightPlan
         var words = new List<Word>();
         var walkedAt = new Dictionary<int, int>();
         var covered = 0;
-        foreach (var span in CloudHighlightEstimate.WordRanges(readText, frame: 0))
+        foreach (var span in CloudHighlightEstimate.WordRanges(readText, 0))
         {
             var text = readText.Substring(span.Location, span.Length);
             if (WordBoxAligner.LetterCount(text) == 0)

@@ -44,7 +44,7 @@ public static class WordBoxAligner
     {
         // Each read word is a range (Location, Length) into readText, and the same ranges are
         // handed back in the matches.
-        var readWords = CloudHighlightEstimate.WordRanges(readText);
+        var readWords = CloudHighlightEstimate.WordRanges(readText, 0);
         var reading = new List<(int Letter, int Word)>();
         // Letters per read word, used later for the half-matched rule.
         var count = new int[readWords.Count];

@@ -16,6 +16,8 @@ public enum HomeQuickAction
 public enum MainSection
 {
     Home,
+    /// <summary>The reading section, a primary tab beside Home and Library.</summary>
+    Read,
     Library,
     Voices,
     Shortcuts,

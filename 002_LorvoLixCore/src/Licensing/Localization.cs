@@ -26,4 +26,8 @@ public enum PremiumFeature
     Summary,
     Proofread,
     DictationCleanup,
+    // Features newer than the trial counters: open until a plan names them (FeatureGate.WasLockedBefore).
+    VideoGeneration,
+    VideoDubbing,
+    VisualDesign,
 }

@@ -155,13 +155,20 @@ public static class ImagePreprocessor
     /// Decoding uses its own Configuration holding only these three formats, separate from
     /// ImageSharp's default one.
     /// </summary>
-    private static readonly DecoderOptions OwnImages = new()
-    {
-        Configuration = new Configuration(
+    private static readonly Configuration OwnImages = SkipMetadata(
+        new Configuration(
             new PngConfigurationModule(),
             new JpegConfigurationModule(),
-            new BmpConfigurationModule()),
-        // Screenshot metadata is useless here and only risks a parse failure.
-        SkipMetadata = true
-    };
+            new BmpConfigurationModule()));
+
+    /// <summary>
+    /// Screenshot metadata is useless here and only risks a parse failure, so the PNG and JPEG
+    /// decoders skip it; BMP carries none.
+    /// </summary>
+    private static Configuration SkipMetadata(Configuration configuration)
+    {
+        configuration.ImageFormatsManager.SetDecoder(PngFormat.Instance, new PngDecoder { IgnoreMetadata = true });
+        configuration.ImageFormatsManager.SetDecoder(JpegFormat.Instance, new JpegDecoder { IgnoreMetadata = true });
+        return configuration;
+    }
 }

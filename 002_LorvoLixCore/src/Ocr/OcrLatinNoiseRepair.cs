@@ -179,6 +179,17 @@ public static class OcrLatinNoiseRepair
         return new Plan(all, selected.Where(c => chosen.Contains(c.Candidate.Row)).Select(static c => c.Candidate).ToList());
     }
 
+    /// <summary>
+    /// Whether the page passes the gate <see cref="PlanRepair"/> opens with: among the words kept at
+    /// the confidence floor there is Hebrew, and at least <see cref="MinimumHebrewShare"/> Hebrew
+    /// words for every Latin one.
+    /// </summary>
+    public static bool IsHebrewMajority(string tsv)
+    {
+        (int hebrew, int latin) = Counts(ParseRows(tsv).Where(r => r.Confidence >= KeptConfidence));
+        return hebrew > 0 && hebrew >= MinimumHebrewShare * latin;
+    }
+
     /// <summary>The row's Latin core if it is eligible: not a known unit, acronym or science symbol.</summary>
     public static string? EligibleCore(string text)
     {

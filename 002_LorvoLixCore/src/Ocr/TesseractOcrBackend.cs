@@ -13,6 +13,12 @@ public enum TesseractOcrPath
     SampledSingle,
     SampleMissed,
     StripsFailed,
+
+    /// <summary>The page reader's name for <see cref="Small"/>: a capture read whole in up to two passes.</summary>
+    SmallCompact = Small,
+
+    /// <summary>The page reader's name for <see cref="Legacy"/>: the two-pass read, forced.</summary>
+    ForcedLegacy = Legacy,
 }
 
 /// <summary>Whether a Tesseract pass read the whole image or a part of it.</summary>

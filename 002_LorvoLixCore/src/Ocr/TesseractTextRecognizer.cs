@@ -48,7 +48,7 @@ public sealed class TesseractTextRecognizer : ITextRecognizer
     /// </summary>
     private readonly TesseractPageReader _pageReader;
     /// <summary>
-    /// Called only for runs whose path is not Single, through Report, which swallows anything the
+    /// Called only for runs whose path is not Small, through Report, which swallows anything the
     /// callback throws.
     /// </summary>
     private readonly Action<TesseractOcrRun>? _onLargeRead;
@@ -188,8 +188,9 @@ public sealed class TesseractTextRecognizer : ITextRecognizer
         // parse succeeded: NoText is not a measurement of the engine.
         OcrReadProbe.Current?.Recorded(OcrEngineToken.Tesseract,
             TsvParser.KeptMeanConfidence(read.Tsv), repaired?.Record);
-        // A single-pass read is not reported.
-        if (read.Run.Path is not TesseractPath.Single)
+        // A small capture's read is not reported; only the large-capture paths and a forced
+        // legacy read are.
+        if (read.Run.Path is not TesseractOcrPath.Small)
         {
             Report(read.Run);
         }

@@ -11,4 +11,8 @@ public enum ProofreadChangeKind
     JoinOrSplit,
     Grammar,
     Flagged,
+
+    // A change of punctuation alone leaves every word unchanged, so the card counts and lists
+    // only the other kinds.
+    Unchanged = Punctuation,
 }

@@ -105,7 +105,7 @@ public static class ProofreadRun
             {
                 // Any other failure is wrapped as ServerError with its message, so errors only
                 // ever holds AiException values.
-                errors[index] = new AiException(AiFailure.ServerError, ex.Message, InnerException: ex);
+                errors[index] = new AiException(AiFailure.ServerError, ex.Message, inner: ex);
             }
             finally
             {

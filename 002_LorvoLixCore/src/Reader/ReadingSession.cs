@@ -316,6 +316,11 @@ public sealed class ReadingSession
     public bool IsGrowingRead => _growing is not null;
 
     /// <summary>
+    /// Whether a document opened for reading is being read.
+    /// </summary>
+    public bool IsDocumentRead => _document is not null;
+
+    /// <summary>
     /// Which section of the opened document is being read, or null when nothing
     /// from one is.
     /// </summary>

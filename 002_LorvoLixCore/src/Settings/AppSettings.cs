@@ -177,6 +177,9 @@ public sealed class AppSettings
     /// </summary>
     public string? CloudMediumVoiceId { get; set; }
     public string? CloudBestVoiceId { get; set; }
+    /// <summary>The cloud voice audio is saved with: the one chosen for the export's tier.</summary>
+    [JsonIgnore]
+    public string? ProxyTtsVoice => ExportVoiceEngine == TtsEngineKind.CloudBest ? CloudBestVoiceId : CloudMediumVoiceId;
     /// <summary>
     /// Kept as text; HighlightColor parses it again on every read.
     /// </summary>

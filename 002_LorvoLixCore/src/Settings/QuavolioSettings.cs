@@ -73,4 +73,34 @@ public enum TtsEngineKind
     Edge,
     CloudMedium,
     CloudBest,
+
+    // The same four engines under the other names the code gives them.
+    /// <summary>The system voices built into Windows.</summary>
+    Sapi = OnDevice,
+    WindowsSpeech = OnDevice,
+    SystemSpeakers = OnDevice,
+    /// <summary>The free voice, on the device or online.</summary>
+    Free = Edge,
+    Local = Edge,
+    EdgeOnline = Edge,
+    Server = Edge,
+    Microsoft = Edge,
+    WindowsNatural = Edge,
+    /// <summary>The standard metered cloud voice.</summary>
+    Standard = CloudMedium,
+    Cloud = CloudMedium,
+    QuavolioCloud = CloudMedium,
+    Azure = CloudMedium,
+    MicrosoftCloud = CloudMedium,
+    SmartCognitive = CloudMedium,
+    ElevenLabs = CloudMedium,
+    /// <summary>The premium metered cloud voice, the best Hebrew.</summary>
+    Premium = CloudBest,
+    LorvoLixPremium = CloudBest,
+    CloudHebrewBest = CloudBest,
+    CloudHebrewMax = CloudBest,
+    Delta = CloudBest,
+    Google = CloudBest,
+    CognitiveOnline = CloudBest,
+    AutoHighQuality = CloudBest,
 }

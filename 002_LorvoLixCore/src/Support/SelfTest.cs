@@ -129,7 +129,7 @@ public static class SelfTest
         var text = "Reading test number 123 בדיקת קריאה מספר 456 done";
         // The text is 49 characters, so a 20-character limit needs at least three chunks. That is
         // why pairsHold also requires more than one chunk.
-        var chunks = ProxyTextChunker.ChunkWithRanges(text, 20, bidi: false).ToList();
+        var chunks = ProxyTextChunker.ChunkWithRanges(text, 20, preferSentenceEnds: false).ToList();
         // Each chunk's Start must locate exactly its own text in the original, so a chunk shifted
         // by trimmed spaces fails here.
         var pairsHold = chunks.Count > 1 && chunks.All(
@@ -156,9 +156,9 @@ public static class SelfTest
     private static bool BoxMappingHolds()
     {
         // A pixel box in a 100x100 image maps onto a 200x200 screen rect at twice the scale.
-        var r = DisplayGeometry.ScreenRectFromPixelBox(x: 10, y: 20, w: 30, h: 12,
-                                                       imageWidth: 100, imageHeight: 100,
-                                                       screen: new RectD(0, 0, 200, 200));
+        var r = DisplayGeometry.ScreenRectFromPixelBox(left: 10, top: 20, width: 30, height: 12,
+                                                       pixelWidth: 100, pixelHeight: 100,
+                                                       captureRect: new RectD(0, 0, 200, 200));
         // The scale is 200/100 = 2, so x 10 maps to 20 and width 30 maps to 60. Only X and Width
         // are compared.
         return Math.Abs(r.X - 20) < 0.001 && Math.Abs(r.Width - 60) < 0.001;

@@ -23,6 +23,15 @@ namespace LorvoLix.Core.Telemetry;
 /// </summary>
 public sealed class TelemetryUploadException : Exception
 {
+    /// <param name="message">What went wrong; null gives a message naming the kind and status.</param>
+    public TelemetryUploadException(TelemetryUploadFailure kind, int statusCode, string? message, TimeSpan? retryAfter)
+        : base(message ?? $"telemetry upload failed: {kind} ({statusCode})")
+    {
+        Kind = kind;
+        StatusCode = statusCode;
+        RetryAfter = retryAfter;
+    }
+
     /// <summary>
     /// Which failure category applied; IsPermanent reads it together with StatusCode, so only
     /// Server failures can ever be permanent.

@@ -9,4 +9,6 @@ public enum SpeedFigureSource
     Measured,
     /// <summary>Taken from the rate's defining arithmetic and pinned.</summary>
     Documented,
+    /// <summary>The documented figure, standing in while the measurement is provisional.</summary>
+    ProvisionalApproximation = Documented,
 }

@@ -120,7 +120,7 @@ public static class TtsProviders
     /// return it without checks.
     /// </summary>
     public static TtsProviderDescriptor OnDevice(ITtsEngine engine) => new(
-        TtsEngineKind.OnDevice, engine, ConfiguredBySignIn: false,
+        TtsEngineKind.OnDevice, engine, RequiresNetwork: false, ConfiguredBySignIn: false,
         IsConfigured: (_, _) => true,
         RequiredEntitlement: null,
         ClipsAreKept: false,
@@ -132,7 +132,7 @@ public static class TtsProviders
     /// with both ids empty makes SelectionAwaitsSignIn true.
     /// </summary>
     public static TtsProviderDescriptor Edge(ITtsEngine engine, Func<bool>? readsOffline = null) => new(
-        TtsEngineKind.Edge, engine, ConfiguredBySignIn: true,
+        TtsEngineKind.Edge, engine, RequiresNetwork: true, ConfiguredBySignIn: true,
         IsConfigured: (settings, _) => !string.IsNullOrEmpty(settings.EdgeHebrewVoiceId)
                                        || !string.IsNullOrEmpty(settings.EdgeEnglishVoiceId),
         RequiredEntitlement: null,
@@ -144,14 +144,14 @@ public static class TtsProviders
     /// rebuilding the registry.
     /// </summary>
     public static TtsProviderDescriptor CloudMedium(ITtsEngine engine, Func<bool> signedIn) => new(
-        TtsEngineKind.CloudMedium, engine,
+        TtsEngineKind.CloudMedium, engine, RequiresNetwork: true,
         // Configured while signed in; requires the Premium Voices entitlement.
         ConfiguredBySignIn: true, IsConfigured: (_, _) => signedIn(),
         RequiredEntitlement: PremiumFeature.PremiumVoices,
         ClipsAreKept: true, ReadsOffline: null);
 
     public static TtsProviderDescriptor CloudBest(ITtsEngine engine, Func<bool> signedIn) => new(
-        TtsEngineKind.CloudBest, engine,
+        TtsEngineKind.CloudBest, engine, RequiresNetwork: true,
         // Configured while signed in; requires the Premium Voices entitlement.
         ConfiguredBySignIn: true, IsConfigured: (_, _) => signedIn(),
         RequiredEntitlement: PremiumFeature.PremiumVoices,

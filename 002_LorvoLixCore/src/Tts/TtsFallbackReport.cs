@@ -106,7 +106,7 @@ public static class TtsFallbackClassifier
 
         // A null failure means the caller only has a message to go on, so keyword matching
         // replaces reading the exception.
-        var classified = failure is null
+        (TtsFallbackCause Cause, string Reason, int? Http) classified = failure is null
             ? FromMessage(metered, message)
             : FromException(metered, failure);
 

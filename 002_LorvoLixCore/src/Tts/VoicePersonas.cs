@@ -7,7 +7,6 @@
  * voices out of lists, and FallbackTitle gives a title to voices with no persona.
  */
 using System.Text.RegularExpressions;
-using LorvoLix.Core.Languages;
 using LorvoLix.Core.Localization;
 using LorvoLix.Core.Models;
 

@@ -1,5 +1,6 @@
 /*
- * Names the outcome of an update check and the reason a manifest was refused.
+ * Names the outcome of an update check and the reason a manifest was refused, and holds what one
+ * check found.
  */
 namespace LorvoLix.Core.Updates;
 
@@ -38,3 +39,15 @@ public enum UpdateManifestRejection
     BadMinimumOs,
     OsTooOld,
 }
+
+/// <summary>What one update check found.</summary>
+/// <param name="Update">The newer build, when <paramref name="Outcome"/> is
+/// <see cref="UpdateCheckOutcome.UpdateAvailable"/>.</param>
+/// <param name="Rejection">Why the manifest was refused, for <see cref="UpdateCheckOutcome.Failed"/>.</param>
+/// <param name="CheckedAt">When the feed was asked; null when no check reached it, so the last
+/// check time stays as it was.</param>
+public sealed record UpdateCheckResult(
+    UpdateCheckOutcome Outcome,
+    UpdateManifest? Update,
+    UpdateManifestRejection Rejection = UpdateManifestRejection.None,
+    DateTimeOffset? CheckedAt = null);

@@ -37,7 +37,7 @@ public class KrEmptyState : StackPanel
         // contrast swaps the tertiary tint for window text.
         Children.Add(icon);
 
-        TitleBlock = KrType.Text(title, KrTextStyle.Main, KrColor.Text, wrapped: true);
+        TitleBlock = KrType.Text(title, KrTextStyle.Main, KrColor.Text, wrap: true);
         TitleBlock.TextAlignment = TextAlignment.Center;
         TitleBlock.HorizontalAlignment = HorizontalAlignment.Center;
         AutomationProperties.SetHeadingLevel(TitleBlock, AutomationHeadingLevel.Level2);
@@ -45,7 +45,7 @@ public class KrEmptyState : StackPanel
 
         if (!string.IsNullOrEmpty(message))
         {
-            MessageBlock = KrType.Text(message, KrTextStyle.Secondary, KrColor.SecondaryText, wrapped: true);
+            MessageBlock = KrType.Text(message, KrTextStyle.Secondary, KrColor.SecondaryText, wrap: true);
             MessageBlock.TextAlignment = TextAlignment.Center;
             MessageBlock.HorizontalAlignment = HorizontalAlignment.Center;
             // The 420 cap keeps a long message wrapping into a narrow centred column rather than

@@ -29,13 +29,13 @@ public class KrSettingsRow : Border
     {
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 
-        TitleBlock = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, kitLook: true);
+        TitleBlock = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
         labels.Children.Add(TitleBlock);
 
         // A null or empty subtitle leaves SubtitleBlock null and adds nothing below the title.
         if (!string.IsNullOrEmpty(subtitle))
         {
-            SubtitleBlock = KitText.Text(subtitle!, KrTextStyle.Callout, KrColor.LabelTertiary, kitLook: true);
+            SubtitleBlock = KitText.Text(subtitle!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
             SubtitleBlock.Margin = KrLayout.Above(2);
             labels.Children.Add(SubtitleBlock);
         }

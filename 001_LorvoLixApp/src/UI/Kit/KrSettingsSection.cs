@@ -31,7 +31,7 @@ public class KrSettingsSection : StackPanel
 
     public KrSettingsSection(string title, string? footer = null)
     {
-        Title = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, kitLook: true);
+        Title = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
         Title.FontWeight = FontWeights.SemiBold;
 
         Title.Margin = KrLayout.Edges(4, 0, 4, 8);
@@ -44,7 +44,7 @@ public class KrSettingsSection : StackPanel
 
         _group = new Border
         {
-            Background = Kit.Brush(KrColor.GroupedBackground),
+            Background = KrColors.Brush(KrColor.GroupedBackground),
             CornerRadius = KrLayout.Round(11),
             BorderBrush = highContrast ? SystemColors.WindowTextBrush : Brushes.Transparent,
             BorderThickness = new Thickness(highContrast ? 1 : 0),
@@ -59,7 +59,7 @@ public class KrSettingsSection : StackPanel
         // A null or empty footer adds no child and leaves Footer null.
         if (!string.IsNullOrEmpty(footer))
         {
-            Footer = KitText.Text(footer!, KrTextStyle.Callout, KrColor.LabelTertiary, kitLook: true);
+            Footer = KitText.Text(footer!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
 
             // 8 between the group and its footer.
             Footer.Margin = KrLayout.Edges(4, 8, 4, 0);
@@ -105,7 +105,7 @@ public class KrSettingsSection : StackPanel
         public KrHairline()
         {
             Height = 1;
-            Background = Kit.Brush(KrColor.Separator);
+            Background = KrColors.Brush(KrColor.Separator);
             Margin = KrLayout.Before(16);
             SnapsToDevicePixels = true;
             IsHitTestVisible = false;

@@ -65,7 +65,7 @@ public class KrShortcut : StackPanel
             // cap.
             if (i > 0)
             {
-                var glue = KrType.Text("+", KrTextStyle.Callout, KrColor.LabelTertiary, kitLook: false);
+                var glue = KrType.Text("+", KrTextStyle.Callout, KrColor.LabelTertiary, wrap: false);
                 glue.VerticalAlignment = VerticalAlignment.Center;
                 glue.Margin = KrLayout.Pad(4, 0);
 

@@ -166,6 +166,8 @@ public partial class KrSlider : Slider
     {
         private KrSlider _slider;
 
+        public KrSliderPeer(KrSlider slider) : base(slider) => _slider = slider;
+
         public string CurrentName() => GetNameCore();
 
         protected override string GetNameCore()

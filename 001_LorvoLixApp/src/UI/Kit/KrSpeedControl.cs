@@ -85,7 +85,7 @@ public class KrSpeedControl : StackPanel
         // Interlocked keeps the group names distinct even when controls are built on different
         // threads.
         var group = "kr-speed-" + Interlocked.Increment(ref _instances);
-        foreach (var preset in SpeedSteps.PresetsWithin(presets ?? SpeedSteps.DefaultPresets))
+        foreach (var preset in SpeedSteps.PresetsWithin(presets ?? SpeedSteps.DefaultPresets, double.MinValue, double.MaxValue))
         {
             var chip = new KrChip(SpeedText.Multiplier(preset), group, SpeedText.Spoken(preset))
             {

@@ -88,7 +88,7 @@ public class KrStepProgress : StackPanel
         string caption = KrStepProgressRules.Caption(Current, Total);
         if (showsCaption)
         {
-            var text = KrType.Text(caption, KrTextStyle.Caption, KrColor.TertiaryText, wrapped: true);
+            var text = KrType.Text(caption, KrTextStyle.Caption, KrColor.TertiaryText, wrap: true);
             KrType.Tabular(text);
             text.Margin = KrLayout.Edges(2, 4, 0, 0);
             if (highContrast)
@@ -144,7 +144,7 @@ public class KrStepProgress : StackPanel
             row.Children.Add(check);
         }
 
-        var label = KrType.Text(name, KrTextStyle.Caption, KrColor.Text, wrapped: true);
+        var label = KrType.Text(name, KrTextStyle.Caption, KrColor.Text, wrap: true);
         label.Foreground = foreground;
         if (state == KrStepState.ThisOne)
             label.FontWeight = FontWeights.SemiBold;

@@ -12,7 +12,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shell;
-using LorvoLix.App.UI.Design;
 using LorvoLix.Core.Design;
 using LorvoLix.Core.Localization;
 

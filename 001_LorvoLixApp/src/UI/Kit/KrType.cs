@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using LorvoLix.App.UI.Design;
 using LorvoLix.Core.Design;
 
 namespace LorvoLix.App.UI.Kit;
@@ -51,9 +50,10 @@ public static class KrType
 
     /// <summary>
     /// A text block in one ramp role. The brush is the semantic ink, so the block follows the
-    /// active theme without the caller holding a brush per theme.
+    /// active theme without the caller holding a brush per theme. <paramref name="tabular"/> sets
+    /// its digits in fixed widths whatever the role, for a figure that changes in place.
     /// </summary>
-    public static TextBlock Text(string text, KrTextStyle style = KrTextStyle.Body, KrColor ink = KrColor.TextPrimary, bool wrap = true)
+    public static TextBlock Text(string text, KrTextStyle style = KrTextStyle.Body, KrColor ink = KrColor.TextPrimary, bool wrap = true, bool tabular = false)
     {
         // NoWrap when wrap is false, as the title strip uses for its one-line trimmed title.
         var block = new TextBlock
@@ -61,7 +61,8 @@ public static class KrType
             Text = text,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
-        return Apply(block, style, ink);
+        Apply(block, style, ink);
+        return tabular ? Tabular(block) : block;
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ using LorvoLix.Core.Localization;
 namespace LorvoLix.App.UI.Kit;
 
 /// <summary>Badges a voice can carry.</summary>
-public enum KrVoiceBadge { OnDevice, Premium, Cloud }
+public enum KrVoiceBadge { OnDevice, Premium, Cloud, Local = OnDevice, Free = Cloud }
 
 /// <summary>Shared badge rendering: title, tone and glyph per case. One place to change a badge's look, per screen-inventory.md line 292.</summary>
 public static class KrVoiceBadges

@@ -11,6 +11,7 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using LorvoLix.App.UI.Kit;
+using LorvoLix.Core.Localization;
 using LorvoLix.Core.Settings;
 
 namespace LorvoLix.App.UI.Setup;

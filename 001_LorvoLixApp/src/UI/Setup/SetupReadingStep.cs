@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using LorvoLix.App.UI.Kit;
 using LorvoLix.Core.Design;
+using LorvoLix.Core.Localization;
 using LorvoLix.Core.Settings;
 
 namespace LorvoLix.App.UI.Setup;

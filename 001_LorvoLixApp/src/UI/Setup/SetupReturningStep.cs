@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using LorvoLix.App.UI.Kit;
+using LorvoLix.Core.Localization;
 
 namespace LorvoLix.App.UI.Setup;
 

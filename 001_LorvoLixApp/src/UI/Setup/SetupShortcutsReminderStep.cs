@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using LorvoLix.App.UI.Kit;
 using LorvoLix.App.UI.ShortcutsReminder;
 using LorvoLix.Core.Design;
+using LorvoLix.Core.Localization;
 using LorvoLix.Core.ShortcutsReminder;
 
 namespace LorvoLix.App.UI.Setup;

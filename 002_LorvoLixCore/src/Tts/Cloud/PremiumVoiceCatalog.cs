@@ -4,7 +4,6 @@
  * back to the tier default when the stored id is empty or not offered on that tier. VoiceIdFor
  * builds on Resolve and, on non-Best tiers, overrides Latin-script runs with a fixed English id.
  */
-using LorvoLix.Core.App;
 using LorvoLix.Core.Models;
 using System.Collections.Generic;
 using System.Linq;

@@ -25,6 +25,15 @@ public enum ProxyTtsTier
     Medium,
     /// <summary>Sent as "best".</summary>
     Best,
+
+    // The same two tiers under the other names the code gives them.
+    Standard = Medium,
+    Default = Medium,
+    CloudMedium = Medium,
+    Polished = Medium,
+    Premium = Best,
+    Top = Best,
+    CloudBest = Best,
 }
 
 /// <summary>
@@ -104,7 +113,7 @@ public sealed class ProxyTtsClient
         // failure becomes ProxyFailure.Engine.
         try { token = await _tokenProvider(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, inner: ex); }
+        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, innerException: ex); }
 
         // HTTP/2 preferred, falling back to 1.1 when the peer can't.
         var req = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUrl, "tts/basic"))
@@ -123,7 +132,7 @@ public sealed class ProxyTtsClient
         // Timeout, is wrapped with isTimeout set.
         try { resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { req.Dispose(); throw; }
-        catch (Exception ex) { req.Dispose(); throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException, inner: ex); }
+        catch (Exception ex) { req.Dispose(); throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException, innerException: ex); }
 
         // This path maps statuses inline instead of through FailureForStatusAsync, so 402 and 400
         // become Server failures, the credits callback never fires and no Retry-After is read.
@@ -134,9 +143,9 @@ public sealed class ProxyTtsClient
             using (req) using (resp)
                 throw (int)resp.StatusCode switch
                 {
-                    401 => new ProxyException(ProxyFailure.Unauthorized, status: 401),
-                    502 => new ProxyException(ProxyFailure.ProviderError, status: 502),
-                    var s => new ProxyException(ProxyFailure.Server, $"status {s}", status: s),
+                    401 => new ProxyException(ProxyFailure.Unauthorized, statusCode: 401),
+                    502 => new ProxyException(ProxyFailure.ProviderError, statusCode: 502),
+                    var s => new ProxyException(ProxyFailure.Server, $"status {s}", statusCode: s),
                 };
         }
 
@@ -153,7 +162,7 @@ public sealed class ProxyTtsClient
             // propagates as is, and anything else becomes a Network failure.
             resp.Dispose(); req.Dispose();
             if (ex is OperationCanceledException && ct.IsCancellationRequested) throw;
-            throw new ProxyException(ProxyFailure.Network, ex.Message, inner: ex);
+            throw new ProxyException(ProxyFailure.Network, ex.Message, innerException: ex);
         }
     }
 
@@ -188,7 +197,7 @@ public sealed class ProxyTtsClient
         // cancellation, is wrapped as ProxyFailure.Engine.
         string token;
         try { token = await _tokenProvider(ct).ConfigureAwait(false); }
-        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, inner: ex); }
+        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, innerException: ex); }
 
         // The body is a flat string map serialized by JsonContent, for example
         // {"text":"Hi","engine":"best"} for ProxyTtsTier.Best with no voice.
@@ -215,7 +224,7 @@ public sealed class ProxyTtsClient
         // SendAsync returns. isTimeout is true only for a cancellation the caller did not request,
         // but caller cancellation is still wrapped as Network.
         try { resp = await _http.SendAsync(req, ct).ConfigureAwait(false); }
-        catch (Exception ex) { throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException && !ct.IsCancellationRequested, inner: ex); }
+        catch (Exception ex) { throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException && !ct.IsCancellationRequested, innerException: ex); }
 
         PlanSignal.Shared.Observe(resp);
         using (resp)
@@ -245,24 +254,24 @@ public sealed class ProxyTtsClient
         switch ((int)resp.StatusCode)
         {
             case 401:
-                return new ProxyException(ProxyFailure.Unauthorized, status: 401);
+                return new ProxyException(ProxyFailure.Unauthorized, statusCode: 401);
             case 402:
                 // The callback runs synchronously before the exception is returned, so the
                 // caller's out-of-credits state is set before the throw.
                 _onInsufficientCredits?.Invoke(tier);
-                return new ProxyException(ProxyFailure.InsufficientCredits, status: 402);
+                return new ProxyException(ProxyFailure.InsufficientCredits, statusCode: 402);
             case 400:
                 string body = await readBody().ConfigureAwait(false);
                 // When the body is not JSON, has no "error" property or holds JSON null, the
                 // message falls back to "bad_request".
-                return new ProxyException(ProxyFailure.BadRequest, ErrorCode(body) ?? "bad_request", status: 400);
+                return new ProxyException(ProxyFailure.BadRequest, ErrorCode(body) ?? "bad_request", statusCode: 400);
             case 502:
-                return new ProxyException(ProxyFailure.ProviderError, status: 502);
+                return new ProxyException(ProxyFailure.ProviderError, statusCode: 502);
             default:
                 int s = (int)resp.StatusCode;
                 // Any other status, such as 429 or 503, becomes a Server failure that carries the
                 // parsed Retry-After, when there is one, for the caller's backoff.
-                return new ProxyException(ProxyFailure.Server, $"status {s}", status: s, retryAfter: RetryAfterOf(resp));
+                return new ProxyException(ProxyFailure.Server, $"status {s}", statusCode: s, retryAfter: RetryAfterOf(resp));
         }
     }
 
@@ -384,7 +393,7 @@ public sealed class ProxyTtsClient
         string token;
         try { token = await _tokenProvider(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, inner: ex); }
+        catch (Exception ex) { throw new ProxyException(ProxyFailure.Engine, innerException: ex); }
 
         var req = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUrl, "tts"))
         {
@@ -400,7 +409,7 @@ public sealed class ProxyTtsClient
         HttpResponseMessage resp;
         try { resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { req.Dispose(); throw; }
-        catch (Exception ex) { req.Dispose(); throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException, inner: ex); }
+        catch (Exception ex) { req.Dispose(); throw new ProxyException(ProxyFailure.Network, ex.Message, isTimeout: ex is OperationCanceledException, innerException: ex); }
         PlanSignal.Shared.Observe(resp);
 
         // Unlike the basic path, errors go through FailureForStatusAsync, so 402 fires the credits
@@ -422,7 +431,7 @@ public sealed class ProxyTtsClient
         {
             resp.Dispose(); req.Dispose();
             if (ex is OperationCanceledException && ct.IsCancellationRequested) throw;
-            throw new ProxyException(ProxyFailure.Network, ex.Message, inner: ex);
+            throw new ProxyException(ProxyFailure.Network, ex.Message, innerException: ex);
         }
     }
 
@@ -440,9 +449,9 @@ public sealed class ProxyTtsClient
     /// <summary>Capability handshake only: skipped when the cache doesn't admit a probe.</summary>
     public async Task ProbeCapabilitiesAsync(CancellationToken ct = default)
     {
-        // Foreground admission lets an explicit probe use the cache's foreground rule; when
+        // A forced claim lets an explicit probe skip the staleness test; when
         // admission is refused this returns at once with no request.
-        if (!Capabilities.TryBeginProbe(foreground: true)) return;
+        if (!Capabilities.TryBeginProbe(force: true)) return;
         await RunProbeAsync(ct).ConfigureAwait(false);
     }
 

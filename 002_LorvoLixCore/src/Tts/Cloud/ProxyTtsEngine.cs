@@ -24,7 +24,7 @@ public sealed class ProxyTtsEngine(
 	// Which voice id to use for a segment. Injectable so tests can pin voices
 	// without going through the full voice provider machinery.
 	Func<ProxyTtsTier, TextScript, string>? voiceProvider = null,
-	Action<string>? log = null) : StreamingCloudEngine(outputFactory, log, streaming: true)
+	Action<string>? log = null) : StreamingCloudEngine(outputFactory, log, autoTick: true)
 {
 
 	/// <summary>PCM rate the Lorvolix proxy returns for the standard tier.</summary>
@@ -40,7 +40,7 @@ public sealed class ProxyTtsEngine(
 	private readonly Action<int, ProxyTtsTier>? _onBeforeSpend = onBeforeSpend;
 	// Script is threaded through so the catalog can pick a voice id for that script.
 	// Tests override this via voiceProvider; the default asks the catalog.
-	private readonly Func<ProxyTtsTier, TextScript, string> _voiceProvider = voiceProvider ?? ((tier, script) => PremiumVoiceCatalog.VoiceIdFor(selected: null, tier, script));
+	private readonly Func<ProxyTtsTier, TextScript, string> _voiceProvider = voiceProvider ?? ((tier, script) => PremiumVoiceCatalog.VoiceIdFor(chosen: null, tier, script));
 
 	protected override CloudStreamPlan PlanRead(IReadOnlyList<SpeechRun> runs, float rate)
 	{
@@ -64,7 +64,7 @@ public sealed class ProxyTtsEngine(
 
 		// Standard plays at 24000 Hz and every other tier at 44100 Hz, which matches the sample
 		// rate constants above.
-		return new CloudStreamPlan(pieces, ProxyStartBuffer.AtNormalSpeed(tier), tier is ProxyTtsTier.Standard ? StandardSampleRate : PremiumSampleRate);
+		return new CloudStreamPlan(pieces, ProxyStartBuffer.AtNormalSpeed(tier, null), tier is ProxyTtsTier.Standard ? StandardSampleRate : PremiumSampleRate);
 	}
 
 

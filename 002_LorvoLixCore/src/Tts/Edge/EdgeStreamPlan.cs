@@ -61,7 +61,8 @@ public static class EdgeStreamPlan
         ArgumentNullException.ThrowIfNull(voiceFor);
         // The separator is a newline, so the packed key splits back into exactly one voice and one
         // language.
-        return ProxyStreamPlan.PlanPerRun(runs, run => { var (voice, language) = voiceFor(run); return voice + EdgeStreamPlan.KeySeparator + language; }, firstTarget, cap)
+        // One span a piece: a request speaks in one voice, so a change of voice starts a new piece.
+        return ProxyStreamPlan.PlanPerRun(runs, run => { var (voice, language) = voiceFor(run); return voice + EdgeStreamPlan.KeySeparator + language; }, firstTarget, cap, maxSpans: 1)
             .Select(piece =>
             {
                 var span = piece.Spans[0];

@@ -5,7 +5,6 @@
  * first two characters, so "HE-il" or "heb" gives the Hebrew default, while "en" or "h" gives
  * English.
  */
-using LorvoLix.Core.App;
 using System;
 using System.Collections.Generic;
 using System.Linq;

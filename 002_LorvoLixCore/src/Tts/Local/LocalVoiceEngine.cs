@@ -182,7 +182,7 @@ public sealed class LocalVoiceEngine : StreamingCloudEngine
         {
             samples = _runtime.Synthesize(piece.Text,
                 LocalVoiceMapping.SpeaksAsMan(piece.Voice, hebrewSetting), speed, ct,
-                vocalise: true, vocaliseEnglish: LocalVoiceMapping.IsEnglishVoice(piece.Voice));
+                realTime: true, english: LocalVoiceMapping.IsEnglishVoice(piece.Voice));
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -149,7 +149,7 @@ public sealed class LocalVoiceModelStore
             }
 
             Directory.CreateDirectory(ModelsDirectory);
-            var downloader = new ResumableDownloader(_http, _log, subject: "local-tts");
+            var downloader = new ResumableDownloader(_http, _log, logTag: "local-tts");
 
             // Math.Max keeps the divisor at least 1 when the manifest lists no files or only empty
             // ones.

@@ -17,8 +17,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
-using LorvoLix.Core.Tts.Local.Frontend;
-using LorvoLix.Core.Tts.Local.Models;
+using LorvoLix.Core.Tts.Local.Text;
+using LorvoLix.Core.Tts.Local;
 
 /// <summary>Measures coefficient loading and one-sentence acoustic synthesis for selected ONNX Runtime intra-op thread counts.</summary>
 public static class LightBlueBench

@@ -154,7 +154,7 @@ public static class HebrewNounGender
         // with the same noun goes to the plain form below.
         if (n == 2 || (isDefinite && n is >= 3 and <= 10))
         {
-            return HebrewNumerals.Cardinal(n, gender, constructOnly: true) + " " + noun;
+            return HebrewNumerals.Cardinal(n, gender, construct: true) + " " + noun;
         }
 
         return HebrewNumerals.Cardinal(n, gender) + " " + noun;

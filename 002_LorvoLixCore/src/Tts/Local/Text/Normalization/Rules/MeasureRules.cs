@@ -192,7 +192,7 @@ internal static class MeasureRules
     private static string Say(long n, Unit unit) => n switch
     {
         1 => unit.Singular + " " + HebrewNumerals.Cardinal(1, unit.Gender),
-        2 => HebrewNumerals.Cardinal(2, unit.Gender, dual: true) + " " + unit.Plural,
+        2 => HebrewNumerals.Cardinal(2, unit.Gender, construct: true) + " " + unit.Plural,
         _ => HebrewNumerals.Cardinal(n, unit.Gender) + " " + unit.Plural
     };
 
