@@ -107,6 +107,8 @@ public sealed partial class AppCoordinator
             ["engine"] = _settingsStore.Settings.TtsEngine.ToString().ToLowerInvariant(),
         };
         NoteReadRequested(kind, properties);
+        // The Last Read log keeps only this read from here on.
+        ReadDiagnostics.BeginRead();
         _telemetry.Capture("read_started", properties);
         _pricing.ReadingStarted();
         // Both voices are prewarmed whichever engine is chosen, since a cloud read can finish on
@@ -579,6 +581,32 @@ public sealed partial class AppCoordinator
         _statusHud.ShowTransient(HotkeyRefusalMessage.For(refusals, _settingsStore.Settings),
             TimeSpan.FromSeconds(6), KrStatusKind.warning);
     }
+
+    /// <summary>
+    /// The dictation chord is held rather than pressed, so it is registered on its own, with the
+    /// controller's key-down and key-up; without a dictation controller nothing is registered.
+    /// </summary>
+    void RegisterDictationHotkey(AppSettings s)
+    {
+        _hotkeys.UpdateDictation(_dictation is null ? null : s.DictateHotkey,
+            () => _dictation?.KeyDown(), () => _dictation?.KeyUp());
+    }
+
+    /// <summary>
+    /// Each refused chord goes to the failure diagnostics, which report a chord once per run; a
+    /// chord another action of this program also holds is reported as a duplicate.
+    /// </summary>
+    void ReportRefusedHotkeysToTelemetry(AppSettings s)
+    {
+        var refusals = _hotkeys.LastRegistrationFailures.ToList();
+        if (_hotkeys.LastDictationRefusal is { } dictation) refusals.Add(dictation);
+        foreach (var refusal in refusals)
+            FaultDiagnostics.HotkeyRefused(refusal.Action, refusal.Chord, refusal.Error, refusal.Keypad,
+                isDuplicate: !refusal.Keypad && HotkeyActions.Conflict(refusal.Chord, s, refusal.Action) is not null);
+    }
+
+    /// <summary>The wall's subscribe and choose-a-plan buttons open the pricing page.</summary>
+    void SubscribeFromWall() => OpenPricingPage();
 
     void HandlePauseHotkey()
     {

@@ -88,7 +88,7 @@ namespace LorvoLix.App
                         // intent to read.
                         if (_settingsWindow?.IsVisible == false)
                         {
-                            RequireSubscription(intendsToRead: false);
+                            RequireSubscription(force: false);
                         }
                     };
                 }
@@ -339,7 +339,7 @@ namespace LorvoLix.App
         {
             // The checks run in order: subscription, feature pass, a running export, an empty
             // spoken log, and then the encoder; each failure returns before the window opens.
-            if (!RequireSubscription(intendsToRead: true)) { return; }
+            if (!RequireSubscription(force: true)) { return; }
             // ConfigureAwait(true) resumes on the UI thread, which the later window and field
             // access needs.
             FeatureGatekeeper.Pass? pass = await FeatureGates.WithFeatureAsync(PremiumFeature.SaveToAudio).ConfigureAwait(true);

@@ -35,7 +35,7 @@ internal static class HotkeyRefusalMessage
         var chord = HotkeyActions.Get(refusal.Action, settings);
 
         // A conflict with another action of this program is named first.
-        if (HotkeyActions.Conflict(chord, settings, exclude: refusal.Action) is { } held)
+        if (HotkeyActions.Conflict(chord, settings, excluding: refusal.Action) is { } held)
             return Loc.L("{0} is already used for “{1}”. Choose a different combination.",
                 InterfaceDirection.Isolate(chord.DisplayString), HotkeyActions.Label(held));
 

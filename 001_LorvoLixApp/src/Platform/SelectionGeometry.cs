@@ -65,7 +65,7 @@ internal static class SelectionGeometry
             () => ReadSelection(),
             SparePatience,
             late.Token,
-            onBusy: () => Diagnostics.Log(
+            movedToSpare: () => Diagnostics.Log(
                 "[selection] the UI Automation worker is busy; asking on a spare thread"));
 
         // The read races a 700 ms delay. If the delay wins, the read is no longer awaited and the

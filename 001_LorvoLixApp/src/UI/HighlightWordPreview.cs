@@ -194,7 +194,7 @@ public sealed class HighlightWordPreview : Border
             // rect runs from its leftmost left to rightmost right and topmost top to lowest
             // bottom.
             _surface.Show(new RectD(word3.Left, word3.Top, word3.Width, word3.Height), lines, _look,
-                animate: false);
+                animated: false);
         }
         catch (InvalidOperationException)
         {

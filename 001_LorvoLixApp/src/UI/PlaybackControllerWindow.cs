@@ -56,7 +56,7 @@ public sealed class PlaybackControllerWindow : Window
     /// <summary>
     /// Decides both where MoveToAnchor puts the window and whether flyouts open downward.
     /// </summary>
-    private PlayerAnchor _anchor = PlayerAnchor.AccessibilityPanel;
+    private PlayerAnchor _anchor = PlayerAnchors.Default;
     /// <summary>
     /// Assigned by Build during construction, before any other member reads it.
     /// </summary>
@@ -461,12 +461,12 @@ public sealed class PlaybackControllerWindow : Window
                 speedBody.Picked += UserPickedSpeed;
                 _speedPopover = speedBody;
                 flyout = new PlayerFlyout(Loc.L("Reading speed"), speedBody, bounds, opensDown,
-                    center: true, focusBody: focused, padding: KrLayout.All(16));
+                    centred: true, takesFocus: focused, padding: KrLayout.All(16));
                 break;
             case PlayerChip.Voice:
                 var voices = PlayerMenu.Voices(_info, engine => OnSelectEngine?.Invoke(engine), () => OnOpenSettings?.Invoke());
                 flyout = new PlayerFlyout(Loc.L("Choose a voice"), voices, bounds, opensDown,
-                    center: false, focusBody: focused, padding: KrLayout.All(4));
+                    centred: false, takesFocus: focused, padding: KrLayout.All(4));
                 // Picking a voice closes its flyout; the More menu does the same below.
                 voices.Chosen += flyout.CloseFlyout;
                 break;
@@ -479,7 +479,7 @@ public sealed class PlaybackControllerWindow : Window
                         scale => ApplyScale(scale, true),
                         () => OnOpenSettings?.Invoke()));
                 flyout = new PlayerFlyout(Loc.L("More options"), more, bounds, opensDown,
-                    center: false, focusBody: focused, padding: KrLayout.All(4));
+                    centred: false, takesFocus: focused, padding: KrLayout.All(4));
                 more.Chosen += flyout.CloseFlyout;
                 break;
         }

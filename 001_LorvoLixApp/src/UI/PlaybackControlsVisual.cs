@@ -17,7 +17,7 @@ internal static class PlaybackControlsVisual
 {
     public static FrameworkElement PreviewPill(double scale = 1)
     {
-        var bar = PlayerPill.Preview(primary: true, speaking: false, loading: false, 0.40, 1.2, "Carmit");
+        var bar = PlayerPill.Preview(isReading: true, isPaused: false, isPreparing: false, 0.40, 1.2, "Carmit");
         // The 0.001 tolerance means a scale of 1, or within rounding of it, adds no layout
         // transform.
         if (System.Math.Abs(scale - 1) > 0.001)

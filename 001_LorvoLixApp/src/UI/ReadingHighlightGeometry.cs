@@ -100,7 +100,7 @@ internal sealed record ReadingPageLook(
         var palette = ReadingPage.Palette(highlightHex, paper, appearance);
         // Each KrRgba from the palette becomes a frozen brush; WordInk stays null unless the
         // palette supplies one.
-        return new(Frozen(page), Frozen(ink), new(Frozen(palette.Sentence), Frozen(palette.Word)),
+        return new(Frozen(page), Frozen(ink), new(Frozen(palette.Sentence), Frozen(palette.Word), null, 0),
             palette.WordInk is { } wordInk ? Frozen(wordInk) : null);
     }
 

@@ -722,7 +722,7 @@ public sealed class ReadingPaneWindow : Window {
         };
         // Before any ShowToolbar call, the toolbar shows a fresh AppSettings in the unfocused
         // state.
-        _toolbar.Update(_toolbarState ?? ReadingPaneToolbarState.From(new AppSettings(), focused: false));
+        _toolbar.Update(_toolbarState ?? ReadingPaneToolbarState.From(new AppSettings(), dyslexiaEntitled: false));
         var stack = new DockPanel{ LastChildFill = true};
         DockPanel.SetDock(_toolbar, Dock.Top);
         _ = stack.Children.Add(_toolbar);
@@ -921,7 +921,7 @@ public sealed class ReadingPaneWindow : Window {
         var to = PointerAtOffset(end);
         // clipToRange is set, so each line box stops at the range's ends rather than spanning the
         // full line.
-        return from == null || to == null ? (IReadOnlyList<Rect>)Array.Empty<Rect>() : ReadingHighlightGeometry.LineBoxes(from, to, face, clipToRange: true);
+        return from == null || to == null ? (IReadOnlyList<Rect>)Array.Empty<Rect>() : ReadingHighlightGeometry.LineBoxes(from, to, face, blockLineHeight: true);
     }
 
     // The metrics of the reading face, with the bundled fonts as fallbacks in

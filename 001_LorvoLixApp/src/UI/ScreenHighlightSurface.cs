@@ -15,7 +15,6 @@ using LorvoLix.App.UI.Kit;
 using LorvoLix.Core.Design;
 using LorvoLix.Core.Highlight;
 using LorvoLix.Core.Models;
-using LorvoLix.Core.Reading;
 
 namespace LorvoLix.App.UI;
 
@@ -198,7 +197,7 @@ public sealed class ScreenHighlightSurface : Canvas
         // position at duration×fraction, and Place updates _shown so ShownWord reports that
         // position.
         Show(toWord, sentenceLines, look, animated: false);
-        var duration = HighlightMotion.Duration(animate: true);
+        var duration = HighlightMotion.Duration(animationsEnabled: true);
         Place(_word, HighlightMotion.GlideAt(HighlightMotion.Pad(fromWord), _target, duration * fraction, duration));
     }
 
@@ -264,7 +263,7 @@ public sealed class ScreenHighlightSurface : Canvas
         _move = move;
         _from = from;
         _ghostFrom = ghostFrom;
-        _duration = HighlightMotion.Duration(animate: true);
+        _duration = HighlightMotion.Duration(animationsEnabled: true);
         // Restart zeroes elapsed, so a move that interrupts another never inherits its clock.
         _clock.Restart();
         if (!_ticking)

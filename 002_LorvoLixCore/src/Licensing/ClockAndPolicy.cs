@@ -34,6 +34,15 @@ public static class EntitlementRefreshPolicy
         Routine,
 
         PlanMayHaveChanged,
+
+        // The moments the app rechecks, named by where they come from. A wake, a return to the
+        // app and the paid-through time coming are routine; a plan change and a return from the
+        // checkout may have changed the plan.
+        Wake = Routine,
+        Activated = Routine,
+        LifecycleChange = Routine,
+        PlanChanged = PlanMayHaveChanged,
+        CheckoutReturn = PlanMayHaveChanged,
     }
 
     public readonly record struct Decision(bool ShouldRefresh, bool DefersWall);

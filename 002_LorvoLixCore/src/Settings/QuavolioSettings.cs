@@ -12,6 +12,8 @@ public enum OcrEngineKind
 {
     OnDevice,
     CloudPremium,
+    /// <summary>The settings page's name for <see cref="CloudPremium"/>: Premium OCR in the cloud.</summary>
+    Premium = CloudPremium,
 }
 
 /// <summary>An action a global hotkey can trigger.</summary>
@@ -25,6 +27,28 @@ public enum HotkeyAction
     Summarize,
     Proofread,
     Dictate,
+
+    // The same actions under the names the tray, the settings page, the tour and the key helper
+    // give them.
+    ReadFullScreen = FullScreen,
+    ReadRegion = Region,
+    TranslateRegion = Translate,
+    ToggleTranslate = Translate,
+    ReadSelection = ReadText,
+    CopyAndExplain = ReadText,
+    ToggleStop = Pause,
+    StopFromAnywhere = Pause,
+    PushToTalk = Dictate,
+    Dictation = Dictate,
+
+    // The key helper's row names, in the order HotkeyActions.All lists the actions.
+    ReprintShareLink = FullScreen,
+    ReplayAudioClip = Region,
+    ScreenQuestion = Translate,
+    BrowserTabList = ReadText,
+    ReadAudio = Pause,
+    ReviewQueue = Proofread,
+    AnalysisHelper = Summarize,
 }
 
 /// <summary>The modifier keys of a hotkey.</summary>

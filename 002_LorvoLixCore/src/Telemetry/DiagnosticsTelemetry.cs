@@ -39,10 +39,7 @@ public static class DiagnosticsTelemetry
             kind, TelemetryTokens.Engine(settings.TtsEngine), OcrSettingToken(settings.OcrEngine), SpeedToken(settings));
     }
 
-    public static string Token(Permission permission) => permission switch
-    {
-        _ => "microphone",
-    };
+    public static string Token(Permission permission) => permission.ToString().ToLowerInvariant();
 
     public static string Token(PermissionStatus status) => status == PermissionStatus.Denied ? "denied" : "granted";
 

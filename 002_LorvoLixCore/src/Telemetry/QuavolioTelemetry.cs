@@ -34,6 +34,12 @@ public enum TelemetryCrashKind
     Crash,
     Hang,
     FatalError,
+    /// <summary>An error the app caught and carried on from, or a fault it handled itself.</summary>
+    Recovered,
+
+    // The same kinds under the names the app's error paths give them.
+    Fatal = FatalError,
+    Handled = Recovered,
 }
 
 /// <summary>Switches for what telemetry records.</summary>

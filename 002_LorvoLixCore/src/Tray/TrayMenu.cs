@@ -35,4 +35,14 @@ public enum TrayRow
     KeyHelper,
     CheckForUpdates,
     Quit,
+
+    // The same rows under the names the tray icon gives them.
+    FullScreen = ReadFullScreen,
+    Region = ReadRegion,
+    Translate = TranslateRegion,
+    Summarize = SummarizeSelection,
+    Recent = RecentDocuments,
+    Pause = PauseResume,
+    Tour = UsageTour,
+    CheckForUpdate = CheckForUpdates,
 }

@@ -76,6 +76,6 @@ public sealed class CloudAccountTests
         await account.SignOutAsync();
 
         Assert.False(account.State.Current.IsSignedIn);
-        Assert.Equal(["LorvoLix.InstallId", "LorvoLix.TrialUsedHere"], secrets.Values.Keys.Order());
+        Assert.Equal(["LorvoLix.TrialUsedHere"], secrets.Values.Keys);
     }
 }

@@ -17,6 +17,8 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace LorvoLix.Core.Tests.Ocr;
 
+/// <remarks>Tesseract runs use every core; the classes that run it take turns.</remarks>
+[Collection("Tesseract")]
 public sealed class TextRecognitionTests
 {
     /// <summary>"שלום עולם" over "Hello world", rendered at 600x200 pixels.</summary>

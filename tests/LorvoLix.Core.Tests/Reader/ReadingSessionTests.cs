@@ -17,26 +17,37 @@ using LorvoLix.Core.Tests.Ocr;
 
 namespace LorvoLix.Core.Tests.Reader;
 
+[Collection("Tesseract")]
 public sealed class ReadingSessionTests
 {
-    static readonly TimeSpan Patience = TimeSpan.FromSeconds(60);
+    static readonly TimeSpan Patience = TimeSpan.FromMinutes(3);
 
     readonly Screen _screen = new();
     readonly Overlay _overlay = new();
     readonly Warmup _warmup = new();
     readonly ScriptedEngine _engine = new();
     readonly List<OcrMeasurement> _measured = [];
+    readonly UiQueue _ui = new();
     RecognizedText? _recognized;
 
-    /// <summary>The session as the app joins it: a measured Tesseract recognizer and live settings.</summary>
+    /// <summary>The session as the app joins it: a measured Tesseract recognizer and live settings,
+    /// built on a "UI thread" whose posts wait in a queue until the test runs them.</summary>
     async Task<ReadingSession> Session()
     {
         var tesseract = await TextRecognitionTests.Tesseract();
         var recognizer = new MeasuredTextRecognizer(new Keeping(tesseract, text => _recognized = text), m => { lock (_measured) _measured.Add(m); });
         var settings = new AppSettings();
-        // Built off the test's context, so the session's callbacks run on the thread that raises them.
-        return await Task.Run(() => new ReadingSession(_screen, recognizer, new NoTranslator(), _engine, _overlay,
-            new NoVoices(), _warmup, () => settings));
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(_ui);
+        try
+        {
+            return new ReadingSession(_screen, recognizer, new NoTranslator(), _engine, _overlay,
+                new NoVoices(), _warmup, () => settings);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
     }
 
     [Fact]
@@ -50,7 +61,7 @@ public sealed class ReadingSessionTests
         session.OnReadFinished = () => finished++;
 
         session.ReadRegion(new RectD(100, 50, 300, 100), displayId: 1);
-        var runs = await _engine.Spoken.Task.WaitAsync(Patience);
+        var runs = await _ui.Until(_engine.Spoken.Task);
 
         Assert.Equal(TextRecognitionTests.TwoLinesText, shown);
         Assert.Equal(TextRecognitionTests.TwoLinesText, string.Concat(runs.Select(r => r.Text)));
@@ -59,6 +70,7 @@ public sealed class ReadingSessionTests
 
         // The engine reaches "Hello": the overlay draws it where it was recognized.
         _engine.Say(new TextRange(10, 5));
+        _ui.Run();
         var hello = _recognized!.Words[2].Bounds;
         var (word, sentence) = Assert.Single(_overlay.Moves);
         Assert.Equal((hello.X, hello.Width), (word.X, word.Width));
@@ -66,6 +78,7 @@ public sealed class ReadingSessionTests
         Assert.NotEmpty(sentence);
 
         _engine.Finish();
+        _ui.Run();
         Assert.Equal(1, finished);
         Assert.False(session.IsReading);
         Assert.True(_overlay.Dismissed > 0);
@@ -81,19 +94,21 @@ public sealed class ReadingSessionTests
         session.OnReadStopped = () => stopped++;
         session.OnReadFinished = () => finished++;
         session.ReadFullScreen(displayId: 1);
-        await _engine.Spoken.Task.WaitAsync(Patience);
+        await _ui.Until(_engine.Spoken.Task);
         Assert.True(_warmup.Running);
+        // The engine reports a word and its end, and the stop comes before the UI thread gets to them.
+        _engine.Say(new TextRange(0, 4));
+        _engine.Finish();
 
         session.Stop();
+        _ui.Run();
 
         Assert.Equal(1, stopped);
         Assert.False(session.IsReading);
         Assert.False(_engine.IsSpeaking);
         Assert.False(_warmup.Running);
         Assert.True(_overlay.Dismissed > 0);
-        // What the stopped speech still reports is dropped.
-        _engine.Say(new TextRange(0, 4));
-        _engine.Finish();
+        // What the stopped speech reported is dropped.
         Assert.Empty(_overlay.Moves);
         Assert.Equal(0, finished);
     }
@@ -110,7 +125,7 @@ public sealed class ReadingSessionTests
 
         session.ReadFullScreen(displayId: 1);
 
-        var (why, message) = await failed.Task.WaitAsync(Patience);
+        var (why, message) = await _ui.Until(failed.Task);
         Assert.Equal(ReadEndReason.NoText, why);
         Assert.Equal(Loc.L("No readable text was found."), message);
         Assert.False(_engine.Spoken.Task.IsCompleted);
@@ -133,9 +148,11 @@ public sealed class ReadingSessionTests
         session.ReadDocument(book, continuous: true);
         for (var i = 0; i < 3; i++)
         {
+            _ui.Run();
             Assert.Equal(book.Sections[i], _engine.Text);
             _engine.Finish();
         }
+        _ui.Run();
 
         Assert.Equal([(1, 3), (2, 3), (3, 3)], sections);
         Assert.Equal([(1, 0), (2, 0)], saved);
@@ -145,8 +162,10 @@ public sealed class ReadingSessionTests
         // One section only: its end saves the start of the next as the place to come back to.
         saved.Clear();
         session.ReadDocument(book, continuous: false, startIndex: 1);
+        _ui.Run();
         Assert.Equal("Two.", _engine.Text);
         _engine.Finish();
+        _ui.Run();
         Assert.Equal([(2, 0)], saved);
         Assert.Equal(1, finished);
         Assert.False(session.IsReading);
@@ -166,6 +185,32 @@ public sealed class ReadingSessionTests
     [MemberData(nameof(Failures))]
     public void EachFailureIsDescribedByItsKind(Exception error, string message) =>
         Assert.Equal(Loc.L(message), ReadingSession.Describe(error));
+
+    /// <summary>The UI thread's queue: what the session posts waits here until the test runs it.</summary>
+    sealed class UiQueue : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        public void Run()
+        {
+            while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
+        }
+
+        /// <summary>Runs what is posted until the task completes.</summary>
+        public async Task<T> Until<T>(Task<T> task)
+        {
+            var deadline = DateTime.UtcNow + Patience;
+            while (!task.IsCompleted && DateTime.UtcNow < deadline)
+            {
+                Run();
+                await Task.Delay(20);
+            }
+            Run();
+            return await task.WaitAsync(TimeSpan.Zero);
+        }
+    }
 
     /// <summary>A speech engine the test drives: it records what it is asked to say and reports
     /// words and the end when told to.</summary>

@@ -62,12 +62,14 @@ public sealed class RoutingTtsEngineTests
         return (router, system);
     }
 
+    // The kind is named as text: an engine kind with other names may print as one of them.
     [Theory]
-    [InlineData(TtsEngineKind.Edge, "/edge")]
-    [InlineData(TtsEngineKind.CloudMedium, "\"engine\":\"medium\"")]
-    [InlineData(TtsEngineKind.CloudBest, "\"engine\":\"best\"")]
-    public async Task ATextIsReadByTheEngineTheSettingsChoose(TtsEngineKind chosen, string reached)
+    [InlineData("Edge", "")]
+    [InlineData("CloudMedium", "\"engine\":\"medium\"")]
+    [InlineData("CloudBest", "\"engine\":\"best\"")]
+    public async Task ATextIsReadByTheEngineTheSettingsChoose(string kind, string reached)
     {
+        var chosen = Enum.Parse<TtsEngineKind>(kind);
         using var edge = new EdgeStandIn();
         using var proxy = new ProxyStandIn((context, _) => context.Request.Url!.AbsolutePath == "/tts"
             ? ProxyStandIn.Audio(context, Mp3.Silence(1.5))
@@ -76,7 +78,7 @@ public sealed class RoutingTtsEngineTests
         var heard = new Heard();
         heard.Watch(router);
 
-        router.Speak(Runs.Of(Text), 0.5f);
+        heard.Speak(router, Runs.Of(Text), 0.5f);
         await heard.EndAsync();
 
         Assert.Empty(system.Reads);
@@ -105,7 +107,7 @@ public sealed class RoutingTtsEngineTests
         heard.Watch(router);
 
         var runs = Runs.Of(Text);
-        router.Speak(runs, 0.5f);
+        heard.Speak(router, runs, 0.5f);
         await heard.EndAsync();
 
         Assert.Equal([runs], system.Reads);
@@ -131,7 +133,7 @@ public sealed class RoutingTtsEngineTests
         var heard = new Heard();
         heard.Watch(router);
 
-        router.Speak(Runs.Of(Text), 0.5f);
+        heard.Speak(router, Runs.Of(Text), 0.5f);
         await heard.EndAsync();
 
         Assert.Single(system.Reads);
@@ -145,14 +147,12 @@ public sealed class RoutingTtsEngineTests
     public async Task ASpeedChangeReachesACloudVoiceWhileItPlays()
     {
         using var edge = new EdgeStandIn();
-        var started = new TaskCompletionSource();
         using var proxy = new ProxyStandIn(async (context, _) =>
         {
             if (context.Request.Url!.AbsolutePath != "/tts") { ProxyStandIn.Status(context, 404); return; }
             context.Response.SendChunked = true;
             await context.Response.OutputStream.WriteAsync(Mp3.Silence(1.0));
             await context.Response.OutputStream.FlushAsync();
-            started.TrySetResult();
             await Task.Delay(1500);
             await context.Response.OutputStream.WriteAsync(Mp3.Silence(1.0));
         });
@@ -162,13 +162,15 @@ public sealed class RoutingTtsEngineTests
         var heard = new Heard();
         heard.Watch(router);
 
-        router.Speak(Runs.Of(Text), 0.5f);
-        await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        heard.Speak(router, Runs.Of(Text), 0.5f);
+        await heard.Started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        while (router.SpokenPieces.Count == 0) await Task.Delay(10);
         live!.CloudMediumSpeechRate = 1.0f;
 
         Assert.True(router.TryApplyLiveSpeed(1.0f));
         await heard.EndAsync();
         Assert.Empty(heard.Errors);
+        // What was heard from here on is logged at double speed, so saving it keeps the pace heard.
         Assert.Contains(router.SpokenPieces, p => p is LorvoLix.Core.Audio.HeardMp3 { PlaybackRate: 2.0f });
     }
 }

@@ -70,9 +70,31 @@ sealed class FastOutput(int sampleRate) : ISpeechOutput
     public void Dispose() => _closed = true;
 }
 
+/// <summary>
+/// One thread that runs what is posted to it in order, like the app's window thread: a read
+/// started on it reports back on it, one callback after another.
+/// </summary>
+sealed class WindowThread : SynchronizationContext
+{
+    readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _queue = [];
+
+    public WindowThread()
+    {
+        new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _queue.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true }.Start();
+    }
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+}
+
 /// <summary>What an engine reported during one read.</summary>
 sealed class Heard
 {
+    readonly WindowThread _window = new();
+    public readonly TaskCompletionSource Started = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public readonly List<TextRange> Words = [];
     public readonly List<string> Errors = [];
     public Exception? Failure;
@@ -82,12 +104,17 @@ sealed class Heard
     public void Watch(ITtsEngine engine)
     {
         engine.OnWordBoundary = (range, _) => { lock (Words) Words.Add(range); };
+        engine.OnSpeechStarted = () => Started.TrySetResult();
         engine.OnFinish = () => Ended.TrySetResult();
         engine.OnError = message => { Errors.Add(message); Ended.TrySetResult(); };
         if (engine is ITtsFailureSource failures) failures.OnFailure = e => Failure = e;
         if (engine is ISpeechContinuationSource continuation)
             continuation.OnFailedAfterStart = (at, message) => { FailedAfterStart = (at, message); Ended.TrySetResult(); };
     }
+
+    /// <summary>Starts the read on the window thread, as the app does.</summary>
+    public void Speak(ITtsEngine engine, IReadOnlyList<SpeechRun> runs, float rate) =>
+        _window.Post(_ => engine.Speak(runs, rate), null);
 
     public Task EndAsync() => Ended.Task.WaitAsync(TimeSpan.FromSeconds(20));
 
@@ -176,12 +203,13 @@ sealed class ProxyStandIn : IDisposable
 
 /// <summary>
 /// The online voice on loopback. Each connection gets the speech config and the SSML, and answers
-/// like the service: turn.start, the word boundaries (one word every 0.3 s), the audio in binary
-/// messages, turn.end. With <c>refuse</c> set it turns the connection down with a 403.
+/// like the service: turn.start, the word boundaries (one word every twelve frames, 0.288 s), the
+/// audio in binary messages, turn.end. With <c>refuse</c> set it turns the connection down with a
+/// 403.
 /// </summary>
 sealed class EdgeStandIn : IDisposable
 {
-    public const double SecondsPerWord = 0.3;
+    public const double SecondsPerWord = 12 * Mp3.FrameSeconds;
     readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     readonly bool _refuse;
     public readonly List<string> Ssml = [];

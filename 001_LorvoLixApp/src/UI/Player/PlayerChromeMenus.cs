@@ -248,4 +248,8 @@ public enum PlayerMenuRowKind
     /// <summary>A toggle row, announced to assistive technology through the toggle pattern and its
     /// checked state.</summary>
     Check,
+
+    /// <summary>A row picked from several, such as a voice or a player size: marked and announced
+    /// as a checked row when it is the chosen one.</summary>
+    Choice = Check,
 }

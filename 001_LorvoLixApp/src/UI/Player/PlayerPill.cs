@@ -69,7 +69,7 @@ public sealed class PlayerPill : Border
 
     public PlayerPill()
     {
-        this.ApplySurface(18, KrLayout.Edges(12, 8, 12, 10));
+        KrFloatingSurface.ApplySurface(this, 18, KrLayout.Edges(12, 8, 12, 10));
         // Forced left-to-right so the button order never mirrors in a right-to-left interface; the
         // voice name and credit set their own direction later.
         FlowDirection = FlowDirection.LeftToRight;
@@ -97,7 +97,7 @@ public sealed class PlayerPill : Border
         _speed.ToolTip = Loc.L("Reading speed");
         _speed.Click += (_, _) => ChipInvoked?.Invoke(PlayerChip.Speed);
 
-        _voiceName = new KrWordBoundaryText(string.Empty, KrTextStyle.Small, maxLines: 1, foreground: KrColor.Ink2)
+        _voiceName = new KrWordBoundaryText(string.Empty, KrTextStyle.Small, maxLines: 1, ink: KrColor.Ink2)
         {
             MaxWidth = Metrics.VoiceNameMaxWidth,
             VerticalAlignment = VerticalAlignment.Center,

@@ -98,7 +98,7 @@ internal sealed class PlayerFlyout : Window
         // player may have chosen, so it follows the language the panel was opened in.
         FlowDirection = InterfaceDirection.IsRightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         UseLayoutRounding = true;
-        Content = KrFloatingSurface.Wrap(content, KrRadius.Lg, padding);
+        Content = KrFloatingSurface.Wrap(content, KrRadius.Lg, padding ?? default);
 
         // The arrow keys and Tab move between the rows and wrap around inside the panel.
         KeyboardNavigation.SetTabNavigation(this, KeyboardNavigationMode.Cycle);
@@ -412,7 +412,7 @@ public sealed class PlayerMenu : StackPanel
 
         // Checked against the preset the player is actually showing, not whatever number was
         // last stored.
-        var nearest = AppSettings.SizePresets.MinBy(p => Math.Abs(p.Scale - state.Scale)).Scale;
+        var nearest = AppSettings.SizePresets.MinBy(p => Math.Abs(p.Multiplier - state.Scale)).Multiplier;
         foreach (var (label, value) in AppSettings.SizePresets)
         {
             // Copied per preset so each row's lambda sets its own value.

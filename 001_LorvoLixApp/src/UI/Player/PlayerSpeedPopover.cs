@@ -65,7 +65,7 @@ public sealed class PlayerSpeedPopover : StackPanel
 
         // The note is always present and shows once there is text for it.
         // It announces itself as it appears or changes.
-        _note = KrType.Text(string.Empty, KrTextStyle.Meta, KrColor.InkSecondary, small: true);
+        _note = KrType.Text(string.Empty, KrTextStyle.Meta, KrColor.InkSecondary, wrap: true);
         _note.Margin = KrLayout.Above();
         _note.MaxWidth = 360; // wraps rather than widening the popover
         // The theme is read once here, so the note keeps whatever foreground it got at
@@ -78,7 +78,7 @@ public sealed class PlayerSpeedPopover : StackPanel
         Children.Add(_note);
 
         var range = PlayerSpeed.Range(engine);
-        _control = new KrSpeedControl(multiplier, range.Min, range.Max);
+        _control = new KrSpeedControl(multiplier, range.Minimum, range.Maximum);
         // The handler is attached only after the control is built with the starting multiplier, so
         // the initial value is never reported as a pick.
         _control.ValueChanged += (_, value) =>
@@ -121,7 +121,7 @@ public sealed class PlayerSpeedPopover : StackPanel
                 var range = PlayerSpeed.Range(engine);
                 // The new range is set before the value, so the multiplier lands against the new
                 // engine's bounds rather than the old engine's.
-                _control.SetRange(range.Min, range.Max);
+                _control.SetRange(range.Minimum, range.Maximum);
                 _control.Value = multiplier;
             }
             else if (PlayerSpeed.ShouldSync(_control.Value, multiplier))

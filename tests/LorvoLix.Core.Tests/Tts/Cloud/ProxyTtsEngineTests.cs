@@ -27,7 +27,7 @@ public sealed class ProxyTtsEngineTests
         var heard = new Heard();
         heard.Watch(engine);
 
-        engine.Speak(Runs.Of(Text), 0.5f);
+        heard.Speak(engine, Runs.Of(Text), 0.5f);
         await heard.EndAsync();
 
         Assert.Empty(heard.Errors);
@@ -58,7 +58,7 @@ public sealed class ProxyTtsEngineTests
         var heard = new Heard();
         heard.Watch(engine);
 
-        engine.Speak(Runs.Of(Text), 0.5f);
+        heard.Speak(engine, Runs.Of(Text), 0.5f);
         await heard.EndAsync();
 
         var interrupted = Assert.IsType<ProxyStreamInterruptedException>(heard.Failure);

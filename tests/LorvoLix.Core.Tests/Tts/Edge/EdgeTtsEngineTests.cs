@@ -22,7 +22,7 @@ public sealed class EdgeTtsEngineTests
         var heard = new Heard();
         heard.Watch(engine);
 
-        engine.Speak(Runs.Of(Mixed), 0.75f);
+        heard.Speak(engine, Runs.Of(Mixed), 0.75f);
         await heard.EndAsync();
 
         Assert.Empty(heard.Errors);
@@ -45,7 +45,7 @@ public sealed class EdgeTtsEngineTests
         var heard = new Heard();
         heard.Watch(engine);
 
-        engine.Speak(Runs.Of("hello everyone and welcome."), 0.5f);
+        heard.Speak(engine, Runs.Of("hello everyone and welcome."), 0.5f);
         await heard.EndAsync();
 
         Assert.Empty(heard.Errors);

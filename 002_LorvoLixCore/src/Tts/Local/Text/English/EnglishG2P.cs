@@ -73,7 +73,8 @@ public sealed partial class EnglishG2P
             }
 
             var spoken = token.Groups["word"].Success ? Word(token.Value)
-                : token.Groups["digits"].Success ? string.Join(' ', token.Value.Select(d => Known(DigitNames[d - '0'])))
+                : token.Groups["digits"].Success
+                    ? string.Join(' ', token.Value.Select(d => Known(DigitNames[d - '0'])).Where(p => p.Length > 0))
                 : Known(token.Value == "&" ? "and" : "plus");
             if (spoken.Length == 0) continue;
             if (output.Length > 0) output.Append(' ');
