@@ -167,7 +167,7 @@ public sealed partial class AppCoordinator
         }
 
         // The saved ResumeStep lets the guide reopen at the step where it was left.
-        var window = new SetupWindow(environment, canCancel, _setupState.State.ResumeStep);
+        var window = new SetupWindow(environment, canCancel, _setupState.State.ResumeStep, gallery: false);
         // _setupWindow is cleared first so that OpenDocumentFile no longer defers. A document held
         // during setup then takes priority over the tour, and the tour over the ready
         // confirmation; the tour opens only while the gate allows reading.
@@ -626,7 +626,7 @@ public sealed partial class AppCoordinator
         // read.
         if (_tourWindow?.PracticeScreenCard() is { } card)
         {
-            _readingSession.ReadRegion(card.Region, card.DisplayId);
+            _readingSession.ReadRegion(card.Rect, card.DisplayId);
             return;
         }
         var displayId = Platform.WindowsDisplayGeometry.DisplayIdUnderCursor();

@@ -374,7 +374,7 @@ namespace LorvoLix.App
                     owner: _settingsWindow,
                     new SaveAudioRequest(
                         SuggestedName: _lastReadingName,
-                        HeardReading: () => new HeardReading(_router.SpokenPieces, _router.SpokenLog.EngineKinds),
+                        TakeSnapshot: () => new HeardReading(_router.SpokenPieces, _router.SpokenLog.EngineKinds),
                         Export: (pieces, path, progress, ct) =>
                         {
                             try
@@ -390,7 +390,7 @@ namespace LorvoLix.App
                                 throw;
                             }
                         },
-                        Completed: heard =>
+                        OnSaved: heard =>
                         {
                             RecordReadingSaved(heard);
                             // Only a saved file settles the feature pass.

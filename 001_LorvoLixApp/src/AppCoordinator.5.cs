@@ -21,16 +21,12 @@ using LorvoLix.App.UI;
 using LorvoLix.App.UI.Proofread;
 using LorvoLix.Core.Ai;
 using LorvoLix.Core.Cloud;
-using LorvoLix.Core.Diagnostics;
-using LorvoLix.Core.Book;
 using LorvoLix.Core.History;
 using LorvoLix.Core.Highlight;
-using LorvoLix.Core.Identity;
 using LorvoLix.Core.Licensing;
 using LorvoLix.Core.Localization;
 using LorvoLix.Core.Models;
 using LorvoLix.Core.Reader;
-using LorvoLix.Core.Secrets;
 using LorvoLix.Core.Settings;
 using LorvoLix.Core.Summary;
 using LorvoLix.Core.Telemetry;
@@ -38,7 +34,6 @@ using LorvoLix.Core.Tour;
 using LorvoLix.Core.Tts;
 using LorvoLix.Core.Tts.Cloud;
 using LorvoLix.Core.Tts.Local;
-using LorvoLix.Pro;
 
 namespace LorvoLix.App;
 

@@ -26,7 +26,6 @@ using LorvoLix.Core.Summary;
 using LorvoLix.Core.Tour;
 using LorvoLix.Core.Tts;
 using LorvoLix.Core.Updates;
-using LorvoLix.Pro;
 using System.IO;
 using System.Diagnostics;
 using System.Windows;

@@ -16,31 +16,17 @@ using LorvoLix.App.Updates;
 using LorvoLix.App.UI;
 using LorvoLix.App.UI.Setup;
 using LorvoLix.Core.Abstractions;
-using LorvoLix.Core.Bookmarks;
 using LorvoLix.Core.Cloud;
 using LorvoLix.Core.Dictation;
-using LorvoLix.Core.Diagnostics;
-using LorvoLix.Core.Document;
-using LorvoLix.Core.Gliding;
 using LorvoLix.Core.Highlight;
-using LorvoLix.Core.Keypad;
 using LorvoLix.Core.Licensing;
-using LorvoLix.Core.Lifecycle;
 using LorvoLix.Core.Library;
 using LorvoLix.Core.Localization;
 using LorvoLix.Core.Models;
-using LorvoLix.Core.Narration;
-using LorvoLix.Core.Playback;
-using LorvoLix.Core.Presentation;
 using LorvoLix.Core.Reader;
-using LorvoLix.Core.Services;
 using LorvoLix.Core.Settings;
-using LorvoLix.Core.Speech;
-using LorvoLix.Core.Stutter;
 using LorvoLix.Core.Summary;
-using LorvoLix.Core.Sync;
 using LorvoLix.Core.Telemetry;
-using LorvoLix.Core.Timing;
 using LorvoLix.Core.Tour;
 using LorvoLix.Core.Tts;
 using LorvoLix.Core.Tts.Cloud;
@@ -100,9 +86,9 @@ public sealed partial class AppCoordinator
         if (!_cloudSession.IsSignedIn) return null;
         return new LorvoLix.Core.Ocr.Cloud.ProxyOcrRecognizer(
             new LorvoLix.Core.Ocr.Cloud.ProxyOcrClient(
-                getAccessToken: ct => _cloudSession.ValidAccessTokenAsync(ct),
+                tokenProvider: ct => _cloudSession.ValidAccessTokenAsync(ct),
                 onBalance: OnBalanceChanged,
-                onExhausted: () => _pricing.OcrCreditsExhausted()));
+                onInsufficientCredits: () => _pricing.OcrCreditsExhausted()));
     }
 
     /// <summary>The player's access-token source — the same one OCR uses.</summary>

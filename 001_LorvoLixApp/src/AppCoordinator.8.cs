@@ -8,13 +8,6 @@
  * Wire calls and settings observation follow, then the menu is refreshed, setup or a ready
  * confirmation is shown, and update checking starts last.
  */
-using LorvoLix.App.Audio;
-using LorvoLix.App.Capture;
-using LorvoLix.App.Cloud;
-using LorvoLix.App.History;
-using LorvoLix.App.Hotkeys;
-using LorvoLix.App.Library;
-using LorvoLix.App.Output;
 using LorvoLix.App.UI;
 using LorvoLix.Core.Cloud;
 using LorvoLix.Core.Capture;
@@ -25,7 +18,6 @@ using LorvoLix.Core.Reader;
 using LorvoLix.Core.Settings;
 using LorvoLix.Core.History;
 using LorvoLix.Core.Abstractions;
-using LorvoLix.Core.Keypad;
 using LorvoLix.Core.Ocr;
 using LorvoLix.Core.Setup;
 using LorvoLix.App.Platform;
@@ -33,10 +25,8 @@ using LorvoLix.Core.Dictation;
 using LorvoLix.Core.Nikud;
 using LorvoLix.Core.Proofread;
 using LorvoLix.Core.Summary;
-using LorvoLix.Core.Spooling;
 using LorvoLix.Core.Telemetry;
 using LorvoLix.Core.Tts;
-using LorvoLix.Core.Update;
 using WinRectangle = System.Windows.Rect;
 using WpfApplication = System.Windows.Application;
 using WpfBrush = System.Windows.Media.Brush;
@@ -73,7 +63,7 @@ public sealed partial class AppCoordinator
         _recognizer = await OcrFactory.MakeRecognizerAsync(
             () => _settingsStore.Settings,
             _license,
-            CreateCloudRecognizer,
+            CloudOcrBackend,
             null,
             _connectivity,
             TellCloudStoodInForTesseractOnce,

@@ -37,7 +37,6 @@ using LorvoLix.Core.Models;
 using LorvoLix.Core.Settings;
 using LorvoLix.Core.Support;
 using LorvoLix.Core.Telemetry;
-using LorvoLix.Core.Translation;
 using LorvoLix.Core.Tts.Cloud;
 using LorvoLix.Core.Tts;
 using LorvoLix.Core.Tts.Edge;
@@ -49,12 +48,10 @@ using LorvoLix.App.Dictation;
 using LorvoLix.Core.Reader;
 using LorvoLix.Core.Summary;
 using LorvoLix.Core.Setup;
-using LorvoLix.Core.Formats;
 using LorvoLix.Core.Ocr;
 using LorvoLix.App.Updates;
 using LorvoLix.Core.Localization;
 using LorvoLix.Core.Updates;
-using LorvoLix.Pro;
 
 // The wiring: owns the tray, the hotkeys, the HUD windows and ties them to the
 // engines. UI code lives here because this is the only place allowed to know

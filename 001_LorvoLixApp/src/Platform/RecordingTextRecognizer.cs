@@ -1,6 +1,6 @@
 /*
- * Writes what each read recognized into the Last Read log: the engine, the size of the capture,
- * how many words came back and the text itself, or the failure when recognition failed. The
+ * Writes what each read recognized into the Last Read log: the captured picture, the engine, the
+ * size of the capture, how many words came back and the text itself, or the failure. The
  * recognizer it wraps does the reading; the result and any exception pass through unchanged. The
  * log itself decides whether it keeps anything, from the user's setting.
  */
@@ -21,6 +21,7 @@ public sealed class RecordingTextRecognizer : ITextRecognizer
     public async Task<RecognizedText> RecognizeAsync(CaptureResult capture, CancellationToken ct = default)
     {
         var size = $"{capture.PixelSize.Width}x{capture.PixelSize.Height} px on display {capture.DisplayId}";
+        ReadDiagnostics.Picture(capture.PngBytes);
         try
         {
             var recognized = await _inner.RecognizeAsync(capture, ct).ConfigureAwait(false);

@@ -99,8 +99,8 @@ internal sealed class AudiobookScrubber : StackPanel
         Children.Add(track);
 
         Brush frame = KrTheme.IsHighContrast ? SystemColors.WindowTextBrush : KrColors.Brush(KrColor.LabelTertiary);
-        _elapsed = KrType.Text("00:00", monospaced: true);
-        _remaining = KrType.Text("00:00", monospaced: true);
+        _elapsed = KrType.Text("00:00", tabular: true);
+        _remaining = KrType.Text("00:00", tabular: true);
         _elapsed.Foreground = _remaining.Foreground = frame;
         _remaining.HorizontalAlignment = HorizontalAlignment.Right;
 

@@ -32,6 +32,14 @@ public sealed record AudiobookVoiceRequest(
     decimal? MonthlyAllotment,
     bool FreeVoiceIsLocal = false);
 
+/// <summary>The voice a document is saved as audio with: the free one, or the premium one that
+/// spends reading credit.</summary>
+public enum AudiobookVoice
+{
+    Free,
+    Premium,
+}
+
 /// <summary>
 /// <para>
 /// What is asked before a file is read aloud and saved, whenever the reader has the
@@ -113,7 +121,7 @@ public static class AudiobookVoiceChoice
 		// The two rows are one choice, so they share one group name.
 		var choiceName = "audiobook-voice-" + System.Guid.NewGuid().ToString("N");
 
-		var free = new KrVoiceRow(Loc.L("The free voice, unlimited"), choiceName, detail: null, badge: request.FreeVoiceIsLocal ? KrVoiceBadge.Local : KrVoiceBadge.Free, true, false)
+		var free = new KrVoiceRow(Loc.L("The free voice, unlimited"), choiceName, descriptor: null, badges: [request.FreeVoiceIsLocal ? KrVoiceBadge.Local : KrVoiceBadge.Free], true, false)
 		{
 			Width = 420,
 			HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
@@ -131,7 +139,7 @@ public static class AudiobookVoiceChoice
 		var estimate = CreditPricing.EstimateTts(request.Text, request.PremiumTier);
 		// The count is formatted with group separators in the current culture, for example 12345
 		// becomes "12,345".
-		var premium = new KrVoiceRow(Loc.L("A premium voice, about {0} characters of reading", request.Text.Length.ToString("N0")), choiceName, detail: null, badge: KrVoiceBadge.Premium, false, false)
+		var premium = new KrVoiceRow(Loc.L("A premium voice, about {0} characters of reading", request.Text.Length.ToString("N0")), choiceName, descriptor: null, badges: [KrVoiceBadge.Premium], false, false)
 		{
 			Width = 420,
 			HorizontalAlignment = System.Windows.HorizontalAlignment.Left,

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using LorvoLix.App.UI.Kit;
 using LorvoLix.Core.Design;
 using LorvoLix.Core.Library;

@@ -46,7 +46,7 @@ internal sealed class LibraryCornerButton : Button
         Refresh();
     }
 
-    public enum Tone { Neutral, Starred, Danger }
+    public enum Tone { Neutral, Starred, Danger, Active = Starred }
 
     protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
     {

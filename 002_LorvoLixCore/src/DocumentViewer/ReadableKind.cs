@@ -11,4 +11,10 @@ public enum ReadableKind
     Pdf,
     /// <summary>EPUB.</summary>
     Book,
+    /// <summary>The viewer's name for <see cref="Text"/>: one flowing document.</summary>
+    Ordinary = Text,
+    /// <summary>The viewer's name for <see cref="Pdf"/>: fixed pages.</summary>
+    MultiPage = Pdf,
+    /// <summary>The viewer's name for <see cref="Book"/>: chapters.</summary>
+    Chaptered = Book,
 }

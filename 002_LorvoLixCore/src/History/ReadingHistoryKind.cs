@@ -13,4 +13,9 @@ public enum ReadingHistoryKind
     Document,
     // Replayed text.
     Text,
+
+    // The same kinds under the names the home page gives them: a recent document reopened, and
+    // text read again from Home.
+    RecentDocument = Document,
+    Custom = Text,
 }

@@ -29,7 +29,7 @@ public static class HomeContent
 
     /// <summary>The listening methods the start page offers, in the order they are presented.</summary>
     public static IReadOnlyList<HomeQuickAction> QuickActions(bool offersSelection) =>
-        [.. Enum.GetValues<HomeQuickAction>().Where(a => a != HomeQuickAction.Selection || offersSelection)];
+        [.. Enum.GetValues<HomeQuickAction>().Distinct().Where(a => a != HomeQuickAction.Selection || offersSelection)];
 
     /// <summary>The shortcut a platform would bind to the action, or <c>null</c> when it needs no binding.</summary>
     public static HotkeyAction? Hotkey(this HomeQuickAction action) => action switch

@@ -10,18 +10,27 @@ public enum HomeQuickAction
     Region,
     Selection,
     Document,
+
+    // The same actions under the names the coordinator gives them.
+    ReadFullScreen = FullScreen,
+    ReadRegion = Region,
+    ReadSelection = Selection,
 }
 
 /// <summary>A section of the main window.</summary>
 public enum MainSection
 {
     Home,
-    /// <summary>The reading section, a primary tab beside Home and Library.</summary>
-    Read,
     Library,
     Voices,
     Shortcuts,
     Settings,
     Account,
     Help,
+
+    // The same sections under other names: reading starts from Home, the ready card's
+    // "All Shortcuts…" opens Getting Started, and About is the help group that closes the sidebar.
+    Read = Home,
+    GettingStarted = Shortcuts,
+    About = Help,
 }

@@ -9,7 +9,7 @@ public static class MainSections
 
     /// <summary>The sections available here, in visible order. Account only when there is one to show.</summary>
     public static IReadOnlyList<MainSection> Available(bool hasAccount) =>
-        [.. Enum.GetValues<MainSection>().Where(s => s != MainSection.Account || hasAccount)];
+        [.. Enum.GetValues<MainSection>().Distinct().Where(s => s != MainSection.Account || hasAccount)];
 
     /// <summary>What a window opens on: the last section it had, when that section still exists here,
     /// otherwise Start.</summary>

@@ -73,6 +73,9 @@ public enum PlaybackControlsMode
     Always,
     Off,
     AlwaysUntilClosed,
+
+    // The coordinator's name for the mode that stays until the player is closed.
+    AutoHide = AlwaysUntilClosed,
 }
 
 /// <summary>A section of the settings window.</summary>
@@ -88,6 +91,15 @@ public enum SettingsSection
     Account,
     Feedback,
     About,
+
+    // The same sections under the names the main window and the coordinator give them.
+    Voice = Voices,
+    Audio = Voices,
+    Keyboard = Shortcuts,
+    Report = Feedback,
+    Setup = General,
+    Privacy = About,
+    Plans = Account,
 }
 
 /// <summary>The speech engine a read uses.</summary>

@@ -14,7 +14,7 @@ public static class SettingsSections
 {
     /// <summary>Account exists only where there is an account to sign in to.</summary>
     public static IReadOnlyList<SettingsSection> Available(bool hasAccount) =>
-        Enum.GetValues<SettingsSection>()
+        Enum.GetValues<SettingsSection>().Distinct()
             .Where(s => hasAccount || s != SettingsSection.Account)
             .ToArray();
 
@@ -126,7 +126,7 @@ public static class SettingsSections
 
     /// <summary>Where each setting is reachable from outside the dialog. Voices are absent: selecting text and playing it is the Voices tab.</summary>
     public static IReadOnlyList<SettingsSection> MainWindowIndex { get; } = Enum
-        .GetValues<SettingsSection>()
+        .GetValues<SettingsSection>().Distinct()
         .Where(s => s is not (SettingsSection.Voices or SettingsSection.Shortcuts or SettingsSection.Account))
         .ToArray();
 }

@@ -7,4 +7,6 @@ public enum TextDirectionKind
     Rtl,
     /// <summary>The reading pane's name for <see cref="Rtl"/>: a line whose first strong letter is right-to-left.</summary>
     KnownRightToLeft = Rtl,
+    /// <summary>The windows' name for <see cref="Rtl"/>.</summary>
+    RightToLeft = Rtl,
 }

@@ -1,14 +1,16 @@
 /*
- * Tells the Latin that Hebrew recognition wrote by mistake from Latin a Hebrew page really holds.
- * It knows the two alphabets, trims a word down to its core, recognises Roman numerals, chemical
- * symbols and the units and acronyms Hebrew text writes in Latin, and calls a Latin core garble
- * when no English word could look like it, and noise when it is garble made only of the letters
- * Hebrew glyphs are misread as. Stats counts a recognized text's words by script and noise, for
- * the OCR measurement; the Latin repair plans its rereads with the same rules.
+ * Tells apart the Latin that Hebrew recognition wrote by mistake and the Latin a Hebrew page
+ * really holds. It knows the two alphabets, trims a word down to its core, recognises Roman
+ * numerals, chemical symbols and the units and acronyms Hebrew text writes in Latin, and calls a
+ * Latin core garble when no English word could look like it, and noise when it is garble made
+ * only of the letters Hebrew glyphs are misread as. Stats counts a recognized text's words by
+ * script and noise, for the OCR measurement; the Latin repair plans its rereads with the same
+ * rules.
  */
 using System.Collections.Frozen;
 using System.Text;
 using System.Text.RegularExpressions;
+
 namespace LorvoLix.Core.Telemetry;
 
 /// <summary>

@@ -590,7 +590,7 @@ public sealed class FlowPageView : IDocumentPageView
         // weight, never remove it.
         if (block.Kind is FlowBlockKind.Heading)
             paragraph.FontWeight = FontWeights.Bold;
-        if (block.Kind is FlowBlockKind.Code)
+        if (block.Kind is FlowBlockKind.Preformatted)
             paragraph.FontFamily = new FontFamily("Consolas");
 
         foreach (var run in block.Runs)
