@@ -391,11 +391,12 @@ public abstract record TrialUseDecision
 }
 
 /// <summary>A failure of a premium call related to the free trial.</summary>
-public sealed class TrialsException : Exception
+public sealed class TrialsException(TrialsFailure kind, string? message = null, Exception? inner = null)
+    : Exception(message ?? kind.ToString(), inner)
 {
     /// <summary>
     /// The property is get-only, so it can be assigned only while the exception is being
     /// constructed.
     /// </summary>
-    public TrialsFailure Kind { get; }
+    public TrialsFailure Kind { get; } = kind;
 }

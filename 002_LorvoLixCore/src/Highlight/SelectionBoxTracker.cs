@@ -114,13 +114,11 @@ public sealed class SelectionBoxTracker
             return box;
         }
 
+        var shifted = box;
         // Example: a box walked at X 100 while the shift was 10, with the shift now 25, lands at
         // 115.
-        var shifted = box with
-        {
-            X = box.X + Shift.X - atWalk.X,
-            Y = box.Y + Shift.Y - atWalk.Y,
-        };
+        shifted = shifted with { X = box.X + Shift.X - atWalk.X };
+        shifted = shifted with { Y = box.Y + Shift.Y - atWalk.Y };
         return shifted;
     }
 

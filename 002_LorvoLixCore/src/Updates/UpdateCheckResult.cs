@@ -17,6 +17,12 @@ public enum UpdateCheckOutcome
     Unavailable,
     /// <summary>Reachable and parseable, but what it says is unusable, so not claiming <see cref="UpToDate"/>.</summary>
     Failed,
+
+    // The same outcomes under the names the App's update check gives them.
+    /// <summary>A newer build is out: <see cref="UpdateAvailable"/>.</summary>
+    Available = UpdateAvailable,
+    /// <summary>The manifest was refused: <see cref="Failed"/>, with the reason in the result's Rejection.</summary>
+    Rejected = Failed,
 }
 
 /// <summary>Why a manifest was refused. Carried so a diagnostic can say "signature
@@ -38,6 +44,8 @@ public enum UpdateManifestRejection
     BadSize,
     BadMinimumOs,
     OsTooOld,
+    /// <summary>The same refusal as <see cref="OsTooOld"/>, under the App's name.</summary>
+    OperatingSystemTooOld = OsTooOld,
 }
 
 /// <summary>What one update check found.</summary>
