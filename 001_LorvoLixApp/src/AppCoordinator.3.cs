@@ -77,8 +77,14 @@ namespace LorvoLix.App
                 // the next call tries again.
                 if (_settingsWindow is null)
                 {
-                    _settingsWindow = new SettingsWindow(_settingsStore, _voiceCatalog, _secrets, _license, _cloudAccount, SettingsUpdateUi());
+                    _settingsWindow = new SettingsWindow(_settingsStore, _voiceCatalog, _license, _cloudAccount, SettingsUpdateUi());
                     _settingsWindow.Actions = SettingsActionsForApp();
+                    // The same follow-ups as the main window's settings pages: plan re-checks, the
+                    // account's balance and the telemetry disclosure seen.
+                    _settingsWindow.SectionShown += OnSettingsSectionShown;
+                    var pages = _settingsWindow.Pages;
+                    pages.Built += section => Application.Current?.Dispatcher
+                        .BeginInvoke(() => OnMainSettingsPageBuilt(pages, section));
                     AcceptDocumentDrops(_settingsWindow, null);
                     _settingsWindow.Activated += (_, _) => OnCameBackToApp();
                     _settingsWindow.IsVisibleChanged += (_, _) =>
@@ -164,7 +170,9 @@ namespace LorvoLix.App
         private SettingsActions SettingsActionsForApp()
         {
             // Every action routes back into a coordinator method, so the settings window holds no
-            // references to the services behind them.
+            // references to the services behind them. A restart for a new language quits the same
+            // way, through Quit.
+            AppRelaunch.Quit = Quit;
             return new SettingsActions
             {
                 PreviewVoice = id => PreviewVoice(id),

@@ -16,11 +16,13 @@ using WinSpeech = System.Speech.Synthesis.SpeechSynthesizer;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using LorvoLix.App.Dictation;
 using LorvoLix.App.Platform;
 using LorvoLix.App.UI;
 using LorvoLix.App.UI.Proofread;
 using LorvoLix.Core.Ai;
 using LorvoLix.Core.Cloud;
+using LorvoLix.Core.Dictation;
 using LorvoLix.Core.History;
 using LorvoLix.Core.Highlight;
 using LorvoLix.Core.Licensing;
@@ -63,19 +65,19 @@ public sealed partial class AppCoordinator
     /// they stood when the gate was created.
     /// </summary>
     FeatureGatekeeper FeatureGates => _featureGates ??= new FeatureGatekeeper(
-        entitled: feature => _license.IsEntitled(feature),
+        isEntitled: feature => _license.IsEntitled(feature),
         trials: new FeatureTrialsClient(_trialCounts,
             accessToken: ct => _cloudSession.ValidAccessTokenAsync(ct)),
-        showStatus: (message, lifetime) => _statusHud.ShowTransient(message, lifetime),
-        ask: LockCard.Ask,
-        openUpgrade: feature => PlansPage.OpenUpgrade(
-            PremiumFeatureCopy.RequiredPlan(feature), source: "subscription"),
+        flash: (message, lifetime) => _statusHud.ShowTransient(message, lifetime),
+        present: LockCard.Ask,
+        openPlans: feature => PlansPage.OpenUpgrade(
+            PremiumFeatureCopy.RequiredPlan(feature), area: "subscription"),
         // The account that just started a feature's trial may be a different one than
         // launched the app — a link opened, a window signed in — and the trial count is
         // per account, so recount to match the work rather than the launch.
-        signedInAccount: () => _cloudSession.CurrentUserId,
-        recheckPlan: RefreshEntitlementForPlanChange,
-        declaringFeature: on =>
+        account: () => _cloudSession.CurrentUserId,
+        refreshEntitlement: RefreshEntitlementForPlanChange,
+        busy: on =>
         {
             // The handle of the notice is kept so that the matching off call targets exactly this
             // notice, through HideIfStillShowing.
@@ -128,9 +130,9 @@ public sealed partial class AppCoordinator
         // UI work is posted to the WPF dispatcher with BeginInvoke, so it never runs inline. With
         // no current Application, the null-conditional silently drops the action.
         PlanSignal.Shared.Install(
-            entitledPlan: _licenseService.EntitledPlan,
-            refresh: () => RefreshEntitlementForPlanChange(),
-            onUiThread: action => System.Windows.Application.Current?.Dispatcher.BeginInvoke(action));
+            plan: _licenseService.EntitledPlan,
+            onRefresh: () => RefreshEntitlementForPlanChange(),
+            post: action => System.Windows.Application.Current?.Dispatcher.BeginInvoke(action));
 
         // A premium FEATURE is served only to the plan that has it, and that is entitlement,
         // not login: a signed-in Light ("Subscribe") account may not use Proofread. But the
@@ -206,7 +208,7 @@ public sealed partial class AppCoordinator
     /// </summary>
     LorvoLix.App.UI.Proofread.ProofreadController Proofreader => _proofreadController ??= WithTourReport(new ProofreadController(
         new LorvoLix.Core.Proofread.ProofreadClient(ct => _cloudSession.ValidAccessTokenAsync(ct), trialCounts: _trialCounts).ProofreadAsync,
-        knows: () =>
+        dictionary: () =>
         {
             // Creating the dictionary is tried at most once. The flag is set before TryCreate, so
             // a failed attempt that returns null is not retried on every lookup.
@@ -221,10 +223,10 @@ public sealed partial class AppCoordinator
             return _proofreadDictionary is { } dictionary ? dictionary.IsKnown : null;
         },
         replace: SelectionReplacer.ReplaceAsync,
-        speakReplacement: SpeakProofread,
-        copyReplacement: CopyProofread,
-        showMessage: message => _statusHud.ShowTransient(message, TimeSpan.FromSeconds(4)),
-        showProgress: message =>
+        speak: SpeakProofread,
+        copy: CopyProofread,
+        flash: message => _statusHud.ShowTransient(message, TimeSpan.FromSeconds(4)),
+        status: message =>
         {
             // A null message clears the progress display, and any text replaces it.
             if (message is null)
@@ -232,15 +234,15 @@ public sealed partial class AppCoordinator
             else
                 _statusHud.Show(message);
         },
-        balanceChanged: balance =>
+        onBalance: balance =>
         {
             // Balance changes are forwarded only while DevServerUrl is null, so a development
             // server's balances never reach the account display.
             if (AiEndpoint.DevServerUrl is null)
                 OnBalanceChanged(balance);
         },
-        confirm: LongProofreadConfirmation.Ask,
-        controlDollars: () =>
+        askLong: LongProofreadConfirmation.Ask,
+        credit: () =>
         {
             // Reads the account state at the moment of the call, so the confirmation weighs the
             // latest allotment and credits.
@@ -272,7 +274,7 @@ public sealed partial class AppCoordinator
 
         // Proofread is a feature of the premium; it cannot run for anyone else, on either
         // path — the practice sentence included.
-        if (!RequireSubscription(reportLevel: true))
+        if (!RequireSubscription(force: true))
             return;
 
         // Inside the setup's practice box the selection belongs to that box.
@@ -304,10 +306,10 @@ public sealed partial class AppCoordinator
             // CannedProofread is evaluated again here only to tag the telemetry with whether the
             // answer came from a canned sample.
             _telemetry.Capture("proofread_requested",
-                FeatureTelemetry.Proofread(practice.Length, fromCache: TourSamples.CannedProofread(practice) is not null));
+                FeatureTelemetry.Proofread(practice.Length, practice: TourSamples.CannedProofread(practice) is not null));
             // The method returns after the practice path, so a practice selection never falls
             // through to the routes that read other apps.
-            await Proofreader.ProofreadAsync(practice, source: practiceTarget).ConfigureAwait(true);
+            await Proofreader.ProofreadAsync(practice, replaceLocally: practiceTarget).ConfigureAwait(true);
             return;
         }
 
@@ -351,10 +353,10 @@ public sealed partial class AppCoordinator
                 return;
             if (await FeatureGates.WithFeatureAsync(PremiumFeature.Proofread).ConfigureAwait(true) is null)
                 return;
-            _telemetry.Capture("proofread_requested", FeatureTelemetry.Proofread(inOwn.Length));
+            _telemetry.Capture("proofread_requested", FeatureTelemetry.Proofread(inOwn.Length, practice: false));
             // With copyReplacement set, the chosen answer is copied to the clipboard rather than
             // written into our own window.
-            await Proofreader.ProofreadAsync(inOwn, copyReplacement: true).ConfigureAwait(true);
+            await Proofreader.ProofreadAsync(inOwn, copyOnly: true).ConfigureAwait(true);
             return;
         }
 
@@ -417,7 +419,7 @@ public sealed partial class AppCoordinator
             return;
 
         // Telemetry records only the length of the text, never the text itself.
-        _telemetry.Capture("proofread_requested", FeatureTelemetry.Proofread(text.Length));
+        _telemetry.Capture("proofread_requested", FeatureTelemetry.Proofread(text.Length, practice: false));
         // The captured target travels with the text, so a replacement is written back to the
         // selection that was read.
         await Proofreader.ProofreadAsync(text, replaceTarget).ConfigureAwait(true);
@@ -748,7 +750,7 @@ public sealed partial class AppCoordinator
         using var once = ActionGuard.Enter("summary");
         // The guard is checked before the subscription, so a repeated press neither prompts nor
         // reports anything.
-        if (once is null || !RequireSubscription(reportLevel: true))
+        if (once is null || !RequireSubscription(force: true))
             return;
 
         var text = await SelectedTextForAiAsync().ConfigureAwait(true);
@@ -838,5 +840,57 @@ public sealed partial class AppCoordinator
         _summarizer?.Dismiss();
         _summarySettingsObservation?.Dispose();
         ShutDownTranslationCard();
+    }
+
+    // ---------- Dictation: hold the key, speak, and the text is typed at the caret ----------
+
+    /// <summary>How long after launch the dictation speed check may start measuring.</summary>
+    static readonly TimeSpan DictationSpeedCheckDelay = TimeSpan.FromMinutes(2);
+
+    /// <summary>
+    /// Builds the controller the dictation hotkey drives. The cleanup goes to the AI service with
+    /// the session's token; consent, the plan's free tries and the tour's practice box are asked
+    /// through the hooks, and a model the tier wants but lacks is fetched in the background.
+    /// </summary>
+    void WireDictation()
+    {
+        _dictation = new DictationController(
+            new DictationCloudClient(CloudAccessToken, trialCounts: _trialCounts, log: Diagnostics.Log),
+            new DictationController.Hooks
+            {
+                AskAiConsent = () => AiConsentDialog.AskForDictation(_settingsStore),
+                AiConsentGiven = () => AiConsent.IsGiven(_settingsStore.Settings),
+                CleanupConsentAsked = () => _settingsStore.Settings.DictationCleanupConsentAsked,
+                SkipCleanup = () => FeatureGates.SkipsDictationCleanup,
+                OnCleanupRefused = () => FeatureGates.DictationCleanupRefused(),
+                OnCleanupRan = () => _ = FeatureGates.DictationCleanupRanAsync(),
+                OnBalance = OnCloudBalance,
+                // The tour's practice box takes the text itself while it is in front.
+                LocalTarget = () => _tourWindow?.DictationTarget(),
+                WantModel = tier => DictationPrefetch.Start(tier),
+                Flash = (message, lifetime) => _statusHud.ShowTransient(message, lifetime),
+            },
+            _dictationModels, DictationHardware.Current, DictationAppVersion);
+    }
+
+    /// <summary>
+    /// At launch: once the speed check has ruled on this machine (measuring it, a while after
+    /// launch, when no ruling is on file), the model of the tier dictation wants is fetched in the
+    /// background, so a press finds it ready. Hardware the check does not run on keeps the light
+    /// model that ships with the app.
+    /// </summary>
+    async void StartDictationPrefetch()
+    {
+        try
+        {
+            var hardware = DictationHardware.Current;
+            var check = await DictationController.SpeedChecker(_dictationModels, hardware)
+                .EnsureAsync(DictationSpeedCheckDelay).ConfigureAwait(true);
+            DictationPrefetch.Start(DictationController.WantedAtLaunch(hardware, check, DictationAppVersion));
+        }
+        catch (Exception ex)
+        {
+            Diagnostics.Log($"[dictation] the dictation models could not be readied: {ex.Message}");
+        }
     }
 }

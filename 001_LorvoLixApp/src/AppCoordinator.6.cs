@@ -73,6 +73,8 @@ public sealed partial class AppCoordinator
             if (_tourWindow is not { } open) return;
             if (TourEvents.ReadStarted(kind) is { } outcome) open.Post(outcome);
             if (kind == "translate") open.Post(TourEvent.TranslationStarted);
+            // The document step is done once the bundled sample, not just any document, is read.
+            if (kind == "document" && TourSamples.IsSampleDocument(_documentViewer?.Readable.Path)) open.Post(TourEvent.SampleDocumentOpened);
         };
 
         var stateChanged = _readingSession.OnStateChanged;
@@ -292,8 +294,8 @@ public sealed partial class AppCoordinator
                 return;
             }
             _translationCardWindow = ShowTextCard(model,
-                readAloud: () => ReplayCardText(model.Body),
-                close: () => card.Dismiss(speak: false));
+                readAloud: () => card.ReadAloud(),
+                close: () => card.Dismiss(stopRead: false));
         };
         card.CardDismissed += CloseTranslationCardWindow;
 
@@ -301,8 +303,9 @@ public sealed partial class AppCoordinator
         _readingSession.OnTranslationReady = (original, translated) =>
         {
             ready?.Invoke(original, translated);
-            // The card is scheduled after the earlier handler has seen the translation.
-            card.ShowSoon(original, translated);
+            // The card is shown after the earlier handler has seen the translation, unless the
+            // card is turned off.
+            if (_settingsStore.Settings.TranslationCardEnabled) card.Show(original, translated);
         };
         var wordAndSentence = _readingSession.OnWordAndSentence;
         _readingSession.OnWordAndSentence = (word, sentence) =>
@@ -310,7 +313,7 @@ public sealed partial class AppCoordinator
             wordAndSentence?.Invoke(word, sentence);
             // Word and sentence positions are forwarded to the card controller on every highlight
             // step.
-            card.SpeechWindows(word, sentence);
+            card.WordSpoken(word, sentence, _readingTextNow);
         };
         _translationSettingsObservation = _settingsStore.Observe(settings =>
         {
@@ -323,7 +326,7 @@ public sealed partial class AppCoordinator
             {
                 // Disabling the feature closes both any pending card in the controller and the
                 // open window.
-                card.CloseNow();
+                card.Dismiss(stopRead: false);
                 CloseTranslationCardWindow();
             }
         });
@@ -339,7 +342,7 @@ public sealed partial class AppCoordinator
 
     private void ShutDownTranslationCard()
     {
-        _translationCard?.Dismiss(speak: true);
+        _translationCard?.Dismiss(stopRead: true);
         _translationSettingsObservation?.Dispose();
     }
     #endregion
@@ -352,12 +355,12 @@ public sealed partial class AppCoordinator
         // Typography is a function, so the card reads font and highlight colour from live settings
         // whenever it asks.
         var card = new SummaryCardWindow(model,
-            typography: () =>
+            look: () =>
             {
                 var live = _settingsStore.Settings;
                 return (live.ReadingPaneFontName, live.ReadingPaneFontSize, live.HighlightColorHex);
             },
-            toolbarState: CardToolbarState);
+            toolbar: CardToolbarState);
         card.OnToolbarAction = (action, font) => ApplyCardToolbarAction(action, font);
         card.OnReadAloud = readAloud;
         card.OnCopy = text =>
@@ -651,13 +654,13 @@ public sealed partial class AppCoordinator
         // The scheduler reads and writes the last check through the settings store and asks
         // whether a check is in flight and whether a read is running before raising an offer.
         _updateScheduler = new UpdateScheduler(
-            checkAsync: (last, force) => _updates.CheckAsync(last, force),
-            readLastCheck: () => _settingsStore.Settings.LastUpdateCheck,
-            recordAttempt: attemptedAt => _settingsStore.Mutate(s => s.LastUpdateCheck = attemptedAt),
-            automaticChecksEnabled: () => _settingsStore.Settings.AutomaticUpdateChecks,
+            check: (last, force) => _updates.CheckAsync(last, force),
+            lastCheck: () => _settingsStore.Settings.LastUpdateCheck,
+            recordCheck: attemptedAt => _settingsStore.Mutate(s => s.LastUpdateCheck = attemptedAt),
+            enabled: () => _settingsStore.Settings.AutomaticUpdateChecks,
             isReading: () => _readingSession.IsReading,
-            raiseAsync: manifest => OfferAsync(manifest, false),
-            checkInFlight: () => _updateCheckInFlight,
+            offer: manifest => OfferAsync(manifest, false),
+            otherCheckRunning: () => _updateCheckInFlight,
             log: Diagnostics.Log);
         // Background priority keeps checks behind input and rendering.
         _updateTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = UpdateScheduler.TickInterval };

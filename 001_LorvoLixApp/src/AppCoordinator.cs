@@ -96,7 +96,7 @@ public sealed partial class AppCoordinator
     // with every read, including a failed one, so a title never outlives the
     // text it described.
     private string _lastReadingName = "";
-    private string? _openDocumentTitle; // set by a document viewer read, read by RecordHistory when that read finishes
+    private string? _openDocumentTitle; // set by a document viewer read, read by WireHistory when that read begins
     // Transient note about the last-played entry, set on a Ready card
     // tap ("Continues at 16:20" / "Plays from the start" / "File not
     // found — showing Library") and cleared once it renders.

@@ -46,9 +46,9 @@ internal static class GoogleSignInReport
         => callback.Kind >= GoogleCallbackKind.Success && callback.Kind < GoogleCallbackKind.AlreadySignedIn;
 
     /// What stands on top: Setup wins over Settings, Settings over the main window.
-    public static Surface SurfaceToBringForward(bool setupOpen, bool settingsVisible, bool mainVisible)
+    public static Surface SurfaceToBringForward(bool issuerIsSetup, bool settingsVisible, bool mainVisible)
     {
-        if (setupOpen)
+        if (issuerIsSetup)
             return Surface.Setup;
         if (settingsVisible)
             return Surface.Settings;

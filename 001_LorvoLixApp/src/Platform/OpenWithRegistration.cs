@@ -3,7 +3,8 @@
  * out again, as the ShowInOpenWith setting says. Everything is written under the current user's
  * Software\Classes: one ProgID whose open command passes the file to this program, an
  * OpenWithProgids value under each extension, and the Applications entry that names the program.
- * A run under the dotnet host has no program of its own to register, so nothing is written then.
+ * A packaged install declares its file types in its manifest, and a run under the dotnet host
+ * has no program of its own to register, so nothing is written for either.
  * Registry failures are logged and never stop the caller.
  */
 using System.Runtime.InteropServices;
@@ -22,7 +23,7 @@ internal static class OpenWithRegistration
     public static void Apply(bool show)
     {
         var exe = Environment.ProcessPath;
-        if (exe is null || string.Equals(Path.GetFileNameWithoutExtension(exe), "dotnet", StringComparison.OrdinalIgnoreCase))
+        if (PackageIdentity.IsPackaged || exe is null || string.Equals(Path.GetFileNameWithoutExtension(exe), "dotnet", StringComparison.OrdinalIgnoreCase))
             return;
         var application = Classes + @"Applications\" + Path.GetFileName(exe);
         try

@@ -117,17 +117,17 @@ internal sealed class AccountSettingsPane
         _google = new KrButton(Loc.L("Sign in with Google"), KrButtonKind.Secondary, KrButtonSize.Regular);
         _signedOut = new StackPanel();
 
-        _emailLabel = KrType.Text(string.Empty, KrTextStyle.Body, KrColor.OnSurface, semiBold: true);
-        _planLabel = KrType.Text(string.Empty, KrTextStyle.Caption, KrColor.OnSurface, semiBold: true);
-        _balanceLabel = KrType.Text(string.Empty, KrTextStyle.Caption, KrColor.OnSurface, semiBold: true);
-        _balanceCaption = KrType.Text(string.Empty, KrTextStyle.Small, KrColor.OnSurfaceVariant, semiBold: true);
+        _emailLabel = KrType.Text(string.Empty, KrTextStyle.Body, KrColor.OnSurface, bold: true);
+        _planLabel = KrType.Text(string.Empty, KrTextStyle.Caption, KrColor.OnSurface, bold: true);
+        _balanceLabel = KrType.Text(string.Empty, KrTextStyle.Caption, KrColor.OnSurface, bold: true);
+        _balanceCaption = KrType.Text(string.Empty, KrTextStyle.Small, KrColor.OnSurfaceVariant, bold: true);
         _activate = new KrButton(Loc.L("Activate"), KrButtonKind.Primary, KrButtonSize.Regular);
         _signOut = new KrButton(Loc.L("Sign out"), KrButtonKind.Secondary, KrButtonSize.Regular);
         _signedIn = new StackPanel();
 
         _choosePlanFirst = new KrButton(Loc.L("Choose a Plan…"), KrButtonKind.Primary, KrButtonSize.Regular);
         _activateQuiet = new KrButton(Loc.L("Activate"), KrButtonKind.Secondary, KrButtonSize.Regular);
-        _trialOver = KrType.Text(Loc.L("Your free trial has ended"), KrTextStyle.Body, KrColor.OnSurface, semiBold: true);
+        _trialOver = KrType.Text(Loc.L("Your free trial has ended"), KrTextStyle.Body, KrColor.OnSurface, bold: true);
         _needsPlanNote = KrType.Text(Loc.L("To keep reading, choose a plan. When you come back to the app, it checks by itself."), KrTextStyle.Caption, KrColor.OnSurfaceVariant);
 
         _changePlan = new KrButton(Loc.L("Change Plan…"), KrButtonKind.Secondary, KrButtonSize.Regular);
@@ -250,7 +250,7 @@ internal sealed class AccountSettingsPane
     /// </summary>
     private void Attach() {
         _observation ??= _account.State.Observe(_ => Refresh());
-        _onOutcome ??= (ok, message) => {
+        _onOutcome ??= (bool ok, string message) => {
             SetStatus(message, ok ? StatusKind.Success : StatusKind.Failure);
             Refresh();
         };
@@ -490,8 +490,10 @@ internal sealed class AccountSettingsPane
             _account.State.Current.IsTrialActive(DateTimeOffset.UtcNow)
                 ? Loc.L("You will need to sign in again to read. Your free trial stays on your account.")
                 : Loc.L("You will need to sign in again to read. The offline access that lets LorvoLix work for 14 days without an internet connection is removed as well."),
-            new KrDialogChoice(Loc.L("Sign out"), KrButtonKind.Destructive),
-            new KrDialogChoice(Loc.L("Cancel"), KrButtonKind.Secondary) { IsDefault = true, IsCancel = true });
+            [
+                new KrDialogChoice(Loc.L("Sign out"), KrButtonKind.Destructive),
+                new KrDialogChoice(Loc.L("Cancel"), KrButtonKind.Secondary) { IsDefault = true, IsCancel = true },
+            ]);
         // Only the first choice, Sign out, returns true. Cancel, or any other answer including
         // null, keeps the session.
         return choice == 0;

@@ -201,7 +201,7 @@ internal static class HotkeyCapture
 
         if (mods.HasFlag(ModifierKeys.Windows))
         {
-            result |= HotkeyModifiers.Windows;
+            result |= HotkeyModifiers.Win;
         }
 
         return result;

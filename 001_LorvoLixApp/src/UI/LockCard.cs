@@ -212,13 +212,13 @@ public static class LockCard
 	/// </summary>
 	public static string Glyph(PremiumFeature feature) => feature switch
 	{
-		PremiumFeature.MarkMostImportant => "\uE8FD",
-		PremiumFeature.MakeInputEasier => "\uE73E",
-		PremiumFeature.MakeReadingEasier => "\uE720",
-		PremiumFeature.SeeUsageStats => "\uE8A5",
-		PremiumFeature.StayOnLastPage => "\uE8D6",
-		PremiumFeature.ReadAloud => "\uE8B3",
-		PremiumFeature.LayoutDocuments or PremiumFeature.ConvertToEpub => "\uE8D2",
+		PremiumFeature.Summary => "\uE8FD",
+		PremiumFeature.Proofread => "\uE73E",
+		PremiumFeature.DictationCleanup => "\uE720",
+		PremiumFeature.DocumentImport => "\uE8A5",
+		PremiumFeature.SaveToAudio => "\uE8D6",
+		PremiumFeature.CloudOcr => "\uE8B3",
+		PremiumFeature.DyslexiaPane or PremiumFeature.Nikud => "\uE8D2",
 		_ => "\uE767",
 	};
 }

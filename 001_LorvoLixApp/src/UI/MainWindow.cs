@@ -229,7 +229,7 @@ public sealed class MainWindow : Window
         // selection pills below.
         var top = new StackPanel { Orientation = Orientation.Horizontal, Margin = KrLayout.Edges(16, 24, 16, 16) };
         top.Children.Add(new KrBrandMark(32) { Margin = KrLayout.After(8) });
-        var productName = KrType.Text("LorvoLix", KrTextStyle.Subtitle, KrColor.TextPrimary, emphasized: false);
+        var productName = KrType.Text("LorvoLix", KrTextStyle.Subtitle, KrColor.TextPrimary);
         productName.VerticalAlignment = VerticalAlignment.Center;
         // The pane's section title follows the chosen section; this heading names the
         // window once at its own level, which the sidebar's colour and place do not.

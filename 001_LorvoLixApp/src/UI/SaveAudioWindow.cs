@@ -79,7 +79,7 @@ public static class SaveAudioWindow
         body.Children.Add(KrDialog.Heading(L("Save Reading as Audio")));
         body.Children.Add(KrDialog.Message(
             L("Saves the reading as you heard it, in the same voice and at the same speed. It uses no reading credit."),
-            assertive: false));
+            lead: false));
 
         // The click handlers below capture this local: Choose overwrites it, and Save reads it at
         // click time, so the last chosen path wins.
@@ -149,7 +149,7 @@ public static class SaveAudioWindow
         body.Children.Clear();
         body.Children.Add(KrDialog.Heading(L("Save Reading as Audio")));
 
-        var status = KrDialog.Message(L("Saving… {0}%", (object)0), assertive: true);
+        var status = KrDialog.Message(L("Saving… {0}%", (object)0), lead: true);
         var bar = new ProgressBar
         {
             Height = 8,
@@ -251,7 +251,7 @@ public static class SaveAudioWindow
         body.Children.Add(KrDialog.Heading(L("Save Reading as Audio")));
 
         // The line is created as Info and set straight away to the outcome's kind.
-        var line = new KrStatusLine(KrStatusKind.Info, readFurther: true)
+        var line = new KrStatusLine(KrStatusKind.Info, announces: true)
         {
             MaxWidth = 420,
             Margin = Above(8)

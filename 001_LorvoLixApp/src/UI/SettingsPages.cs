@@ -462,8 +462,8 @@ namespace LorvoLix.App.UI
 
             (string, object)[] choices =
             [
-                (Loc.L("While reading"), PlaybackControlsMode.Show),
-                (Loc.L("Always"), PlaybackControlsMode.AlwaysOn),
+                (Loc.L("While reading"), PlaybackControlsMode.WhileReading),
+                (Loc.L("Always"), PlaybackControlsMode.Always),
                 (Loc.L("Off"), PlaybackControlsMode.Off),
             ];
             // The dropdown offers three modes, while the stored PlaybackControls value also
@@ -494,14 +494,14 @@ namespace LorvoLix.App.UI
             // The picker always opens on a size it shows, even when the stored value is not
             // one of the presets.
             var current = AppSettings.SizePresets
-                .MinBy(p => Math.Abs(p.Value - settings.PlaybackControlsScale)).Value;
+                .MinBy(p => Math.Abs(p.Multiplier - settings.PlaybackControlsScale)).Multiplier;
             // Opens on the preset nearest the stored scale. If the presets were 1.0 and 1.25, a
             // stored 1.1 would open on 1.0, at distance 0.1 against 0.15. MinBy keeps the earlier
             // preset on a tie. Picking writes that preset's value and replaces any value between
             // presets.
             player.Add(new KrSettingsRow(Loc.L("Player size"), null,
                 Dropdown(Loc.L("Player size"),
-                    AppSettings.SizePresets.Select(p => (Loc.L(p.Name), (object)p.Value)),
+                    AppSettings.SizePresets.Select(p => (Loc.L(p.Name), (object)p.Multiplier)),
                     current, value => _store.Mutate(
                         s => s.PlaybackControlsScale = (double)value))));
         }
@@ -537,8 +537,8 @@ namespace LorvoLix.App.UI
             // by their localized label.
             var fonts =
                 from font in AppSettings.ReadingPaneFonts
-                where font.Key != "dyslexic" || _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaPane)
-                select (Loc.L(font.Label), (object)font.Key);
+                where font.Id != "dyslexic" || _license.IsEntitled(LorvoLix.Core.Licensing.PremiumFeature.DyslexiaPane)
+                select (Loc.L(font.Name), (object)font.Id);
             // The starting dim state comes from paneOn, the state when the page was built. Later
             // toggles update it through the handler above.
             fontRow = reading.Add(Dimmed(new KrSettingsRow(Loc.L("Pane font"), null,

@@ -44,7 +44,7 @@ public sealed class SummaryCardWindow : Window
     /// <summary>How long after the listener manually scrolls the card leaves the view alone.</summary>
     private static readonly TimeSpan ManualScrollGrace = TimeSpan.FromSeconds(6);
 
-    private readonly TextCardModel _model;
+    private TextCardModel _model;
     private readonly TextBlock _status;
     private readonly Border _well;
     private readonly RichTextBox _text;
@@ -260,6 +260,26 @@ public sealed class SummaryCardWindow : Window
         // The first Refresh lays out whatever text the model already holds, since Changed only
         // reports changes made after this point.
         Refresh();
+    }
+
+    /// <summary>The card this window shows.</summary>
+    public TextCardModel Model => _model;
+
+    /// <summary>
+    /// Shows <paramref name="model"/> in this window in place of the card it held, or lays the
+    /// same card out again under the reader's current look.
+    /// </summary>
+    public void ShowModel(TextCardModel model)
+    {
+        _model.Changed -= Refresh;
+        _model.HighlightChanged -= ApplyHighlight;
+        _model = model;
+        _model.Changed += Refresh;
+        _model.HighlightChanged += ApplyHighlight;
+        Title = model.Title;
+        AutomationProperties.SetName(this, model.Title);
+        _original.Visibility = Visibility.Collapsed;
+        Restyle();
     }
 
     /// <summary>

@@ -96,6 +96,8 @@ public sealed class AppSettings
     public bool AiConsentGiven { get; set; }
     public bool DictationCleanupConsentAsked { get; set; }
     public bool ContinuousReadingEnabled { get; set; } = true;
+    /// <summary>Whether a translated read shows its card with the original and the translation.</summary>
+    public bool TranslationCardEnabled { get; set; } = true;
     public TtsEngineKind ExportVoiceEngine { get; set; } = TtsEngineKind.Edge;
     public bool TelemetryEnabled { get; set; } = true;
     public bool ReadingHistoryEnabled { get; set; } = true;

@@ -63,7 +63,7 @@ public static class SetupNarration
 
     /// <summary>Every line the voice can say at a setup page.</summary>
     public static IReadOnlyList<TourNarration.Line> Lines(AppLanguage? language = null)
-        => Enum.GetValues<SetupStep>()
+        => Enum.GetValues<SetupStep>().Distinct()
             .Select(step => (Step: step, Text: Line(step, language)))
             .Where(item => !string.IsNullOrEmpty(item.Text))
             .Select(item => new TourNarration.Line("setup." + SetupSteps.WireName(item.Step), item.Text!))

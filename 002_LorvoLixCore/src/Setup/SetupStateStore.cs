@@ -53,6 +53,12 @@ public sealed class SetupStateStore
 
     public SetupState State { get; private set; }
 
+    /// <summary>
+    /// Whether the setup opens by itself at launch: it has never been completed here, or a run of
+    /// it stopped part-way and left its step to resume at.
+    /// </summary>
+    public bool ShouldRunAtLaunch => !State.HasCompleted || State.ResumeStep is not null;
+
     public void MarkStarted()
     {
         // Skips the disk write when nothing would change.

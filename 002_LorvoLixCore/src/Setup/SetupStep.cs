@@ -27,4 +27,8 @@ public enum SetupStep
     Player,
     VoiceEngine,
     ShortcutsReminder,
+
+    // The same voice pages under the names the setup window gives them.
+    VoicesInstall = VoicesStandard,
+    VoicesPick = VoicesPremium,
 }

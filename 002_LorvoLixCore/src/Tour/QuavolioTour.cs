@@ -29,6 +29,14 @@ public enum TourEvent
     SummaryShown,
     /// <summary>The bundled sample document was opened.</summary>
     SampleDocumentOpened,
+
+    // The same events under the names the app's screens report them by.
+    TranslationStarted = TranslationShown,
+    SummaryCardShown = SummaryShown,
+    QuestionShown = ProofreadShown,
+    Proofread = ProofreadReplaced,
+    Dictated = DictationTyped,
+    HighlightColorChosen = HighlightChanged,
 }
 
 /// <summary>A permission the tour can ask for mid-step, without leaving it.</summary>

@@ -12,4 +12,9 @@ public enum TourChapter
     Screen,
     Write,
     Documents,
+
+    // The same chapters under the names the tour's welcome page gives them.
+    Reading = Listen,
+    Practice = Screen,
+    Proofreading = Write,
 }

@@ -25,4 +25,16 @@ public enum TourStep
     // Save-to-audio.
     Audiobook,
     Finish,
+
+    // The same screens under the names the tour window gives them.
+    Reading = ReadSelection,
+    ReadHere = PauseResume,
+    Read = PauseResume,
+    Highlighting = Highlight,
+    Translating = Translate,
+    Dictation = Dictate,
+    ReadOpenDocument = Document,
+    /// <summary>The show-only screen whose primary button always goes on.</summary>
+    SkipLink = Audiobook,
+    Saved = Finish,
 }

@@ -142,11 +142,19 @@ public static class TourSteps
     /// <summary>A stored name is the member's own name with a lower-case first letter, so an unknown one (an older install, a newer one) resumes nowhere.</summary>
     public static string WireName(this TourStep step)
     {
-        var name = step.ToString();
+        // The first name declared for the step: ToString may give another name the tour window
+        // calls the step by (Highlighting for Highlight), and that one is never stored.
+        var name = DeclaredNames.TryGetValue(step, out var declared) ? declared : step.ToString();
         // For example, PauseResume becomes pauseResume. Enum member names are never empty, so
         // name[0] always exists.
         return char.ToLowerInvariant(name[0]) + name[1..];
     }
+
+    /// <summary>Each step's first declared name; fields come back in the order they are declared.</summary>
+    private static readonly Dictionary<TourStep, string> DeclaredNames = typeof(TourStep)
+        .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        .GroupBy(field => (TourStep)field.GetValue(null)!)
+        .ToDictionary(group => group.Key, group => group.First().Name);
 
     public static TourStep? Named(string? wireName)
     {
@@ -186,7 +194,8 @@ public static class TourChapters
         };
     }
 
-    public static IReadOnlyList<TourChapter> All { get; } = Enum.GetValues<TourChapter>();
+    /// <summary>Each chapter once; the other names a chapter goes by are not chapters of their own.</summary>
+    public static IReadOnlyList<TourChapter> All { get; } = Enum.GetValues<TourChapter>().Distinct().ToArray();
 }
 
 /// <summary>What the learner just did, in the words the app already uses, so the screens report it and the tour reads it.</summary>

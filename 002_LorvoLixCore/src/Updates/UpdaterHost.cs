@@ -28,4 +28,7 @@ public enum FolderSwapOutcome
     TargetLocked,
     RolledBack,
     Broken,
+    /// <summary>The same state as <see cref="Broken"/>: the copy failed and the parked build could
+    /// not be moved back.</summary>
+    RestoreFailed = Broken,
 }

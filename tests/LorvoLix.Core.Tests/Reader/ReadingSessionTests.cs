@@ -2,10 +2,12 @@
  * Reading aloud through the session the app builds: a captured region is recognized by Tesseract,
  * spoken, and followed on screen word by word until the speech ends; a stop takes everything down
  * and outdates the stopped speech; a blank capture ends in the no-text message; a document is read
- * section by section; and each failure is described to the user by its kind. The screen, the
- * overlay and the audio warm-up are the platform's and are stood in for here, as is the speech
- * engine, a script the test drives word by word.
+ * section by section; and each failure is described to the user by its kind. The session speaks
+ * through the engines and the router as the app joins them, reading with a paid voice from the
+ * cloud proxy on loopback. The screen, the overlay, the sound device and the audio warm-up are the
+ * platform's and are stood in for here.
  */
+using System.Text.Json;
 using LorvoLix.Core.Abstractions;
 using LorvoLix.Core.Documents;
 using LorvoLix.Core.Localization;
@@ -14,40 +16,74 @@ using LorvoLix.Core.Reader;
 using LorvoLix.Core.Settings;
 using LorvoLix.Core.Telemetry;
 using LorvoLix.Core.Tests.Ocr;
+using LorvoLix.Core.Tests.Tts;
+using LorvoLix.Core.Tts;
+using LorvoLix.Core.Tts.Cloud;
 
 namespace LorvoLix.Core.Tests.Reader;
 
 [Collection("Tesseract")]
-public sealed class ReadingSessionTests
+public sealed class ReadingSessionTests : IDisposable
 {
     static readonly TimeSpan Patience = TimeSpan.FromMinutes(3);
 
     readonly Screen _screen = new();
     readonly Overlay _overlay = new();
     readonly Warmup _warmup = new();
-    readonly ScriptedEngine _engine = new();
     readonly List<OcrMeasurement> _measured = [];
     readonly UiQueue _ui = new();
+    readonly ProxyStandIn _proxy;
+    /// <summary>While set, the proxy holds back the end of each text's audio until released.</summary>
+    TaskCompletionSource? _held;
+    RoutingTtsEngine _router = null!;
     RecognizedText? _recognized;
 
-    /// <summary>The session as the app joins it: a measured Tesseract recognizer and live settings,
-    /// built on a "UI thread" whose posts wait in a queue until the test runs them.</summary>
+    public ReadingSessionTests() => _proxy = new ProxyStandIn(async (context, _) =>
+    {
+        if (context.Request.Url!.AbsolutePath != "/tts") { ProxyStandIn.Status(context, 404); return; }
+        context.Response.SendChunked = true;
+        await context.Response.OutputStream.WriteAsync(Mp3.Silence(1.5));
+        await context.Response.OutputStream.FlushAsync();
+        if (_held is { } held) await held.Task;
+        await context.Response.OutputStream.WriteAsync(Mp3.Silence(0.5));
+    });
+
+    public void Dispose()
+    {
+        _held?.TrySetResult();
+        _proxy.Dispose();
+    }
+
+    /// <summary>The session as the app joins it: a measured Tesseract recognizer, live settings that
+    /// choose the medium cloud voice, and the app's engines behind the router, built on a "UI thread"
+    /// whose posts wait in a queue until the test runs them.</summary>
     async Task<ReadingSession> Session()
     {
         var tesseract = await TextRecognitionTests.Tesseract();
         var recognizer = new MeasuredTextRecognizer(new Keeping(tesseract, text => _recognized = text), m => { lock (_measured) _measured.Add(m); });
-        var settings = new AppSettings();
+        AppSettings settings = null!;
+        // The online voice is not chosen here; it is given the proxy's address so it reaches nothing else.
+        (_router, _) = RoutingTtsEngineTests.Router(TtsEngineKind.CloudMedium,
+            new ProxyTtsClient(_ => Task.FromResult("t"), _proxy.Address), _proxy.Address, s => settings = s);
         var previous = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(_ui);
         try
         {
-            return new ReadingSession(_screen, recognizer, new NoTranslator(), _engine, _overlay,
+            return new ReadingSession(_screen, recognizer, new NoTranslator(), _router, _overlay,
                 new NoVoices(), _warmup, () => settings);
         }
         finally
         {
             SynchronizationContext.SetSynchronizationContext(previous);
         }
+    }
+
+    /// <summary>The texts the proxy was asked to read, in the order asked.</summary>
+    string[] Said()
+    {
+        lock (_proxy.Requests)
+            return _proxy.Requests.Where(r => r.Path == "/tts")
+                .Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("text").GetString()!).ToArray();
     }
 
     [Fact]
@@ -60,25 +96,17 @@ public sealed class ReadingSessionTests
         session.OnReadingText = text => shown ??= text;
         session.OnReadFinished = () => finished++;
 
-        session.ReadRegion(new RectD(100, 50, 300, 100), displayId: 1);
-        var runs = await _ui.Until(_engine.Spoken.Task);
+        _ui.Do(() => session.ReadRegion(new RectD(100, 50, 300, 100), displayId: 1));
 
+        Assert.True(await _ui.Until(() => finished > 0));
         Assert.Equal(TextRecognitionTests.TwoLinesText, shown);
-        Assert.Equal(TextRecognitionTests.TwoLinesText, string.Concat(runs.Select(r => r.Text)));
+        Assert.Equal(["שלום עולם", "Hello world"], Said());
         Assert.Equal([1], _overlay.Presented);
         Assert.Equal(OcrMeasurement.Result.Ok, Assert.Single(_measured).Outcome);
-
-        // The engine reaches "Hello": the overlay draws it where it was recognized.
-        _engine.Say(new TextRange(10, 5));
-        _ui.Run();
-        var hello = _recognized!.Words[2].Bounds;
-        var (word, sentence) = Assert.Single(_overlay.Moves);
-        Assert.Equal((hello.X, hello.Width), (word.X, word.Width));
-        Assert.InRange(word.MidY, hello.Y, hello.Bottom);
-        Assert.NotEmpty(sentence);
-
-        _engine.Finish();
-        _ui.Run();
+        // Every word the voice reached was drawn where it was recognized, in reading order.
+        Assert.Equal(_recognized!.Words.Select(w => (w.Bounds.X, w.Bounds.Width)),
+            _overlay.Moves.Select(m => (m.Word.X, m.Word.Width)).Distinct());
+        Assert.All(_overlay.Moves, m => Assert.NotEmpty(m.Sentence));
         Assert.Equal(1, finished);
         Assert.False(session.IsReading);
         Assert.True(_overlay.Dismissed > 0);
@@ -90,26 +118,26 @@ public sealed class ReadingSessionTests
     {
         var session = await Session();
         _screen.Next = TextRecognitionTests.Capture(TextRecognitionTests.TwoLines());
+        _held = new(TaskCreationOptions.RunContinuationsAsynchronously);
         var (stopped, finished) = (0, 0);
         session.OnReadStopped = () => stopped++;
         session.OnReadFinished = () => finished++;
-        session.ReadFullScreen(displayId: 1);
-        await _ui.Until(_engine.Spoken.Task);
+        _ui.Do(() => session.ReadFullScreen(displayId: 1));
+        Assert.True(await _ui.Until(() => _overlay.Moves.Count > 0));
+        Assert.True(_router.IsSpeaking);
         Assert.True(_warmup.Running);
-        // The engine reports a word and its end, and the stop comes before the UI thread gets to them.
-        _engine.Say(new TextRange(0, 4));
-        _engine.Finish();
 
-        session.Stop();
-        _ui.Run();
+        var moves = 0;
+        _ui.Do(() => { session.Stop(); moves = _overlay.Moves.Count; });
+        // The rest of the audio arrives after the stop: nothing of it is followed or ends the read.
+        _held.TrySetResult();
+        Assert.False(await _ui.Until(() => finished > 0 || _overlay.Moves.Count > moves, TimeSpan.FromSeconds(1)));
 
         Assert.Equal(1, stopped);
         Assert.False(session.IsReading);
-        Assert.False(_engine.IsSpeaking);
+        Assert.False(_router.IsSpeaking);
         Assert.False(_warmup.Running);
         Assert.True(_overlay.Dismissed > 0);
-        // What the stopped speech reported is dropped.
-        Assert.Empty(_overlay.Moves);
         Assert.Equal(0, finished);
     }
 
@@ -118,17 +146,16 @@ public sealed class ReadingSessionTests
     {
         var session = await Session();
         _screen.Next = TextRecognitionTests.Capture(TextRecognitionTests.Blank());
-        var failed = new TaskCompletionSource<(ReadEndReason, string)>();
+        (ReadEndReason, string)? failed = null;
         ReadEndReason? reason = null;
         session.OnReadFailed = r => reason = r;
-        session.OnError = message => failed.TrySetResult((reason!.Value, message));
+        session.OnError = message => failed = (reason!.Value, message);
 
-        session.ReadFullScreen(displayId: 1);
+        _ui.Do(() => session.ReadFullScreen(displayId: 1));
 
-        var (why, message) = await _ui.Until(failed.Task);
-        Assert.Equal(ReadEndReason.NoText, why);
-        Assert.Equal(Loc.L("No readable text was found."), message);
-        Assert.False(_engine.Spoken.Task.IsCompleted);
+        Assert.True(await _ui.Until(() => failed is not null));
+        Assert.Equal((ReadEndReason.NoText, Loc.L("No readable text was found.")), failed);
+        Assert.Empty(Said());
         Assert.False(session.IsReading);
         Assert.Equal(OcrMeasurement.Result.Empty, Assert.Single(_measured).Outcome);
     }
@@ -140,20 +167,16 @@ public sealed class ReadingSessionTests
         var book = new ImportedDocument("Book", ["One.", "Two.", "Three."]);
         var sections = new List<(int, int)>();
         var saved = new List<(int, int)>();
-        var finished = 0;
+        var (read, finished) = (0, 0);
         session.OnDocumentSection = (current, total) => sections.Add((current, total));
         session.OnDocumentProgress = (section, offset) => saved.Add((section, offset));
         session.OnDocumentFinished = () => finished++;
+        session.OnReadFinished = () => read++;
 
-        session.ReadDocument(book, continuous: true);
-        for (var i = 0; i < 3; i++)
-        {
-            _ui.Run();
-            Assert.Equal(book.Sections[i], _engine.Text);
-            _engine.Finish();
-        }
-        _ui.Run();
+        _ui.Do(() => session.ReadDocument(book, continuous: true));
+        Assert.True(await _ui.Until(() => read == 1));
 
+        Assert.Equal(book.Sections, Said());
         Assert.Equal([(1, 3), (2, 3), (3, 3)], sections);
         Assert.Equal([(1, 0), (2, 0)], saved);
         Assert.Equal(1, finished);
@@ -161,11 +184,9 @@ public sealed class ReadingSessionTests
 
         // One section only: its end saves the start of the next as the place to come back to.
         saved.Clear();
-        session.ReadDocument(book, continuous: false, startIndex: 1);
-        _ui.Run();
-        Assert.Equal("Two.", _engine.Text);
-        _engine.Finish();
-        _ui.Run();
+        _ui.Do(() => session.ReadDocument(book, continuous: false, startIndex: 1));
+        Assert.True(await _ui.Until(() => read == 2));
+        Assert.Equal("Two.", Said()[^1]);
         Assert.Equal([(2, 0)], saved);
         Assert.Equal(1, finished);
         Assert.False(session.IsReading);
@@ -186,7 +207,8 @@ public sealed class ReadingSessionTests
     public void EachFailureIsDescribedByItsKind(Exception error, string message) =>
         Assert.Equal(Loc.L(message), ReadingSession.Describe(error));
 
-    /// <summary>The UI thread's queue: what the session posts waits here until the test runs it.</summary>
+    /// <summary>The UI thread's queue: what the session or the engine posts waits here until the test
+    /// runs it, and runs with this queue as the thread's context, as on the app's window thread.</summary>
     sealed class UiQueue : SynchronizationContext
     {
         readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
@@ -195,56 +217,37 @@ public sealed class ReadingSessionTests
 
         public void Run()
         {
-            while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
+            var previous = Current;
+            SetSynchronizationContext(this);
+            try
+            {
+                while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
+            }
+            finally
+            {
+                SetSynchronizationContext(previous);
+            }
         }
 
-        /// <summary>Runs what is posted until the task completes.</summary>
-        public async Task<T> Until<T>(Task<T> task)
+        /// <summary>Does what the user does, on the UI thread after what is already posted there.</summary>
+        public void Do(Action action)
         {
-            var deadline = DateTime.UtcNow + Patience;
-            while (!task.IsCompleted && DateTime.UtcNow < deadline)
+            Post(_ => action(), null);
+            Run();
+        }
+
+        /// <summary>Runs what is posted until the condition holds, or the time is up; says whether it held.</summary>
+        public async Task<bool> Until(Func<bool> done, TimeSpan? patience = null)
+        {
+            var deadline = DateTime.UtcNow + (patience ?? Patience);
+            while (!done() && DateTime.UtcNow < deadline)
             {
                 Run();
                 await Task.Delay(20);
             }
             Run();
-            return await task.WaitAsync(TimeSpan.Zero);
+            return done();
         }
-    }
-
-    /// <summary>A speech engine the test drives: it records what it is asked to say and reports
-    /// words and the end when told to.</summary>
-    sealed class ScriptedEngine : ITtsEngine
-    {
-        public TaskCompletionSource<IReadOnlyList<SpeechRun>> Spoken { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public string Text { get; private set; } = "";
-        public Action<TextRange, double>? OnWordBoundary { get; set; }
-        public Action? OnFinish { get; set; }
-        public Action<string>? OnError { get; set; }
-        public Action? OnSpeechStarted { get; set; }
-        public bool IsSpeaking { get; private set; }
-        public bool IsPaused => false;
-
-        public void Speak(IReadOnlyList<SpeechRun> runs, float rate)
-        {
-            IsSpeaking = true;
-            Text = string.Concat(runs.Select(r => r.Text));
-            OnSpeechStarted?.Invoke();
-            Spoken.TrySetResult(runs);
-        }
-
-        public void Say(TextRange word) => OnWordBoundary?.Invoke(word, 0);
-
-        public void Finish()
-        {
-            IsSpeaking = false;
-            OnFinish?.Invoke();
-        }
-
-        public void Pause() { }
-        public void Resume() { }
-        public void Stop() => IsSpeaking = false;
-        public bool Seek(int globalOffset) => false;
     }
 
     sealed class Screen : IScreenCapturer

@@ -19,7 +19,7 @@ public sealed class RoutingTtsEngineTests
     const string Text = "A short text to read aloud.";
 
     /// <summary>The system voice: speaks every run at once, word by word.</summary>
-    sealed class SystemVoice : ITtsEngine
+    internal sealed class SystemVoice : ITtsEngine
     {
         public readonly List<IReadOnlyList<SpeechRun>> Reads = [];
         public Action<TextRange, double>? OnWordBoundary { get; set; }
@@ -45,7 +45,8 @@ public sealed class RoutingTtsEngineTests
         public bool Seek(int globalOffset) => false;
     }
 
-    static (RoutingTtsEngine Router, SystemVoice System) Router(
+    /// <summary>The engines and the router as AppCoordinator joins them; the reading session speaks through it too.</summary>
+    internal static (RoutingTtsEngine Router, SystemVoice System) Router(
         TtsEngineKind chosen, ProxyTtsClient client, Uri edge, Action<AppSettings>? adjust = null)
     {
         var settings = new AppSettings { TtsEngine = chosen };
@@ -57,7 +58,7 @@ public sealed class RoutingTtsEngineTests
             TtsProviders.CloudMedium(new ProxyTtsEngine(client, () => ProxyTtsTier.Medium, rate => new FastOutput(rate)), () => true),
             TtsProviders.CloudBest(new ProxyTtsEngine(client, () => ProxyTtsTier.Best, rate => new FastOutput(rate)), () => true),
         ]);
-        var router = new RoutingTtsEngine(registry, () => settings, new NoSecrets(),
+        var router = new RoutingTtsEngine(registry, () => settings, new MemorySecrets(),
             new GrantedLicense(PremiumFeature.PremiumVoices), new AlwaysOnlineConnectivity(), recordsSpokenAudio: true);
         return (router, system);
     }

@@ -1,8 +1,8 @@
 /*
  * What the speech tests share: MP3 made in the test (silent MPEG-2 layer III frames of a known
  * length), a sound device that plays whatever it is given twenty times faster than real time, the
- * settings, secrets and licence a read is routed with, and the two services on loopback: the
- * cloud proxy (HTTP) and the online voice (a websocket spoken the way the service speaks it).
+ * licence a read is routed with, and the two services on loopback: the cloud proxy (HTTP, on the
+ * tests' loopback server) and the online voice (a websocket spoken the way the service speaks it).
  */
 using System.Net;
 using System.Net.Sockets;
@@ -122,12 +122,6 @@ sealed class Heard
     public string[] Texts(string source) { lock (Words) return Words.Select(w => source.Substring(w.Location, w.Length)).ToArray(); }
 }
 
-sealed class NoSecrets : ISecretStore
-{
-    public string? Get(string account) => null;
-    public void Set(string? value, string account) { }
-}
-
 /// <summary>A licence that grants what it is told to.</summary>
 sealed class GrantedLicense(params PremiumFeature[] granted) : ILicense
 {
@@ -153,39 +147,16 @@ static class Runs
 /// <summary>The cloud proxy on loopback: every request is recorded and answered by the test.</summary>
 sealed class ProxyStandIn : IDisposable
 {
-    readonly HttpListener _listener = new();
-    readonly Func<HttpListenerContext, string, Task> _answer;
+    readonly LoopbackServer _server;
     public readonly List<(string Path, string Body, string? Authorization)> Requests = [];
-    public Uri Address { get; }
+    public Uri Address => _server.BaseUrl;
 
-    public ProxyStandIn(Func<HttpListenerContext, string, Task> answer)
+    public ProxyStandIn(Func<HttpListenerContext, string, Task> answer) => _server = new LoopbackServer(async context =>
     {
-        _answer = answer;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Address = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(Address.ToString());
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); } catch { return; }
-            _ = Task.Run(async () =>
-            {
-                using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                string body = await reader.ReadToEndAsync();
-                lock (Requests) Requests.Add((context.Request.Url!.AbsolutePath, body, context.Request.Headers["Authorization"]));
-                try { await _answer(context, body); context.Response.Close(); } catch { }
-            });
-        }
-    }
+        string body = await StandIn.BodyOf(context);
+        lock (Requests) Requests.Add((context.Request.Url!.AbsolutePath, body, context.Request.Headers["Authorization"]));
+        await answer(context, body);
+    });
 
     /// <summary>Answers 200 with the audio, and the balance header when given.</summary>
     public static async Task Audio(HttpListenerContext context, byte[] mp3, string? balance = null)
@@ -198,7 +169,7 @@ sealed class ProxyStandIn : IDisposable
 
     public static void Status(HttpListenerContext context, int status) => context.Response.StatusCode = status;
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _server.Dispose();
 }
 
 /// <summary>

@@ -1,6 +1,7 @@
 /*
  * A small HTTP server on 127.0.0.1 for the tests that need the network: each request goes to the
- * handler the test gives, which writes the answer itself (or cuts it off).
+ * handler the test gives, which writes the answer itself (or cuts it off); requests are answered side
+ * by side, as a real server answers them.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -34,8 +35,11 @@ sealed class LoopbackServer : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
-            try { await _handle(context); context.Response.Close(); }
-            catch { try { context.Response.Abort(); } catch { } }
+            _ = Task.Run(async () =>
+            {
+                try { await _handle(context); context.Response.Close(); }
+                catch { try { context.Response.Abort(); } catch { } }
+            });
         }
     }
 

@@ -51,9 +51,10 @@ public static class KrType
     /// <summary>
     /// A text block in one ramp role. The brush is the semantic ink, so the block follows the
     /// active theme without the caller holding a brush per theme. <paramref name="tabular"/> sets
-    /// its digits in fixed widths whatever the role, for a figure that changes in place.
+    /// its digits in fixed widths whatever the role, for a figure that changes in place, and
+    /// <paramref name="bold"/> sets it semibold whatever the role's own weight.
     /// </summary>
-    public static TextBlock Text(string text, KrTextStyle style = KrTextStyle.Body, KrColor ink = KrColor.TextPrimary, bool wrap = true, bool tabular = false)
+    public static TextBlock Text(string text, KrTextStyle style = KrTextStyle.Body, KrColor ink = KrColor.TextPrimary, bool wrap = true, bool tabular = false, bool bold = false)
     {
         // NoWrap when wrap is false, as the title strip uses for its one-line trimmed title.
         var block = new TextBlock
@@ -62,6 +63,7 @@ public static class KrType
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
         Apply(block, style, ink);
+        if (bold) block.FontWeight = FontWeights.SemiBold;
         return tabular ? Tabular(block) : block;
     }
 

@@ -31,7 +31,7 @@ public static class LongProofreadConfirmation
     }
 
     public static Window Build(ProofreadCost cost, Action onProofread)
-        => KrDialog.Build(Loc.L("Proofreading"), cost.Title, cost.Message, choices:
+        => KrDialog.Build(Loc.L("Proofreading"), cost.Title, cost.Message, null, choices:
         [
             new KrDialogChoice(Loc.L("Proofread"), KrButtonKind.Secondary) { Chosen = onProofread },
             new KrDialogChoice(Loc.L("Cancel"), KrButtonKind.Primary) { IsDefault = true, IsCancel = true },

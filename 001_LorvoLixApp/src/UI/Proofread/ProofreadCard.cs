@@ -54,7 +54,7 @@ public sealed class ProofreadCard : ContentControl
         _canReplace = canReplace;
         AutomationProperties.SetName(this, Loc.L("Proofreading"));
         var stack = new StackPanel { Width = TextWidth };
-        var title = KType.Text(Loc.L("Proofreading"), KrTextStyle.Headline, KrColor.Accent, emphasized: true);
+        var title = KType.Text(Loc.L("Proofreading"), KrTextStyle.Headline, KrColor.Accent, bold: true);
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
         stack.Children.Add(title);
 
@@ -73,7 +73,7 @@ public sealed class ProofreadCard : ContentControl
                 Child = KType.Text(warning, KrTextStyle.Callout, KrColor.Accent, true),
             }, 16));
 
-        _text = KType.Text(string.Empty, KrTextStyle.Body, KrColor.Accent, emphasized: true);
+        _text = KType.Text(string.Empty, KrTextStyle.Body, KrColor.Accent, bold: true);
         // The line height is the body size plus 8; for example, a body size of 15 gives 23.
         _text.LineHeight = KType.Size(KrTextStyle.Body) + 8;
         // The direction comes from the original text's base direction, so a right-to-left passage

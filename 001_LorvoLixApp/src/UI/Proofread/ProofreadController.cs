@@ -35,12 +35,12 @@ internal sealed class ProofreadController
     /// Invoked once per run to get the word predicate handed to the walk, so a dictionary change
     /// applies from the next run on.
     /// </summary>
-    private readonly Func<Func<string, bool>> _dictionary;
+    private readonly Func<Func<string, bool>?> _dictionary;
     private readonly Func<SelectionReplacer.Target, string, Task<SelectionReplacer.Outcome>> _replace;
     private readonly Action<string> _speak;
     private readonly Action<string> _copy;
     private readonly Action<string> _flash;
-    private readonly Action<string> _status;
+    private readonly Action<string?> _status;
     private readonly Action<decimal> _onBalance;
     /// <summary>
     /// Returns true to send a long text; when it is null a long text is sent without asking.
@@ -70,9 +70,9 @@ internal sealed class ProofreadController
 
     public ProofreadController(
         Func<string, Guid, CancellationToken, Task<ProofreadClient.Result>> proofread,
-        Func<Func<string, bool>> dictionary,
+        Func<Func<string, bool>?> dictionary,
         Func<SelectionReplacer.Target, string, Task<SelectionReplacer.Outcome>> replace,
-        Action<string> speak, Action<string> copy, Action<string> flash, Action<string> status,
+        Action<string> speak, Action<string> copy, Action<string> flash, Action<string?> status,
         /// <summary>Called with the credit left whenever a server reply reports one. Without it the
         /// banner notices a drained balance only when the player next opens Settings.</summary>
         Action<decimal> onBalance,
@@ -115,7 +115,7 @@ internal sealed class ProofreadController
     /// copyOnly builds the review card with Replace turned off; replaceLocally, when given, is
     /// tried instead of the selection replacer.
     /// </summary>
-    public async Task ProofreadAsync(string selection, SelectionReplacer.Target target, Func<string, bool>? replaceLocally = null,
+    public async Task ProofreadAsync(string selection, SelectionReplacer.Target? target = null, Func<string, bool>? replaceLocally = null,
         bool copyOnly = false)
     {
         if (string.IsNullOrWhiteSpace(selection))

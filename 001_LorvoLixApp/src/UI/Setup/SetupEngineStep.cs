@@ -39,11 +39,11 @@ internal sealed class SetupEngineStep : SetupStepView
         {
             var card = new KrVoiceRow(
                 Title(kind),
-                groupName: Group,
-                detail: Detail(kind),
+                group: Group,
+                descriptor: Detail(kind),
                 badges: Badges(kind),
                 isSelected: false,
-                showsRadio: false)
+                hasPreview: false)
             {
                 Margin = KrLayout.Below(12)
             };

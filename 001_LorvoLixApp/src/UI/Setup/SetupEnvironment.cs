@@ -3,9 +3,9 @@
  * one record, with optional init-only overrides for the free voice engine, the voice installer,
  * tour state and the narrator. Context builds a new SetupContext on every read, so each decision
  * sees current sign-in, plan, settings and installer state rather than a snapshot. In it, a null
- * Account counts as not signed in, and VoiceNeedsSignIn is true whenever an account exists or the
- * engine is not Edge. VoiceNeedsInstall is true only when an installer is supplied, is not
- * installed, and can run here.
+ * Account counts as not signed in, the cloud voices are offered only with an account, and
+ * ChoosesEngine is true whenever an account exists or the engine is not Edge. InstallsVoiceEngine
+ * is true only when an installer is supplied, is not installed, and can run here.
  */
 using LorvoLix.App.Platform;
 using LorvoLix.App.UI.Tour;
@@ -73,14 +73,14 @@ public sealed record SetupEnvironment(
         ?? new EdgeTtsEngine(settings, NAudioSpeechOutput.Open, log: Diagnostics.Log);
 
     /// <summary>
-    /// The context handed to <see cref="SetupSteps.StepsRequired"/>, rebuilt wherever a decision
+    /// The context handed to <see cref="SetupFlow"/>, rebuilt wherever a decision
     /// reads it so it never goes stale.
     /// </summary>
     public SetupContext Context => new(
-        SignedIn: Account?.State.IsSignedIn == true,
-        HasSubscription: new SubscriptionGate(License, SubscriptionRequired).IsAllowed,
-        HasCompleted: State.State.HasCompleted,
-        HasAccount: Account is not null,
-        VoiceNeedsSignIn: Account is not null || Settings.Settings.TtsEngine != TtsEngineKind.Edge,
-        VoiceNeedsInstall: VoiceEngine is { IsInstalled: false, CannotRunHere: false });
+        IsSignedIn: Account?.State.IsSignedIn == true,
+        IsSubscribed: new SubscriptionGate(License, SubscriptionRequired).IsAllowed,
+        HasSetUpBefore: State.State.HasCompleted,
+        OffersCloudVoices: Account is not null,
+        ChoosesEngine: Account is not null || Settings.Settings.TtsEngine != TtsEngineKind.Edge,
+        InstallsVoiceEngine: VoiceEngine is { IsInstalled: false, CannotRunHere: false });
 }

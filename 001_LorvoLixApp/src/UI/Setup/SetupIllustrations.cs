@@ -55,7 +55,7 @@ internal static class SetupIllustrations
         KrLayout.Elevate(card, KrElevation.Overlay);
 
         var caption = KrType.Text(Loc.L("Hear any text on your screen, in Hebrew and English."),
-            KrTextStyle.Headline, KrColor.TextPrimary, wraps: true);
+            KrTextStyle.Headline, KrColor.TextPrimary, wrap: true);
         caption.Margin = KrLayout.Below(KrSpace.Xl);
         // The caption sits above the card, and the outer KrCard stretches vertically to fill the
         // space it is given.
@@ -153,7 +153,7 @@ internal static class SetupIllustrations
     public static UIElement Benefits()
     {
         var panel = new StackPanel();
-        var title = KrType.Text(Loc.L("Your subscription unlocks"), KrTextStyle.Headline, KrColor.TextPrimary, wraps: true);
+        var title = KrType.Text(Loc.L("Your subscription unlocks"), KrTextStyle.Headline, KrColor.TextPrimary, wrap: true);
         title.Margin = KrLayout.Below(KrSpace.Lg);
         // Marks the title as a level-2 heading so screen readers can navigate to it.
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
@@ -171,7 +171,7 @@ internal static class SetupIllustrations
         }
 
         var note = KrType.Text(Loc.L("Documents and saving a reading as audio come with the higher plans."),
-            KrTextStyle.Footnote, KrColor.TextTertiary, wraps: true);
+            KrTextStyle.Footnote, KrColor.TextTertiary, wrap: true);
         note.Margin = KrLayout.Above(KrSpace.Sm);
         panel.Children.Add(note);
 
@@ -195,7 +195,7 @@ internal static class SetupIllustrations
             Margin = KrLayout.Edges(0, 2, KrSpace.Sm, 0),
             Child = new KrGlyph("\uE73E", 11, hc ? System.Windows.SystemColors.HighlightTextBrush : KrColors.Brush(KrColor.StatusSuccessForeground))
         };
-        var label = KrType.Text(text, KrTextStyle.Callout, KrColor.TextPrimary, wraps: true);
+        var label = KrType.Text(text, KrTextStyle.Callout, KrColor.TextPrimary, wrap: true);
         label.FontWeight = System.Windows.FontWeights.Medium;
         var row = new DockPanel { Margin = KrLayout.Below(KrSpace.Md) };
         DockPanel.SetDock(badge, Dock.Left);

@@ -89,8 +89,8 @@ internal sealed class SetupPlayerStep : SetupStepView
         // Only the presets are choosable, so a stored value that is not one of
         // them selects the nearest.
         var nearest = AppSettings.SizePresets
-            .OrderBy(p => Math.Abs(p.Scale - stored))
-            .First().Scale;
+            .OrderBy(p => Math.Abs(p.Multiplier - stored))
+            .First().Multiplier;
         // With presets at 0.8, 1.0 and 1.25 and a stored 1.1, the distances are 0.3, 0.1 and 0.15,
         // so the 1.0 chip is checked.
         foreach (var (scale, chip) in _chips)
@@ -147,7 +147,7 @@ internal sealed class SetupPlayerStep : SetupStepView
     {
         // The picture is measured with unlimited room, so it reports its natural height. With,
         // say, 56.4 for the picture and a 17-unit scroll bar, the frame gets ceil(73.4) = 74.
-        var largest = AppSettings.SizePresets.Max(p => p.Scale);
+        var largest = AppSettings.SizePresets.Max(p => p.Multiplier);
         var preview = PlayerPicture(largest);
         preview.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         return Math.Ceiling(preview.DesiredSize.Height + SystemParameters.HorizontalScrollBarHeight);

@@ -89,12 +89,12 @@ internal sealed class SetupReadingStep : SetupStepView
     {
         var panel = new KrGroupPanel();
         AutomationProperties.SetName(panel, title);
-        var heading = KrType.Text(title, KrTextStyle.CaptionStrong, KrColor.TextPrimary, noWrap: true);
+        var heading = KrType.Text(title, KrTextStyle.CaptionStrong, KrColor.TextPrimary, wrap: false);
         // The heading level lets screen-reader users move between the two cards by heading, while
         // the panel's own name carries the same title for the group as a whole.
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
         panel.Children.Add(heading);
-        var note = KrType.Text(detail, KrTextStyle.CaptionSmall, KrColor.TextSecondary, noWrap: true);
+        var note = KrType.Text(detail, KrTextStyle.CaptionSmall, KrColor.TextSecondary, wrap: false);
         note.Margin = KrLayout.Edges(0, 2, 0, 12);
         panel.Children.Add(note);
         foreach (var element in content)
@@ -128,7 +128,7 @@ internal sealed class SetupReadingStep : SetupStepView
     private UIElement SizeChips()
     {
         var heading = KrType.Text(Loc.L("Text size"),
-            KrTextStyle.BodyStrong, KrColor.TextTertiary, noWrap: true);
+            KrTextStyle.BodyStrong, KrColor.TextTertiary, wrap: false);
         heading.Margin = KrLayout.Below(4);
         _sizeBlock.Children.Add(heading);
 

@@ -64,7 +64,7 @@ internal sealed class SetupSignInStep : SetupStepView
         // The fields and the status line are made once here rather than in Lay, so typed text and
         // the last message survive a repaint.
         _email = new TextBox { MinWidth = 280 };
-        _password = new KrPasswordField(Loc.L("Password")) { MinWidth = 280 };
+        _password = new KrPasswordField(Loc.L("Password"), kitLook: false) { MinWidth = 280 };
 
         _status = new TextBlock
         {

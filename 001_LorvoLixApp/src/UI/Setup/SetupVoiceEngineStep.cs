@@ -33,7 +33,7 @@ namespace LorvoLix.App.UI.Setup;
 internal sealed class SetupVoiceEngineStep : SetupStepView
 {
     private readonly ILocalVoiceInstaller _installer;
-    private readonly KrStatusLine _status = new(KrStatusKind.Info, null, withIcon: true)
+    private readonly KrStatusLine _status = new(KrStatusKind.Info, null)
     {
         Margin = KrLayout.Above(12),
     };

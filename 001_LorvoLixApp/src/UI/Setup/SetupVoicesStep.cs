@@ -62,7 +62,7 @@ internal sealed class SetupVoicesStep : SetupStepView
     /// Shows a failed Basic sample; it is cleared whenever a preview stops, so only the current
     /// preview's failure stays visible.
     /// </summary>
-    private readonly KrStatusLine _previewStatus = new(KrStatusKind.Unavailable, null, live: true)
+    private readonly KrStatusLine _previewStatus = new(KrStatusKind.Unavailable, null, announces: true)
     {
         Margin = KrLayout.Above(8),
     };
@@ -126,19 +126,19 @@ internal sealed class SetupVoicesStep : SetupStepView
 
 
     /// <summary>
-    /// Sapi is the Basic catalog and Edge the Standard one; any other engine kind falls to Premium.
+    /// Edge is the Basic catalog and Azure the Standard one; any other engine kind falls to Premium.
     /// </summary>
     public override string StepTitle => this._engine switch
     {
-        TtsEngineKind.Sapi => Loc.L("Basic voices"),
-        TtsEngineKind.Edge => Loc.L("Standard voices"),
+        TtsEngineKind.Edge => Loc.L("Basic voices"),
+        TtsEngineKind.Azure => Loc.L("Standard voices"),
         _ => Loc.L("Premium voices"),
     };
 
     public override string StepSubtitle => this._engine switch
     {
-        TtsEngineKind.Sapi => Loc.L("Free and unlimited, read on this computer. Click a voice to choose it, press play to hear it."),
-        TtsEngineKind.Edge => Loc.L("Clear Hebrew from the cloud, counted against your reading credit."),
+        TtsEngineKind.Edge => Loc.L("Free and unlimited, read on this computer. Click a voice to choose it, press play to hear it."),
+        TtsEngineKind.Azure => Loc.L("Clear Hebrew from the cloud, counted against your reading credit."),
         _ => Loc.L("The most natural Hebrew, counted against your reading credit."),
     };
 
@@ -224,14 +224,14 @@ internal sealed class SetupVoicesStep : SetupStepView
             // IsPreviewing is restored from _previewing, so a rebuild while a sample plays keeps
             // its ▶︎ marked.
             KrVoiceRow row = new(
-                title: voice.Title,
+                name: voice.Title,
                 group.Key,
-                detail: voice.Description,
+                descriptor: voice.Description,
                 badges: group.ShowsBadges
                     ? voice.Badges.Select(SetupVoiceGroup.ToKit).ToList()
                     : null,
                 isSelected: voice.Id == chosen,
-                showsPreview: true)
+                hasPreview: true)
             {
                 Margin = KrLayout.Below(8),
                 IsPreviewing = this._previewing == (group.Key, voice.Id),
@@ -396,7 +396,7 @@ internal sealed class SetupVoicesStep : SetupStepView
         int generation = this._previewGeneration;
         TtsEngineKind engine = this._engine;
 
-        if (engine is TtsEngineKind.Edge or TtsEngineKind.Google)
+        if (engine is TtsEngineKind.Azure or TtsEngineKind.Google)
         {
             // Set before Play, so an end that arrives quickly still finds its handler; the handler
             // runs EndPreview through the dispatcher.

@@ -35,7 +35,7 @@ internal sealed class SetupWelcomeStep : SetupStepView
         if (this.TrialEndsAt() is not null)
         {
             // The trial badge wins over the plan badge; a signed-out account gets neither.
-            stack.Children.Add(new KrBadge(Loc.L("Free trial"), KrBadgeTone.Accent, icon: "\uE734")
+            stack.Children.Add(new KrBadge(Loc.L("Free trial"), KrBadgeTone.Accent, glyph: "\uE734")
             {
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = KrLayout.Below(12),
@@ -43,7 +43,7 @@ internal sealed class SetupWelcomeStep : SetupStepView
         }
         else if (this.PlanLabel() is string plan)
         {
-            stack.Children.Add(new KrBadge(Loc.L("Plan: {0}", plan), KrBadgeTone.Accent, icon: "\uE930")
+            stack.Children.Add(new KrBadge(Loc.L("Plan: {0}", plan), KrBadgeTone.Accent, glyph: "\uE930")
             {
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = KrLayout.Below(12),

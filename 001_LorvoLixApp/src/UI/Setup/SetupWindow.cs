@@ -138,10 +138,10 @@ public sealed class SetupWindow : Window
     /// In gallery mode the window still walks the steps, but ToggleNarration writes no setting,
     /// Narrate and SayAside speak nothing, and the done step's demo gets false.
     /// </summary>
-    public SetupWindow(SetupEnvironment environment, bool canCancel, SetupStep showing, bool gallery)
-        : this(environment, canCancel, showing)
+    public SetupWindow(SetupEnvironment environment, bool canCancel, SetupStep? startingAt, bool gallery)
+        : this(environment, canCancel, Route(environment, startingAt, out var pending), gallery)
     {
-        _gallery = gallery;
+        _pendingResume = pending;
     }
 
     /// <summary>
@@ -149,10 +149,11 @@ public sealed class SetupWindow : Window
     /// into _host and updates the title, subtitle and top bar that BuildChrome creates. Rebuild is
     /// handed to KrMaterials.Follow as its callback.
     /// </summary>
-    private SetupWindow(SetupEnvironment environment, bool canCancel, SetupStep first)
+    private SetupWindow(SetupEnvironment environment, bool canCancel, SetupStep first, bool gallery)
     {
         _environment = environment;
         _canCancel = canCancel;
+        _gallery = gallery;
         _current = first;
         Title = Loc.L("LorvoLix Setup");
         Width = 760;
@@ -425,6 +426,12 @@ public sealed class SetupWindow : Window
         view.SilenceNarration = StopNarration;
         _view = view;
         _current = step;
+        // Kept so a setup the app stopped in the middle of reopens at this step (gallery mode writes nothing).
+        if (!_gallery)
+        {
+            _environment.State.MarkStarted();
+            _environment.State.SetResumeStep(step);
+        }
         _host.Content = view;
         RefreshChrome();
         view.DidAppear();

@@ -52,7 +52,7 @@ internal sealed class ShortcutsReminderController : IDisposable
   public ShortcutsReminderController(AppSettings settings, bool includesReadText) {
     _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     _includesReadText = includesReadText;
-    _content = ShortcutsReminderContent.Make(settings, includesReadText, connected: false);
+    _content = ShortcutsReminderContent.Make(settings, includesReadText, keypadConnected: false);
     Kit.KrTheme.Changed += OnThemeChanged;
     SystemEvents.DisplaySettingsChanged += OnDisplaysChanged;
   }
@@ -93,7 +93,7 @@ internal sealed class ShortcutsReminderController : IDisposable
   /// The single lamp state for the pane; ShortcutUsed, OnKey and the unlight timer change it, and
   /// RedrawCard reads it.
   /// </summary>
-  private readonly ShortcutsReminderLights _lights = new(now: null);
+  private readonly ShortcutsReminderLights _lights = new(clock: null);
 
   /// <summary>
   /// Created lazily by ScheduleUnlight and reused, so there is at most one pending unlight tick.

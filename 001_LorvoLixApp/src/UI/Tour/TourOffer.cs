@@ -78,7 +78,7 @@ public static class TourOffer
         }
         panel.Children.Add(badge);
 
-        var heading = TourLayout.Text(Loc.L("Before you start"), 20, FontWeights.Bold, isSetting: true);
+        var heading = TourLayout.Text(Loc.L("Before you start"), 20, FontWeights.Bold, wrap: true);
         heading.TextAlignment = TextAlignment.Center;
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level1);
         panel.Children.Add(heading);
@@ -107,7 +107,7 @@ public static class TourOffer
         panel.Children.Add(skip);
 
         var foot = KrType.Text(Loc.L("You can open it any time from the LorvoLix icon in the notification area."),
-                               KrTextStyle.Footnote, KrColor.TextSecondary, isSetting: true);
+                               KrTextStyle.Footnote, KrColor.TextSecondary, wrap: true);
         foot.TextAlignment = TextAlignment.Center;
         foot.Margin = KrLayout.Above(16);
         panel.Children.Add(foot);

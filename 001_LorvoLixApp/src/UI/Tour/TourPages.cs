@@ -8,7 +8,6 @@
  * TourMotion.Allowed(model) is true; otherwise elements are built at their final scale and
  * opacity, or stay hidden.
  */
-using LorvoLix.App.Services;
 using LorvoLix.App.UI.Kit;
 using System;
 using System.Collections.Generic;
