@@ -2,13 +2,14 @@
  * The last page of the setup: where LorvoLix waits, and a first try of it on a sentence on the
  * page. While this page shows, the read-selection shortcut comes here (HandleReadSelectionHotkey
  * in the window): RunDemo reads what is selected in the sentence, or the whole sentence, with the
- * free voice and says that it worked. When the tour has not been taken, the page also offers it;
- * once the demo voice has finished, the offer is said aloud. Continue closes the setup.
+ * free voice and says that it worked. Continue closes the setup; while the tour has never been
+ * started, finished or declined, it first offers the tour (TourOffer), read aloud beside it.
  */
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using LorvoLix.App.UI.Kit;
+using LorvoLix.App.UI.Tour;
 using LorvoLix.Core.Abstractions;
 using LorvoLix.Core.Design;
 using LorvoLix.Core.Localization;
@@ -24,16 +25,10 @@ internal sealed class SetupDoneStep : SetupStepView
 {
     private readonly TextBox _sentence;
     private readonly KrStatusLine _result = new(KrStatusKind.None, null, announces: true) { Margin = KrLayout.Above(8) };
-    private readonly bool _offersTour;
     private ITtsEngine? _voice;
-    /// <summary>Bumped whenever the demo voice is stopped, so a late finish of an older reading is ignored.</summary>
-    private int _generation;
 
     public SetupDoneStep(SetupEnvironment environment) : base(environment)
     {
-        // The tour is offered until it has been taken through to its end.
-        _offersTour = environment.TourState?.State.HasCompleted != true;
-
         var column = Column();
         column.Children.Add(Body(Loc.L("LorvoLix waits by the clock, at the end of the taskbar. Click its icon for everything it does, and for its settings.")));
         column.Children.Add(SectionTitle(Loc.L("Try it now")));
@@ -61,17 +56,6 @@ internal sealed class SetupDoneStep : SetupStepView
         AutomationProperties.SetName(_sentence, Loc.L("Practice sentence"));
         column.Children.Add(new KrCard(_sentence) { MaxWidth = ContentWidth, HorizontalAlignment = HorizontalAlignment.Left });
         column.Children.Add(_result);
-
-        if (_offersTour)
-        {
-            var offer = new StackPanel();
-            offer.Children.Add(Body(Loc.L("A short tour shows you how to use everything. You try each action yourself. It takes about ten minutes.")));
-            var open = new KrButton(Loc.L("Open the Tour"), KrButtonKind.Secondary) { HorizontalAlignment = HorizontalAlignment.Left };
-            open.Click += (_, _) => OnOpenTour?.Invoke();
-            offer.Children.Add(open);
-            column.Children.Add(SectionTitle(Loc.L("Before you start")));
-            column.Children.Add(offer);
-        }
         Content = column;
     }
 
@@ -80,6 +64,32 @@ internal sealed class SetupDoneStep : SetupStepView
     public override string ContinueTitle => Loc.L("Start Using LorvoLix");
 
     public override bool IsPlayingSound => _voice?.IsSpeaking == true;
+
+    /// <summary>
+    /// Offers the tour before the setup closes, unless it was ever started, finished or declined:
+    /// taking it opens the tour, skipping it is remembered, and closing the offer stays here.
+    /// </summary>
+    public override bool Commit()
+    {
+        var tour = Environment.TourState;
+        if (tour is not null && !tour.State.ShouldOffer) return true;
+        StopVoice();
+        var window = Window.GetWindow(this);
+        (window as SetupWindow)?.SayAside(SetupNarration.TourOffer().Text);
+        var answer = TourOffer.Ask(window);
+        (window as SetupWindow)?.EndAside();
+        switch (answer)
+        {
+            case TourOffer.Answer.Tour:
+                OnOpenTour?.Invoke();
+                return false;
+            case TourOffer.Answer.Skip:
+                tour?.MarkDeclined();
+                return true;
+            default:
+                return false;
+        }
+    }
 
     /// <summary>
     /// The read-selection shortcut, pressed while this page shows: reads the selected part of the
@@ -110,16 +120,9 @@ internal sealed class SetupDoneStep : SetupStepView
     private void Speak(string text)
     {
         StopVoice();
-        var generation = _generation;
         try
         {
             _voice ??= Environment.CreateFreeVoiceEngine(() => Environment.Settings.Settings);
-            // Once the sentence has been heard, the page says what it offers next.
-            _voice.OnFinish = () => Dispatcher.BeginInvoke(() =>
-            {
-                if (generation != _generation || !_offersTour) return;
-                (Window.GetWindow(this) as SetupWindow)?.SayAside(SetupNarration.TourOffer().Text);
-            });
             _voice.OnError = message => Diagnostics.Log("[setup] the practice sentence could not be read: " + message);
             var settings = Environment.Settings.Settings;
             _voice.Speak(ScriptSegmenter.Segment(text, settings.HebrewVoice, settings.EnglishVoice),
@@ -131,9 +134,5 @@ internal sealed class SetupDoneStep : SetupStepView
         }
     }
 
-    private void StopVoice()
-    {
-        _generation++;
-        _voice?.Stop();
-    }
+    private void StopVoice() => _voice?.Stop();
 }
