@@ -1,7 +1,7 @@
 /*
  * Colours the tray menu for the app's theme rather than the foreground app's: Apply puts one
- * renderer on the menu and its submenus with the palette's surface, ink, rule and soft-accent
- * colours (the system colours under High Contrast), sets their direction, and returns the colour
+ * renderer on the menu and its submenus with Core's tray menu colours (KrMenuColors: panel, ink,
+ * rule and hover; the system colours under High Contrast), sets their direction, and returns the colour
  * glyphs are drawn in. Render draws one icon-font glyph into a bitmap of the menu's image size,
  * and Blank gives the empty image of that size that keeps unstarred rows aligned.
  */
@@ -96,14 +96,11 @@ internal static class TrayMenuStyle
             return new(SystemColors.Menu, SystemColors.MenuText, SystemColors.GrayText,
                 SystemColors.MenuText, SystemColors.Highlight);
 
-        var appearance = KrTheme.AppearanceOf(theme);
-        Color Of(KrColor color)
-        {
-            var value = KrPalette.Opaque(color, appearance);
-            return Color.FromArgb(value.R, value.G, value.B);
-        }
-        return new(Of(KrColor.Surface), Of(KrColor.Ink), Of(KrColor.InkSecondary),
-            Of(KrColor.Separator), Of(KrColor.AccentSoft));
+        // Core derives the tray menu's colours, each flattened onto the opaque panel.
+        var menu = KrMenuColors.For(KrTheme.AppearanceOf(theme));
+        static Color Of(KrRgba value) => Color.FromArgb(value.R, value.G, value.B);
+        return new(Of(menu.Background), Of(menu.Text), Of(menu.TextSecondary),
+            Of(menu.Separator), Of(menu.Hover));
     }
 
     /// <summary>The menu's colours as the professional renderer asks for them.</summary>
