@@ -30,6 +30,7 @@ using LorvoLix.Core.Localization;
 using LorvoLix.Core.Models;
 using LorvoLix.Core.Player;
 using LorvoLix.Core.Settings;
+using LorvoLix.Core.Telemetry;
 using LorvoLix.Core.Tour;
 using LorvoLix.Core.Typography;
 
@@ -104,7 +105,7 @@ public sealed partial class AppCoordinator
         var properties = new Dictionary<string, string>
         {
             ["kind"] = kind,
-            ["engine"] = _settingsStore.Settings.TtsEngine.ToString().ToLowerInvariant(),
+            ["engine"] = TelemetryTokens.Engine(_settingsStore.Settings.TtsEngine).ToLowerInvariant(),
         };
         NoteReadRequested(kind, properties);
         // The Last Read log keeps only this read from here on.

@@ -419,7 +419,7 @@ namespace LorvoLix.App
         {
             _telemetry.Capture("audio_exported", new Dictionary<string, string>
             {
-                ["engine"] = heard.Voices.Count == 1 ? heard.Voices[0].ToString().ToLowerInvariant() : "mixed",
+                ["engine"] = heard.Voices.Count == 1 ? TelemetryTokens.Engine(heard.Voices[0]).ToLowerInvariant() : "mixed",
                 ["source"] = "reading",
             });
         }

@@ -162,8 +162,8 @@ public sealed partial class AppCoordinator
         var launchFields = new Dictionary<string, string>
         {
             ["ui_language"] = AppLanguages.Tag(telemetrySnapshot.UiLanguage),
-            ["engine"] = telemetrySnapshot.TtsEngine.ToString().ToLowerInvariant(),
-            ["ocr_engine"] = telemetrySnapshot.OcrEngine.ToString().ToLowerInvariant(),
+            ["engine"] = TelemetryTokens.Engine(telemetrySnapshot.TtsEngine).ToLowerInvariant(),
+            ["ocr_engine"] = TelemetryTokens.OcrEngine(telemetrySnapshot.OcrEngine).ToLowerInvariant(),
             ["pro"] = _license.IsPro ? "true" : "false",
             ["nikud"] = telemetrySnapshot.NikudEnabled ? "true" : "false",
             ["dyslexia_mode"] = telemetrySnapshot.DyslexiaModeEnabled ? "true" : "false",

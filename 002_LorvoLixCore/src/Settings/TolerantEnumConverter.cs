@@ -2,7 +2,8 @@
  * Lets System.Text.Json handle enums leniently: the factory claims every enum type and builds a
  * TolerantEnumConverter<T> for it by reflection. Reading accepts a member name in any case or an
  * integer. An unknown name, an undefined number or any other token kind becomes default(T), the
- * zero value. Writing always emits the value's ToString text.
+ * zero value. Writing emits the value's first declared name: where members alias one another,
+ * ToString may give any of them.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -32,7 +33,17 @@ public sealed class TolerantEnumConverter<T> : JsonConverter<T> where T : struct
     }
 
     public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) =>
-        writer.WriteStringValue(value.ToString());
+        writer.WriteStringValue(DeclaredName(value));
+
+    /// <summary>The first name declared for <paramref name="value"/>, else its ToString text.</summary>
+    public static string DeclaredName(T value) =>
+        DeclaredNames.TryGetValue(value, out var name) ? name : value.ToString();
+
+    /// <summary>Each value's first declared name; fields come back in the order they are declared.</summary>
+    static readonly Dictionary<T, string> DeclaredNames = typeof(T)
+        .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        .GroupBy(field => (T)field.GetValue(null)!)
+        .ToDictionary(group => group.Key, group => group.First().Name);
 }
 
 public sealed class TolerantEnumConverterFactory : JsonConverterFactory

@@ -144,17 +144,11 @@ public static class TourSteps
     {
         // The first name declared for the step: ToString may give another name the tour window
         // calls the step by (Highlighting for Highlight), and that one is never stored.
-        var name = DeclaredNames.TryGetValue(step, out var declared) ? declared : step.ToString();
+        var name = TolerantEnumConverter<TourStep>.DeclaredName(step);
         // For example, PauseResume becomes pauseResume. Enum member names are never empty, so
         // name[0] always exists.
         return char.ToLowerInvariant(name[0]) + name[1..];
     }
-
-    /// <summary>Each step's first declared name; fields come back in the order they are declared.</summary>
-    private static readonly Dictionary<TourStep, string> DeclaredNames = typeof(TourStep)
-        .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
-        .GroupBy(field => (TourStep)field.GetValue(null)!)
-        .ToDictionary(group => group.Key, group => group.First().Name);
 
     public static TourStep? Named(string? wireName)
     {

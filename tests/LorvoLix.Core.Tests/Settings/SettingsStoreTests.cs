@@ -27,6 +27,16 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
+    public void AnEngineIsStoredUnderItsOwnNameNotAnAlias()
+    {
+        var path = Path.Combine(_dir, "settings.json");
+        new SettingsStore(path).Mutate(s => s.TtsEngine = TtsEngineKind.CloudMedium);
+
+        Assert.Contains("\"CloudMedium\"", File.ReadAllText(path));
+        Assert.Equal(TtsEngineKind.CloudMedium, new SettingsStore(path).Settings.TtsEngine);
+    }
+
+    [Fact]
     public void ADamagedFileFallsBackToDefaultsAndIsKeptAside()
     {
         var path = Path.Combine(_dir, "settings.json");
