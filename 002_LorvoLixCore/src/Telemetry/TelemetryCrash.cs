@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using LorvoLix.Core.Settings;
 
 namespace LorvoLix.Core.Telemetry;
 
@@ -33,7 +34,7 @@ public sealed record TelemetryCrash(
     {
         ["id"] = Id,
         ["timestamp"] = Timestamp.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture),
-        ["kind"] = JsonNamingPolicy.CamelCase.ConvertName(Kind.ToString()),
+        ["kind"] = JsonNamingPolicy.CamelCase.ConvertName(TolerantEnumConverter<TelemetryCrashKind>.DeclaredName(Kind)),
         ["signature"] = Signature,
         ["type"] = Type,
         ["frames"] = Frames ?? [],
