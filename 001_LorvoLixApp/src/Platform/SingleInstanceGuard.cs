@@ -28,10 +28,13 @@ internal static class SingleInstanceGuard
         Encoding.UTF8.GetBytes(System.Diagnostics.Process.GetCurrentProcess().SessionId + "|"
             + Environment.UserDomainName + "\\" + Environment.UserName)))[..16];
 
+    /// <summary>The lock's name in this session, the one UpdateApplier waits on while this instance quits.</summary>
+    private const string MutexName = @"Local\LorvoLix.SingleInstance";
+
     /// <summary>True when this is the first launch, which from now on holds the lock.</summary>
     public static bool TryAcquire()
     {
-        var mutex = new Mutex(false, @"Local\" + Name, out var createdNew);
+        var mutex = new Mutex(false, MutexName, out var createdNew);
         if (!createdNew)
         {
             mutex.Dispose();
