@@ -33,6 +33,11 @@ public sealed class NikudClient : INikudClient
     /// </summary>
     private static readonly HttpClient Http = CreateClient();
 
+    /// <summary>Where requests are posted: <see cref="Endpoint"/> unless given another.</summary>
+    private readonly string _endpoint;
+
+    public NikudClient(string endpoint = Endpoint) => _endpoint = endpoint;
+
     private static HttpClient CreateClient()
     {
         // The client is static and shared, so the 8-second timeout and the Accept header apply to
@@ -62,7 +67,7 @@ public sealed class NikudClient : INikudClient
             // Cancellation passes through unwrapped. HttpClient's own timeout also surfaces as an
             // OperationCanceledException, so an 8-second timeout reaches the caller as
             // cancellation rather than as NikudException.
-            resp = await Http.PostAsync(Endpoint, content, ct).ConfigureAwait(false);
+            resp = await Http.PostAsync(_endpoint, content, ct).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

@@ -209,7 +209,7 @@ public sealed class ReadingSessionTests : IDisposable
 
     /// <summary>The UI thread's queue: what the session or the engine posts waits here until the test
     /// runs it, and runs with this queue as the thread's context, as on the app's window thread.</summary>
-    sealed class UiQueue : SynchronizationContext
+    internal sealed class UiQueue : SynchronizationContext
     {
         readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
 
@@ -250,14 +250,14 @@ public sealed class ReadingSessionTests : IDisposable
         }
     }
 
-    sealed class Screen : IScreenCapturer
+    internal sealed class Screen : IScreenCapturer
     {
         public CaptureResult? Next { get; set; }
         public Task<CaptureResult> CaptureDisplayAsync(int displayId, CancellationToken ct = default) => Task.FromResult(Next!);
         public Task<CaptureResult> CaptureRegionAsync(RectD screenRect, int displayId, CancellationToken ct = default) => Task.FromResult(Next!);
     }
 
-    sealed class Overlay : IHighlightOverlay
+    internal sealed class Overlay : IHighlightOverlay
     {
         public List<int> Presented { get; } = [];
         public List<(RectD Word, IReadOnlyList<RectD> Sentence)> Moves { get; } = [];
@@ -268,7 +268,7 @@ public sealed class ReadingSessionTests : IDisposable
         public void Dismiss() => Dismissed++;
     }
 
-    sealed class Warmup : IAudioWarmup
+    internal sealed class Warmup : IAudioWarmup
     {
         public bool Running { get; private set; }
         public void Start() => Running = true;
@@ -286,13 +286,13 @@ public sealed class ReadingSessionTests : IDisposable
         }
     }
 
-    sealed class NoTranslator : ITextTranslator
+    internal sealed class NoTranslator : ITextTranslator
     {
         public Task<string> TranslateAsync(string text, string targetLanguage, CancellationToken ct = default) =>
             throw new TranslateException("not in this test", TranslateFailure.Service);
     }
 
-    sealed class NoVoices : IVoiceCatalog
+    internal sealed class NoVoices : IVoiceCatalog
     {
         public IReadOnlyList<VoiceInfo> AllVoices() => [];
         public IReadOnlyList<VoiceInfo> VoicesForLanguage(string languagePrefix) => [];
