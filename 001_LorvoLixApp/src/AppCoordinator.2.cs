@@ -585,12 +585,13 @@ public sealed partial class AppCoordinator
 
     /// <summary>
     /// The dictation chord is held rather than pressed, so it is registered on its own, with the
-    /// controller's key-down and key-up; without a dictation controller nothing is registered.
+    /// controller's key-down and key-up; without a dictation controller nothing is registered. A
+    /// key-down first reports a microphone blocked in Windows privacy settings.
     /// </summary>
     void RegisterDictationHotkey(AppSettings s)
     {
         _hotkeys.UpdateDictation(_dictation is null ? null : s.DictateHotkey,
-            () => _dictation?.KeyDown(), () => _dictation?.KeyUp());
+            () => { ReportMicrophoneIfBlocked(); _dictation?.KeyDown(); }, () => _dictation?.KeyUp());
     }
 
     /// <summary>

@@ -3,7 +3,8 @@
  * update, take over the whole run when their arguments are present. Otherwise a second launch
  * forwards its sign-in reply or document to the running instance and exits. A first launch loads
  * settings and language, then builds the WPF application and the coordinator. Startup handlers
- * start the coordinator first, then open a document or finish sign-in unless starting failed.
+ * start the coordinator first, then, once it has started, open a document or finish sign-in
+ * unless starting failed.
  * UI-thread and tray errors go through the CarryOn handler, which logs them, reports them as
  * recovered and shows a brief notice instead of ending the app.
  */
@@ -28,10 +29,8 @@ namespace LorvoLix.App;
 public static class Program
 {
     /// <summary>
-    /// Set by ShutDownAfterFailedStart. The Startup handlers run in the order they were added, and
-    /// the first one does not wait for the coordinator to finish starting. This flag therefore only
-    /// stops the document and sign-in handlers when the start fails before its first asynchronous
-    /// pause.
+    /// Set by ShutDownAfterFailedStart. The document and sign-in handlers wait for the start to
+    /// finish and then read this flag, so a start that fails at any point stops them.
     /// </summary>
     static bool _startupFailed;
     /// <summary>
@@ -115,17 +114,19 @@ public static class Program
         var coordinator = new AppCoordinator(store, looksConfigured, wantsSetup);
         _coordinator = coordinator;
 
-        // The task is discarded because StartOrShutDownAsync catches every failure itself and
-        // passes it to ShutDownAfterFailedStart.
-        app.Startup += (_, _) => _ = StartOrShutDownAsync(
+        // StartOrShutDownAsync catches every failure itself and passes it to
+        // ShutDownAfterFailedStart; the document and sign-in handlers await this task.
+        var started = Task.CompletedTask;
+        app.Startup += (_, _) => started = StartOrShutDownAsync(
             coordinator.StartAsync,
             error => ShutDownAfterFailedStart(app, coordinator, error));
 
         var path = DocumentArgument();
         if (path != null)
         {
-            app.Startup += (_, _) =>
+            app.Startup += async (_, _) =>
             {
+                await started;
                 if (!_startupFailed)
                     coordinator.OpenDocumentFile(path);
             };
@@ -134,8 +135,9 @@ public static class Program
         var callback = AuthCallbackArgument();
         if (callback != null)
         {
-            app.Startup += (_, _) =>
+            app.Startup += async (_, _) =>
             {
+                await started;
                 if (!_startupFailed)
                     coordinator.CompleteGoogleSignIn(callback);
             };
@@ -162,8 +164,8 @@ public static class Program
 
     static void ShutDownAfterFailedStart(Application app, AppCoordinator coordinator, Exception error)
     {
-        // Set first, so any Startup handler that has not yet run skips opening documents or
-        // completing sign-in.
+        // Set first, so the document and sign-in handlers, which wait for the start, skip opening
+        // documents or completing sign-in.
         _startupFailed = true;
         Diagnostics.Log("[startup] LorvoLix could not finish starting and is closing: " + error?.ToString());
         try
@@ -194,9 +196,10 @@ public static class Program
     }
 
     /// <summary>
-    /// Returns the first argument that does not look like a switch and that names an existing,
-    /// viewable file. Because of the switch check, an argument that starts with '/' is never taken
-    /// as a path. Arguments that throw ArgumentException while being checked are skipped.
+    /// Returns, as a full path, the first argument that does not look like a switch and that names
+    /// an existing, viewable file, so a running instance opens the file this launch meant. Because
+    /// of the switch check, an argument that starts with '/' is never taken as a path. Arguments
+    /// that throw ArgumentException while being checked are skipped.
     /// </summary>
     static string? DocumentArgument()
     {
@@ -207,7 +210,7 @@ public static class Program
             try
             {
                 if (System.IO.File.Exists(argument) && DocumentImporter.IsViewable(argument))
-                    return argument;
+                    return System.IO.Path.GetFullPath(argument);
             }
             catch (ArgumentException)
             {

@@ -46,7 +46,7 @@ public static class AudioExporter
         var texts = sections.Select((text, index) => (text, index))
             .Where(section => AudioExportPolicy.IsSpeakable(section.text)).ToList();
         if (texts.Count == 0) throw AudioExportException.NoSpeakableText();
-        var chapterOfSection = new HashSet<int>(chapterStartSections);
+        var chapterOfSection = new HashSet<int>(chapterStartSections ?? []);
         string file = AudioExportFormats.NormalizeExtension(destinationPath, AudioExportFormat.Mp3);
         // The staged name sits beside the final file with a fresh GUID, as in book.mp3.<32 hex
         // digits>.tmp, so a failed export never touches an existing destination file.

@@ -1,8 +1,10 @@
 /*
  * Reads one PdfPig page into the size it is shown at and its glyphs placed on it. The crop box
  * gives the unrotated frame, the page's rotation turns it, and every letter is read through the
- * cached letter reader and moved into top-left page space by Place. A letter drawn with no glyph
- * box (a space, some Type 3 fonts) is boxed from its baseline and point size instead.
+ * cached letter reader and moved into top-left page space by Place. A letter's box stands on its
+ * baseline, so raised marks (an apostrophe, a quotation mark, a geresh) share their line's bottom.
+ * A letter drawn with no glyph box (a space, some Type 3 fonts) is boxed from its baseline and
+ * point size instead.
  */
 using LorvoLix.Core.Models;
 
@@ -21,7 +23,7 @@ public sealed partial class PdfLayoutReader {
         var glyphs = new List<PdfGlyph>();
         foreach (object letter in page.Letters) {
             var data = Letter(letter);
-            var (left, bottom, right, top) = (data.Left, data.Bottom, data.Right, data.Top);
+            var (left, bottom, right, top) = (data.Left, Math.Min(data.StartY, data.EndY), data.Right, data.Top);
             if (right - left <= 0 || top - bottom <= 0) {
                 left = Math.Min(data.StartX, data.EndX);
                 right = Math.Max(data.StartX, data.EndX);

@@ -11,8 +11,8 @@ namespace LorvoLix.Core.Telemetry;
 /// <summary>Which processes telemetry stays out of, whatever the consent says.</summary>
 public static class TelemetryGate
 {
-    /// <summary>The program's own assembly names; any other entry assembly is a tool.</summary>
-    private static readonly string[] ProgramAssemblies = ["LorvoLix", "LorvoLix.App"];
+    /// <summary>The program's own assembly name (LorvoLix.exe); any other entry assembly is a tool.</summary>
+    private static readonly string[] ProgramAssemblies = ["LorvoLix"];
 
     /// <summary>
     /// True when the process is not the program itself (a test host, a bench) or a debugger is

@@ -1,14 +1,17 @@
 /*
  * Saving a document as an audiobook with a premium voice: the proxy's audio, fetched on loopback,
  * is written as one MP3 that decodes whole, as long as the audio it was made from, with a chapter
- * mark where each chapter starts. Credit that runs out partway ends the export with no file behind;
+ * mark where each chapter starts; a document without chapters (a text file) is saved as one run
+ * with no marks. Credit that runs out partway ends the export with no file behind;
  * a proxy that asks to be left alone is asked again after the pause it named. The free online
  * voice renders a document's pieces side by side and hands them back in reading order.
  */
 using LorvoLix.Core.Audio;
 using LorvoLix.Core.Audio.Streaming;
 using LorvoLix.Core.Cloud;
+using LorvoLix.Core.Documents;
 using LorvoLix.Core.Settings;
+using LorvoLix.Core.Tests.Documents;
 using LorvoLix.Core.Tests.Tts;
 using LorvoLix.Core.Tts.Cloud;
 using LorvoLix.Core.Tts.Edge;
@@ -23,8 +26,10 @@ public sealed class AudiobookExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    Task<AudiobookExportResult> ExportAsync(ProxyStandIn proxy) => AudioExporter.ExportAudiobookAsync(
-        Sections, [0, 2], new AppSettings(),
+    Task<AudiobookExportResult> ExportAsync(ProxyStandIn proxy) => ExportAsync(proxy, Sections, [0, 2]);
+
+    Task<AudiobookExportResult> ExportAsync(ProxyStandIn proxy, IReadOnlyList<string> sections, IReadOnlyList<int> chapterStarts) =>
+        AudioExporter.ExportAudiobookAsync(sections, chapterStarts, new AppSettings(),
         new CloudExportRenderer(new ProxyExportSpeechClient(new ProxyTtsClient(_ => Task.FromResult("t"), proxy.Address)),
             () => ProxyTtsTier.Medium, delay: (wait, _) => { _waits.Add(wait); return Task.CompletedTask; }),
         Path.Combine(_dir, "book"));
@@ -46,6 +51,18 @@ public sealed class AudiobookExportTests : IDisposable
         Assert.Equal([("Chapter one", 0.0), ("Chapter two", 2.4)],
             result.Chapters.Select(c => (c.Title, Math.Round(c.StartSeconds, 3))));
         Assert.Equal([result.Path], Directory.GetFiles(_dir));
+    }
+
+    [Fact]
+    public async Task ADocumentWithoutChaptersIsSavedAsOneRunWithNoChapterMarks()
+    {
+        using var proxy = new ProxyStandIn((context, _) => ProxyStandIn.Audio(context, Mp3.Silence(1.2)));
+        var document = DocumentImporter.Import(DocumentFiles.Write(_dir, "notes.txt"));
+
+        var result = await ExportAsync(proxy, document.Sections, document.ChapterStartSections);
+
+        Assert.Empty(result.Chapters);
+        Assert.Equal(1.2, Mp3Duration.Seconds(File.ReadAllBytes(result.Path)), 3);
     }
 
     [Fact]

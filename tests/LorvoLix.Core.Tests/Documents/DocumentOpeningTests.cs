@@ -1,13 +1,17 @@
 /*
  * Opening a document to read and importing it for an audiobook, through the two entries the
  * program calls: ReadableDocumentLoader.Load for the viewer and DocumentImporter.Import for a
- * conversion. Every accepted format opens to its text and outline; a PDF page whose Hebrew text
- * layer is reversed is left for recognition; unreadable, empty, missing and foreign files give
+ * conversion. Every accepted format opens to its text and outline; a PDF line keeps its raised
+ * punctuation (apostrophes, quotation marks) in place; a PDF page whose Hebrew text layer is
+ * reversed is left for recognition; unreadable, empty, missing and foreign files give
  * the import error the code defines.
  */
 using LorvoLix.Core.Documents;
 using LorvoLix.Core.DocumentViewer;
 using LorvoLix.Core.Models;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace LorvoLix.Core.Tests.Documents;
 
@@ -89,6 +93,19 @@ public sealed class DocumentOpeningTests : IDisposable
 
         var imported = DocumentImporter.Import(path);
         Assert.Equal(["Chapter One\nFirst paragraph of the book.", "Second paragraph of the book."], imported.Sections);
+    }
+
+    [Fact]
+    public void APdfLineWithRaisedPunctuationReadsAsOneLineInOrder()
+    {
+        const string line = "It's the keeper's lamp. \"Stay,\" he said.";
+        using var builder = new PdfDocumentBuilder();
+        builder.AddPage(595, 842).AddText(line, 12, new PdfPoint(72, 760), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var path = Path.Combine(_dir, "quotes.pdf");
+        File.WriteAllBytes(path, builder.Build());
+
+        Assert.Equal(line, ReadableDocumentLoader.Load(path).Sections[0].Text);
+        Assert.Equal(line, DocumentImporter.Import(path).FullText);
     }
 
     [Fact]
