@@ -27,7 +27,6 @@ public sealed partial class PdfLayoutReader {
             if (right - left <= 0 || top - bottom <= 0) {
                 left = Math.Min(data.StartX, data.EndX);
                 right = Math.Max(data.StartX, data.EndX);
-                bottom = Math.Min(data.StartY, data.EndY);
                 top = bottom + data.Size;
             }
             glyphs.Add(new PdfGlyph(data.Value ?? string.Empty,
