@@ -41,7 +41,7 @@ internal static class HotkeyRefusalMessage
 
         // Reached only when no other action of this program has the same chord.
         return refusal.HeldElsewhere
-            ? Loc.L("Another app is already using this shortcut: {0}", HotkeyActions.Label(refusal.Action))
+            ? Loc.L("Another app is already using this shortcut: {0}", InterfaceDirection.Isolate(chord.DisplayString))
             : Loc.L("Windows does not accept the shortcut for “{0}”. Choose a different combination.", HotkeyActions.Label(refusal.Action));
     }
 }
