@@ -135,9 +135,9 @@ internal sealed class AudiobookScrubber : StackPanel
                 _slider.Value = Math.Clamp(state.Position, 0, _slider.Maximum);
             }
             _slider.IsEnabled = state.IsAvailable && state.Duration > 0;
-            // Only the first Update fills the spoken text; after that Speak runs on user moves and
-            // focus.
-            if (string.IsNullOrEmpty(_spoken))
+            // Each Update refreshes the spoken text to the current position and duration, except
+            // mid-drag once it is filled; Speak also runs on user moves and focus.
+            if (!_dragging || string.IsNullOrEmpty(_spoken))
             {
                 Speak(_slider.Value);
             }
