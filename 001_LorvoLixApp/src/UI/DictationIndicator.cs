@@ -306,8 +306,10 @@ namespace LorvoLix.App.UI
         private static FrameworkElement Symbol(Glyph glyph)
         {
             // In high contrast the ink is the highlight text colour, which pairs with the
-            // highlight disc.
-            var ink = KrTheme.IsHighContrast ? SystemColors.HighlightTextBrush : KrColors.Brush(KrColor.Button);
+            // highlight disc, or the window colour on the window-text disc of Done and Failed.
+            var ink = KrTheme.IsHighContrast
+                ? (glyph is Glyph.Checkmark or Glyph.Exclamation ? SystemColors.WindowBrush : SystemColors.HighlightTextBrush)
+                : KrColors.Brush(KrColor.Button);
 
             // Glyph path data is drawn on a 56 by 56 grid, and the layout scale of 34/28 enlarges
             // it to about 68 px while keeping the coordinates simple. Left-to-right flow stops the
