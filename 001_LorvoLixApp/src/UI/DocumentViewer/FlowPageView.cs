@@ -266,7 +266,8 @@ public sealed class FlowPageView : IDocumentPageView
         var readable = _document.Sections[section];
         // LoadPage returns early when the page is already shown, so revealing on the current page
         // keeps its scroll position until the deferred ScrollTo below runs.
-        LoadPage(readable.Page);
+        var shown = readable.Map.DisplayRanges(new TextRange(Math.Max(0, offset), 1));
+        LoadPage(shown.Count > 0 ? shown[0].Item1 : readable.Page);
         _grace.Reset();
         // Converted to a page display offset now, while the section is known; the pointer itself
         // is looked up later.
@@ -377,7 +378,6 @@ public sealed class FlowPageView : IDocumentPageView
             // foreground keep their own value.
             document.Foreground = _look.Ink;
         }
-        _inked = null;
         ApplyWordInk();
         Schedule(follow: false);
     }
@@ -662,7 +662,8 @@ public sealed class FlowPageView : IDocumentPageView
         {
             // The range may no longer resolve, in which case nothing is restored.
             var prior = Range(done.Start, done.End);
-            prior?.ApplyPropertyValue(TextElement.ForegroundProperty, _look.Ink);
+            if (prior is not null)
+                ClearInk(prior);
         }
         _inked = null;
         // Themes without a word ink leave the word in page ink and rely on the surface alone;
@@ -673,6 +674,19 @@ public sealed class FlowPageView : IDocumentPageView
             return;
         range.ApplyPropertyValue(TextElement.ForegroundProperty, wanted);
         _inked = word;
+    }
+
+    /// <summary>Removes the local foreground from the elements in the range, so
+    /// they take the document's ink again.</summary>
+    private static void ClearInk(System.Windows.Documents.TextRange range)
+    {
+        for (var at = range.Start;
+             at is not null && at.CompareTo(range.End) < 0;
+             at = at.GetNextContextPosition(LogicalDirection.Forward))
+        {
+            if (at.Parent is TextElement element)
+                element.ClearValue(TextElement.ForegroundProperty);
+        }
     }
 
     /// <summary>
