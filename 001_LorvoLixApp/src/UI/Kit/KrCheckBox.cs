@@ -131,7 +131,7 @@ public class KrCheckBox : CheckBox
             // disabled, on a window-colored fill.
             _box.BorderBrush = on && IsEnabled ? SystemColors.HighlightBrush
                 : IsMouseOver ? SystemColors.HighlightBrush : edge;
-            _tick.Foreground = SystemColors.HighlightTextBrush;
+            _tick.Foreground = on && IsEnabled ? SystemColors.HighlightTextBrush : edge;
             return;
         }
 
