@@ -302,8 +302,15 @@ internal sealed class KrCaptionButton : Button
         MouseLeave += (_, _) => Paint();
         // Button has no event for IsPressed changes; this hook repaints when a press starts or
         // ends, which the mouse enter and leave handlers would miss.
-        System.ComponentModel.DependencyPropertyDescriptor.FromProperty(IsPressedProperty, typeof(Button))
-            .AddValueChanged(this, (_, _) => Paint());
+        // The hook is held only while the button is in the tree, so removed buttons can be collected.
+        EventHandler pressed = (_, _) => Paint();
+        var pressedDescriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(IsPressedProperty, typeof(Button));
+        Loaded += (_, _) =>
+        {
+            pressedDescriptor.RemoveValueChanged(this, pressed);
+            pressedDescriptor.AddValueChanged(this, pressed);
+        };
+        Unloaded += (_, _) => pressedDescriptor.RemoveValueChanged(this, pressed);
         Paint();
     }
 
