@@ -469,11 +469,11 @@ public sealed class LibraryPage
             // Measured with unlimited space to get natural widths regardless of the current row.
             titles.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             actions.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            // With a grid 600 wide and 24 margins, 552 is available, and titles 200 plus 16 plus
-            // actions 320 gives 536, which fits; at 560 wide only 512 is available, so the actions
+            // `ActualWidth` already excludes the margins, so a grid 552 wide has 552 available, and
+            // titles 200 plus 16 plus actions 320 gives 536, which fits; at 512 wide the actions
             // move to row 1 across both columns.
             var fits = titles.DesiredSize.Width + 16 + actions.DesiredSize.Width
-                <= grid.ActualWidth - grid.Margin.Left - grid.Margin.Right;
+                <= grid.ActualWidth;
             System.Windows.Controls.Grid.SetRow(actions, fits ? 0 : 1);
             System.Windows.Controls.Grid.SetColumn(actions, fits ? 1 : 0);
             System.Windows.Controls.Grid.SetColumnSpan(actions, fits ? 1 : 2);
