@@ -109,6 +109,7 @@ public sealed class PlaybackControllerWindow : Window
     /// </summary>
     private DispatcherTimer? _glide;
     private static readonly TimeSpan ScaleWriteDelay = TimeSpan.FromMilliseconds(500);
+    private EventHandler? _displayChanged;
     /// <summary>
     /// Non-null while a wheel zoom is waiting to be written back. ApplyScale ignores non-persistent
     /// scales during that time, so a session Show does not undo the wheel zoom.
@@ -162,7 +163,7 @@ public sealed class PlaybackControllerWindow : Window
         SizeChanged += (_, e) => KeepAtAnchor(e.NewSize);
         // The change is handled at Background priority on the window's dispatcher. The pill stays
         // on its current monitor if that monitor still exists.
-        SystemEvents.DisplaySettingsChanged += (_, _) => Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
+        SystemEvents.DisplaySettingsChanged += _displayChanged = (_, _) => Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             if (_isShown)
                 PlaceOnScreen(true);
@@ -774,6 +775,7 @@ public sealed class PlaybackControllerWindow : Window
     {
         // A zoom still waiting to be written is reported before the window goes away.
         FlushScaleWrite();
+        SystemEvents.DisplaySettingsChanged -= _displayChanged;
         base.OnClosed(e);
     }
 
