@@ -143,9 +143,9 @@ public sealed class PlayerSpeedPopover : StackPanel
 
     private void SetNote(string note)
     {
-        // Skips only when the note is visible and its text matches ordinally. A null note never
-        // equals the stored text, so it always goes on to clear and collapse.
-        if (_note.Visibility == Visibility.Visible && string.Equals(_note.Text, note, StringComparison.Ordinal))
+        // Skips only when the note is non-empty, visible, and its text matches ordinally. A null or
+        // empty note always goes on to clear and collapse.
+        if (!string.IsNullOrEmpty(note) && _note.Visibility == Visibility.Visible && string.Equals(_note.Text, note, StringComparison.Ordinal))
         {
             return;
         }
