@@ -189,7 +189,7 @@ internal abstract class SetupStepView : System.Windows.Controls.UserControl
 
             // An explicit automation name (a password's "Show the password") is the accessible name
             // already recorded and is not the caption, so do not overwrite it here.
-            if (string.IsNullOrEmpty(AutomationProperties.GetName(control)))
+            if (string.IsNullOrEmpty(AutomationProperties.GetName(NamedTarget(control))))
             {
                 // Name the toggle combo inside a panel rather than the panel: one big name
                 // across the whole group was swallowing its own tooltip, and named the
