@@ -650,10 +650,9 @@ internal sealed class ShortcutsReminderController : IDisposable
     // rim: a 48-pixel bubble at scale 1 gives a 36-pixel anchor.
     var overlap = new RectD(b.X + margin, b.Y + margin, b.Width - 2 * margin, b.Height - 2 * margin);
     var desk = ToRect(monitor.WorkArea);
-    var bounds = new RectD(desk.X - shadow, desk.Y - shadow, desk.Width + 2 * shadow, desk.Height + 2 * shadow);
-    // Size and work area are adjusted by the shadow so the plate is placed; subtracting the shadow
-    // afterwards turns the plate's origin back into the window's.
-    var origin = ShortcutsReminderPlacement.CardOrigin(overlap, size.Width - 2 * shadow, size.Height - 2 * shadow, bounds, 8 * scale);
+    // Size is adjusted by the shadow so the plate is placed within the work area; subtracting the
+    // shadow afterwards turns the plate's origin back into the window's.
+    var origin = ShortcutsReminderPlacement.CardOrigin(overlap, size.Width - 2 * shadow, size.Height - 2 * shadow, desk, 8 * scale);
     FloatingNative.MoveTo(card, (int)Math.Round(origin.X - shadow), (int)Math.Round(origin.Y - shadow));
   }
 
