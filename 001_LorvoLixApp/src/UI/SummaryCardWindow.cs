@@ -429,6 +429,13 @@ public sealed class SummaryCardWindow : Window
             return;
 
         var (sentenceBrush, wordBrush, wordInk) = HighlightBrushes();
+        // A sentence span that cannot be mapped, such as a stale one, leaves the view unscrolled.
+        if (Range(sentence) is not { } sentenceRange)
+            return;
+        sentenceRange.ApplyPropertyValue(TextElement.BackgroundProperty, sentenceBrush ?? wordBrush);
+        if (sentenceBrush is null && wordInk is not null)
+            sentenceRange.ApplyPropertyValue(TextElement.ForegroundProperty, wordInk);
+        _lit.Add(sentenceRange);
         // A word is tinted only when the palette yields a sentence tint, so in high contrast only
         // the sentence is marked.
         if (word is { } wordSpan && sentenceBrush is not null)
@@ -436,17 +443,12 @@ public sealed class SummaryCardWindow : Window
             var wordRange = Range(wordSpan);
             if (wordRange is not null)
             {
-                wordRange.ApplyPropertyValue(TextElement.BackgroundProperty, sentenceBrush);
+                wordRange.ApplyPropertyValue(TextElement.BackgroundProperty, wordBrush);
+                if (wordInk is not null)
+                    wordRange.ApplyPropertyValue(TextElement.ForegroundProperty, wordInk);
                 _lit.Add(wordRange);
             }
         }
-        // A sentence span that cannot be mapped, such as a stale one, leaves the view unscrolled.
-        if (Range(sentence) is not { } sentenceRange)
-            return;
-        sentenceRange.ApplyPropertyValue(TextElement.BackgroundProperty, wordBrush);
-        if (wordInk is not null)
-            sentenceRange.ApplyPropertyValue(TextElement.ForegroundProperty, wordInk);
-        _lit.Add(sentenceRange);
         // The view follows the start of the sentence, not the word, so it moves once per sentence
         // rather than once per word.
         FollowVoice(sentenceRange.Start);
