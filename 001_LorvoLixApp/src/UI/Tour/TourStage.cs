@@ -426,9 +426,13 @@ internal static class TourStage
             shrink.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(1, 0.4, duration));
             var fade = new DoubleAnimation(1, 0, duration) { EasingFunction = ease };
             // All dots start together with the same duration, so only the first fade needs to
-            // clear the layer once the burst is done.
+            // clear the layer once the burst is done, and only while its dots are still there: a
+            // later burst has already cleared them and put up its own.
             if (i == 0)
-                fade.Completed += (_, _) => layer.Children.Clear();   // back to the true page
+                fade.Completed += (_, _) =>
+                {
+                    if (layer.Children.Contains(dot)) layer.Children.Clear();   // back to the true page
+                };
             dot.BeginAnimation(UIElement.OpacityProperty, fade);
         }
     }
