@@ -163,9 +163,12 @@ public sealed class TimeStretchRun
         }
 
         // Trimming ends for good at the first sound or at the cap. A chunk with sound loses only
-        // the samples before its first sound, and a silent chunk past the cap passes whole.
+        // the samples before its first sound that still fit within the cap, and a silent chunk
+        // past the cap passes whole.
         _trimmingLead = false;
-        _output(lead > 0 ? rendered[lead..] : rendered);
+        var cut = (int)Math.Min(Math.Max(lead, 0), Math.Max(0, _sampleRate * MaxLeadingTrimSeconds - _leadTrimmed));
+        _leadTrimmed += cut;
+        _output(rendered[cut..]);
     }
 
     /// <summary>
