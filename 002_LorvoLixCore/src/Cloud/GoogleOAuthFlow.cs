@@ -257,7 +257,13 @@ public static class GoogleOAuthFlow
 
             // The fragment pass runs first, and within a pass a non-empty error_description beats
             // error, so ?error=a#error=b yields b.
-            var fields = ParseFields(callbackUrl[(index + 1)..]);
+            var encoded = callbackUrl[(index + 1)..];
+            if (separator == '?' && encoded.IndexOf('#') is var hash and >= 0)
+            {
+                encoded = encoded[..hash];
+            }
+
+            var fields = ParseFields(encoded);
             if (fields.TryGetValue("error_description", out var description) && description.Length > 0)
             {
                 return description;
