@@ -107,10 +107,11 @@ public static class DocxFlowReader
                     }
                     switch (name)
                     {
-                        // Deleted revisions, field instructions, fallback content, section properties and
-                        // note/comment references are skipped together with everything inside them.
+                        // Deleted revisions, field instructions, fallback content, section properties,
+                        // note/comment references and the former properties kept by tracked formatting
+                        // changes are skipped together with everything inside them.
                         case "del" or "instrtext" or "deltext" or "fallback" or "sectpr"
-                            or "footnotereference" or "endnotereference" or "commentreference":
+                            or "footnotereference" or "endnotereference" or "commentreference" or "pprchange" or "rprchange":
                             if (!empty) skipDepth++;
                             break;
 
