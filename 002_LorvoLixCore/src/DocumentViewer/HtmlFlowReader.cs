@@ -90,6 +90,13 @@ public static partial class HtmlFlowReader
             // Tag receives what lies between '<' and '>', without the brackets.
             Tag(walk, html[(tagStart + 1)..close]);
             index = close + 1;
+            // Script and style content is raw text, so only its own closing tag ends it.
+            if (walk.RawText is { } raw)
+            {
+                walk.RawText = null;
+                var rawEnd = html.IndexOf("</" + raw, index, StringComparison.OrdinalIgnoreCase);
+                index = rawEnd < 0 ? html.Length : rawEnd;
+            }
         }
         return walk.Builder.Build();
     }
@@ -171,7 +178,11 @@ public static partial class HtmlFlowReader
             if (closing)
                 walk.Skip = Math.Max(0, walk.Skip - 1);
             else
+            {
                 walk.Skip++;
+                if (name is "script" or "style")
+                    walk.RawText = name;
+            }
             return;
         }
         // Inside skipped content, no other tag changes blocks or styles.
@@ -223,9 +234,11 @@ public static partial class HtmlFlowReader
                 switch (name)
                 {
                     case "table":
-                        // Table counts every table seen and never goes down, so each table gets
-                        // its own number starting at 0, and its rows start over.
-                        walk.Table++;
+                        // Tables counts every table seen and never goes down, so each table gets
+                        // its own number starting at 0, and its rows start over. The enclosing
+                        // table's position is kept until this table closes.
+                        walk.Outer.Push((walk.Table, walk.Row, walk.Column, walk.Cell));
+                        walk.Table = ++walk.Tables;
                         walk.Row = -1;
                         break;
                     case "tr":
@@ -293,7 +306,7 @@ public static partial class HtmlFlowReader
                     case "th":
                         walk.Bold = Math.Max(0, walk.Bold - 1);
                         // Once Cell is cleared, text after the cell is no longer tied to it.
-                        // Closing a nested table clears the outer cell too.
+                        // Closing a nested table restores the outer cell.
                         walk.Cell = null;
                         break;
                     case "td":
@@ -301,6 +314,8 @@ public static partial class HtmlFlowReader
                         break;
                     case "table":
                         walk.Cell = null;
+                        if (walk.Outer.TryPop(out var outer))
+                            (walk.Table, walk.Row, walk.Column, walk.Cell) = outer;
                         break;
                     case "ul" or "ol":
                         walk.ListDepth = Math.Max(0, walk.ListDepth - 1);
@@ -352,6 +367,7 @@ public static partial class HtmlFlowReader
     {
         public readonly FlowTextBuilder Builder = new();
         public readonly Stack<string> Open = new();
+        public readonly Stack<(int Table, int Row, int Column, FlowCell? Cell)> Outer = new();
 
         /// <summary>
         /// These are counters rather than flags, so in &lt;b&gt;&lt;b&gt;x&lt;/b&gt; y&lt;/b&gt;
@@ -361,8 +377,9 @@ public static partial class HtmlFlowReader
         /// <summary>
         /// Each starts at -1 so that the first table, row or cell increments it to 0.
         /// </summary>
-        public int Table = -1, Row = -1, Column = -1;
+        public int Table = -1, Row = -1, Column = -1, Tables = -1;
         public FlowCell? Cell;
+        public string? RawText;
 
         public FlowStyle Style =>
             (Bold > 0 ? FlowStyle.Bold : FlowStyle.None)
