@@ -128,7 +128,11 @@ public static class OdtFlowReader
 
                                 break;
                             case "list":
-                                listDepth++;
+                                if (!empty)
+                                {
+                                    listDepth++;
+                                }
+
                                 break;
                             case "h" or "p":
                             {
