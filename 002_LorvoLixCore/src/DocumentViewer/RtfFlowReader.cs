@@ -255,9 +255,10 @@ public static class RtfFlowReader
                         }
                         else EndParagraph();
                         break;
-                    // A cell ends the current block and moves to the next column. A row moves down
-                    // and returns to column 0.
+                    // A cell ends the current block and moves to the next column; an empty cell that
+                    // comes first still opens its table. A row moves down and returns to column 0.
                     case "cell" or "nestcell":
+                        if (!lastWasTable) { table++; row = 0; column = 0; lastWasTable = true; }
                         b.EndBlock();
                         column++;
                         break;
