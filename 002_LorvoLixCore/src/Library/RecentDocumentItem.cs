@@ -25,7 +25,7 @@ public readonly record struct RecentDocumentItem(Guid Id, string Title, bool IsR
             ? Loc.L("{0} · file not found", name)
             : entry.IsFinished
                 ? Loc.L("{0} · finished", name)
-                : Loc.L("{0} · section {1} of {2}", name, entry.SectionIndex + 1, entry.Fingerprint.SectionCount);
+                : Loc.L("{0} · section {1} of {2}", name, entry.SectionIndex + 1, Math.Max(1, entry.Fingerprint.SectionCount));
         return new(entry.Id, title, reachable, entry.IsStarred, name);
     }
 
