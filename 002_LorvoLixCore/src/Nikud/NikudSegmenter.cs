@@ -79,10 +79,12 @@ public static class NikudSegmenter
                     other.Append(ch);
                     break;
 
-                // Anything TextScripts.Of classes as neither Hebrew nor Latin lands here. It is
-                // held back only while a Hebrew run is open, and the next Hebrew or Latin
-                // character decides which side it joins.
+                // Anything TextScripts.Of classes as neither Hebrew nor Latin lands here. A letter
+                // of another script closes the Hebrew run; anything else is held back only while a
+                // Hebrew run is open, and the next letter decides which side it joins.
                 default:
+                    if (char.IsLetter(ch))
+                        FlushHebrew();
                     if (hebrew.Length == 0)
                     {
                         // Outside any Hebrew run: part of the non-Hebrew stretch.
