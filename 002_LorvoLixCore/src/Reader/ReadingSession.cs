@@ -682,6 +682,7 @@ public sealed class ReadingSession
         var growing = new GrowingRead();
         _growing = growing;
         IsReading = true;
+        IsPreparing = false;
         _isTranslatedRead = false;
         _currentText = new RecognizedText(text, []);
         _sentenceStarts = SentenceStarts(text);
@@ -917,6 +918,7 @@ public sealed class ReadingSession
         _overlay.Dismiss();
         _audioWarmup.Start();
         IsReading = true;
+        IsPreparing = false;
 
         // Word boxes only matter when there is a display to show them on; their offsets are moved
         // onto the trimmed text.
