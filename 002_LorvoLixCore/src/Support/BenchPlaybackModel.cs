@@ -39,7 +39,7 @@ public static class BenchPlaybackModel
     /// <param name="speed">Playback-rate multiplier; 1.0 is real-time, and a non-positive value counts as 1.0.</param>
     /// <param name="inputFinishedAt">
     /// When the input finished, in wall seconds on the arrivals' clock; `null` when it is not known. Once this
-    /// instant has passed, a stall ends at once and playback may finish when it reaches the last arrival.
+    /// instant has passed and every arrival is in, a stall ends at once and playback may finish when it reaches the last arrival.
     /// </param>
     /// <param name="window">How many simulated seconds past the start the simulation runs at most.</param>
     public static BenchPlayback Play(
@@ -79,7 +79,7 @@ public static class BenchPlaybackModel
 
             // With a null inputFinishedAt this is never true, so playback cannot end at the tail:
             // it stalls there and stays stalled until the window ends.
-            var allDelivered = inputFinishedAt is { } finished && sim >= finished;
+            var allDelivered = inputFinishedAt is { } finished && sim >= finished && arrivedIndex >= arrivals.Count;
 
             if (stalled)
             {
