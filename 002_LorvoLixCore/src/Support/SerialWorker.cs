@@ -79,6 +79,13 @@ public sealed class SerialWorker : IDisposable
     /// <summary>Queue fire-and-forget work. Runs strictly FIFO, one at a time.</summary>
     public void Post(Action work) { try { _queue.Add(work); } catch (InvalidOperationException) { } }
 
+    // As Post, but reports whether the job was queued (false once the worker is disposed).
+    private bool TryPost(Action work)
+    {
+        try { _queue.Add(work); return true; }
+        catch (InvalidOperationException) { return false; }
+    }
+
     /// <summary>
     /// Queue work and await the result. If <paramref name="skip"/> is already
     /// cancelled by the time the job reaches the front, the job is dropped and
@@ -91,7 +98,7 @@ public sealed class SerialWorker : IDisposable
         // RunContinuationsAsynchronously stops the caller's await continuation from running inline
         // on the worker thread inside TrySetResult, where it would hold up every later job.
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() =>
+        if (!TryPost(() =>
         {
             // The token is checked when the job reaches the front, not when it is queued;
             // cancelling after work has begun changes nothing.
@@ -100,7 +107,7 @@ public sealed class SerialWorker : IDisposable
             // plain Post actions.
             try { done.TrySetResult(work()); }
             catch (Exception ex) { done.TrySetException(ex); }
-        });
+        })) done.TrySetException(new ObjectDisposedException(_name));
         return done.Task;
     }
 
@@ -129,12 +136,16 @@ public sealed class SerialWorker : IDisposable
             catch (Exception ex) { done.TrySetException(ex); }
         }
 
-        Post(() =>
+        if (!TryPost(() =>
         {
             // If the spare side has already claimed the job, this queued entry does nothing when
             // its turn comes.
             if (Interlocked.Exchange(ref taken, 1) == 0) FromDedicated();
-        });
+        }))
+        {
+            done.TrySetException(new ObjectDisposedException(_name));
+            return done.Task;
+        }
 
         async Task MoveWhenStuck()
         {
@@ -160,7 +171,11 @@ public sealed class SerialWorker : IDisposable
             }
             // Invoked on the timer's pool thread, only when the job really is moving, before the
             // spare thread starts.
-            movedToSpare?.Invoke();
+            try { movedToSpare?.Invoke(); }
+            catch (Exception ex)
+            {
+                try { _log?.Invoke($"[{_name}] movedToSpare callback failed: {ex}"); } catch (Exception) { }
+            }
             StartSpare(() =>
             {
                 // FromDedicated re-checks skip, so a cancellation between the claim and the start
@@ -179,7 +194,8 @@ public sealed class SerialWorker : IDisposable
 
     /// <summary>
     /// Loop drains the jobs already queued and then ends; a running job is not interrupted, and
-    /// later Post calls are ignored because Post swallows the InvalidOperationException from Add.
+    /// later Post calls are ignored because Post swallows the InvalidOperationException from Add,
+    /// while later Run and RunOrSpare calls fail their task with ObjectDisposedException.
     /// </summary>
     public void Dispose() => _queue.CompleteAdding();
 
