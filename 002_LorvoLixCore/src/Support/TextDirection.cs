@@ -25,7 +25,10 @@ public static class TextDirection
             // Ltr at 'a'.
             if (u is >= 0x0590 and <= 0x05FF ||   // Hebrew
                 (u is >= 0xFB1D and <= 0xFB4F ||  // Hebrew presentation forms
-                 u is >= 0x0600 and <= 0x06FF))   // Arabic
+                 u is >= 0x0600 and <= 0x06FF ||  // Arabic
+                 u is >= 0x0750 and <= 0x077F ||  // Arabic Supplement
+                 u is >= 0xFB50 and <= 0xFDFF ||  // Arabic presentation forms A
+                 u is >= 0xFE70 and <= 0xFEFC))   // Arabic presentation forms B
                 return TextDirectionKind.Rtl;
             if (IsStrongLeft(c)) return TextDirectionKind.Ltr;
         }
