@@ -107,14 +107,14 @@ public sealed class TelemetryUploader
         return await UploadAsync(batch, accessToken, ct).ConfigureAwait(false);
     }
 
-    /// <summary>Fetches the access token, raising the same <see cref="TelemetryUploadException"/> a failed POST would: <see cref="TelemetryUploadFailure.Unauthorized"/> when the token provider itself throws.</summary>
+    /// <summary>Fetches the access token, raising the same <see cref="TelemetryUploadException"/> a failed POST would: <see cref="TelemetryUploadFailure.Unauthorized"/> when the token provider itself throws; a cancellation passes through unchanged.</summary>
     public async Task<string> AccessTokenAsync(CancellationToken ct = default)
     {
         try
         {
             return await _tokenProvider(ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Only the provider's message is passed on, and status 0 marks that no HTTP exchange
             // took place.
