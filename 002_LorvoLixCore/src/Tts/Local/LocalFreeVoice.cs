@@ -220,7 +220,10 @@ public sealed class LocalFreeVoice : ILocalVoiceInstaller, System.IDisposable
     await Runtime.Preload().ConfigureAwait(false);
     string error = Runtime.UnavailableIgnoringSpeed;
     if (error is not null)
-      throw new LocalVoiceException(error, "The local voice did not load: " + error);
+    {
+      _log?.Invoke("[local-tts] The local voice did not load: " + error);
+      return false;
+    }
     // Written only after the load check, so the bar reaches full only once the voice has loaded.
     Volatile.Write(ref _installProgress, 1);
     return true;
