@@ -121,7 +121,7 @@ public static partial class HebrewTextNormalizer
         result = SpaceBeforePunctuation().Replace(result, "$1");
         result = BlankLines().Replace(result, "\n\n");
         // Each line is trimmed after the collapsing passes, so a line holding only spaces ends up
-        // empty.
-        return string.Join('\n', result.Split('\n').Select(line => line.Trim())).Trim();
+        // empty; blank lines are then collapsed again.
+        return BlankLines().Replace(string.Join('\n', result.Split('\n').Select(line => line.Trim())), "\n\n").Trim();
     }
 }
