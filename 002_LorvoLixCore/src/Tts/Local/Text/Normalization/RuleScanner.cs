@@ -121,11 +121,15 @@ internal static class RuleScanner
                     continue;
                 }
 
-                // A zero-length match is never a candidate and does not set next either. It stays
-                // cached until i moves past it and it is re-searched.
+                // A zero-length match is never a candidate; it caps next at one char past i. It
+                // stays cached until i moves past it and it is re-searched.
                 if (current.Index == i && current.Length > 0)
                 {
                     candidates.Add((current.Index + current.Length, rules[r], current));
+                }
+                else if (current.Index == i && i + 1 < next)
+                {
+                    next = i + 1;
                 }
                 else if (current.Index > i && current.Index < next)
                 {
