@@ -36,8 +36,8 @@ internal static class MeasureRules
     /// </summary>
     private const string Sign = @"(?:(?<![\u0590-\u05FE0-9])(?<sign>[-−]) ?)?";
 
-    /// <summary>A figure at either end of a range, without thousands separators.</summary>
-    private const string RangeEnd = @"[0-9]+(?:\.[0-9]+)?";
+    /// <summary>A figure at either end of a range, with or without thousands separators.</summary>
+    private const string RangeEnd = Number;
 
     /// <summary>
     /// The rules are built as the sequence is enumerated, so every enumeration calls
@@ -174,6 +174,7 @@ internal static class MeasureRules
     /// </summary>
     private static string ReadEnd(string token, NounGender gender, NormalizerOptions options)
     {
+        token = token.Replace(",", "");
         var dot = token.IndexOf('.');
         // The dot counts as a decimal point only with digits after it. A trailing dot is trimmed
         // below and the figure is read as a whole number.
