@@ -174,7 +174,7 @@ internal static partial class SpeechCleanup
     /// <summary>
     /// Matches only a quote that ends the string, after a non-space and before optional spaces.
     /// </summary>
-    [GeneratedRegex("(?<=\\S)\\s*[\"\u201C\u201E\u201D]\\s*$")]
+    [GeneratedRegex("(?<=\\S)(?<![.!?])\\s*[\"\u201C\u201E\u201D]\\s*$")]
     private static partial Regex DialogueQuoteAtEnd();
     [GeneratedRegex("\\s*:?\\s*[\"\u201C\u201E\u201D]\\s*(?=\\S)")]
     private static partial Regex DialogueQuoteBefore();
