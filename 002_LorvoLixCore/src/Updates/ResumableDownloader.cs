@@ -189,6 +189,8 @@ public sealed class ResumableDownloader
         // This check covers every path, including the one that skipped the request. If the
         // connection ends early, CopyAsync returns normally, the partial is short and this throws,
         // while the partial and its identity are kept so the next call can resume.
+        if (size == 0 && !File.Exists(partialPath))
+            File.WriteAllBytes(partialPath, Array.Empty<byte>());
         var written = new FileInfo(partialPath).Length;
         if (written != size)
             throw new IOException($"archive is {written} bytes so far, signed size is {size}");
