@@ -72,7 +72,7 @@ static class DocumentFiles
     static string Page(string body) =>
         $"""<html xmlns="http://www.w3.org/1999/xhtml"><head><title>Page</title></head><body>{body}</body></html>""";
 
-    static void Zip(string path, params (string Name, string Text)[] parts)
+    public static void Zip(string path, params (string Name, string Text)[] parts)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var (name, text) in parts)

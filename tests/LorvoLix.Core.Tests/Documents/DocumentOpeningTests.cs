@@ -2,7 +2,8 @@
  * Opening a document to read and importing it for an audiobook, through the two entries the
  * program calls: ReadableDocumentLoader.Load for the viewer and DocumentImporter.Import for a
  * conversion. Every accepted format opens to its text and outline; a PDF line keeps its raised
- * punctuation (apostrophes, quotation marks) in place; a PDF page whose Hebrew text layer is
+ * punctuation (apostrophes, quotation marks) in place; a script holding a comparison or an empty
+ * list leaves the text after it as written; a PDF page whose Hebrew text layer is
  * reversed is left for recognition; unreadable, empty, missing and foreign files give
  * the import error the code defines.
  */
@@ -106,6 +107,20 @@ public sealed class DocumentOpeningTests : IDisposable
 
         Assert.Equal(line, ReadableDocumentLoader.Load(path).Sections[0].Text);
         Assert.Equal(line, DocumentImporter.Import(path).FullText);
+    }
+
+    [Fact]
+    public void AScriptWithAComparisonOrAnEmptyListLeavesTheTextAfterItAsWritten()
+    {
+        var html = Path.Combine(_dir, "script.html");
+        File.WriteAllText(html, "<html><body><script>if (1 < 2) go();</script><p>First paragraph.</p></body></html>");
+        var odt = Path.Combine(_dir, "list.odt");
+        DocumentFiles.Zip(odt, ("content.xml",
+            """<office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0"><office:body><office:text>"""
+            + "<text:list/><text:p>First paragraph.</text:p></office:text></office:body></office:document-content>"));
+
+        foreach (var path in new[] { html, odt })
+            Assert.Equal("First paragraph.", ReadableDocumentLoader.Load(path).Pages.Single().Text.Trim());
     }
 
     [Fact]

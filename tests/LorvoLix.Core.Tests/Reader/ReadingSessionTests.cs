@@ -1,7 +1,8 @@
 /*
  * Reading aloud through the session the app builds: a captured region is recognized by Tesseract,
  * spoken, and followed on screen word by word until the speech ends; a stop takes everything down
- * and outdates the stopped speech; a blank capture ends in the no-text message; a document is read
+ * and outdates the stopped speech; text read while a capture is still recognized takes over with
+ * its controls; a blank capture ends in the no-text message; a document is read
  * section by section; and each failure is described to the user by its kind. The session speaks
  * through the engines and the router as the app joins them, reading with a paid voice from the
  * cloud proxy on loopback. The screen, the overlay, the sound device and the audio warm-up are the
@@ -190,6 +191,22 @@ public sealed class ReadingSessionTests : IDisposable
         Assert.Equal([(2, 0)], saved);
         Assert.Equal(1, finished);
         Assert.False(session.IsReading);
+    }
+
+    [Fact]
+    public async Task TextReadWhileACaptureIsRecognizedIsReadWithItsControls()
+    {
+        var session = await Session();
+        _screen.Next = TextRecognitionTests.Capture(TextRecognitionTests.TwoLines());
+        var finished = 0;
+        session.OnReadFinished = () => finished++;
+
+        _ui.Do(() => { session.ReadFullScreen(displayId: 1); session.ReadText("Good morning", [], displayId: null); });
+
+        Assert.True(session.IsReading);
+        Assert.False(session.IsPreparing);
+        Assert.True(await _ui.Until(() => finished > 0));
+        Assert.Equal(["Good morning"], Said());
     }
 
     public static TheoryData<Exception, string> Failures => new()
