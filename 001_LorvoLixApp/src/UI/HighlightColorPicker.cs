@@ -18,7 +18,6 @@ using DrawingColor = System.Drawing.Color;
 using ColorDialog = System.Windows.Forms.ColorDialog;
 using DialogResult = System.Windows.Forms.DialogResult;
 using LorvoLix.Core.Design;
-using KoreaCol = LorvoLix.Core.Highlight.HighlightPolicy;
 
 using LorvoLix.App.UI.Kit;
 using LorvoLix.Core.Highlight;
@@ -46,7 +45,7 @@ public sealed class HighlightColorPicker : StackPanel
     /// <summary>
     /// The named presets as "#RRGGBB" values.
     /// </summary>
-    public static IReadOnlyList<(string name, string hex)> Presets => KoreaCol.Swatches;
+    public static IReadOnlyList<(string name, string hex)> Presets => HighlightPolicy.Swatches;
 
     private const double Spacing = 8;
 
@@ -111,13 +110,13 @@ public sealed class HighlightColorPicker : StackPanel
         {
             // Matching goes through IsSameHighlight, not string equality. If several presets
             // match, each one is checked and the custom swatch stays unselected.
-            bool selected = KoreaCol.IsSameHighlight(current, (string?)swatch.Tag);
+            bool selected = HighlightPolicy.IsSameHighlight(current, (string?)swatch.Tag);
             anyPreset |= selected;
-            swatch.Show(KoreaCol.BaseColor((string?)swatch.Tag, appearance), selected);
+            swatch.Show(HighlightPolicy.BaseColor((string?)swatch.Tag, appearance), selected);
         }
         // Null makes the custom swatch show its neutral disc with the palette glyph. With no
         // preset matched, it shows the stored colour and is checked.
-        _custom.Show(anyPreset ? null : KoreaCol.BaseColor(current, appearance), selected: !anyPreset);
+        _custom.Show(anyPreset ? null : HighlightPolicy.BaseColor(current, appearance), selected: !anyPreset);
     }
 
     protected override AutomationPeer OnCreateAutomationPeer() => new KrGroupPeer(this);
@@ -138,7 +137,7 @@ public sealed class HighlightColorPicker : StackPanel
     private void PickCustom()
     {
         KrAppearance appearance = KrTheme.AppearanceOf(KrTheme.Current);
-        KrRgba seed = KoreaCol.BaseColor(_store.Settings.HighlightColorHex, appearance);
+        KrRgba seed = HighlightPolicy.BaseColor(_store.Settings.HighlightColorHex, appearance);
         using var dialog = new ColorDialog
         {
             FullOpen = true,
@@ -226,7 +225,7 @@ internal sealed class HighlightSwatch : RadioButton
             _mark.Text = "\uE73E";
             _mark.FontFamily = KrIcons.Font;
             _mark.Foreground = KrColors.Frozen(KrColors.ToColor(
-                KoreaCol.Ink(rgba with { A = 1 })));
+                HighlightPolicy.Ink(rgba with { A = 1 })));
             // A coloured swatch shows its mark only when selected. The neutral custom disc below
             // always shows its glyph.
             _mark.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
