@@ -1,10 +1,6 @@
 /*
- * Strips HTML markup to plain text and packages extracted text as an imported document with a
- * title, sections and optional chapter starts. PlainText scans the markup once, then decodes
- * entities and hands the result to DocumentChunker.Normalize. ImportedDocument drops blank
- * sections, remaps chapter-start indices onto the sections it keeps, and caches their joined text.
- * PdfDocumentExtractor reads page texts from a page source, normalizes each page, splits only long
- * pages, and builds one ImportedDocument whose title falls back to the file name.
+ * Strips HTML markup to plain text. PlainText scans the markup once, then decodes entities and
+ * hands the result to DocumentChunker.Normalize.
  */
 using System.Linq;
 
@@ -178,89 +174,5 @@ namespace LorvoLix.Core.Documents {
         // Raw-text elements: their contents are not text the reader would see.
         private static readonly System.Collections.Generic.HashSet<string> SkippedElements =
             new(System.StringComparer.Ordinal) { "script", "style", "head" };
-    }
-}
-namespace LorvoLix.Core.Documents {
-    /// <summary>
-    /// Title, text sections and optional chapter-start indices; every kept section contains
-    /// non-whitespace text, and an all-blank input leaves one empty section.
-    /// </summary>
-    public sealed class ImportedDocument {
-        private string _fullText;
-        public string Title { get; }
-        public System.Collections.Generic.IReadOnlyList<string> Sections { get; }
-        public System.Collections.Generic.IReadOnlyList<int> ChapterStartSections { get; }
-        public ImportedDocument(string title, System.Collections.Generic.IEnumerable<string> sections,
-            System.Collections.Generic.IEnumerable<int> chapterStartSections = null) {
-            Title = title;
-            if (chapterStartSections == null) {
-                // Without chapter starts, ChapterStartSections stays null.
-                string[] compact = sections.Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
-                Sections = compact.Length > 0 ? compact : [string.Empty];
-                return;
-            }
-            // Duplicate indices collapse, and indices matching no non-blank section are ignored.
-            var boundaries = new System.Collections.Generic.HashSet<int>(chapterStartSections);
-            var kept = new System.Collections.Generic.List<string>();
-            var starts = new System.Collections.Generic.List<int>();
-            int index = 0;
-            foreach (string section in sections) {
-                if (!string.IsNullOrWhiteSpace(section)) {
-                    // Indices are remapped to positions among kept sections: for ["A", "", "B"]
-                    // with starts {0, 2} the result is ["A", "B"] with starts [0, 1]; a start on a
-                    // blank section is lost.
-                    if (boundaries.Contains(index)) {
-                        starts.Add(kept.Count);
-                    }
-                    kept.Add(section);
-                }
-                index++;
-            }
-            Sections = kept.Count > 0 ? kept : new[] { string.Empty };
-            // When every section was blank there are no chapter starts, only the empty placeholder
-            // section.
-            ChapterStartSections = kept.Count > 0 ? starts : null;
-        }
-        /// <summary>
-        /// Computed once on first access and reused.
-        /// </summary>
-        public string FullText => _fullText ??= string.Join("\n\n", Sections);
-        /// <summary>
-        /// True only for the placeholder case, since every kept section contains non-whitespace
-        /// text.
-        /// </summary>
-        public bool IsEmpty => string.IsNullOrWhiteSpace(FullText);
-    }
-}
-namespace LorvoLix.Core.Documents {
-    public sealed record PdfExtraction(string Title, System.Collections.Generic.IReadOnlyList<string> PageTexts);
-}
-namespace LorvoLix.Core.Documents {
-    public sealed class PdfDocumentExtractor : IDocumentTextExtractor {
-        private readonly IPdfPageTextSource _source;
-        /// <summary>
-        /// A null source falls back to the shared PdfPigTextSource instance.
-        /// </summary>
-        public PdfDocumentExtractor(IPdfPageTextSource source = null) => _source = source ?? PdfPigTextSource.Shared;
-        public ImportedDocument Extract(string path) {
-            PdfExtraction read = _source.Read(path);
-            var pages = new System.Collections.Generic.List<string>(read.PageTexts.Count);
-            foreach (string text in read.PageTexts) {
-                string normalized = DocumentChunker.Normalize(text);
-                // Pages of up to 4400 characters after normalization stay whole, including blank
-                // pages, which ImportedDocument later drops; longer pages go through
-                // DocumentChunker.Chunk with 2200.
-                if (normalized.Length <= 4400) {
-                    pages.Add(normalized);
-                }
-                else {
-                    // A page of ordinary length stays one section; an overly long
-                    // page is split into smaller sections.
-                    pages.AddRange(DocumentChunker.Chunk(normalized, 2200));
-                }
-            }
-            // One title for the whole book, not a per-page repetition.
-            return new ImportedDocument(DocumentText.NonBlank(read.Title) ?? System.IO.Path.GetFileNameWithoutExtension(path), pages);
-        }
     }
 }
