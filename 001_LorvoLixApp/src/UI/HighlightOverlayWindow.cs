@@ -27,8 +27,8 @@ namespace LorvoLix.App.UI;
 /// sentence glows. Owned by the application — never Quavolio.
 ///
 /// <para>What it draws is <see cref="ScreenHighlightSurface"/>, the same primitive the dialog
-/// previews use, so the live glow and the Settings snap-back preview are one picture
-/// (RDX-087). Before that convergence the two were separately written (a discrete handoff
+/// previews use, so the live glow and the Settings snap-back preview are one picture.
+/// Before that convergence the two were separately written (a discrete handoff
 /// rectangle versus the reader's per-line glow) and showed different shapes for what the user
 /// read as the same word on the same screen.</para>
 ///
@@ -47,7 +47,7 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
     private ScreenHighlightSurface? _surface;
 
     // The presented display's origin within the virtual screen, captured at Present. Geometry
-    // arrives in virtual-screen DIPs; the overlay window is display-local (RDX-077).
+    // arrives in virtual-screen DIPs; the overlay window is display-local.
     private double _displayOriginX;
     private double _displayOriginY;
     /// <summary>
@@ -57,7 +57,7 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
     private IReadOnlyList<RectD> _sentenceLocal = Array.Empty<RectD>();
 
     // The presented display and the backdrop glow lookup, so a per-word move and a hop between
-    // displays leave the position and the glow geometry untouched (RDX-091).
+    // displays leave the position and the glow geometry untouched.
     private bool _isPresented;
     private int _presentedDisplayId;
     private bool _listeningForDisplayChanges;
@@ -132,7 +132,7 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
     }
 
     /// <summary>
-    /// Places the window by physical pixels after it exists (RDX-077). DIP coordinates go
+    /// Places the window by physical pixels after it exists. DIP coordinates go
     /// negative mid-layout under mixed DPI (maintainer observed -1092,-624), so the first
     /// placement corrected it again on LocationChanged and bounced the overlay — the observed
     /// jitter on every continuation crossing display boundaries. SetWindowPos owns the physical
@@ -237,7 +237,7 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
     }
 
     /// <summary>
-    /// A display was plugged, unplugged or re-scaled (RDX-091). Posted, not synchronous: the
+    /// A display was plugged, unplugged or re-scaled. Posted, not synchronous: the
     /// OS notification arrives while WPF's own layout is still mid-pass over the changed
     /// virtual screen, and reacting inline collides with it.
     /// </summary>
@@ -253,8 +253,8 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
     /// <summary>
     /// The backdrop glow pre-renders per DPI, and a bitmap scaled up eight-fold smears — the
     /// presented overlay would smear after a re-scale. Rebuilding re-reads the physical size
-    /// of the presented display under its new scale and lets the next MoveHighlight draw at it
-    /// (RDX-091). A closed window is rebuilt by EnsureWindow.
+    /// of the presented display under its new scale and lets the next MoveHighlight draw at it.
+    /// A closed window is rebuilt by EnsureWindow.
     /// </summary>
     private void RebuildAfterDisplayChange()
     {
@@ -324,7 +324,7 @@ public sealed class HighlightOverlayWindow : IHighlightOverlay
             }
 
             ApplyClickThroughStyles(hwnd);
-            // The Win32 surface exists now: restate the DIP bounds physically (RDX-077).
+            // The Win32 surface exists now: restate the DIP bounds physically.
             PlaceOnPresentedDisplay(window);
         };
 

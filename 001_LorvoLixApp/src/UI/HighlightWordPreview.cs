@@ -23,7 +23,7 @@ using LorvoLix.Core.Models;
 namespace LorvoLix.App.UI;
 
 /// <summary>
-/// A settings preview of the word-by-word highlight (RDX-086): a short sample sentence on a
+/// A settings preview of the word-by-word highlight: a short sample sentence on a
 /// stable surface, its third word lit and glowing — the 3-word stride steady-state of a live
 /// read. Non-focusable and announced as an image, so it never interrupts a caret-reading
 /// keyboard user: feedback for eyes, nothing in the reading flow.
@@ -46,7 +46,7 @@ public sealed class HighlightWordPreview : Border
     /// </summary>
     private readonly List<TextBlock> _words = new();
 
-    // The glow treatment the live overlay would use for the current highlight and theme (RDX-091).
+    // The glow treatment the live overlay would use for the current highlight and theme.
     private ScreenHighlightLook _look = ScreenHighlightLook.For(null, KrTheme.Current);
     /// <summary>
     /// True while a placement callback is queued, so any number of triggers before it runs produce
@@ -117,7 +117,7 @@ public sealed class HighlightWordPreview : Border
         else
         {
             // The dark/light screen backdrop rule the highlight's own glow reads against,
-            // taken from the same policy the live overlay draws from (RDX-091).
+            // taken from the same policy the live overlay draws from.
             (KrRgba fill, KrRgba textColor) = HighlightPolicy.ScreenBackdrops[theme == KrThemeKind.Dark ? 1 : 0];
             // ScreenBackdrops holds a fill and text pair per index: 1 for the dark theme, 0 for
             // any other theme outside high contrast.
@@ -182,7 +182,7 @@ public sealed class HighlightWordPreview : Border
             Rect word3 = centers[Math.Min(LitWord, centers.Count - 1)];
 
             // The sentence present is its lines: the strip holds one run, and the strip is what
-            // spreads a continuation into per-line darken shapes in the live overlay (RDX-090).
+            // spreads a continuation into per-line darken shapes in the live overlay.
             var lines = centers
                 .GroupBy(b => Math.Round(b.Top))
                 .Select(line => new RectD(

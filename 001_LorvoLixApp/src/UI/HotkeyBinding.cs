@@ -9,13 +9,13 @@ using LorvoLix.Core.Settings;
 
 namespace LorvoLix.App.UI;
 
-/// <summary>The record path shared by the settings tabs (RDX-088): refuse a collision, else persist.</summary>
+/// <summary>The record path shared by the settings tabs: refuse a collision, else persist.</summary>
 internal static class HotkeyBinding
 {
     /// <summary>
     /// Binds <paramref name="hotkey"/> to <paramref name="action"/>, or — when another action
     /// already owns the combination — restores the recorder's previous face and reports the
-    /// collision in a themed modal (RDX-091). Returns whether the binding took.
+    /// collision in a themed modal. Returns whether the binding took.
     /// </summary>
     public static bool TryBind(
         SettingsStore store, HotkeyAction action, HotkeyRecorderButton recorder, Hotkey hotkey, System.Windows.Window owner)
@@ -23,7 +23,7 @@ internal static class HotkeyBinding
 
     /// <summary>
     /// Binds through a restore action, for callers that restore the previous combination
-    /// themselves rather than through a recorder button (RDX-088).
+    /// themselves rather than through a recorder button.
     /// </summary>
     public static bool TryBind(
         SettingsStore store, HotkeyAction action, Action<Hotkey> restore, Hotkey hotkey,
@@ -39,7 +39,7 @@ internal static class HotkeyBinding
             string message = Loc.L(
                 "{0} is already used for “{1}”. Choose a different combination.",
                 InterfaceDirection.Isolate(hotkey.DisplayString), HotkeyActions.Label(other));
-            // The themed modal, not a flat native MessageBox (RDX-091): it follows the chosen
+            // The themed modal, not a flat native MessageBox: it follows the chosen
             // locale and FlowDirection and cannot leave RTL layout behind a LTR application.
             KrDialog.Notify(owner, Loc.L("LorvoLix Settings"), null, message);
             // Nothing is persisted on refusal.

@@ -123,7 +123,7 @@ internal sealed class HotkeyRecorderButton : Button
 }
 
 /// <summary>
-/// Interprets one key press while a hotkey recorder is armed (RDX-088). The system key rescue
+/// Interprets one key press while a hotkey recorder is armed. The system key rescue
 /// is the point: while Windows owns the keyboard — the exact moment a hotkey gets remapped —
 /// Alt and F10 arrive as <see cref="Key.System"/> with the real key on
 /// <see cref="KeyEventArgs.SystemKey"/>, and reading <c>Key</c> alone cannot tell them apart.
