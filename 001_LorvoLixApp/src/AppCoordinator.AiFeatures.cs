@@ -317,8 +317,8 @@ public sealed partial class AppCoordinator
         // Settings text boxes, the history window — and none of the routes below can read
         // what it shows: the UI-automation route raises its own found, feedback-loop
         // guarded copy of our own text, and anything it finds is handed to Replace, which
-        // would overwrite the selection of OUR window with the answer
-        // (2026-10-08-F-19). This window's TextBox answers the System.Windows route, so
+        // would overwrite the selection of OUR window with the answer.
+        // This window's TextBox answers the System.Windows route, so
         // ask it first — unless the selection is the proofread card's own text, which is
         // a different right question answered further down.
         var own = _tray.OwnWindow();
@@ -363,7 +363,7 @@ public sealed partial class AppCoordinator
         // The hotkey is ctrl+alt+<letter> and this action takes no argument: its
         // modifiers are normally still down when it fires. Run while that is so, the
         // foreground app is handed a ctrl+alt+<TEXT> shortcut and Firefox opens its
-        // Bookmarks Manager (Bug 326 — the same accelerator race as Bug 315). UI
+        // Bookmarks Manager. UI
         // Automation does not look at the keyboard, but the caret-move fallbacks below
         // act on the keys as they are: wait until they are released rather than press
         // shift+ctrl+left into a ctrl+<T> the foreground app is reading.
@@ -374,7 +374,7 @@ public sealed partial class AppCoordinator
         // foreground, and its selection is our own text: in the converted publication
         // Proofread replaced the selected words with our reply and then drew that
         // fetched replacement in our own window instead of typing it into the app the
-        // user is in (Bug 303).
+        // user is in.
         var source = _tray.UserWindow();
         // IntPtr.Zero means no user window is known, and the read then acts on whatever is in the
         // foreground. Otherwise that window is activated, and the 150 ms pause gives focus time to
@@ -539,7 +539,7 @@ public sealed partial class AppCoordinator
             var selectionWords = SelectionGeometry.ToScreen(run.Job.Current());
 
             // The one question with the one rule: does this read paint the selection,
-            // or leave the document and the pane gleaming on the words spoken (06-06 §9.3)?
+            // or leave the document and the pane gleaming on the words spoken?
             var decision = SelectionHighlightPlan.Decide(run.Text, selectionWords.Walk);
             Diagnostics.Log($"[selection] highlight: {decision}");
 
@@ -559,7 +559,7 @@ public sealed partial class AppCoordinator
             else
             {
                 // Not painted: the reading simply leaves that document for the pane, like a
-                // clipboard reading (05-30 §4). The run is retired so no redraw paints a
+                // clipboard reading. The run is retired so no redraw paints a
                 // leftover box back into our own window under the reading pane.
                 StopSelectionWalk();
                 // The pane is forced for this read. If the session is still preparing, the update

@@ -12,13 +12,13 @@ using LorvoLix.Core.Design;
 
 namespace LorvoLix.App.UI.Kit;
 
-/// <summary>The one focus indicator the kit draws (design-system.md §12.7): a 2 pt ring in the Accent colour (or its High Contrast substitute), drawn `Gap` outside the focus frame as its own chrome element (ADR-0002 §6.4), only when the platform is keyboard-driven (`ShowsRing`, the `:focus-visible` distinction).</summary>
+/// <summary>The one focus indicator the kit draws: a 2 pt ring in the Accent colour (or its High Contrast substitute), drawn `Gap` outside the focus frame as its own chrome element, only when the platform is keyboard-driven (`ShowsRing`, the `:focus-visible` distinction).</summary>
 /// <remarks>
-/// The read is external: `IInputElement.IsKeyboardFocused` plus the keyboard-cue setting or the most recent input device, never a kit-owned marker, and a primitive's own `FocusVisualStyle` must be null wherever this ring draws (a per-element reset, design-system.md §12.4) so no second indicator appears.
+/// The read is external: `IInputElement.IsKeyboardFocused` plus the keyboard-cue setting or the most recent input device, never a kit-owned marker, and a primitive's own `FocusVisualStyle` must be null wherever this ring draws (a per-element reset) so no second indicator appears.
 /// </remarks>
 public static class KrFocus
 {
-    /// <summary>The ring's stroke width, in design points (design-system.md line 2443).</summary>
+    /// <summary>The ring's stroke width, in design points.</summary>
     public const double Thickness = 2;
     /// <summary>The gap between the focused view's frame and the ring's inner edge, in design points.</summary>
     public const double Gap = 2;
@@ -27,7 +27,7 @@ public static class KrFocus
     public static bool ShowsRing(UIElement element) =>
         element.IsKeyboardFocused && (SystemParameters.KeyboardCues || InputManager.Current.MostRecentInputDevice is KeyboardDevice);
 
-    /// <summary>The ring's brush. High Contrast substitutes the Windows system window-text brush (design-system.md line 2449), so a custom ring cannot vanish against the forced colours.</summary>
+    /// <summary>The ring's brush. High Contrast substitutes the Windows system window-text brush, so a custom ring cannot vanish against the forced colours.</summary>
     public static Brush Brush => KrTheme.IsHighContrast ? SystemColors.WindowTextBrush : KrColors.Brush(KrColor.Accent);
 
     /// <summary>A ring whose visible band sits OUTSIDE the host's own bounds, starting collapsed and never taking hits.</summary>

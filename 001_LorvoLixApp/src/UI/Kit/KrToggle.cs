@@ -20,15 +20,15 @@ using LorvoLix.Core.Localization;
 
 namespace LorvoLix.App.UI.Kit;
 
-/// <summary>A labelled on/off switch. The WPF mirror of SwiftUI's `KrToggle`. Migration §9 — "No hand-rolled switch"; the native `System.Windows.Controls.Primitives.ToggleButton` is the control.</summary>
+/// <summary>A labelled on/off switch. The WPF mirror of SwiftUI's `KrToggle`. No hand-rolled switch: the native `System.Windows.Controls.Primitives.ToggleButton` is the control.</summary>
 /// <remarks>
-/// <para><b>Composition (ADR-0002 §3, §11; design-system.md §14).</b> The toggle is a `ToggleButton` so WPF's commandless enabled/pressed/hover state comes from the primitive, not from a private `Pressed` property or an `IsPressed := true` the system might not deliver (ADR-0002 §10). It draws no chrome of its own — a neighbouring card owns the surface, exactly as the product treats "a switch with no card beside it" as a defect (§14.1). `Template` is set to `KrButton.ContentOnlyTemplate()` so the primitive gets a keyboard-focus region and a hover/pressed dispatch, but contributes nothing visually.</para>
-/// <para><b>Motion (design-system.md §6.3).</b> The knob glides with the <c>standardDecel</c> curve when the on/off state changes; preview and pointer-state refreshes jump straight to the final position. What animates is the compositor-friendly <c>TranslateTransform</c>, never a colour.</para>
-/// <para><b>High contrast (ADR-0002 §11.2).</b> On / off is never colour alone: the knob (the movement itself) and the Windows Highlight outline both carry the state, so both states stay distinguishable with every custom colour removed.</para>
+/// <para><b>Composition.</b> The toggle is a `ToggleButton` so WPF's commandless enabled/pressed/hover state comes from the primitive, not from a private `Pressed` property or an `IsPressed := true` the system might not deliver. It draws no chrome of its own — a neighbouring card owns the surface, exactly as the product treats "a switch with no card beside it" as a defect. `Template` is set to `KrButton.ContentOnlyTemplate()` so the primitive gets a keyboard-focus region and a hover/pressed dispatch, but contributes nothing visually.</para>
+/// <para><b>Motion.</b> The knob glides with the <c>standardDecel</c> curve when the on/off state changes; preview and pointer-state refreshes jump straight to the final position. What animates is the compositor-friendly <c>TranslateTransform</c>, never a colour.</para>
+/// <para><b>High contrast.</b> On / off is never colour alone: the knob (the movement itself) and the Windows Highlight outline both carry the state, so both states stay distinguishable with every custom colour removed.</para>
 /// </remarks>
 public class KrToggle : ToggleButton
 {
-    // Track geometry. Named constants rather than a duplicated Krest token (§6.1 forbids a second spacing backbone and a second color vocabulary).
+    // Track geometry. Named constants rather than a duplicated Krest token, so there is no second spacing backbone and no second color vocabulary.
     private const double TrackWidth = 40, TrackHeight = 20;
     private readonly TextBlock _title;
     private readonly TextBlock? _subtitle;
@@ -58,7 +58,7 @@ public class KrToggle : ToggleButton
     /// <summary>The on/off state.</summary>
     public bool IsOn { get => IsChecked == true; set => IsChecked = value; }
 
-    /// <summary>Previews a state for the testability hook; `null` reads the framework's own state. Never opens a surface (migration §11.1, point 2).</summary>
+    /// <summary>Previews a state for the testability hook; `null` reads the framework's own state. Never opens a surface.</summary>
     public KrControlState? PreviewState { get => _previewState; set { _previewState = value; Refresh(animate: false); } }
 
     /// <summary>Fires once per committed tap, with the new state. Not fired by `PreviewState`.</summary>
@@ -74,7 +74,7 @@ public class KrToggle : ToggleButton
         // Created first because the knob's initializer below takes it as its RenderTransform.
         _slide = new TranslateTransform();
 
-        // The name is wrapped, not clipped (design-system.md §7): a long setting title must be readable in full at AX4, never truncated or overlapping the switch.
+        // The name is wrapped, not clipped: a long setting title must be readable in full at AX4, never truncated or overlapping the switch.
         _title = KrType.Text(title, KrTextStyle.Body, KrColor.TextPrimary);
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         labels.Children.Add(_title);
@@ -194,7 +194,7 @@ public class KrToggle : ToggleButton
         // preview the ring follows KrFocus.ShowsRing.
         _ring.Visibility = (_previewState == KrControlState.Focused || _previewState == null && KrFocus.ShowsRing(this)) ? Visibility.Visible : Visibility.Collapsed;
 
-        // The knob grows under the pointer and stretches on press, the indicator's own press motion (design-system.md §6.3).
+        // The knob grows under the pointer and stretches on press, the indicator's own press motion.
         var diameter = state is KrControlState.Hover or KrControlState.Pressed ? 14.0 : 12.0;
         // When pressed, the knob stretches to 17 wide while staying 14 high; in every other state
         // its width equals its height.

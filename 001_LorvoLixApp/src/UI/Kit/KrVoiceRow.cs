@@ -24,7 +24,7 @@ namespace LorvoLix.App.UI.Kit;
 /// <summary>Badges a voice can carry.</summary>
 public enum KrVoiceBadge { OnDevice, Premium, Cloud, Local = OnDevice, Free = Cloud }
 
-/// <summary>Shared badge rendering: title, tone and glyph per case. One place to change a badge's look, per screen-inventory.md line 292.</summary>
+/// <summary>Shared badge rendering: title, tone and glyph per case. One place to change a badge's look.</summary>
 public static class KrVoiceBadges
 {
     /// <summary>The badge's localized title, the same wording VoiceOver reads for the row.</summary>
@@ -47,11 +47,11 @@ public static class KrVoiceBadges
     };
 }
 
-/// <summary>A selectable voice row: its label, badges, descriptor and description, with its own Selected and Previewing state. Migration §9 "No hand-rolled selection", screen-inventory.md lines 289–296.</summary>
+/// <summary>A selectable voice row: its label, badges, descriptor and description, with its own Selected and Previewing state. No hand-rolled selection.</summary>
 /// <remarks>
-/// <para><b>Grouped selection.</b> A native `System.Windows.Controls.RadioButton` over the label, descriptor and badges, grouped by `group` — this is the selectable item of a `KrSelectionGroup`, and the group rule (arrow keys move the selection, Tab enters and leaves the group) is the primitive's own (design-system.md §15, Selection groups, requires-native-selection). The preview button is a sibling of the `RadioButton`, never nested inside it. This is the sanctioned answer to screen-inventory.md line 294 ("preview is a labelled button separate").</para>
-/// <para><b>Reading order (line 303).</b> The attached automation name is the reading path: the name, then the descriptor, then each badge, joined with commas. Word-boundary elision is purely visual and never touches `SpokenText` (migration §7.2, #190 rule 5).</para>
-/// <para><b>Preview state belongs to its single owner, not this component (line 293).</b> Exactly one preview plays at a time; the owner stops the running one before starting a new one (`KrVoiceSort`'s lane owns a `CancellationTokenSource`). The component only picks the glyph, the localized pair of names and the `PreviewState` test preview; it never stops the old preview or decides `isPreviewing` itself. Activating preview never selects this voice, and selecting never plays.</para>
+/// <para><b>Grouped selection.</b> A native `System.Windows.Controls.RadioButton` over the label, descriptor and badges, grouped by `group` — this is the selectable item of a `KrSelectionGroup`, and the group rule (arrow keys move the selection, Tab enters and leaves the group) is the primitive's own. The preview button is a sibling of the `RadioButton`, never nested inside it. The preview is a labelled button of its own.</para>
+/// <para><b>Reading order.</b> The attached automation name is the reading path: the name, then the descriptor, then each badge, joined with commas. Word-boundary elision is purely visual and never touches `SpokenText`.</para>
+/// <para><b>Preview state belongs to its single owner, not this component.</b> Exactly one preview plays at a time; the owner stops the running one before starting a new one (`KrVoiceSort`'s lane owns a `CancellationTokenSource`). The component only picks the glyph, the localized pair of names and the `PreviewState` test preview; it never stops the old preview or decides `isPreviewing` itself. Activating preview never selects this voice, and selecting never plays.</para>
 /// <para>The preview `KrButton` sits 16 pt from the trailing edge; the whole row is at least 56 pt tall.</para>
 /// </remarks>
 public class KrVoiceRow : Grid
@@ -123,7 +123,7 @@ public class KrVoiceRow : Grid
 
     /// <summary>Fires when this row becomes selected.</summary>
     public event EventHandler? Selected;
-    /// <summary>Fires on a confirmed preview activation. Never fires from `PreviewState` or `IsPreviewing`; the owner decides isPreviewing for its rows (screen-inventory.md line 293).</summary>
+    /// <summary>Fires on a confirmed preview activation. Never fires from `PreviewState` or `IsPreviewing`; the owner decides isPreviewing for its rows.</summary>
     public event EventHandler? PreviewRequested;
 
     /// <summary>The screen name this row speaks and labels its preview button with.</summary>
@@ -134,10 +134,10 @@ public class KrVoiceRow : Grid
     public RadioButton Radio => _radio;
     /// <summary>Exposed for tests and a group built on top; `null` when the row has no preview.</summary>
     public KrButton? PreviewButton => _preview;
-    /// <summary>The phrase VoiceOver speaks for the radio: the name, then the descriptor, then each badge, comma-joined. Pinned byte-for-byte against screen-inventory.md line 292.</summary>
+    /// <summary>The phrase VoiceOver speaks for the radio: the name, then the descriptor, then each badge, comma-joined.</summary>
     public string SpokenText => _radio.SpokenText;
 
-    /// <summary>Whether this row is the group's selected item. Setting it carries no event trail of its own — attach a `KrSelectionGroup` for the single source of truth (migration §9).</summary>
+    /// <summary>Whether this row is the group's selected item. Setting it carries no event trail of its own — attach a `KrSelectionGroup` for the single source of truth.</summary>
     public bool IsSelected
     {
         // Only true counts; a null IsChecked reads as not selected.
@@ -147,7 +147,7 @@ public class KrVoiceRow : Grid
         set => _radio.IsChecked = value;
     }
 
-    /// <summary>The owner's preview state for this row. Never autostarts (screen-inventory.md line 293): the owner stops the running preview before starting another, `KrVoiceSort`'s lane does exactly that with its `CancellationTokenSource`. Changing this only picks the preview button's glyph, its localized name and its tooltip — it never plays, stops or activates a preview itself.</summary>
+    /// <summary>The owner's preview state for this row. Never autostarts: the owner stops the running preview before starting another, `KrVoiceSort`'s lane does exactly that with its `CancellationTokenSource`. Changing this only picks the preview button's glyph, its localized name and its tooltip — it never plays, stops or activates a preview itself.</summary>
     public bool IsPreviewing
     {
         get => _isPreviewing;
@@ -168,7 +168,7 @@ public class KrVoiceRow : Grid
         }
     }
 
-    /// <summary>Previews a state for the testability hook; `null` reads the framework's own pointer and focus state. Never opens a preview or plays anything (migration §11.1, point 2).</summary>
+    /// <summary>Previews a state for the testability hook; `null` reads the framework's own pointer and focus state. Never opens a preview or plays anything.</summary>
     public KrControlState? PreviewState
     {
         get => _radio.PreviewState;
@@ -176,7 +176,7 @@ public class KrVoiceRow : Grid
         set => _radio.PreviewState = value;
     }
 
-    /// <summary>The row's one radio button: badges and labels are separate elements inside its content, so elision and font scaling never fight the control's own type (migration §7).</summary>
+    /// <summary>The row's one radio button: badges and labels are separate elements inside its content, so elision and font scaling never fight the control's own type.</summary>
     private sealed class KrVoiceRadio : RadioButton
     {
         /// <summary>
@@ -211,7 +211,7 @@ public class KrVoiceRow : Grid
         /// <summary>The phrase read for this row: the name, the descriptor, then each badge, comma-joined.</summary>
         public string SpokenText { get; }
 
-        /// <summary>Forces a control state; `null` reads the live framework. Never activates anything (migration §11.1, point 2).</summary>
+        /// <summary>Forces a control state; `null` reads the live framework. Never activates anything.</summary>
         public KrControlState? PreviewState
         {
             get => _previewState;
@@ -255,7 +255,7 @@ public class KrVoiceRow : Grid
                 // selected, hovered or pressed, and is WindowText otherwise.
                 _chrome.Background = selected ? SystemColors.HighlightBrush : SystemColors.WindowBrush;
                 _chrome.BorderBrush = selected || state is KrControlState.Hover or KrControlState.Pressed ? SystemColors.HighlightBrush : SystemColors.WindowTextBrush;
-                // No wash: Windows High Contrast answers hover and press with the outline alone (ADR-0002 §11.2).
+                // No wash: Windows High Contrast answers hover and press with the outline alone.
                 _wash.Background = Brushes.Transparent;
                 // Disabled GrayText wins over selection; otherwise selected rows use HighlightText
                 // so the text reads on the Highlight fill.
@@ -293,7 +293,7 @@ public class KrVoiceRow : Grid
             _indicator.Children.Clear();
             if (selected)
             {
-                // The marker draws inside a filled circle, exactly the collection icon's treatment (migration §5.9). A Windows-theme select clears the edge with the fill it sits on (the kit's shared drawing rule for a select control).
+                // The marker draws inside a filled circle, exactly the collection icon's treatment. A Windows-theme select clears the edge with the fill it sits on (the kit's shared drawing rule for a select control).
                 var edge = highContrast ? (KrColor?)null : KrIndicator.SelectedEdge(KrTheme.AppearanceOf(KrTheme.Current));
                 // The 1 pt edge is drawn only when KrIndicator.SelectedEdge returns a colour for
                 // the current appearance; high contrast never gets an edge.
@@ -319,7 +319,7 @@ public class KrVoiceRow : Grid
             _name.FontWeight = FontWeights.SemiBold;
             _name.VerticalAlignment = VerticalAlignment.Center;
 
-            // Badges wrap to a second line at the largest Dynamic Type sizes rather than overlapping the name (migration §7.1, ADR-0002 §1 point 7), hence the `WrapPanel`, not a fixed `TextBlock`.
+            // Badges wrap to a second line at the largest Dynamic Type sizes rather than overlapping the name, hence the `WrapPanel`, not a fixed `TextBlock`.
             var title = new WrapPanel { Orientation = Orientation.Horizontal };
             title.Children.Add(_name);
             // One KrBadge per entry, in list order, each 8 from the item before it and 2 above and

@@ -17,9 +17,9 @@ using LorvoLix.Core.Design;
 
 namespace LorvoLix.App.UI.Kit;
 
-/// <summary>A single line (or fixed line count) of text shortened at a word boundary by measurement, not by transform (migration §7.2, ADR-0002 §3).</summary>
+/// <summary>A single line (or fixed line count) of text shortened at a word boundary by measurement, not by transform.</summary>
 /// <remarks>
-/// The platform's own trimming cuts only at a character boundary at the end of the line. So this component measures candidate text with `FormattedText` — the real font, size and width — and shows the longest whole-word prefix that fits `MaxLines`; it falls back to character-ellipsis trimming only when the cut calls for it. The decision is measurement, never an encoding flag (#190 rule 5).
+/// The platform's own trimming cuts only at a character boundary at the end of the line. So this component measures candidate text with `FormattedText` — the real font, size and width — and shows the longest whole-word prefix that fits `MaxLines`; it falls back to character-ellipsis trimming only when the cut calls for it. The decision is measurement, never an encoding flag.
 /// </remarks>
 public class KrWordBoundaryText : Decorator
 {

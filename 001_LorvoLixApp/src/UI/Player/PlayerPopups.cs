@@ -26,19 +26,19 @@ using SystemColors = System.Windows.SystemColors;
 namespace LorvoLix.App.UI.Player;
 
 /// <summary>
-/// The Player's flyout panel (PLAYER_OPENS_AND_FLY_INS_007).
+/// The Player's flyout panel.
 ///
 /// A flyout used to be a <c>Controls.Primitives.Popup</c>. A popup is never activated, so it
 /// does not take keyboard focus and is not in the window's focus scope: its content rendered
-/// concrete selection colours and lost its parent's language direction (Phase 45 B041), and
-/// nothing inside it could be operated from the keyboard (B042).
+/// concrete selection colours and lost its parent's language direction, and
+/// nothing inside it could be operated from the keyboard.
 ///
 /// This class makes the panel its own ordinary window next to the player. Activation is kept
 /// apart from presentation:
 /// <list type="bullet">
 /// <item><description>
 /// TAKING focus stole it from the player reading in another window - so the Esc the player
-/// was using to stop had to be swallowed on every panel (B073). A panel that did not ask for
+/// was using to stop had to be swallowed on every panel. A panel that did not ask for
 /// keyboard focus is now never activated.
 /// </description></item>
 /// <item><description>
@@ -105,14 +105,13 @@ internal sealed class PlayerFlyout : Window
         KeyboardNavigation.SetDirectionalNavigation(this, KeyboardNavigationMode.Cycle);
 
         // Non-activating so a click on the player, on the speed or on the volume keeps the
-        // focus where it was (B104).
+        // focus where it was.
         FloatingNative.MakeNonActivating(this);
         // CloseFlyout is handed over as the callback, so this path also closes through the
         // single-close guard.
         KrMaterials.Follow(this, KrBackdrop.None, CloseFlyout);
 
-        // Escape is Stop by default (P012), so it closes this panel and only this panel
-        // (B073/B105).
+        // Escape is Stop by default, so it closes this panel and only this panel.
         PreviewKeyDown += OnPreviewKeyDown;
 
         // The panel has been measured, so its real size is known. Placing it now rather than
@@ -138,7 +137,7 @@ internal sealed class PlayerFlyout : Window
     public void Open()
     {
         // Visible but never take keyboard focus and hidden off the monitor - the reported
-        // white flash at the panel's last place (B088).
+        // white flash at the panel's last place.
         UnfocusedShow.Show(this);
         // Place returns early while the window has no width, so for a panel not yet measured it is
         // the SizeChanged call that positions it.
@@ -275,7 +274,7 @@ public sealed class PlayerMenu : StackPanel
 
     /// <summary>
     /// Raised whenever a row is chosen, before its action runs, so the panel that owns this
-    /// list can close itself (B077).
+    /// list can close itself.
     /// </summary>
     public event Action? Chosen;
 
@@ -342,7 +341,7 @@ public sealed class PlayerMenu : StackPanel
     }
 
     // A panel of Buttons is indistinguishable from a page of them to the control's own
-    // peer (B065/B107), so the list declares itself a menu.
+    // peer, so the list declares itself a menu.
     protected override AutomationPeer OnCreateAutomationPeer() => new MenuPeer(this);
 
     private sealed class MenuPeer : FrameworkElementAutomationPeer
@@ -394,7 +393,7 @@ public sealed class PlayerMenu : StackPanel
         var menu = new PlayerMenu(Loc.L("More options"));
 
         // What the player has left, at the top where nothing about it is hidden. It is left
-        // out when this client could not say (B063).
+        // out when this client could not say.
         if (!string.IsNullOrWhiteSpace(state.Balance))
         {
             // The credit section appears only when there is text to show.

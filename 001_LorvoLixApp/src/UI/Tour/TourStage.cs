@@ -133,7 +133,7 @@ internal static class TourStage
         return row;
     }
 
-    /// <summary>The writing surface with its placeholder (§12.2): a centred, quiet invitation that
+    /// <summary>The writing surface with its placeholder: a centred, quiet invitation that
     /// names what the empty area is for and steps clear of the text the moment anyone writes.</summary>
     static UIElement WithPlaceholder(TourPracticeBox box, string placeholder)
     {
@@ -149,7 +149,7 @@ internal static class TourStage
         box.TextChanged += (_, _) => hint.Visibility = box.Text.Length == 0
             ? Visibility.Visible : Visibility.Collapsed;
         // The grid takes the border's click so the placeholder's empty space opens the box
-        // (§15) — but it has to be hit-testable to receive the click at all, and a Grid with no
+        // — but it has to be hit-testable to receive the click at all, and a Grid with no
         // Background paints nothing and is not hit-testable. The transparent fill is what makes
         // every pixel of the stage a target; the own control above already owns its own clicks.
         return new Grid
@@ -252,7 +252,7 @@ internal static class TourStage
     /// </summary>
     static UIElement Region(TourModel model, TourMotion motion)
     {
-        // Decoys first and last so the box has to be chosen, not left (§26.3).
+        // Decoys first and last so the box has to be chosen, not left.
         TextBlock Decoy() => TourLayout.Text(TourSamples.RegionDecoy, 16, null, KrColor.Muted).Also(
             t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.TextAlignment = TextAlignment.Center; });
 
@@ -376,7 +376,7 @@ internal static class TourStage
         HorizontalAlignment = HorizontalAlignment.Left, Margin = KrLayout.Below(10)
     };
 
-    /// <summary>A short burst of dots from the finish, then clean again (§15.5).</summary>
+    /// <summary>A short burst of dots from the finish, then clean again.</summary>
     public static void Burst(Canvas layer, TourModel model)
     {
         // Clearing first means a repeated call never stacks dots. When motion is off or high
