@@ -354,7 +354,7 @@ public sealed partial class AppCoordinator
             if (await FeatureGates.WithFeatureAsync(PremiumFeature.Proofread).ConfigureAwait(true) is null)
                 return;
             _telemetry.Capture("proofread_requested", FeatureTelemetry.Proofread(inOwn.Length, practice: false));
-            // With copyReplacement set, the chosen answer is copied to the clipboard rather than
+            // With copyOnly set, the chosen answer is copied to the clipboard rather than
             // written into our own window.
             await Proofreader.ProofreadAsync(inOwn, copyOnly: true).ConfigureAwait(true);
             return;

@@ -212,10 +212,10 @@ public sealed partial class AppCoordinator
             var heading = _openDocumentTitle;
             // With current 2, total 5 and a known title, this reads "“Title”, section 2 of 5".
             // Without a title, it reads "Section 2 of 5".
-            var section = heading is { Length: > 0 }
+            var message = heading is { Length: > 0 }
                 ? Loc.L("“{0}”, section {1} of {2}", heading, current, total)
                 : Loc.L("Section {0} of {1}", current, total);
-            _statusHud.ShowTransient(section, TimeSpan.FromSeconds(1.6));
+            _statusHud.ShowTransient(message, TimeSpan.FromSeconds(1.6));
         };
 
         // Keep the tray "Recent" list in step with the library.

@@ -18,8 +18,8 @@ internal sealed class RefusedHotkeyNotice
     public bool Changed(IEnumerable<HotkeyRefusal> refused)
     {
         var now = refused.Select(r => (r.Action, r.HeldElsewhere, r.Chord)).ToHashSet();
-        var returned = !now.SetEquals(_last);
+        var changed = !now.SetEquals(_last);
         _last = now;
-        return returned;
+        return changed;
     }
 }

@@ -60,7 +60,7 @@ internal static class SelectionGeometry
         // path.
         using var late = new CancellationTokenSource();
         // Going by SparePatience, a read the worker hasn't taken up within 200 ms is asked on a
-        // spare thread, and onBusy logs that.
+        // spare thread, and movedToSpare logs that.
         var read = Worker.RunOrSpare(
             () => ReadSelection(),
             SparePatience,

@@ -174,16 +174,16 @@ public sealed class HighlightWordPreview : Border
         try
         {
             // Every word's rect in the surface's DIP space; the third carries the glow.
-            var centers = _words
+            var wordBounds = _words
                 .Select(word => word.TransformToVisual(_surface).TransformBounds(
                     new Rect(0, 0, word.ActualWidth, word.ActualHeight)))
                 .ToList();
             // The lit index is clamped to the last word: a two-word translation lights index 1.
-            Rect word3 = centers[Math.Min(LitWord, centers.Count - 1)];
+            Rect lit = wordBounds[Math.Min(LitWord, wordBounds.Count - 1)];
 
             // The sentence present is its lines: the strip holds one run, and the strip is what
             // spreads a continuation into per-line darken shapes in the live overlay.
-            var lines = centers
+            var lines = wordBounds
                 .GroupBy(b => Math.Round(b.Top))
                 .Select(line => new RectD(
                     line.Min(b => b.Left), line.Min(b => b.Top),
@@ -193,7 +193,7 @@ public sealed class HighlightWordPreview : Border
             // Rows come from rounding each word's top, so tops 7.9 and 8.2 share row 8; each row's
             // rect runs from its leftmost left to rightmost right and topmost top to lowest
             // bottom.
-            _surface.Show(new RectD(word3.Left, word3.Top, word3.Width, word3.Height), lines, _look,
+            _surface.Show(new RectD(lit.Left, lit.Top, lit.Width, lit.Height), lines, _look,
                 animated: false);
         }
         catch (InvalidOperationException)

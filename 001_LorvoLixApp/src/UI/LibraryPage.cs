@@ -412,12 +412,12 @@ public sealed class LibraryPage
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        var title = highContrast ? SystemColors.WindowTextBrush : KrColors.Brush(KrColor.AccentText);
-        content.Children.Add(new KrGlyph("\uE896", KrType.Size(KrTextStyle.SubtitleStrong) * 1.4, title) { Margin = KrLayout.Below(8) });
+        var ink = highContrast ? SystemColors.WindowTextBrush : KrColors.Brush(KrColor.AccentText);
+        content.Children.Add(new KrGlyph("\uE896", KrType.Size(KrTextStyle.SubtitleStrong) * 1.4, ink) { Margin = KrLayout.Below(8) });
         var label = KrType.Text(Loc.L("Drop to convert to an audiobook"), KrTextStyle.BodyStrong, KrColor.AccentText);
         // Reassigned so that in high contrast mode the label uses the system window text brush
         // instead of the accent colour.
-        label.Foreground = title;
+        label.Foreground = ink;
         label.TextAlignment = TextAlignment.Center;
         content.Children.Add(label);
         overlay.Children.Add(content);

@@ -417,8 +417,8 @@ public sealed class MainSettingsPages
     /// Queued at Loaded priority, the live-region event is raised only after the caption has been
     /// put in the list and laid out, rather than while it is still being added.
     /// </summary>
-    private static void AnnounceLater(UIElement none) =>
-        none.Dispatcher.BeginInvoke(new System.Action(() => KrAnnounce.LiveRegionChanged(none)), DispatcherPriority.Loaded);
+    private static void AnnounceLater(UIElement element) =>
+        element.Dispatcher.BeginInvoke(new System.Action(() => KrAnnounce.LiveRegionChanged(element)), DispatcherPriority.Loaded);
 
     // The pane's back control points back the way the window came: right, in a
     // right-to-left culture.

@@ -255,7 +255,7 @@ public sealed class ReadingPaneWindow : Window {
             foreach (var paragraph in _map.Paragraphs) {
                 // Right-to-left paragraphs get their own flow direction and right alignment, so
                 // mixed-direction text lays out per paragraph.
-                var directionalLine = paragraph.Direction == TextDirectionKind.KnownRightToLeft;
+                var rightToLeft = paragraph.Direction == TextDirectionKind.KnownRightToLeft;
                 // Line height is the font size times the dyslexia spacing, or 1.6 by default. For
                 // example, 22 × 1.6 = 35.2 units per line. BlockLineHeight makes every line use
                 // exactly that height.
@@ -263,13 +263,13 @@ public sealed class ReadingPaneWindow : Window {
                     Margin = ReadingPaneRules.ParagraphMargin(fontSizeCopy),
                     LineHeight = fontSizeCopy * (dyslexia?.LineSpacing ?? 1.6),
                     LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
-                    FlowDirection = directionalLine ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
-                    TextAlignment = directionalLine ? TextAlignment.Right : TextAlignment.Left
+                    FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
+                    TextAlignment = rightToLeft ? TextAlignment.Right : TextAlignment.Left
                 };
-                if (dyslexia is { } plan) {
+                if (dyslexia is { } options) {
                     // Dyslexia mode splits a paragraph into several runs. This is why
                     // PointerAtOffset walks runs instead of assuming one run per paragraph.
-                    ReadingTextStyle.AppendDyslexiaRuns(block, paragraph.Text, fontSizeCopy, plan, _family);
+                    ReadingTextStyle.AppendDyslexiaRuns(block, paragraph.Text, fontSizeCopy, options, _family);
                 } else {
                     block.Inlines.Add(new Run(paragraph.Text));
                 }

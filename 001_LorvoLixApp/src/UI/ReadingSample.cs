@@ -422,19 +422,19 @@ internal static class ReadingTextStyle
 
     /// <summary>
     /// Example with IsWhiteSpace: "ab  c" yields ("ab", false), ("  ", true), ("c", false); an
-    /// empty string yields nothing. First is the test's result for the whole stretch.
+    /// empty string yields nothing. Matches is the test's result for the whole stretch.
     /// </summary>
-    private static IEnumerable<(string Run, bool First)> SplitBy(string segment, Func<char, bool> test)
+    private static IEnumerable<(string Text, bool Matches)> SplitBy(string segment, Func<char, bool> test)
     {
         for (var start = 0; start < segment.Length;)
         {
-            var first = test(segment[start]);
+            var matches = test(segment[start]);
             var end = start;
-            while (end < segment.Length && test(segment[end]) == first)
+            while (end < segment.Length && test(segment[end]) == matches)
             {
                 end++;
             }
-            yield return (segment.Substring(start, end - start), first);
+            yield return (segment.Substring(start, end - start), matches);
             start = end;
         }
     }

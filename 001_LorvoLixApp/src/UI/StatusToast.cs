@@ -48,17 +48,17 @@ public sealed class StatusToast
         // Taken on the caller's thread before the UI hop, so the token can be returned at once.
         // Example: Show("A") returns 1, Show("B") returns 2, and a later HideIfStillShowing(1)
         // finds token 2 in force and does nothing.
-        var fence = System.Threading.Interlocked.Increment(ref _shownToken);
+        var token = System.Threading.Interlocked.Increment(ref _shownToken);
         RunOnUi(() =>
         {
             _persistent = message;
-            _persistentToken = fence;
+            _persistentToken = token;
             // A new persistent message ends any running confirmation, whose tick would otherwise
             // bring back the older message it captured.
             CancelTransient();
             Present(message, KrStatusKind.Info);
         });
-        return fence;
+        return token;
     }
 
     /// <summary>Withdraws the notice only if <paramref name="token"/> is still what it shows —

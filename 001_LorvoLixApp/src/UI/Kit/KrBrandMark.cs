@@ -124,32 +124,32 @@ public sealed class KrBrandMark : FrameworkElement
         drawing.DrawRoundedRectangle(field, null, new Rect(left, top, side, side), radius, radius);
 
         // The letter over the highlighter bar.
-        const double space = 0.53;
-        const double tail = 0.44;
-        const double syllable = 0.082;
+        const double letterShare = 0.53;
+        const double barWidthShare = 0.44;
+        const double barHeightShare = 0.082;
         const double gap = 0.014;
 
-        // At side 32: width is 16.96 and scales the outline, and height is 9.48, the letter's
-        // horizontal extent (width × LamedAspect). The stack is 16.96 + 0.448 + 2.624 = 20.03,
-        // which gives letterTop 5.98 and letterLeft 11.26.
-        double width = side * space;
-        double height = width * LamedAspect;
-        double stack = width + side * gap + side * syllable;
+        // At side 32: letterHeight is 16.96 and scales the outline, and letterWidth is 9.48, the
+        // letter's horizontal extent (letterHeight × LamedAspect). The stack is 16.96 + 0.448 +
+        // 2.624 = 20.03, which gives letterTop 5.98 and letterLeft 11.26.
+        double letterHeight = side * letterShare;
+        double letterWidth = letterHeight * LamedAspect;
+        double stack = letterHeight + side * gap + side * barHeightShare;
         double letterTop = top + (side - stack) / 2;
         // The outline's x values reach about 0.558 of its scale, close to LamedAspect, so centring
-        // by height centres the letter horizontally.
-        double letterLeft = left + (side - height) / 2;
+        // by letterWidth centres the letter horizontally.
+        double letterLeft = left + (side - letterWidth) / 2;
 
         var glyph = new StreamGeometry();
-        using (var card = glyph.Open())
+        using (var context = glyph.Open())
         {
-            // Both coordinates are scaled by width, so the outline keeps its proportions. The
-            // figure is filled and closed, and its segments are unstroked because the geometry is
-            // drawn with no pen.
-            card.BeginFigure(new Point(letterLeft + Lamed[0].Item1 * width, letterTop + Lamed[0].Item2 * width), isFilled: true, isClosed: true);
-            for (int cell = 1; cell < Lamed.Length; cell++)
+            // Both coordinates are scaled by letterHeight, so the outline keeps its proportions.
+            // The figure is filled and closed, and its segments are unstroked because the geometry
+            // is drawn with no pen.
+            context.BeginFigure(new Point(letterLeft + Lamed[0].Item1 * letterHeight, letterTop + Lamed[0].Item2 * letterHeight), isFilled: true, isClosed: true);
+            for (int i = 1; i < Lamed.Length; i++)
             {
-                card.LineTo(new Point(letterLeft + Lamed[cell].Item1 * width, letterTop + Lamed[cell].Item2 * width), isStroked: false, isSmoothJoin: true);
+                context.LineTo(new Point(letterLeft + Lamed[i].Item1 * letterHeight, letterTop + Lamed[i].Item2 * letterHeight), isStroked: false, isSmoothJoin: true);
             }
         }
         // Freezing makes the geometry, like the field brush, read-only, so WPF need not track
@@ -157,14 +157,14 @@ public sealed class KrBrandMark : FrameworkElement
         glyph.Freeze();
         drawing.DrawGeometry(KrColors.Frozen(Paper), null, glyph);
 
-        // The bar sits one gap below the letter, spans the tail share of the side and is centred
-        // horizontally. At side 32 it is 14.08 wide, starts at x 8.96 and y 23.39, and is 2.62
-        // tall.
+        // The bar sits one gap below the letter, spans the bar's width share of the side and is
+        // centred horizontally. At side 32 it is 14.08 wide, starts at x 8.96 and y 23.39, and is
+        // 2.62 tall.
         var bar = new Rect(
-            left + (side - side * tail) / 2,
-            letterTop + width + side * gap,
-            side * tail,
-            side * syllable);
+            left + (side - side * barWidthShare) / 2,
+            letterTop + letterHeight + side * gap,
+            side * barWidthShare,
+            side * barHeightShare);
         // A corner radius of half the bar's height makes both ends fully round.
         drawing.DrawRoundedRectangle(
             KrColors.Frozen(Highlighter), null, bar, bar.Height / 2, bar.Height / 2);

@@ -485,7 +485,7 @@ public class KrButton : Button
     private sealed class KrButtonPeer : ButtonAutomationPeer, System.Windows.Automation.Provider.IValueProvider
     {
         private readonly KrButton _owner;
-        private readonly bool _contentless;
+        private readonly bool _hidesChildren;
 
         /// <summary>
         /// Value is offered only while AutomationValue is non-null. The check runs on each request,
@@ -500,7 +500,7 @@ public class KrButton : Button
         /// automation tree.
         /// </summary>
         protected override System.Collections.Generic.List<AutomationPeer>? GetChildrenCore()
-            => _contentless ? null : base.GetChildrenCore();
+            => _hidesChildren ? null : base.GetChildrenCore();
 
         public bool IsReadOnly => true;
 
@@ -512,6 +512,6 @@ public class KrButton : Button
         public void SetValue(string value)
             => throw new InvalidOperationException("The value is read-only.");
 
-        public KrButtonPeer(KrButton owner, bool contentless) : base(owner) => (_owner, _contentless) = (owner, contentless);
+        public KrButtonPeer(KrButton owner, bool hidesChildren) : base(owner) => (_owner, _hidesChildren) = (owner, hidesChildren);
     }
 }

@@ -99,12 +99,12 @@ public static class KrDialog
             Diagnostics.Log("[ui] the kit dialog failed, so the system box says it instead: " + ex);
             // Only a visible window can own the system box, which is why the visibility test from
             // Ask is repeated here.
-            var ownderVi = owner is { IsVisible: true } ? owner : null;
+            var visibleOwner = owner is { IsVisible: true } ? owner : null;
             // A heading that is missing or only repeats the title is dropped. For example, title
             // "Export", heading "Export failed" and message "Disk full" become "Export failed", a
             // blank line, then "Disk full".
             var systemText = heading == null || heading == title ? message : heading + "\n\n" + message;
-            AppMessageBox.Show(ownderVi, systemText, title, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, language);
+            AppMessageBox.Show(visibleOwner, systemText, title, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, language);
         }
     }
 

@@ -271,7 +271,7 @@ public sealed class KrPasswordField : Grid
     private void Toggle(bool focus)
     {
         // Captured before the switch, because collapsing the focused box can move the focus away.
-        var had = IsKeyboardFocusWithin;
+        var hadFocus = IsKeyboardFocusWithin;
 
         _syncing = true;
         try
@@ -303,7 +303,7 @@ public sealed class KrPasswordField : Grid
         PaintEye();
 
         // Switching boxes can drop the focus: put it back on the box now on screen, caret at the end.
-        if (focus || had)
+        if (focus || hadFocus)
         {
             ActiveBox.Focus();
             CaretToEnd();

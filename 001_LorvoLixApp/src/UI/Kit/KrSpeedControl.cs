@@ -141,12 +141,12 @@ public class KrSpeedControl : StackPanel
         // Narrowing the range may move the current speed onto a new bound, and that happens
         // without ValueChanged.
         _current = Math.Clamp(_current, _minimum, _maximum);
-        var hidHadFocus = ShowPresetsWithinRange();
+        var hiddenChipHadFocus = ShowPresetsWithinRange();
         // Sync runs before focus recovery so that KeepFocusInside sees the step buttons enabled or
         // disabled for the new range.
         Sync(announce: false);
         // A chip hidden while it was focused strands keyboard focus inside a collapsed control.
-        if (hidHadFocus)
+        if (hiddenChipHadFocus)
             KeepFocusInside();
     }
 
@@ -168,18 +168,18 @@ public class KrSpeedControl : StackPanel
     /// <summary>Shows the chips inside the current range, hides the rest.</summary>
     private bool ShowPresetsWithinRange()
     {
-        var keyboardFocusWasInByList = false;
+        var hiddenChipHadFocus = false;
         var shown = SpeedSteps.PresetsWithin(_chips.Select(c => c.Value), _minimum, _maximum);
         foreach (var (chipValue, chip) in _chips)
         {
             var visible = shown.Contains(chipValue);
             // Records whether a chip about to collapse held keyboard focus, so SetRange can move
             // focus back into the control.
-            keyboardFocusWasInByList |= !visible && chip.IsKeyboardFocusWithin;
+            hiddenChipHadFocus |= !visible && chip.IsKeyboardFocusWithin;
             chip.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         }
         _presets.Visibility = shown.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        return keyboardFocusWasInByList;
+        return hiddenChipHadFocus;
     }
 
     private void KeepFocusInside()

@@ -149,15 +149,14 @@ public sealed class PlayerMenuRow : Button
             // pressed row takes the highlight colours.
             Opacity = 1;
             _chrome.Background = highlighted ? SystemColors.HighlightBrush : Brushes.Transparent;
-            var hcTextHc = state == KrControlState.Disabled ? SystemColors.GrayTextBrush
+            var ink = state == KrControlState.Disabled ? SystemColors.GrayTextBrush
                 : highlighted ? SystemColors.HighlightTextBrush : SystemColors.WindowTextBrush;
-            // The detail takes the label's brush here instead of a dimmer secondary one.
-            var hcSecondaryHc = hcTextHc;
-            _label.Foreground = hcTextHc;
-            _check.Foreground = KrTheme.IsHighContrast ? hcTextHc : KrColors.Brush(KrColor.Accent);
+            _label.Foreground = ink;
+            _check.Foreground = KrTheme.IsHighContrast ? ink : KrColors.Brush(KrColor.Accent);
             if (_detail is not null)
             {
-                _detail.Foreground = hcSecondaryHc;
+                // The detail takes the label's brush here instead of a dimmer secondary one.
+                _detail.Foreground = ink;
             }
             // Returning keeps the tinted washes and theme brushes below from overwriting the
             // system colours.

@@ -17,7 +17,7 @@ public static class LongProofreadConfirmation
     /// <summary>A topmost modal dialog; afterwards the previous foreground window gets the focus back.</summary>
     public static bool Ask(ProofreadCost cost)
     {
-        IntPtr giver = FloatingNative.Foreground();
+        IntPtr previous = FloatingNative.Foreground();
         bool agreed = false;
         // agreed turns true only if the Proofread choice's callback runs. Closing the dialog any
         // other way, including Cancel (which is both the default and the cancel button), leaves
@@ -26,7 +26,7 @@ public static class LongProofreadConfirmation
         dialog.Topmost = true;
         dialog.Loaded += (_, _) => dialog.Activate();
         dialog.ShowDialog();
-        FloatingNative.Activate(giver);
+        FloatingNative.Activate(previous);
         return agreed;
     }
 

@@ -233,10 +233,10 @@ internal sealed class SetupSignInStep : SetupStepView
 
         RunAsync(async () =>
         {
-            var receiptsFound = await account.SignUpAsync(_email.Text.Trim(), _password.Password);
+            var signedIn = await account.SignUpAsync(_email.Text.Trim(), _password.Password);
             // A false result becomes NeedsEmailConfirmation, so RunAsync shows a prompt in Success
             // colour instead of an error.
-            if (!receiptsFound)
+            if (!signedIn)
             {
                 // Email confirmation is on: the account exists, but this PC cannot sign in yet.
                 throw new NeedsEmailConfirmation();

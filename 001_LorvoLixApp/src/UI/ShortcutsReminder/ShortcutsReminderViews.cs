@@ -182,9 +182,9 @@ public static class ShortcutsReminderViews
         // invariant culture, and its automation name fills the number into the localized phrase.
         if (row.KeypadButton is { } number)
         {
-            var glyphText = KrType.Text(number.ToString(CultureInfo.InvariantCulture),
+            var keypadText = KrType.Text(number.ToString(CultureInfo.InvariantCulture),
                 KrTextStyle.Caption, KrColor.AccentText);
-            glyphText.FontWeight = FontWeights.SemiBold;
+            keypadText.FontWeight = FontWeights.SemiBold;
             var pill = new Border
             {
                 Background = hc ? SystemColors.WindowBrush
@@ -195,10 +195,10 @@ public static class ShortcutsReminderViews
                 Padding = KrLayout.Pad(5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = KrLayout.After(8),
-                Child = glyphText
+                Child = keypadText
             };
             if (hc)
-                glyphText.Foreground = SystemColors.WindowTextBrush;
+                keypadText.Foreground = SystemColors.WindowTextBrush;
             AutomationProperties.SetName(pill,
                 Loc.L("keypad button {0}", number));
             Grid.SetColumn(pill, 2);
@@ -237,9 +237,9 @@ public static class ShortcutsReminderViews
             Opacity = wasLitInitially ? 1 : 0,
             IsHitTestVisible = false,
         };
-        var washEasing = wasLitInitially != lit;
+        var litChanges = wasLitInitially != lit;
         // The fade is started from Loaded, so it plays once the row is actually in the tree.
-        if (washEasing)
+        if (litChanges)
             wash.Loaded += (_, _) => KrMotion.Animate(wash, UIElement.OpacityProperty,
                 lit ? 1 : 0, KrMotionCurve.Bezier);
 

@@ -324,12 +324,12 @@ namespace LorvoLix.App.UI.Tour
             why.Margin = KrLayout.Below(8);
             body.Children.Add(why);
 
-            var loud = KrType.Text(
+            var microphoneHint = KrType.Text(
                 Loc.L("Dictation needs the microphone. Allow LorvoLix in Settings ▸ " +
                       "Privacy & security ▸ Microphone."),
                 KrTextStyle.Caption, KrColor.TextSecondary);
-            loud.Margin = KrLayout.Below(12);
-            body.Children.Add(loud);
+            microphoneHint.Margin = KrLayout.Below(12);
+            body.Children.Add(microphoneHint);
 
             // Not the default here: the tour window is not Activated during the practice
             // steps, so Enter would fire it.

@@ -118,7 +118,7 @@ internal static class TourStage
         var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         for (var i = 0; i < children.Length; i++)
         {
-            if (i > 0 && children[i] is FrameworkElement gap) gap.Margin = KrLayout.Above(16);
+            if (i > 0 && children[i] is FrameworkElement element) element.Margin = KrLayout.Above(16);
             panel.Children.Add(children[i]);
         }
         return panel;

@@ -51,7 +51,7 @@ internal sealed class ForegroundHistory : IDisposable
     private nint _lastOther;
     private nint _lastOwn;
     /// <summary>Whether the last window noted belongs to this process.</summary>
-    private bool _ownLast;
+    private bool _lastWasOwn;
 
     public ForegroundHistory()
     {
@@ -79,7 +79,7 @@ internal sealed class ForegroundHistory : IDisposable
     public nint CaptureOwn()
     {
         Note(GetForegroundWindow());
-        return _ownLast && IsWindow(_lastOwn) ? _lastOwn : 0;
+        return _lastWasOwn && IsWindow(_lastOwn) ? _lastOwn : 0;
     }
 
     /// <summary>The foreground window when it belongs to this process; zero otherwise.</summary>
@@ -101,8 +101,8 @@ internal sealed class ForegroundHistory : IDisposable
     private void Note(nint window)
     {
         if (window == 0 || IsPassedOver(window)) return;
-        _ownLast = IsOwn(window);
-        if (_ownLast) _lastOwn = window;
+        _lastWasOwn = IsOwn(window);
+        if (_lastWasOwn) _lastOwn = window;
         else _lastOther = window;
     }
 
