@@ -12,7 +12,6 @@
 using System;
 using System.Net.Http;
 using Microsoft.Win32;
-using WinSpeech = System.Speech.Synthesis.SpeechSynthesizer;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;

@@ -27,10 +27,7 @@ using LorvoLix.Core.Proofread;
 using LorvoLix.Core.Summary;
 using LorvoLix.Core.Telemetry;
 using LorvoLix.Core.Tts;
-using WinRectangle = System.Windows.Rect;
 using WpfApplication = System.Windows.Application;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfColor = System.Windows.Media.Color;
 
 namespace LorvoLix.App;
 

@@ -29,7 +29,6 @@ using LorvoLix.Core.Updates;
 using System.IO;
 using System.Diagnostics;
 using System.Windows;
-using Threading = System.Threading;
 using Threading_Tasks = System.Threading.Tasks;
 using System.ComponentModel;
 using System.Windows.Threading;

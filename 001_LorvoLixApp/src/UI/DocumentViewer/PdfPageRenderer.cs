@@ -17,7 +17,7 @@ using LorvoLix.Core;
 using LorvoLix.Core.DocumentViewer;
 using PixelFormats = System.Windows.Media.PixelFormats;
 using Transform = System.Windows.Media.Transform;
-using PdfPlatform = LorvoLix.App.Platform.Pdfium;
+using Pdfium = LorvoLix.App.Platform.Pdfium;
 
 namespace LorvoLix.App.UI.DocumentViewer;
 
@@ -35,7 +35,7 @@ public sealed class PdfPageRenderer : IDisposable
         /// Read and written only under _pdfiumGate, together with _pdfiumFailed, so a draw never
         /// sees a document that Close has already taken away.
         /// </summary>
-        private PdfPlatform.Document? _pdfium;
+        private Pdfium.Document? _pdfium;
         /// <summary>
         /// Records that opening returned null, so OpenPdfium stops retrying until Close clears it.
         /// </summary>
@@ -76,7 +76,7 @@ public sealed class PdfPageRenderer : IDisposable
             // The document is taken out under the lock and disposed afterwards on the thread pool,
             // so Close returns without waiting for the release; the failure flag is cleared so
             // that a later draw may try to open the file again.
-            PdfPlatform.Document? pdfium;
+            Pdfium.Document? pdfium;
             lock (_pdfiumGate)
             {
                 pdfium = _pdfium;
@@ -104,7 +104,7 @@ public sealed class PdfPageRenderer : IDisposable
                         return index == 0 ? await Picture().ConfigureAwait(true) : null;
 
                 //Pdfium draws the page when it is available; Windows.Data.Pdf is the fallback.
-                if (PdfPlatform.IsAvailable)
+                if (Pdfium.IsAvailable)
                         return await Task.Run(() => Draw(index, pixelWidth, ct)).ConfigureAwait(true);
 
                 // The fallback path goes through PNG bytes, so the page is encoded by
@@ -169,7 +169,7 @@ public sealed class PdfPageRenderer : IDisposable
                         // no JPEG size limit.
                         return await Task.Run(() => Png(Scaled(picture, pixelWidth))).ConfigureAwait(true);
                 }
-                if (PdfPlatform.IsAvailable)
+                if (Pdfium.IsAvailable)
                         return await Task.Run(() =>
                         {
                                 // No cancellation token is passed, so this draw always runs to
@@ -270,7 +270,7 @@ public sealed class PdfPageRenderer : IDisposable
         }
 
         //The document is opened once and kept until Close; a document that failed to open is not tried again.
-        private PdfPlatform.Document? OpenPdfium()
+        private Pdfium.Document? OpenPdfium()
         {
                 lock (_pdfiumGate)
                 {
@@ -279,9 +279,9 @@ public sealed class PdfPageRenderer : IDisposable
                 }
                 // Opening happens outside the lock, so two threads may open the file at once; the
                 // second lock decides which copy is kept.
-                var opened = PdfPlatform.Document.Open(_path);
-                PdfPlatform.Document? discard = null;
-                PdfPlatform.Document? result;
+                var opened = Pdfium.Document.Open(_path);
+                Pdfium.Document? discard = null;
+                Pdfium.Document? result;
                 lock (_pdfiumGate)
                 {
                         // If another thread stored a document first, that one is returned and this

@@ -12,9 +12,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LorvoLix.Core.Design;
-using Kit = LorvoLix.App.UI.Kit.KrColors;
-using KitText = LorvoLix.App.UI.Kit.KrType;
-using WpfText = System.Windows.Controls.TextBlock;
 
 namespace LorvoLix.App.UI.Kit;
 
@@ -29,13 +26,13 @@ public class KrSettingsRow : Border
     {
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
 
-        TitleBlock = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
+        TitleBlock = KrType.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
         labels.Children.Add(TitleBlock);
 
         // A null or empty subtitle leaves SubtitleBlock null and adds nothing below the title.
         if (!string.IsNullOrEmpty(subtitle))
         {
-            SubtitleBlock = KitText.Text(subtitle!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
+            SubtitleBlock = KrType.Text(subtitle!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
             SubtitleBlock.Margin = KrLayout.Above(2);
             labels.Children.Add(SubtitleBlock);
         }
@@ -89,12 +86,12 @@ public class KrSettingsRow : Border
     /// <summary>
     /// The row's title as drawn.
     /// </summary>
-    public WpfText TitleBlock { get; }
+    public TextBlock TitleBlock { get; }
 
     /// <summary>
     /// The row's subtitle as drawn, if it has one.
     /// </summary>
-    public WpfText? SubtitleBlock { get; }
+    public TextBlock? SubtitleBlock { get; }
 
     /// <summary>
     /// The trailing element itself, so a test can ask it for its state.

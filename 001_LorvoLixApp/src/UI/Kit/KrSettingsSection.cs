@@ -10,9 +10,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LorvoLix.Core.Design;
-using Kit = LorvoLix.App.UI.Kit.KrColors;
-using KitText = LorvoLix.App.UI.Kit.KrType;
-using WpfText = System.Windows.Controls.TextBlock;
 
 namespace LorvoLix.App.UI.Kit;
 
@@ -31,7 +28,7 @@ public class KrSettingsSection : StackPanel
 
     public KrSettingsSection(string title, string? footer = null)
     {
-        Title = KitText.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
+        Title = KrType.Text(title, KrTextStyle.Body, KrColor.LabelPrimary, wrap: true);
         Title.FontWeight = FontWeights.SemiBold;
 
         Title.Margin = KrLayout.Edges(4, 0, 4, 8);
@@ -59,7 +56,7 @@ public class KrSettingsSection : StackPanel
         // A null or empty footer adds no child and leaves Footer null.
         if (!string.IsNullOrEmpty(footer))
         {
-            Footer = KitText.Text(footer!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
+            Footer = KrType.Text(footer!, KrTextStyle.Callout, KrColor.LabelTertiary, wrap: true);
 
             // 8 between the group and its footer.
             Footer.Margin = KrLayout.Edges(4, 8, 4, 0);
@@ -67,9 +64,9 @@ public class KrSettingsSection : StackPanel
         }
     }
 
-    public WpfText Title { get; }
+    public TextBlock Title { get; }
 
-    public WpfText? Footer { get; }
+    public TextBlock? Footer { get; }
 
     /// <summary>
     /// The rows the section holds, in order, without the separators between them.
