@@ -477,10 +477,10 @@ internal sealed class DictationController : IDisposable
             var ranOn = tier;
             try
             {
-                // Dividing the sample count by 16000.0 gives seconds; for example 4000 samples
-                // give 0.25 s, below the 0.3 s floor, so the engine is not asked and the text is
-                // empty.
-                speech = _sampleCount / 16000.0;
+                // Dividing the sample count by DictationAudio.SampleRate gives seconds; for
+                // example 4000 samples give 0.25 s, below the 0.3 s floor, so the engine is not
+                // asked and the text is empty.
+                speech = (double)_sampleCount / DictationAudio.SampleRate;
                 silent = _peakRms < 0.0005;
                 if (speech < 0.3 || silent)
                 {

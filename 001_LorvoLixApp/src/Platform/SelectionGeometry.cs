@@ -232,8 +232,7 @@ internal static class SelectionGeometry
         // non-positive or infinite-width rectangles also give null.
         try
         {
-            var current = element.Current;
-            var b = current.BoundingRectangle;
+            var b = element.Current.BoundingRectangle;
             return b.IsEmpty || b.Width <= 0 || b.Height <= 0 || double.IsInfinity(b.Width)
                 ? null
                 : new RectD(b.X, b.Y, b.Width, b.Height);

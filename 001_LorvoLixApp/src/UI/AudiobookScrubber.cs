@@ -64,11 +64,11 @@ internal sealed class AudiobookScrubber : StackPanel
         FlowDirection = FlowDirection.LeftToRight;
 
         // Starts on a range of 0 to 1 until Update sets the real maximum; small and large steps
-        // both move 15 units of position.
+        // both move the 15 seconds the skip buttons move.
         _slider = new KrSlider(Loc.L("Playback position"), 0, 1, 0)
         {
-            SmallChange = 15,
-            LargeChange = 15,
+            SmallChange = AudiobookTransport.SkipSeconds,
+            LargeChange = AudiobookTransport.SkipSeconds,
             SpokenValue = _ => _spoken,
         };
         _slider.ValueChanged += (_, e) => OnValueChanged(e.NewValue);

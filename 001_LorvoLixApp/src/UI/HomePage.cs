@@ -127,8 +127,7 @@ public sealed class HomePage
     private static UIElement Figure(string value, string label, string? spoken = null)
     {
         var stack = new StackPanel { Margin = KrLayout.After(32) };
-        var number = KrType.Text(value, KrTextStyle.Title, KrColor.TextPrimary, false, tabular: true);
-        stack.Children.Add(number);
+        stack.Children.Add(KrType.Text(value, KrTextStyle.Title, KrColor.TextPrimary, false, tabular: true));
         stack.Children.Add(KrType.Text(label, KrTextStyle.Caption, KrColor.TextSecondary, false));
         AutomationProperties.SetName(stack, label + ": " + (spoken ?? value));
         return stack;

@@ -40,9 +40,7 @@ public sealed class LibraryChip : RadioButton
         _label = KrType.Text(label, KrTextStyle.Body, KrColor.Ink);
         _label.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(_label);
-        var capsule = new Border { MinHeight = ChipHeight, CornerRadius = KrLayout.Pill(ChipHeight), Padding = KrLayout.Pad(12, 4), BorderThickness = new Thickness(1), Child = content };
-        capsule.SnapsToDevicePixels = true;
-        _chrome = capsule;
+        _chrome = new Border { MinHeight = ChipHeight, CornerRadius = KrLayout.Pill(ChipHeight), Padding = KrLayout.Pad(12, 4), BorderThickness = new Thickness(1), Child = content, SnapsToDevicePixels = true };
         // The ring uses the pill radius for the chip's height, so it follows the capsule's rounded
         // ends.
         _ring = KrFocus.Ring(KrRadius.Pill(ChipHeight));

@@ -208,7 +208,7 @@ public sealed class MainWindow : Window
         // The page lives beside the sidebar (no caption height to dodge here) but must
         // stay clear of a framed window's caption controls at the top corners.
         if (KrWindowChrome.IsApplied(this))
-            _pageHost.Padding = new Thickness(0, 32, 0, 0);
+            _pageHost.Padding = new Thickness(0, KrWindowChrome.CaptionHeight, 0, 0);
         Grid.SetColumn(_pageHost, 2);
         grid.Children.Add(_pageHost);
 

@@ -261,8 +261,7 @@ public sealed class ReadingPaneToolbar : Border
             e.Handled = true;
         };
 
-        var surface = KrFloatingSurface.Surface(_fontList, 11, KrLayout.All(8));
-        _fontPopup.Child = surface;
+        _fontPopup.Child = KrFloatingSurface.Surface(_fontList, 11, KrLayout.All(8));
         _fontPopup.PlacementTarget = _fontSlot;
         _fontPopup.Placement = PlacementMode.Bottom;
 

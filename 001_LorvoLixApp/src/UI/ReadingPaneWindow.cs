@@ -772,7 +772,7 @@ public sealed class ReadingPaneWindow : Window {
     private double MeasureColumn() {
         // The sample line contains Latin and Hebrew text. In dyslexia mode it is measured in the
         // bundled Latin face, falling back to the reading family when that face is null.
-        var width = ReadingPage.MeasureWidth(new FormattedText(
+        return ReadingPage.MeasureWidth(new FormattedText(
             "the quick brown fox jumps over a lazy dog קלי מקריא בקול את הטקסט",
             CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight,
@@ -781,7 +781,6 @@ public sealed class ReadingPaneWindow : Window {
             _look.Ink,
             VisualTreeHelper.GetDpi(this).PixelsPerDip)
         .WidthIncludingTrailingWhitespace);
-        return width;
     }
 
     // The reading column, centred by side margins once the pane outgrows it.
@@ -921,7 +920,7 @@ public sealed class ReadingPaneWindow : Window {
         var to = PointerAtOffset(end);
         // clipToRange is set, so each line box stops at the range's ends rather than spanning the
         // full line.
-        return from == null || to == null ? (IReadOnlyList<Rect>)Array.Empty<Rect>() : ReadingHighlightGeometry.LineBoxes(from, to, face, blockLineHeight: true);
+        return from == null || to == null ? Array.Empty<Rect>() : ReadingHighlightGeometry.LineBoxes(from, to, face, blockLineHeight: true);
     }
 
     // The metrics of the reading face, with the bundled fonts as fallbacks in

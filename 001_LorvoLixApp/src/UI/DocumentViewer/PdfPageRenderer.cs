@@ -400,7 +400,7 @@ public sealed class PdfPageRenderer : IDisposable
         {
                 // QualityLevel runs from 1 to 100; callers pass 90, 80, 65 or 50.
                 var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = quality };
-                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((BitmapSource)OnWhite(frame)));
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(OnWhite(frame)));
                 using var output = new MemoryStream();
                 encoder.Save(output);
                 return output.ToArray();

@@ -58,7 +58,7 @@ internal sealed class KrTitleBar : Grid
 
     public KrTitleBar()
     {
-        Height = 32;
+        Height = KrWindowChrome.CaptionHeight;
         Background = Brushes.Transparent;
 
         // Loaded and Unloaded can each fire more than once as the strip leaves and rejoins the
@@ -258,8 +258,8 @@ internal sealed class KrCaptionButton : Button
     public KrCaptionButton(string glyph, string name, bool danger, Action click)
     {
         _danger = danger;
-        Width = 46;
-        Height = 32;
+        Width = KrWindowChrome.ButtonWidth;
+        Height = KrWindowChrome.CaptionHeight;
         // Clicking a caption button leaves keyboard focus where it was, and Tab skips it.
         Focusable = false;
         IsTabStop = false;

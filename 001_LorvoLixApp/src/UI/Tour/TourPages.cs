@@ -726,11 +726,9 @@ namespace LorvoLix.App.UI.Tour
             column.Children.Add(row);
 
             // Drawn over the page and never in the way of a click.
-            var ct = new Canvas();
             // Hit testing is off, so the canvas, drawn over the whole shell, lets clicks through
             // to the recorders and button underneath.
-            ct.IsHitTestVisible = false;
-            Canvas burst = ct;
+            var burst = new Canvas { IsHitTestVisible = false };
 
             var shell = new Grid();
             shell.Children.Add(new Border { Padding = KrLayout.Pad(32, 24), Child = column });

@@ -126,9 +126,7 @@ internal static class TourStage
 
     static UIElement Hint(string glyph, string text)
     {
-        // The cast is needed because HorizontalAlignment lives on FrameworkElement and Note is
-        // typed as a plainer element.
-        var row = (FrameworkElement)TourLayout.Note(glyph, text, 15);
+        var row = TourLayout.Note(glyph, text, 15);
         row.HorizontalAlignment = HorizontalAlignment.Center;
         return row;
     }
