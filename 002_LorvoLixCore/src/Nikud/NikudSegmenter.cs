@@ -16,7 +16,7 @@ public readonly record struct NikudSegment(string Text, bool IsHebrew);
 /// <summary>
 /// Splits a capture into alternating Hebrew and non-Hebrew runs.
 ///
-/// The segmentation is the whole point of the non-competing design (see Phase 22):
+/// The segmentation is the whole point of the non-competing design:
 /// the Hebrew runs go to the model, and the runs already carrying points — Arabic,
 /// Urdu, Farsi, French, English — pass through untouched. Nothing is ever read out of
 /// order against its script, because the non-Hebrew run is appended in place, and

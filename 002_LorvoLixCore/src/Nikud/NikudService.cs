@@ -13,7 +13,7 @@ using LorvoLix.Core.Settings;
 namespace LorvoLix.Core.Nikud;
 
 /// <summary>
-/// Switch-configurable vocalization in the speech path (Phase 22). Given any text,
+/// Switch-configurable vocalization in the speech path. Given any text,
 /// returns it with the Hebrew spans — and only those — carrying points, ready for
 /// every consumer downstream.
 ///

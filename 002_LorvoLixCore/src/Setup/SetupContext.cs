@@ -5,7 +5,7 @@ namespace LorvoLix.Core.Setup;
 /// (SetupFlowMode). Every value here is PRESENT — whatever holds at the moment:
 /// signed in or not comes from the session, it is not a setting on this machine.
 /// Keep this free of any single step's own state (a Goal, a chosen voice, a
-/// player size), so adding a step never changes this shape. See issue #75.</remarks>
+/// player size), so adding a step never changes this shape.</remarks>
 /// <param name="IsSignedIn">Present: the current session has an account.</param>
 /// <param name="IsSubscribed">Present: that account has a subscription.</param>
 /// <param name="HasSetUpBefore">Persisted: this machine finished setup at least once
@@ -14,7 +14,7 @@ namespace LorvoLix.Core.Setup;
 /// <param name="OffersCloudVoices">Whether this machine reaches the cloud voices at all.
 /// A machine that cannot — e.g. one that reads NVDA's own voice, local, with no
 /// account — has no filter choice to make, so the Standard/Premium pages and their
-/// early-step plumbing drop out entirely (issue #92).</param>
+/// early-step plumbing drop out entirely.</param>
 /// <param name="ChoosesEngine">Whether there is more than one voice ENGINE to choose from.
 /// When there is not (one voice, one quality, no cloud at all), the Engine step has
 /// nothing to offer and drops out of the flow on its own.</param>

@@ -80,7 +80,7 @@ public static class SetupFlow
     }
 
     /// <summary>Which stage a step belongs to — four drop-downs now, not twenty-six
-    /// goals (issue #85). Null for the entry steps, which are not real stages.</summary>
+    /// goals. Null for the entry steps, which are not real stages.</summary>
     public static SetupStage? Stage(SetupStep step) => step switch
     {
         SetupStep.Welcome => SetupStage.Intro,
@@ -92,7 +92,7 @@ public static class SetupFlow
 
     /// <summary>Where <paramref name="step"/> is inside a stage that shows more than one
     /// page of this context's flow, as a position and a count. The window numbers its own
-    /// elements by this (issue #107). Null for the Finish stage, and wherever the stage holds
+    /// elements by this. Null for the Finish stage, and wherever the stage holds
     /// one page or none.</summary>
     public static (int Position, int Count)? SubStep(SetupStep step, SetupContext context)
     {

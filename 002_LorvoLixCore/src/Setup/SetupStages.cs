@@ -6,7 +6,7 @@ using LorvoLix.Core.Localization;
 
 namespace LorvoLix.Core.Setup;
 
-/// <summary>The drop-downs of setup — in place of twenty-six goals (issue #85).</summary>
+/// <summary>The drop-downs of setup — in place of twenty-six goals.</summary>
 public static class SetupStages
 {
     /// <summary>

@@ -13,7 +13,7 @@ namespace LorvoLix.Core.ShortcutsReminder;
 /// <summary>Where the reminder sits, so it never covers the thing it names.</summary>
 /// <remarks>Every size in here is in device-independent units — WPF measures in DIPs,
 /// so a 2560x1440 screen at 150% scaling has a 1707x960 working area, and a geometry
-/// in physical pixels floats the reminder halfway off the screen (issue #108).</remarks>
+/// in physical pixels floats the reminder halfway off the screen.</remarks>
 public static class ShortcutsReminderPlacement
 {
     /// <summary>Room between the badge and the card — and between the card and the

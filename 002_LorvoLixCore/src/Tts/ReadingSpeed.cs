@@ -26,7 +26,7 @@ namespace LorvoLix.Core.Tts;
 /// </summary>
 public static class ReadingSpeed
 {
-    /// <summary>The middle of the slider, labelled 1.00x — "normal reading pace" (<c>specifications/docs/FEATURE_SPEC.md §12.11</c>).</summary>
+    /// <summary>The middle of the slider, labelled 1.00x — "normal reading pace".</summary>
     public const float Normal = 0.5f;
 
     /// <summary>The slowest reading multiplier: half speed, at slider position 0.00.</summary>
@@ -38,7 +38,7 @@ public static class ReadingSpeed
     /// <summary>The fastest reading multiplier on the cloud engines.</summary>
     public const float FastestCloud = 2f;
 
-    /// <summary>Slider step: fine enough to move, coarse enough not to drag (feature spec §12.11).</summary>
+    /// <summary>Slider step: fine enough to move, coarse enough not to drag.</summary>
     public const float SliderStep = 0.05f;
 
     /// <summary>The on-device fastest: the fastest multiplier of the measured
@@ -47,7 +47,7 @@ public static class ReadingSpeed
 
     /// <summary>
     /// The multiplier for a normalized slider position and the engine's
-    /// fastest speed (<c>specifications/docs/FEATURE_SPEC.md §12.11</c>):
+    /// fastest speed:
     /// linear from 0.5× at 0.00 to 1.0× at 0.50, then linear up to
     /// <paramref name="fastest"/> at 1.00. The position is clamped to its
     /// range, so no multiplier lands outside <c>[0.5, fastest]</c>.

@@ -12,8 +12,7 @@ using LorvoLix.Core.Models;
 namespace LorvoLix.Core.Typography;
 
 /// <summary>
-/// Dyslexia-friendly presentation settings for one locale
-/// (<c>specifications/docs/FEATURE_SPEC.md §12.2</c>). All three dyslexia tools
+/// Dyslexia-friendly presentation settings for one locale. All three dyslexia tools
 /// — character/word spacing, bionic reading and line focus — share these
 /// options. The defaults ARE the experience; most students never open the
 /// panel, so they are the product's first impression.
@@ -25,7 +24,7 @@ public readonly record struct DyslexiaPaneOptions(
     bool Bionic,
     bool LineFocus)
 {
-    /// <summary>Validating factory: every stored edit goes through the §12.8 ranges.</summary>
+    /// <summary>Validating factory: every stored edit goes through the allowed ranges.</summary>
     public static DyslexiaPaneOptions Clamped(
         double letterSpacing, double wordSpacing, double lineSpacing,
         bool bionic, bool lineFocus) =>
@@ -56,8 +55,7 @@ public static class DyslexiaTypography
 {
     /// <summary>
     /// The share of a word that bionic reading bolds, rounded up and never
-    /// less than one character — the compromise value from the research note
-    /// (<c>docs/RESEARCH_DYSLEXIA.md §3</c>).
+    /// less than one character — the compromise value from the research note.
     /// </summary>
     public static int BoldPrefixLength(int wordLength) =>
         wordLength <= 0 ? 0 : Math.Max(1, (int)Math.Ceiling(wordLength * 0.4));
@@ -156,8 +154,8 @@ public static class DyslexiaTypography
     /// <summary>
     /// True when the runs tile the string exactly — from 0 to the end, in
     /// order, with no gap, overlap, or empty run. The host trusts this
-    /// property when it splits a paragraph into DOM spans
-    /// (<see href="docs/CODE_COMMENTS.md">§9.3</see>): a tiling that is not
+    /// property when it splits a paragraph into DOM spans:
+    /// a tiling that is not
     /// exact would duplicate or drop a character, so the host falls back to
     /// unstyled text whenever the property does not hold.
     /// </summary>
@@ -183,8 +181,8 @@ public static class DyslexiaTypography
 
     /// <summary>
     /// True when concatenating the pieces in order reproduces the original
-    /// exactly. The structural styling (heading and paragraph tags, §12.2
-    /// rule 4) relies on this to present markup WITHOUT ever losing a
+    /// exactly. The structural styling (heading and paragraph tags)
+    /// relies on this to present markup WITHOUT ever losing a
     /// character — source that cannot be strip-reconstituted is shown
     /// unchanged.
     /// </summary>

@@ -8,11 +8,11 @@ using System;
 namespace LorvoLix.Core.Updates;
 
 /// <summary>
-/// The public half of the update-signing key, compiled into the app
-/// (<see href="docs/CODE_COMMENTS.md">§9.3</see>). This value is not a secret:
+/// The public half of the update-signing key, compiled into the app.
+/// This value is not a secret:
 /// it ships inside every copy of the program. What lets a student trust an
-/// installer they downloaded from a copied site is the signature on it
-/// (<see href="docs/PLAN.md">6 §3.2</see>), so the key that checks that
+/// installer they downloaded from a copied site is the signature on it,
+/// so the key that checks that
 /// signature travels with the program — and is checked by it.
 /// </summary>
 public static class UpdateSigningKey

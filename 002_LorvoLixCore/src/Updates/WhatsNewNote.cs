@@ -14,7 +14,7 @@ namespace LorvoLix.Core.Updates;
 /// The release note the running build carries, in both languages.
 ///
 /// The file is written by the host when the app starts — from the fields the
-/// SIGNED manifest carries (6 §3.12) — so what the student reads after an update
+/// SIGNED manifest carries — so what the student reads after an update
 /// is exactly what they were shown before it installed. The core never touches
 /// the network.
 ///

@@ -11,7 +11,7 @@ using System.Text;
 namespace LorvoLix.Core.Tts.Local.Text.Normalization;
 
 /// <summary>
-/// Hebrew number expansion (guiding spec §6.5). Genders follow the noun being counted:
+/// Hebrew number expansion. Genders follow the noun being counted:
 /// <c>3 ילדים</c> but <c>3 שנים</c>; cardinals in construct position add the dual
 /// <c>שני/שתי</c> and the -it forms <c>שלושת/ארבעת/…/עשרת</c>.
 /// </summary>

@@ -84,7 +84,7 @@ public static partial class HebrewTextNormalizer
 
     /// <summary>
     /// gershayim between Hebrew letters: יו"ר → יו״ר; a geresh after a Hebrew letter and not
-    /// before one: ה' → ה׳ (spec §6.7). Run at every stage, because stripping markdown can
+    /// before one: ה' → ה׳. Run at every stage, because stripping markdown can
     /// leave a quote between Hebrew letters behind.
     /// </summary>
     private static string CanonicalQuotes(string text) =>

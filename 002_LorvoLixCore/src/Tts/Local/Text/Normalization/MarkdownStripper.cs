@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 namespace LorvoLix.Core.Tts.Local.Text.Normalization;
 
 /// <summary>
-/// Removes Markdown syntax so that only prose reaches the normalization rules (spec §6.2).
+/// Removes Markdown syntax so that only prose reaches the normalization rules.
 /// </summary>
 /// <remarks>
 /// GFM (CommonMark + tables + strikethrough), not CommonMark alone. A full Markdown parser is
