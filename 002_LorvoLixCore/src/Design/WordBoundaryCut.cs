@@ -184,10 +184,10 @@ public static class WordBoundaryCut
         var candidates = Candidates(text, maxWords);
         var (index, found) = Search(candidates, fits);
         // Candidates always holds at least one entry, so the index is never -1 here.
-        var per = candidates[index];
+        var chosen = candidates[index];
         // A single word that fails keeps the original text, so IsShortened is false while
         // NeedsCharacterTrim is true.
-        return new WordBoundaryFit(per, per != text, !found);
+        return new WordBoundaryFit(chosen, chosen != text, !found);
     }
 }
 

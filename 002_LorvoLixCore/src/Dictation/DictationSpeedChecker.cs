@@ -12,10 +12,10 @@ namespace LorvoLix.Core.Dictation;
 /// <summary>
 /// One timed run the speed check asks the transcriber for.
 /// </summary>
-/// <param name="ProbeModel">The path of the downloaded probe file to transcribe.</param>
+/// <param name="ProbePath">The path of the downloaded probe file to transcribe.</param>
 /// <param name="Gpu">True when the run is meant for the graphics card, false when it is meant for the processor.</param>
 /// <param name="Threads">How many processor workers the transcriber runs on.</param>
-public sealed record DictationProbeRequest(string ProbeModel, bool Gpu, int Threads);
+public sealed record DictationProbeRequest(string ProbePath, bool Gpu, int Threads);
 
 /// <summary>
 /// Measures how fast this machine transcribes the benchmark clip and keeps the ruling on file.

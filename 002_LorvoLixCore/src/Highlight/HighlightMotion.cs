@@ -322,12 +322,12 @@ public static class HighlightPolicy
         var opaque = fill with { A = 1 };
         // Of the light and dark app inks, the one with more contrast on the opaque fill wins; if
         // it falls short of 4.5, pure black or white is chosen by the same test.
-        var darkHost = new[]
+        var appInk = new[]
         {
             KrPalette.Opaque(KrColor.Ink, KrAppearance.Light),
             KrPalette.Opaque(KrColor.Ink, KrAppearance.Dark),
         }.MaxBy(ink => KrContrast.Ratio(ink, opaque));
-        if (KrContrast.Ratio(darkHost, opaque) >= 4.5) return darkHost;
+        if (KrContrast.Ratio(appInk, opaque) >= 4.5) return appInk;
         return new[] { KrRgba.Hex(0x000000), KrRgba.Hex(0xFFFFFF) }
             .MaxBy(ink => KrContrast.Ratio(ink, opaque));
     }

@@ -135,10 +135,10 @@ public static class LibraryShelfContent
         // A preparation is not in the library yet, so it is left out of the count.
         var count = books.Count(b => !b.IsConverting);
         // Zero still takes the plural template, so an empty shelf reads 0 books.
-        var books_ = count == 1
+        var countText = count == 1
             ? Loc.L("One book", lang)
             : string.Format(Invariant, Loc.L("{0} books", lang), count);
-        return Joined(lang, books_, Loc.L("Most recent first", lang));
+        return Joined(lang, countText, Loc.L("Most recent first", lang));
     }
 
     /// <summary>A tile as one spoken phrase: the reading meta with its separators as commas,

@@ -80,7 +80,7 @@ public static class HebrewStrings
     {
         Menu, Reading, Settings, Basics, Account, Subscription, Setup, Modules, Updates,
         SystemWords, Errors, Library, Feedback, DesignKit, Voices, Toasts, Player, ReadingPane,
-        MainWindow, SettingsMakeover, ReviewFixes, Trial, Ai, Summary, Proofread, Dictation,
+        MainWindow, SettingsLayout, PremiumNotices, Trial, Ai, Summary, Proofread, Dictation,
         DocumentViewer, Tour, SetupNarrationLines, Plans, ShortcutsReminder
     };
 
@@ -972,7 +972,7 @@ public static class HebrewStrings
     /// per-page cost and a preview failure. Their keys are full sentences, so even a change in
     /// punctuation in the calling code would stop them from matching.
     /// </summary>
-    private static readonly Dictionary<string, string> ReviewFixes = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> PremiumNotices = new(StringComparer.Ordinal)
     {
         ["Premium OCR sends our servers an image of the region you selected, or of the whole screen. It can include emails and passwords."] =
             "זיהוי הפרימיום שולח לשרתים שלנו תמונה של האזור שבחרתם, או של כל המסך. היא יכולה לכלול הודעות דוא״ל וסיסמאות.",
@@ -1072,13 +1072,13 @@ public static class HebrewStrings
     };
 
     /// <summary>
-    /// The reorganized Settings layout: the category strip, search, language and setup, engine
+    /// The Settings layout: the category strip, search, language and setup, engine
     /// descriptions, documents, dyslexia options, the player and highlight, OCR, shortcuts and
     /// About. "Change {0}" and "Speech rate, {0}" take a name or value as argument 0. "Translates
     /// into {0}." becomes a Hebrew phrase with the prefix "ל" joined directly to {0}, so argument 0
     /// is expected to be a language name that can follow it.
     /// </summary>
-    private static readonly Dictionary<string, string> SettingsMakeover = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, string> SettingsLayout = new(StringComparer.Ordinal)
     {
         // The category strip
         ["General"] = "כללי",

@@ -57,10 +57,10 @@ public static class ProofreadGuard
         // The builder gets both strings and both token lists because it slices raw text between
         // token offsets, not just token texts.
         var builder = new SegmentBuilder(original, corrected, oldTokens, newTokens);
-        var added = 0;
+        var changedWords = 0;
         var flagged = 0;
 
-        // added counts changed words across all steps and flagged counts the subset classified as
+        // changedWords counts changed words across all steps and flagged counts the subset classified as
         // Flagged; both feed the ratios below.
         foreach (var step in Align(oldTokens, newTokens))
         {
@@ -89,7 +89,7 @@ public static class ProofreadGuard
                 isKnownWord);
             // Punctuation-only changes add 0 here and a join or split adds 1, so these never
             // inflate the ratios by their token count.
-            added += classified.ChangedCount;
+            changedWords += classified.ChangedCount;
             if (classified.Kind == ProofreadChangeKind.Flagged)
                 flagged += classified.ChangedCount;
             builder.AppendChange(step, classified.Kind, classified.Flag);
@@ -106,7 +106,7 @@ public static class ProofreadGuard
             // Example: 12 words with 4 flagged gives 0.33, above 0.25, so the warning fires even
             // if only 5 of the 12 words changed (0.42, below 0.5).
             var flaggedRatio = (double)flagged / words;
-            var changedRatio = (double)added / words;
+            var changedRatio = (double)changedWords / words;
 
             // Either ratio can trigger the warning, but it always carries the changed ratio.
             if (flaggedRatio > MaxFlaggedWordRatio || changedRatio > MaxChangedWordRatio)

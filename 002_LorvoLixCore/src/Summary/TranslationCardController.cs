@@ -164,7 +164,7 @@ public sealed class TranslationCardController
 			return;
 		}
 
-		TextRange Inwards(TextRange r) => new(r.Location + shift.Value, r.Length);
-		card.SetHighlight((Inwards(word), sentence == null ? null : Inwards(sentence.Value)));
+		TextRange OnCard(TextRange r) => new(r.Location + shift.Value, r.Length);
+		card.SetHighlight((OnCard(word), sentence == null ? null : OnCard(sentence.Value)));
 	}
 }

@@ -141,11 +141,11 @@ public static class BenchPlaybackModel
     {
         // The first measuredSeconds.Count pieces are the measured ones, and Take stops at the
         // list's end if there are more measurements than pieces.
-        var charged = pieces.Take(measuredSeconds.Count).Sum(p => p.CharacterCount);
+        var measuredCharacters = pieces.Take(measuredSeconds.Count).Sum(p => p.CharacterCount);
         // For example, measured pieces of 100 and 300 characters taking 2 and 6 seconds give 8/400
         // = 0.02 seconds per character, so an unmeasured 50-character piece is given 1 second.
-        var perUnit = charged > 0 && measuredSeconds.Sum() > 0
-            ? measuredSeconds.Sum() / charged
+        var perUnit = measuredCharacters > 0 && measuredSeconds.Sum() > 0
+            ? measuredSeconds.Sum() / measuredCharacters
             : defaultSecondsPerUnit;
         var timeline = Tts.Cloud.CloudHighlightEstimate.Timeline(
             pieces.Select((piece, index) => (

@@ -390,10 +390,10 @@ public sealed class TelemetryService : IDisposable
             var account = SupabaseSession.SubjectOf(token);
             if (account is not null)
             {
-                var rehomed = _queue.DropForeign(account);
-                if (rehomed > 0)
+                var dropped = _queue.DropForeign(account);
+                if (dropped > 0)
                 {
-                    _log?.Invoke($"Telemetry: dropped {rehomed} rows recorded under another account.");
+                    _log?.Invoke($"Telemetry: dropped {dropped} rows recorded under another account.");
                 }
             }
 

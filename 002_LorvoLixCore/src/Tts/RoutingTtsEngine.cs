@@ -219,9 +219,9 @@ public sealed class RoutingTtsEngine : ITtsEngine, ILiveSpeedEngine, INetworkWai
                 }
                 HandleEngineError(message);
             };
-            if (engine is ITtsFailureSource source2)
+            if (engine is ITtsFailureSource failureSource)
             {
-                source2.OnFailure = failure =>
+                failureSource.OnFailure = failure =>
                 {
                     // Stored rather than reported: the engine raises its error right after, and
                     // HandleEngineError is the single exit.

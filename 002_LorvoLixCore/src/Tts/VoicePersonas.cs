@@ -36,9 +36,9 @@ public static class VoicePersonas
     /// Both row tables are expression-bodied, so each access builds a new array and calls Loc.L
     /// again, and descriptions follow the current interface language. Every ForNetworkVoice or
     /// ForInstalledVoice lookup pays that cost. An unknown id in ForNetworkVoice gives the default
-    /// tuple, whose P is null.
+    /// tuple, whose Persona is null.
     /// </summary>
-    public static IReadOnlyList<(string Id, VoicePersona P)> NetworkRows => new[]
+    public static IReadOnlyList<(string Id, VoicePersona Persona)> NetworkRows => new[]
     {
         ("he-IL-HilaNeural", new VoicePersona("יעל", "Yael", SpeakerGender.Female, Loc.L("Natural Hebrew female voice, warm and calm"))),
         ("he-IL-AvriNeural", new VoicePersona("יונתן", "Yonatan", SpeakerGender.Male, Loc.L("Natural Hebrew male voice, clear and even"))),
@@ -60,7 +60,7 @@ public static class VoicePersonas
     /// The personas on the voices the machine ships itself, keyed by the language the voice speaks
     /// and its speaker name.
     /// </summary>
-    public static IReadOnlyList<(string Language, string SpeakerName, VoicePersona P)> InstalledRows => new[]
+    public static IReadOnlyList<(string Language, string SpeakerName, VoicePersona Persona)> InstalledRows => new[]
     {
         ("he-IL", "Asaf", new VoicePersona("רון", "Ron", SpeakerGender.Male, Loc.L("Clear, steady male voice, built into your PC"))),
         ("en-US", "David", new VoicePersona("עמית", "Amit", SpeakerGender.Male, Loc.L("American English, clear male voice"))),
@@ -161,7 +161,7 @@ public static class VoicePersonas
 
     /// <summary>The persona for a network voice by its catalogue id, or null when the app does not know it.</summary>
     public static VoicePersona? ForNetworkVoice(string id) =>
-        NetworkRows.FirstOrDefault(r => string.Equals(r.Id, id, StringComparison.Ordinal)).P;
+        NetworkRows.FirstOrDefault(r => string.Equals(r.Id, id, StringComparison.Ordinal)).Persona;
 
     /// <summary>
     /// The persona for an installed voice by its speaker name and language; an empty language matches
@@ -177,11 +177,11 @@ public static class VoicePersonas
         // Rows are scanned in order and the first match wins. With an empty language, a speaker
         // listed under two languages takes the earlier row. Both comparisons ignore case, so
         // "zira" with "EN-us" still finds Hadas.
-        foreach (var (lang, speaker, p) in InstalledRows)
+        foreach (var (lang, speaker, persona) in InstalledRows)
             if (string.Equals(speaker, name, StringComparison.OrdinalIgnoreCase)
                 && (string.IsNullOrEmpty(language)
                     || string.Equals(lang, language, StringComparison.OrdinalIgnoreCase)))
-                return p;
+                return persona;
         return null;
     }
 

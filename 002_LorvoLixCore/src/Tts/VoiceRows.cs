@@ -126,34 +126,34 @@ public static class VoiceRows
 
     if (engine == TtsEngineKind.Edge)
     {
-      string edeven = he ? settings.EdgeHebrewVoiceId : settings.EdgeEnglishVoiceId;
-      if (string.IsNullOrEmpty(edeven)) edeven = EdgeVoiceCatalog.DefaultFor(he ? "he" : "en");
-      EdgeVoice edge = EdgeVoiceCatalog.All.FirstOrDefault(v => v.Id == edeven);
+      string edgeVoiceId = he ? settings.EdgeHebrewVoiceId : settings.EdgeEnglishVoiceId;
+      if (string.IsNullOrEmpty(edgeVoiceId)) edgeVoiceId = EdgeVoiceCatalog.DefaultFor(he ? "he" : "en");
+      EdgeVoice edge = EdgeVoiceCatalog.All.FirstOrDefault(v => v.Id == edgeVoiceId);
       if (edge is not null) return ForEdge(edge).Title;
     }
     else if (engine is TtsEngineKind.CloudBest or TtsEngineKind.CloudMedium)
     {
       ProxyTtsTier tier = engine == TtsEngineKind.CloudBest ? ProxyTtsTier.Best : ProxyTtsTier.Medium;
-      string kalikalYeffet = tier == ProxyTtsTier.Best ? settings.CloudBestVoiceId : settings.CloudMediumVoiceId;
+      string storedVoiceId = tier == ProxyTtsTier.Best ? settings.CloudBestVoiceId : settings.CloudMediumVoiceId;
       // A null setting is passed as empty, and Resolve maps it to an id in that tier's catalog
       // before the lookup.
-      string premierYeffet = PremiumVoiceCatalog.Resolve(kalikalYeffet ?? string.Empty, tier);
-      PremiumVoiceCatalog.Voice premier = PremiumVoiceCatalog.Voices(tier).FirstOrDefault(v => v.Id == premierYeffet);
-      if (premier is not null) return ForPremium(premier).Title;
+      string resolvedVoiceId = PremiumVoiceCatalog.Resolve(storedVoiceId ?? string.Empty, tier);
+      PremiumVoiceCatalog.Voice premiumVoice = PremiumVoiceCatalog.Voices(tier).FirstOrDefault(v => v.Id == resolvedVoiceId);
+      if (premiumVoice is not null) return ForPremium(premiumVoice).Title;
     }
     else
     {
       // ?? binds tighter than ?:, so with bilingual reading off this is SingleVoice, or
       // EnglishVoice when SingleVoice is null.
-      VoiceId? yeffet = settings.BilingualEnabled
+      VoiceId? voiceId = settings.BilingualEnabled
         ? (he ? settings.HebrewVoice : settings.EnglishVoice)
         : settings.SingleVoice ?? settings.EnglishVoice;
       // An empty VoiceId or a null catalog yields null without searching, which falls through to
       // the engine name.
-      VoiceInfo chaver = yeffet is { IsEmpty: false } chosen && installed is not null
+      VoiceInfo installedVoice = voiceId is { IsEmpty: false } chosen && installed is not null
         ? installed.AllVoices().FirstOrDefault(v => v.Id == chosen)
         : null;
-      if (chaver is not null) return ForInstalled(chaver).Title;
+      if (installedVoice is not null) return ForInstalled(installedVoice).Title;
     }
 
     // Reached whenever a lookup above found nothing, including an id the catalog no longer lists.

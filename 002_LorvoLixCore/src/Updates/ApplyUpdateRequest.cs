@@ -30,21 +30,21 @@ public static class ApplyUpdateRequest
             return ApplyUpdateRefusal.NoTarget;
 
         if (!Path.IsPathFullyQualified(target) ||
-            Normalize(target) is not { } root)
+            Normalize(target) is not { } targetFolder)
             return ApplyUpdateRefusal.UnusableTarget;
 
-        string? full = Path.GetPathRoot(Path.GetFullPath(target));
-        if (string.IsNullOrEmpty(full) || Same(TrimSeparators(full), root))
+        string? driveRoot = Path.GetPathRoot(Path.GetFullPath(target));
+        if (string.IsNullOrEmpty(driveRoot) || Same(TrimSeparators(driveRoot), targetFolder))
             return ApplyUpdateRefusal.UnusableTarget;
 
         // The parent of the staging folder: removing the whole thing is removing the
         // staged build this launch may have come from, so it has to stay away from the install.
         string? staging = Normalize(stagingFolder);
         string? updates = staging is null ? null : Path.GetDirectoryName(staging) ?? staging;
-        if (updates is not null && (IsSameOrInside(root, updates) || IsSameOrInside(updates, root)))
+        if (updates is not null && (IsSameOrInside(targetFolder, updates) || IsSameOrInside(updates, targetFolder)))
             return ApplyUpdateRefusal.TargetOverlapsUpdates;
 
-        if (installedVersion(root) is not { } installed)
+        if (installedVersion(targetFolder) is not { } installed)
             return ApplyUpdateRefusal.NotAnInstall;
 
         if (installed >= thisBuild)

@@ -87,12 +87,12 @@ public sealed class ProxyTtsEngine(
 				_onBalance?.Invoke(balance);
 
 			// The best tier's start buffer depends on which model served the request.
-			var jitter = tier is ProxyTtsTier.Best
+			var startBuffer = tier is ProxyTtsTier.Best
 				? ProxyStartBuffer.ForPremiumModel(body.Model)
 				: (double?)null;
 
-			// The jitter value stays null for tiers other than Best.
-			return new CloudPieceAudio(Chunks(body, ct), jitter);
+			// The start buffer stays null for tiers other than Best.
+			return new CloudPieceAudio(Chunks(body, ct), startBuffer);
 		}
 		catch
 		{

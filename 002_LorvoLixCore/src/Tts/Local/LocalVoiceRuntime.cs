@@ -547,16 +547,16 @@ public sealed class LocalVoiceRuntime : IDisposable
         // runtime; the serial wait is bounded so a read still running cannot
         // hang shutdown.
         _idleTimer?.Dispose();
-        // sawSettled records whether the gate was actually taken, so the finally releases it only
+        // gateTaken records whether the gate was actually taken, so the finally releases it only
         // when it is held.
-        var sawSettled = _serial.Wait(DisposeWait);
+        var gateTaken = _serial.Wait(DisposeWait);
         try
         {
             DisposeComponents();
         }
         finally
         {
-            if (sawSettled) _serial.Release();
+            if (gateTaken) _serial.Release();
         }
     }
 

@@ -26,22 +26,22 @@ internal static class UnicodeFolding
     {
         foreach (string line in Data.Split('\x1f', StringSplitOptions.RemoveEmptyEntries))
         {
-            char folded = line[0];
+            char character = line[0];
             char kind = line[1];
             string rest = line[2..];
             switch (kind)
             {
                 case 'D':
-                    Canonical[folded] = rest;
+                    Canonical[character] = rest;
                     break;
                 case 'K':
-                    Compatibility[folded] = rest;
+                    Compatibility[character] = rest;
                     break;
                 case 'C':
-                    Compositions[(rest[0], rest[1])] = folded;
+                    Compositions[(rest[0], rest[1])] = character;
                     break;
                 case 'M':
-                    CombiningClass[folded] = rest[0];
+                    CombiningClass[character] = rest[0];
                     break;
             }
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LorvoLix.Core.Tts.Local.Text.Normalization;
 
-/// <summary>Caller-tunable behavior for <see cref="HebrewNormalizer"/>. The <see cref="Default"/>
+/// <summary>Caller-tunable behavior for <see cref="HebrewTextNormalizer"/>. The <see cref="Default"/>
 /// instance reproduces the normalizer's baseline output.</summary>
 public sealed record NormalizerOptions
 {
