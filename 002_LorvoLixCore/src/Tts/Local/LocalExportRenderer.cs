@@ -61,7 +61,7 @@ public sealed class LocalExportRenderer : IOfflineAudioRenderer
   {
     // 44100 × 60 = 2,646,000 samples; the WAV is written at the same 44100 rate, so runtime
     // samples are treated as 44100 Hz.
-    long targetSamples = (long)(44100 * SegmentSeconds);
+    long targetSamples = (long)(LocalVoice.SampleRate * SegmentSeconds);
     List<byte[]> segments = [];
     List<float[]> pending = [];
     long pendingSamples = 0;
@@ -117,11 +117,11 @@ public sealed class LocalExportRenderer : IOfflineAudioRenderer
     try
     {
       // The using block closes the WAV before the encoder opens it.
-      using (SpokenAudioExporter.WavSink sink = new(wav, 44100))
+      using (SpokenAudioExporter.WavSink sink = new(wav, LocalVoice.SampleRate))
         foreach (float[] audio in pcm)
           sink.Write(audio);
 
-      _encoder.EncodeMp3(wav, mp3, SpokenAudioExporter.BitrateFor(44100), null, ct);
+      _encoder.EncodeMp3(wav, mp3, SpokenAudioExporter.BitrateFor(LocalVoice.SampleRate), null, ct);
       byte[] bytes = File.ReadAllBytes(mp3);
       if (bytes.Length == 0) throw AudioExportException.ProducedNoAudio();
       return bytes;

@@ -131,11 +131,11 @@ public sealed class LocalVoiceEngine : StreamingCloudEngine
         return new CloudStreamPlan(
             EdgeStreamPlan.Plan(runs,
                     r => EdgeTtsEngine.VoiceAndLanguageFor(r, settings),
-                    LocalFirstPieceTarget, 300)
+                    LocalFirstPieceTarget, LocalVoice.MaxSentenceCharacters)
                 .Select(piece => Piece(piece,
                     ct => OpenLocalAsync(piece, hebrewSetting, speed, ratePercent, ct)))
                 .ToList(),
-            LocalStartBufferAtNormalSpeed, 44100);
+            LocalStartBufferAtNormalSpeed, LocalVoice.SampleRate);
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public sealed class LocalVoiceEngine : StreamingCloudEngine
 
         // An empty sample array becomes the same silent piece as unspeakable text; otherwise the
         // whole piece is one PCM block.
-        return samples.Length == 0 ? Silent() : CloudPieceAudio.FromPcm(Once(new PcmBlock(samples, 44100)), null);
+        return samples.Length == 0 ? Silent() : CloudPieceAudio.FromPcm(Once(new PcmBlock(samples, LocalVoice.SampleRate)), null);
     }
 
     private async Task<CloudPieceAudio> OpenProxyAsync(EdgeStreamPiece piece, int ratePercent,

@@ -358,7 +358,7 @@ public sealed class LocalVoiceRuntime : IDisposable
 
         // Audio length assumes 44100 samples per second. Example: 88200 samples rendered in 1.4 s
         // records 1.4 s against 2.0 s of audio, a factor of 0.7.
-        if (realTime) Guard.Record(_clock() - began, pcm.Length / 44100d);
+        if (realTime) Guard.Record(_clock() - began, (double)pcm.Length / LocalVoice.SampleRate);
         return pcm;
     }
 

@@ -22,7 +22,7 @@ public static class LocalVoiceWav
     /// [-1, 1]; clamping before scaling keeps a model-side overshoot from
     /// wrapping around.
     /// </summary>
-    public static void Write(string path, ReadOnlySpan<float> pcm, int sampleRate = 44100)
+    public static void Write(string path, ReadOnlySpan<float> pcm, int sampleRate = LocalVoice.SampleRate)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);

@@ -62,7 +62,7 @@ public sealed class LocalTextFrontEnd : ILocalTextFrontEnd, IDisposable
         // from - and the offline synthesis job needs exactly that span to
         // write its LocalSentenceAudio rows.
         var sentences = new List<LocalSentence>();
-        foreach (var span in SentenceSplitter.Split(text, 300))
+        foreach (var span in SentenceSplitter.Split(text, LocalVoice.MaxSentenceCharacters))
         {
             // The slice comes from the original text, so a sentence's start and length index the
             // reader's text, not the normalised one.

@@ -133,7 +133,7 @@ internal static class AbbreviationRules
 
         yield return new(
             name: "abbrev",
-            priority: 55,
+            priority: RulePriority.Abbreviation,
             pattern: NormalizerRule.Compile(pattern),
             render: (m, _, options) =>
             {

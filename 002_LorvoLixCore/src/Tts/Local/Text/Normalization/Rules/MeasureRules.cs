@@ -52,14 +52,14 @@ internal static class MeasureRules
         var alternation = DateRules.LongestFirst(Table.SelectMany(t => t.Symbols));
 
         // The unit must not run into a following letter, digit, geresh or gershayim.
-        yield return new NormalizerRule("unit", 60,
+        yield return new NormalizerRule("unit", RulePriority.Unit,
             NormalizerRule.Compile(Sign + $@"(?<![0-9.,])(?<num>{Number})[ \t]?(?<unit>{alternation})(?![\u0590-\u05FEA-Za-z0-9׳״])"),
             RenderUnit);
 
         // When a Hebrew scale letter begins a word, as in 30° צפוי, the lookahead rejects it and
         // the match backs off to 30° alone, which is read without a scale.
         var scales = string.Join('|', TemperatureScales.Select(s => s.Glyph));
-        yield return new NormalizerRule("degree", 60,
+        yield return new NormalizerRule("degree", RulePriority.Unit,
             NormalizerRule.Compile(Sign + $@"(?<![0-9.,])(?<num>{Number})[ \t]?°[ \t]?(?<scale>{scales})?(?![\u0590-\u05FEA-Za-z0-9])"),
             RenderDegree);
 
@@ -68,11 +68,11 @@ internal static class MeasureRules
 
         // The tail must follow after exactly one space, and it keeps RangePattern's guards against
         // times and paths.
-        yield return new NormalizerRule("range-with-tail", 62,
+        yield return new NormalizerRule("range-with-tail", RulePriority.Range,
             NormalizerRule.Compile(RangePattern + @"[ ]" + Tail),
             RenderRangeWithTail);
 
-        yield return new NormalizerRule("range", 62,
+        yield return new NormalizerRule("range", RulePriority.Range,
             NormalizerRule.Compile(RangePattern),
             (m, _, options) => Span(m, F, options));
     }

@@ -108,7 +108,7 @@ internal static class MoneyRules
         // match from starting inside a number, time or date, and NotWordAfter rejects "5 USDC".
         yield return new(
             "currency-suffix",
-            70,
+            RulePriority.Currency,
             NormalizerRule.Compile(
                 @"(?<![0-9,.:/])" +
                 $@"(?<amount>{Amount})" +                    // the count, and any decimals
@@ -121,7 +121,7 @@ internal static class MoneyRules
         // symbol or code blocks the match.
         yield return new(
             "currency-prefix",
-            70,
+            RulePriority.Currency,
             NormalizerRule.Compile(
                 @"(?<![0-9A-Za-z])" +
                 $@"(?<cur>{prefixed})" +
@@ -135,7 +135,7 @@ internal static class MoneyRules
         // "3.5%" and "3.5 אחוז" are read alike; a noun written in the text is the one said.
         yield return new(
             "percent-sign",
-            65,
+            RulePriority.Percent,
             NormalizerRule.Compile($@"(?<![0-9,.])(?<amount>{Amount})\s?(?<sign>[%‰])"),
             (m, _, options)
                 => RenderPercent(m.Groups["amount"].Value, null, m.Groups["sign"].Value, options),
@@ -143,7 +143,7 @@ internal static class MoneyRules
 
         yield return new(
             "percent-word",
-            65,
+            RulePriority.Percent,
             NormalizerRule.Compile($@"(?<![0-9,.])(?<amount>{Amount})\s(?<noun>אחוזים|אחוז|פרומילים|פרומיל)(?![\u0590-\u05FEA-Za-z0-9׳״])"),
             (m, _, options)
                 => RenderPercent(m.Groups["amount"].Value, m.Groups["noun"].Value, null, options),

@@ -109,7 +109,7 @@ internal static class NumberRules
         // Priority 100: above every rule that could eat a number, so it always wins.
         yield return new(
             "protect",
-            100,
+            RulePriority.Protect,
             NormalizerRule.Compile(ProtectPattern),
             (m, _, _) => m.Value,
             false);
@@ -118,7 +118,7 @@ internal static class NumberRules
         // A whole number and the word right after it; the noun decides the reading.
         yield return new(
             "count",
-            40,
+            RulePriority.Number,
             NormalizerRule.Compile(Before + $@"{IntegerPattern}(?!\.?[0-9])" + After + $@"[ ](?<noun>[{Letter}]{{2,}})(?![{Letter}])"),
             RenderCount,
             true);
@@ -127,7 +127,7 @@ internal static class NumberRules
         // a fraction.
         yield return new(
             "number",
-            40,
+            RulePriority.Number,
             NormalizerRule.Compile(Before + $@"(?<sign>[-+])?{NumberPattern}" + After),
             RenderNumber,
             true);
@@ -136,7 +136,7 @@ internal static class NumberRules
         // "ה-3": the match takes the ה and the hyphen, and the rendering is the ordinal.
         yield return new(
             "ordinal",
-            50,
+            RulePriority.Ordinal,
             NormalizerRule.Compile(@"ה[\-‑־–—](?<num>[0-9]{1,3})" + After),
             (m, _, _) => long.TryParse(m.Groups["num"].Value, out long n)
                 // Masculine: the rule sees no noun to agree with.
@@ -149,7 +149,7 @@ internal static class NumberRules
         // hyphen; the number itself is read by the rules above.
         yield return new(
             "number-prefix",
-            40,
+            RulePriority.Number,
             NormalizerRule.Compile(@"(?<![" + Letter + @"])(?<pre>[בוכלמש]{1,2})(?<!של)[\-‑־–—](?=[0-9₪$€£])"),
             (m, _, _) => m.Groups["pre"].Value,
             true);
