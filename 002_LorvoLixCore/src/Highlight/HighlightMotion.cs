@@ -215,9 +215,7 @@ public static class HighlightPolicy
         // the appearance, made opaque.
         if (!IsBrandDefault(hex) && TryParseHex(hex, out var color))
             return color;
-        var library = KrPalette.Value(KrColor.Mark, appearance);
-        library = library with { A = 1 };
-        return library;
+        return KrPalette.Value(KrColor.Mark, appearance) with { A = 1 };
     }
 
     /// <summary>

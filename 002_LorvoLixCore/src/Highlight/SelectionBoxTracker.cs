@@ -114,12 +114,9 @@ public sealed class SelectionBoxTracker
             return box;
         }
 
-        var shifted = box;
         // Example: a box walked at X 100 while the shift was 10, with the shift now 25, lands at
         // 115.
-        shifted = shifted with { X = box.X + Shift.X - atWalk.X };
-        shifted = shifted with { Y = box.Y + Shift.Y - atWalk.Y };
-        return shifted;
+        return box with { X = box.X + Shift.X - atWalk.X, Y = box.Y + Shift.Y - atWalk.Y };
     }
 
     /// <summary>A later measurement replaces an earlier one. True when that moves the boxes.</summary>

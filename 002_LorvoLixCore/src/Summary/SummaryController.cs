@@ -207,7 +207,7 @@ public sealed class SummaryController
         }
         // Example: a word at 3 in a reading whose text starts 7 characters into the card moves to
         // location 10; lengths stay the same.
-        card.SetHighlight(((TextRange, TextRange?)?)(new TextRange(word.Location + shift, word.Length),
+        card.SetHighlight((new TextRange(word.Location + shift, word.Length),
             sentence is { } s ? new TextRange(s.Location + shift, s.Length) : null));
     }
 

@@ -40,11 +40,7 @@ public static class TourNarration {
             if (copy.Success.Length > 0)
                 lines.Add(new Line($"success.{TourSteps.WireName(step)}", copy.Success));
         }
-        {
-            var proofread = TourCopy.ProofreadReplace(contentLanguage);
-            var text = proofread.Text;
-            lines.Add(new Line("followup.proofread", text));
-        }
+        lines.Add(new Line("followup.proofread", TourCopy.ProofreadReplace(contentLanguage).Text));
         // One line per TourPermission value, in the order Enum.GetValues returns them. The id
         // lower-cases only the first letter of the name, so a member named AbcDef becomes
         // permission.abcDef.
@@ -58,9 +54,8 @@ public static class TourNarration {
     /// <summary>The text as it should be spoken, with each listed Hebrew word (and its prefixes) replaced by its spoken form.</summary>
     public static string SpokenForm(string text)
     {
-        foreach (var pronunciation in Pronunciations)
+        foreach (var (written, spoken) in Pronunciations)
         {
-            var (written, spoken) = (pronunciation.written, pronunciation.spoken);
             // The lookbehind and lookahead reject a match next to any Hebrew letter, so a listed
             // word inside a longer word is left alone. Up to two prefix letters from the set are
             // captured and kept in front of the spoken form.

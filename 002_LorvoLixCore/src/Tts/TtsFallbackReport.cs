@@ -240,7 +240,7 @@ public static class TtsFallbackClassifier
         // local voice falls to the last arm as (Unavailable, "http_403"). A 504 has the TimedOut
         // cause but keeps reason "http_504", and 429 is always "rate_limited". The status is
         // returned in every arm.
-        var (cause, reason, http) = status switch
+        return status switch
         {
             401 or 403 when metered =>
                 (TtsFallbackCause.SignedOut, TtsFallbackReasons.Unauthorized, status),
@@ -253,8 +253,6 @@ public static class TtsFallbackClassifier
             _ =>
                 (TtsFallbackCause.Unavailable, TtsFallbackReasons.Http(status), status),
         };
-
-        return (cause, reason, http);
     }
 
     private static (TtsFallbackCause, string, int?) FromMessage(bool metered, string message)

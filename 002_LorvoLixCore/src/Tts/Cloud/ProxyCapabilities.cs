@@ -141,8 +141,7 @@ public sealed class ProxyCapabilities
         try
         {
             using var document = JsonDocument.Parse(body);
-            var root = document.RootElement;
-            return root.ValueKind == JsonValueKind.Object;
+            return document.RootElement.ValueKind == JsonValueKind.Object;
         }
         catch (JsonException) { return false; }
     }

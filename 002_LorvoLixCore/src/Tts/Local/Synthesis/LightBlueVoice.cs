@@ -63,7 +63,7 @@ internal sealed record LightBlueVoiceFile(string Id, float[] StyleTtl, int Style
         var dims = element.GetProperty("dims").EnumerateArray().Select(d => d.GetInt32()).ToArray();
         // The element count is the product of the dims, computed in long; [1, 8, 16] needs 128,
         // and empty dims give 1.
-        var expected = (long)dims.Aggregate(1L, (a, d) => a * d);
+        var expected = dims.Aggregate(1L, (a, d) => a * d);
 
         // Capacity is capped at 1,048,576, so a huge declared size cannot force a large allocation
         // before the data is counted.

@@ -230,8 +230,7 @@ internal static partial class RenikudDecoder
         {
             return false;
         }
-        var scalar = c[0];
-        return scalar is >= '\u05d0' and <= '\u05ea';
+        return c[0] is >= '\u05d0' and <= '\u05ea';
     }
 
     /// <summary>
