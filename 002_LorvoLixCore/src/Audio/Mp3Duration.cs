@@ -163,7 +163,7 @@ public static class Mp3Duration
         var layer = 4 - layerBits;
         var mpeg1 = version == 0b11;
         var bitrateColumn = mpeg1 ? layer - 1 : layer == 1 ? 3 : 4;
-        var rateBytesPerSecond = Bitrates[bitrateColumn][bitrateIndex] * 1000;
+        var bitsPerSecond = Bitrates[bitrateColumn][bitrateIndex] * 1000;
         sampleRate = SampleRates[version][sampleRateIndex];
         var samplesPerFrame = layer switch
         {
@@ -172,8 +172,8 @@ public static class Mp3Duration
             _ => mpeg1 ? 1152 : 576,
         };
         length = layer == 1
-            ? (12 * rateBytesPerSecond / sampleRate + padding) * 4
-            : samplesPerFrame / 8 * rateBytesPerSecond / sampleRate + padding;
+            ? (12 * bitsPerSecond / sampleRate + padding) * 4
+            : samplesPerFrame / 8 * bitsPerSecond / sampleRate + padding;
         // A length below 4 is shorter than the header itself, so the candidate is rejected.
         if (length < 4) return false;
 

@@ -139,8 +139,8 @@ public static class GoogleOAuthFlow
 
         // Everything from the first '#' on is dropped, so a code only in the fragment is never
         // returned: for ?state=abc&code=xyz#code=other the result is xyz.
-        var json = callbackUrl.IndexOf('#');
-        var beforeFragment = json < 0 ? callbackUrl : callbackUrl[..json];
+        var hash = callbackUrl.IndexOf('#');
+        var beforeFragment = hash < 0 ? callbackUrl : callbackUrl[..hash];
         var query = beforeFragment.IndexOf('?');
         if (query < 0)
         {
@@ -208,8 +208,8 @@ public static class GoogleOAuthFlow
             return null;
         }
 
-        var json = callbackUrl.IndexOf('#');
-        var beforeFragment = json < 0 ? callbackUrl : callbackUrl[..json];
+        var hash = callbackUrl.IndexOf('#');
+        var beforeFragment = hash < 0 ? callbackUrl : callbackUrl[..hash];
 
         // 1. The query-borne return.
         var query = beforeFragment.IndexOf('?');
@@ -223,8 +223,8 @@ public static class GoogleOAuthFlow
         }
 
         // 2. The fragment-borne return.
-        if (json >= 0 &&
-            ParseFields(callbackUrl[(json + 1)..]).TryGetValue(StateField, out var inFragment) &&
+        if (hash >= 0 &&
+            ParseFields(callbackUrl[(hash + 1)..]).TryGetValue(StateField, out var inFragment) &&
             inFragment.Length > 0)
         {
             return inFragment;

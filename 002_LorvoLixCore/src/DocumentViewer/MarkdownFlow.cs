@@ -122,11 +122,11 @@ public static class MarkdownFlow
             if (c == '[' || c == '!' && i + 1 < text.Length && text[i + 1] == '[')
             {
                 // An image has no text to read; a link reads as its caption.
-                bool badge = c == '!';
-                (string Caption, int After)? link = LinkAt(text, badge ? i + 1 : i);
+                bool image = c == '!';
+                (string Caption, int After)? link = LinkAt(text, image ? i + 1 : i);
                 if (link is { } l)
                 {
-                    if (!badge)
+                    if (!image)
                         piece.Append(l.Caption);
                     // i is set one before the character after ')', and the loop's i++ lands on it;
                     // when no complete link is found, the '[' or '!' falls through and is kept as

@@ -65,11 +65,10 @@ public static class OcrColumns
                 .OrderBy(w => w.Range.Location)
                 .ToList();
 
-            // Despite the names, right holds the reading-first side and left holds the other. A
-            // word whose middle lies exactly on the gutter counts as right of it.
-            var right = lineWords.Where(w => (w.Bounds.MidX >= gutter) == rightFirst).ToList();
-            var left = lineWords.Where(w => (w.Bounds.MidX >= gutter) != rightFirst).ToList();
-            var split = new[] { right, left };
+            // A word whose middle lies exactly on the gutter counts as right of it.
+            var readingFirst = lineWords.Where(w => (w.Bounds.MidX >= gutter) == rightFirst).ToList();
+            var readingSecond = lineWords.Where(w => (w.Bounds.MidX >= gutter) != rightFirst).ToList();
+            var split = new[] { readingFirst, readingSecond };
             for (var i = 0; i < 2; i++)
             {
                 var part = split[i];

@@ -325,12 +325,12 @@ public static class RtfFlowReader
     }
 
     /// <summary>
-    /// Bit flags: bold 1, italic 2, underline 4. Bold with underline gives 5.
+    /// Bit flags: bold with underline gives Bold | Underline.
     /// </summary>
     static FlowStyle Style(State state)
-        => (FlowStyle)((state.Bold ? 1 : 0)
-         | (state.Italic ? 2 : 0)
-         | (state.Underline ? 4 : 0));
+        => (state.Bold ? FlowStyle.Bold : FlowStyle.None)
+         | (state.Italic ? FlowStyle.Italic : FlowStyle.None)
+         | (state.Underline ? FlowStyle.Underline : FlowStyle.None);
 
     /// <summary>
     /// The Windows ANSI code page a font's charset names, or null for a

@@ -26,7 +26,7 @@ namespace LorvoLix.Core.Documents {
                 else {
                     // A page of ordinary length stays one section; an overly long
                     // page is split into smaller sections.
-                    pages.AddRange(DocumentChunker.Chunk(normalized, 2200));
+                    pages.AddRange(DocumentChunker.Chunk(normalized, DocumentChunker.DefaultTargetChars));
                 }
             }
             // One title for the whole book, not a per-page repetition.

@@ -36,7 +36,7 @@ public sealed class PlainTextDocumentExtractor : IDocumentTextExtractor
         }
 
         var normalized = DocumentChunker.Normalize(DocumentText.Decode(bytes));
-        var chunks = DocumentChunker.Chunk(normalized, 2200);
+        var chunks = DocumentChunker.Chunk(normalized, DocumentChunker.DefaultTargetChars);
         return new ImportedDocument(Path.GetFileNameWithoutExtension(path), chunks, null);
     }
 }

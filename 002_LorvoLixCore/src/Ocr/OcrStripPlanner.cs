@@ -34,9 +34,8 @@ public static class OcrStripPlanner
         if (count <= 0 || ink.InkedRows is not { } text)
             return Array.Empty<RowRange>();
 
-        // Despite its name, half is the whole sample height: the band is first sized half/2 either
-        // side of its centre.
-        int half = Math.Max(1, (int)(ink.Height * heightFraction));
+        // The band is first sized half the sample height either side of its centre.
+        int sampleHeight = Math.Max(1, (int)(ink.Height * heightFraction));
         var bands = new List<RowRange>();
         for (int i = 0; i < count; i++)
         {
@@ -45,11 +44,11 @@ public static class OcrStripPlanner
             int center = text.Start + text.Count * (2 * i + 1) / (2 * count);
             // With no blank row above, the band runs from the top; with none below, to the last
             // row.
-            int start = BlankRow(ink, center - half / 2, -1) ?? 0;
-            int end = BlankRow(ink, center + half / 2, +1) ?? ink.Height - 1;
+            int start = BlankRow(ink, center - sampleHeight / 2, -1) ?? 0;
+            int end = BlankRow(ink, center + sampleHeight / 2, +1) ?? ink.Height - 1;
             // A band is kept only if it is non-empty and the blank search did not stretch it
             // beyond three sample heights. end is inclusive here, hence end + 1.
-            if (end > start && end - start <= 3 * half)
+            if (end > start && end - start <= 3 * sampleHeight)
                 bands.Add(new RowRange(start, end + 1));
         }
         return Merged(bands);

@@ -439,7 +439,7 @@ public sealed class StreamingSpeechPlayer
     }
 
     static double ClampRate(double rate) =>
-        double.IsFinite(rate) ? Math.Clamp(rate, MinStartSeconds, 4.0) : 1.0;
+        double.IsFinite(rate) ? Math.Clamp(rate, LiveTimeStretcher.MinRate, LiveTimeStretcher.MaxRate) : 1.0;
 
     /// <summary>Linear resampling for media whose rate differs from the device's; called off the callback.</summary>
     internal static float[] Resample(float[] input, int from, int to)
