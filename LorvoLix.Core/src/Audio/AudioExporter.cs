@@ -57,7 +57,7 @@ public static class AudioExporter
             // this profile on every exit path.
             float rate = renderer.SetExportProfile(
                 ProxyTtsRig.ExportVoice(settings.ProxyTtsVoice), ProxyTtsRig.VoiceModel,
-                OfflineAudioRenderer.AudiobookBitrate);
+                AudiobookEncoding.AudiobookBitrate);
 
             var chapters = new List<AudiobookChapter>();
             // This is the running duration of everything written so far; a chapter's start time is

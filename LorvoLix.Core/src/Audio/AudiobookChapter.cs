@@ -9,7 +9,7 @@ public sealed record AudiobookChapter(string Title, double StartSeconds);
 /// <summary>
 /// What an offline renderer makes an audiobook with.
 /// </summary>
-public static class OfflineAudioRenderer
+public static class AudiobookEncoding
 {
     /// <summary>The MP3 bitrate of an audiobook, in bits per second: speech at 64 kbit/s.</summary>
     public const int AudiobookBitrate = 64_000;

@@ -57,7 +57,7 @@ public static class ReadingSpeed
         // NaN never reaches the curve, so a persisted or corrupted rate can
         // only ever map onto a defined 0.5× baseline.
         if (float.IsNaN(normalizedRate))
-            return 0.5f;
+            return Slowest;
 
         // Infinities clamp like any other value: +∞ gives the fastest and -∞ gives 0.5.
         var position = Math.Clamp(normalizedRate, 0f, 1f);

@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using LorvoLix.Core.Models;
+using LorvoLix.Core.Settings;
 
 namespace LorvoLix.Core.Typography;
 
@@ -29,9 +30,9 @@ public readonly record struct DyslexiaPaneOptions(
         double letterSpacing, double wordSpacing, double lineSpacing,
         bool bionic, bool lineFocus) =>
         new(
-            Math.Clamp(letterSpacing, 0d, 5d),
-            Math.Clamp(wordSpacing, 0d, 8d),
-            Math.Clamp(lineSpacing, 1d, 2.5),
+            Math.Clamp(letterSpacing, AppSettings.MinLetterSpacing, AppSettings.MaxLetterSpacing),
+            Math.Clamp(wordSpacing, AppSettings.MinWordSpacing, AppSettings.MaxWordSpacing),
+            Math.Clamp(lineSpacing, AppSettings.MinLineSpacing, AppSettings.MaxLineSpacing),
             bionic,
             lineFocus);
 }
