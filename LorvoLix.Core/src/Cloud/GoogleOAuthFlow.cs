@@ -169,24 +169,11 @@ public static class GoogleOAuthFlow
         // the fragment is not read twice.
         foreach (var separator in new[] { '#', '?' })
         {
-            var index = callbackUrl.IndexOf(separator);
-            // A separator that is absent or is the last character leaves nothing to parse.
-            if (index < 0 || index == callbackUrl.Length - 1)
+            if (FieldsAfter(callbackUrl, separator) is not { } fields)
             {
                 continue;
             }
 
-            var encoded = callbackUrl[(index + 1)..];
-            if (separator == '?')
-            {
-                var hash = encoded.IndexOf('#');
-                if (hash >= 0)
-                {
-                    encoded = encoded[..hash];
-                }
-            }
-
-            var fields = ParseFields(encoded);
             // Either token field alone is enough, whatever its value, even an empty one.
             if (fields.ContainsKey("access_token") || fields.ContainsKey("refresh_token"))
             {
@@ -249,21 +236,13 @@ public static class GoogleOAuthFlow
 
         foreach (var separator in new[] { '#', '?' })
         {
-            var index = callbackUrl.IndexOf(separator);
-            if (index < 0 || index == callbackUrl.Length - 1)
+            // The fragment pass runs first, and within a pass a non-empty error_description beats
+            // error, so ?error=a#error=b yields b.
+            if (FieldsAfter(callbackUrl, separator) is not { } fields)
             {
                 continue;
             }
 
-            // The fragment pass runs first, and within a pass a non-empty error_description beats
-            // error, so ?error=a#error=b yields b.
-            var encoded = callbackUrl[(index + 1)..];
-            if (separator == '?' && encoded.IndexOf('#') is var hash and >= 0)
-            {
-                encoded = encoded[..hash];
-            }
-
-            var fields = ParseFields(encoded);
             if (fields.TryGetValue("error_description", out var description) && description.Length > 0)
             {
                 return description;
@@ -276,6 +255,28 @@ public static class GoogleOAuthFlow
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// The fields after <paramref name="separator"/>: the fragment pass reads from the first '#' to
+    /// the end, and the query pass stops at '#', so the fragment is not read twice. A separator
+    /// that is absent or is the last character leaves nothing to parse, and gives null.
+    /// </summary>
+    private static Dictionary<string, string>? FieldsAfter(string callbackUrl, char separator)
+    {
+        var index = callbackUrl.IndexOf(separator);
+        if (index < 0 || index == callbackUrl.Length - 1)
+        {
+            return null;
+        }
+
+        var encoded = callbackUrl[(index + 1)..];
+        if (separator == '?' && encoded.IndexOf('#') is var hash and >= 0)
+        {
+            encoded = encoded[..hash];
+        }
+
+        return ParseFields(encoded);
     }
 
     /// <summary>
