@@ -77,9 +77,9 @@ public sealed class SerialWorker : IDisposable
     }
 
     /// <summary>Queue fire-and-forget work. Runs strictly FIFO, one at a time.</summary>
-    public void Post(Action work) { try { _queue.Add(work); } catch (InvalidOperationException) { } }
+    public void Post(Action work) => TryPost(work);
 
-    // As Post, but reports whether the job was queued (false once the worker is disposed).
+    // Queues the job and reports whether it was queued (false once the worker is disposed).
     private bool TryPost(Action work)
     {
         try { _queue.Add(work); return true; }
