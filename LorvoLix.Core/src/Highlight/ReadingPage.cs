@@ -192,15 +192,15 @@ public sealed class ScreenHighlightLayout
         (double Top, double Bottom)? band = null;
         RectD? previous = null;
         // A placed word joins the open line when it continues the band near the previous placed
-        // box, widening the band. Otherwise the open line is closed and a new run starts at this
-        // word.
+        // box, widening the band, and a word with no bounds joins it as it stands. Otherwise the
+        // open line is closed and a new run starts at this word.
         for (int i = 0; i < words.Count; i++)
         {
             var rect = words[i].Bounds;
-            if (band is { } b && previous is { } p && !rect.IsEmpty
-                && ContinuesLine(rect, b, p))
+            if (band is { } b && previous is { } p
+                && (rect.IsEmpty || ContinuesLine(rect, b, p)))
             {
-                band = (Math.Min(b.Top, rect.Y), Math.Max(b.Bottom, rect.Bottom));
+                band = rect.IsEmpty ? b : (Math.Min(b.Top, rect.Y), Math.Max(b.Bottom, rect.Bottom));
             }
             else
             {

@@ -1,7 +1,7 @@
 /*
  * Highlighting a selection on screen: the words read aloud are matched to the walked lines'
- * boxes, the plan routes the read to the screen only when enough of them are boxed and the boxes
- * follow the words, the walk reports an empty holder as its own outcome, and boxes walked before a
+ * boxes, a word left unboxed keeps the line it sits in whole, the plan routes the read to the
+ * screen only when enough of them are boxed and the boxes follow the words, the walk reports an empty holder as its own outcome, and boxes walked before a
  * scroll are moved by the shift measured since.
  */
 using LorvoLix.Core.Highlight;
@@ -28,6 +28,8 @@ public sealed class SelectionHighlightTests
         Assert.Equal(new RectD(100, 0, 40, 10), placement.Words[3].Bounds);
         // The spoken word at offset 17 ("world") reports the walked line it came from.
         Assert.Equal(2, placement.WalkedAt[17]);
+        // The unboxed "brave" leaves the words around it on one line, so the sentence is one band.
+        Assert.Single(new ScreenHighlightLayout(placement.Words).SentenceRects(new TextRange(0, 23)));
     }
 
     [Theory]
