@@ -1,8 +1,9 @@
 /*
  * Highlighting a selection on screen: the words read aloud are matched to the walked lines'
  * boxes, a word left unboxed keeps the line it sits in whole, the plan routes the read to the
- * screen only when enough of them are boxed and the boxes follow the words, the walk reports an empty holder as its own outcome, and boxes walked before a
- * scroll are moved by the shift measured since.
+ * screen only when enough of them are boxed and the boxes follow the words, the walk reports an
+ * empty holder as its own outcome, and boxes walked before a scroll are moved by the shift
+ * measured since.
  */
 using LorvoLix.Core.Highlight;
 using LorvoLix.Core.Models;
